@@ -1,0 +1,52 @@
+using System;
+using System.Runtime.CompilerServices;
+using QuaneVo.Api.Composite;
+using QuaneVo.Api.Composite.Dashboard;
+using QuaneVo.Api.Common;
+using QuaneVo.Api.Elements;
+using QuaneVo.Api.Export;
+using QuaneVo.Api.Helpers;
+using QuaneVo.Api.InfoClasses;
+using QuaneVo.Api.Parameters;
+using QuaneVo.Api.ReportObjects;
+using QuaneVo.Api.Template;
+using QuaneVo.Api.Identifiers;
+using QuaneVo.Api.Charts.Values;
+using QuaneVo.Api.Execute.Chart;
+using Chart = QuaneVo.Api.Elements.Chart;
+using QuaneVo.Api.Execute.Customize;
+using QuaneVo.Api.Execute.Exceptions;
+using QuaneVo.Api.Interfaces;
+using QuaneVo.Api.AdHoc.Filtering;
+using QuaneVo.Api.AdHoc.Filtering.TopN;
+using QuaneVo.Api.Composite.Miscellaneous;
+using QuaneVo.Api.Clients.SQLClient.Linq;
+
+
+
+namespace QuaneVo.Api.Execute
+{
+    public class ExecuteDashboard: ExecuteComposite
+    {
+        /// <summary>
+        /// Yields null rather than throwing when ReportObject is not a DashboardReport.
+        /// </summary>
+        DashboardReport DashboardReport => ReportObject as DashboardReport;
+
+        public ExecuteDashboard(PageInfo pageInfo, DashboardReport report, wrExportType exportType ) 
+            : base( pageInfo, report, exportType )
+        {
+        }
+
+        /// <summary>
+        /// Always throws, whatever export type was passed, so callers reaching this class get a
+        /// NotImplementedException instead of a return value; dashboards are produced only through
+        /// the HTML execution path.
+        /// </summary>
+        protected override wrExecuteReturnValue Process()
+        {
+            throw new NotImplementedException("Dashboards are only available via html execution");
+        }
+
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using QuaneVo.Api.Reports;
+using QuaneVo.Api.Export;
+
+namespace QuaneVo.Api.ExpressView
+{
+    /// <summary>
+    /// Direction of filter
+    /// </summary>
+    public enum ExpressViewTopNFilterDirection { Top, Bottom }
+
+	/// <summary>
+	/// None is not the first member, so the default value 0 is DetailHeader.
+	/// </summary>
+	public enum ExpressViewDataDragType
+	{
+		DetailHeader,
+		None,
+		GroupHeaderGroupField,
+		GroupFooterGroupField,
+		ReportFooterGroupField,
+		DetailColumn
+	}
+
+    public enum ExpressViewFormattingHorizontalAlign 
+	{
+        Left, 
+        Center, 
+        Right, 
+        Justify
+    }
+
+    public enum ExpressViewFormattingVerticalAlign 
+	{
+        Top, 
+        Middle, 
+        Bottom 
+    }
+
+    public enum ExpressViewFormattingFontWeight
+	{
+        Normal,
+        Bold, 
+        Italic, 
+        BoldItalic 
+    }
+
+    public enum ExpressViewFormattingUnderline 
+	{
+        None, 
+        Single, 
+        Double 
+    }
+
+    /// <summary>
+    /// None is last, so the default value 0 is ValuesOnly.
+    /// </summary>
+    public enum ExpressViewChartUpdateOption { ValuesOnly, LabelsOnly, ValuesAndLabels, None }
+}
