@@ -10,7 +10,6 @@ namespace QuaneVo.AssemblyInterface
 	public class AssemblyInterfaceWorker : MarshalByRefObject, IAssemblyInterfaceWorker
 	{
 		private Assembly assembly;
-		private bool isDebugging;
 
 		/// <summary>
 		/// Keeps the worker alive as long as its domain, so a cached domain stays callable.
@@ -22,18 +21,13 @@ namespace QuaneVo.AssemblyInterface
 		}
 
 		/// <summary>
-		/// Whether debugging was on when the assembly was loaded
-		/// </summary>
-		public bool IsDebugging { get { return isDebugging; } }
-
-		/// <summary>
 		/// Loads the user assembly into this domain.
 		/// </summary>
 		/// <param name="assemblyName">path of the assembly file</param>
-		/// <param name="isDebugging">whether debugging is on</param>
+		/// <param name="isDebugging">whether debugging is on; the caller builds a new domain when it
+		/// changes, and the assembly loads the same way either way</param>
 		public void Initialize(string assemblyName, bool isDebugging)
 		{
-			this.isDebugging = isDebugging;
 			assembly = Assembly.LoadFrom(assemblyName);
 		}
 

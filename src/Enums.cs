@@ -28,7 +28,8 @@ namespace QuaneVo.Api
 	public enum wrReportFilterSearchMode
 	{
 		StartsWith,
-		Contains
+		Contains,
+		Equals
 	}
 
 	/// <summary>
@@ -95,7 +96,8 @@ namespace QuaneVo.Api
 		Between,
 		NotBetween,
 		OneOf,
-		NotOneOf
+		NotOneOf,
+		NotEmpty
 	}
 
 	/// <summary>
@@ -134,7 +136,7 @@ namespace QuaneVo.Api
 	/// Default, Print and Empty sit among the file formats, so not every member stands for an
 	/// actual output format.
 	/// </summary>
-	public enum wrExportType { Html, Excel, Pdf, Rtf, Csv, Word, Default, Print, Empty, Json, Etl }
+	public enum wrExportType { Html, Excel, Pdf, Rtf, Csv, Word, Default, Print, Empty, Json, Etl, HtmlLocal, None }
 
 	/// <summary>
     /// Excel export options
@@ -223,18 +225,20 @@ namespace QuaneVo.Api
 
 	public enum DataType
 	{
-		String,
-		Date,
-		DateTime,
-		Time,
-		Integer,
-		Decimal,
-		Float,
-		Bit,
-		Guid,
-		Image,
-		Currency,
-		Boolean
+		String = Common.Constants.DataType.Character,
+		Date = Common.Constants.DataType.Date,
+		DateTime = Common.Constants.DataType.DateTime,
+		Time = Common.Constants.DataType.Time,
+		Integer = Common.Constants.DataType.Integer,
+		Decimal = Common.Constants.DataType.Decimal,
+		Float = Common.Constants.DataType.Float,
+		Bit = Common.Constants.DataType.Bit,
+		Guid = Common.Constants.DataType.Guid,
+		Image = Common.Constants.DataType.Image,
+		Currency = Common.Constants.DataType.Currency,
+		Boolean = Common.Constants.DataType.Boolean,
+		Numeric = Common.Constants.DataType.Numeric,
+		AmbiguousFormula = Common.Constants.DataType.AmbiguousFormula
 	}
 
 	/// <summary>

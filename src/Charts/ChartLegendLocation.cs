@@ -3,10 +3,7 @@ using System.Web.UI;
 using System.Xml.Serialization;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Scripting;
 using QuaneVo.Api.Widgets;
-using QuaneVo.Api.Common.Constants;
-using QuaneVo.Api.DomainModel;
 
 namespace QuaneVo.Api.Charts
 {

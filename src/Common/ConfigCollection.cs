@@ -17,7 +17,7 @@ namespace QuaneVo.Api.Common
   {
     private static Logger logger = Log.GetLogger("Lanvalin Logger");
 
-    protected PageInfo pageInfo { get { return PageInfoCache.GetPageInfo(checkHeaders: true); } }
+    protected PageInfo pageInfo { get { return PageInfoCache.GetPageInfo(logInfo: true); } }
 
     protected ConfigCollection<T> ParentCollection { get; set; }
     protected Dictionary<string, T> ObjectDictionay = new Dictionary<string, T>();

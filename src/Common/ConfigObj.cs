@@ -3,15 +3,13 @@ using System.Web.Caching;
 
 namespace QuaneVo.Api.Common
 {
-  public delegate void ObjectIdentityChangeDelegate(ConfigObj obj, string old);  //should be internal, but you cannot but an "internal" delegate as a public property. the delegate needs to be public.
-
   public abstract class ConfigObj
   {
     ObjectAffinity affinity;
 
     public abstract string ObjectIdentity { get; }
 
-    protected PageInfo pageInfo { get { return PageInfoCache.GetPageInfo(checkHeaders: true); } }
+    protected PageInfo pageInfo { get { return PageInfoCache.GetPageInfo(logInfo: true); } }
 
     protected ConfigObj()
     {

@@ -17,6 +17,34 @@ namespace QuaneVo.Api.Common
 	{
 		private const string JavascriptDateObjectFormat = "MMM dd yyyy HH:mm:ss";
 
+		/// <summary>Parameter data types, as Constants.DataType codes.</summary>
+		public const int STRING = Constants.DataType.Character;
+		/// <summary>Date parameter.</summary>
+		public const int DATE = Constants.DataType.Date;
+		/// <summary>Integer parameter.</summary>
+		public const int INTEGER = Constants.DataType.Integer;
+		/// <summary>Decimal parameter.</summary>
+		public const int DECIMAL = Constants.DataType.Decimal;
+		/// <summary>Boolean parameter.</summary>
+		public const int BOOLEAN = Constants.DataType.Boolean;
+
+		/// <summary>
+		/// The data types of cell formats, as Constants.DataType codes.
+		/// </summary>
+		public static class DataValueType
+		{
+			/// <summary>Text.</summary>
+			public const int String = Constants.DataType.Character;
+			/// <summary>Number.</summary>
+			public const int Float = Constants.DataType.Float;
+			/// <summary>Date.</summary>
+			public const int DateType = Constants.DataType.Date;
+			/// <summary>Date and time.</summary>
+			public const int DateTimeType = Constants.DataType.DateTimeType;
+			/// <summary>Time.</summary>
+			public const int TimeType = Constants.DataType.Time;
+		}
+
 		private int dataType = -1;
 		private PageInfo pageInfo;
 		private bool isValueError;
@@ -463,7 +491,7 @@ namespace QuaneVo.Api.Common
 						double doubleValue = Convert.ToDouble(value);
 						decimal decimalPoint = (decimal)doubleValue - (Int64)doubleValue;
 
-						int decCount = decimalPoint == 0 ? 0 : decimalPoint.ToString().Length - 2;
+						int decCount = decimalPoint == 0 ? 0 : Math.Abs(decimalPoint).ToString().Length - 2;
 
 						NumberFormatInfo numberInfo = (NumberFormatInfo)cultureInfo.NumberFormat.Clone();
 
@@ -549,7 +577,7 @@ namespace QuaneVo.Api.Common
 					Reports.CellVariableCollectionFilter.Parameter);
 				if(!cellFormula.HasSyntaxError)
 				{
-					string valueFormattedString = cellFormula.Evaluate(null, supportGetActualValue: true).ToString();
+					string valueFormattedString = cellFormula.Evaluate(null, convertNullToBlank: true).ToString();
 					if(DateTime.TryParse(valueFormattedString, out DateTime dateTimeValue))
 					{
 						return dateTimeValue.ToString(dateFormat);

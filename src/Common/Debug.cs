@@ -11,9 +11,6 @@ namespace QuaneVo.Api.Common
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Net.Mail;
-    using Exa.Web.Framework.Business;
-    using Models.DAL;    
-    using SecurityModule;
     using Amazon.S3;
     using Amazon.S3.Model;
     using Amazon;
@@ -128,7 +125,7 @@ namespace QuaneVo.Api.Common
         {
             // iterate and create the schema.  The schema is carried forward.
             DataTable dt = ds.Tables[0];
-            foreach (DataColumn dc in dt.Columns)
+            foreach (System.Data.DataColumn dc in dt.Columns)
             {
                 string id = pageInfo.GetIdFromMnemonic(dc.ColumnName);
                 string entity = Utilities.GetEntityName(id);
@@ -155,7 +152,7 @@ namespace QuaneVo.Api.Common
                 // rowTable holds one pending row per entity, built from the current source row
                 // only.
                 rowTable.Clear();
-                foreach (DataColumn dc in dt.Columns)
+                foreach (System.Data.DataColumn dc in dt.Columns)
                 {
                     string id = pageInfo.GetIdFromMnemonic(dc.ColumnName);
                     string entity = Utilities.GetEntityName(id);
@@ -205,7 +202,7 @@ namespace QuaneVo.Api.Common
             foreach (DataRow lookRow in dt.Rows)
             {
                 bool valMatch = true;
-                foreach (DataColumn dc in dt.Columns)
+                foreach (System.Data.DataColumn dc in dt.Columns)
                 {
                     // Equals on boxed values also compares types. For example, an int 1 and a long
                     // 1 do not match, while DBNull matches DBNull.

@@ -96,7 +96,7 @@ namespace QuaneVo.Api.Common
 
 	public enum FilterableType { All, None, Dynamic, Static, Default }
 
-	public enum FunctionMode { Design, Execute, Schedule }
+	public enum FunctionMode { Design, Execute, Schedule, Edit, ExecuteSql }
 
 	public enum SessionStorageMethod { InMemory, Diff }
 

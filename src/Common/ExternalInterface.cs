@@ -5,7 +5,6 @@ namespace QuaneVo.Api.Common
     using System.Xml;
     using S = System;
     using QuaneVo.Api.Data;
-    using Exa.Web.Framework.Business;
 
     /// <summary>
     /// Represents external interface that allows developers to invoke 

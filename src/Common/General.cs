@@ -12,7 +12,6 @@ namespace QuaneVo.Api.Common
 	using QuaneVo.Api.CloudStorage;
 	using QuaneVo.Api.Data;
 	using QuaneVo.Api.Roles;
-	using QuaneVo.Api.Security;
 	using QuaneVo.Api.Theme;
 
 	/// <summary>
@@ -3656,10 +3655,10 @@ namespace QuaneVo.Api.Common
 				// parent is used only when the column is absent.
 				string s = this.GetItem("defaultoutputtype", null);
 				this.defaultOutputType = ((s == null) ? this.parent.defaultOutputType : Utilities.GetExportType(s));
-				// The default output type must never be None. Any stored value that maps to None
-				// becomes Pdf.
-				if (this.defaultOutputType == wrExportType.None)
-					this.defaultOutputType = wrExportType.Pdf; // not allowed to hold 'None'
+				// The default output type must never be Default. Any stored value that maps to
+				// Default becomes Pdf.
+				if (this.defaultOutputType == wrExportType.Default)
+					this.defaultOutputType = wrExportType.Pdf; // not allowed to hold 'Default'
 				// The stored value is "Run" or "Export", as SaveData writes it. Any other stored
 				// text reads as false.
 				s = this.GetItem("reporttreeshortcut", null);
@@ -3677,7 +3676,7 @@ namespace QuaneVo.Api.Common
 				}
 				this.loggingFlags = this.GetHexItem("loggingflags", this.parent.loggingFlags);
 				// The older boolean "linkedreportsinnewtab" is read only when
-				// "linkedreportdisplay" is absent: true maps to NewTab and false to CurrentTab.
+				// "linkedreportdisplay" is absent: true maps to NewTab and false to Cursor.
 				s = this.GetItem("linkedreportdisplay", null);
 				if (s != null)
 				{
@@ -3689,7 +3688,7 @@ namespace QuaneVo.Api.Common
 					if(s != null)
 					{
 						bool val = bool.Parse(s);
-						this.linkedReportDisplay = val ? wrLinkedReportDisplay.NewTab : wrLinkedReportDisplay.CurrentTab;
+						this.linkedReportDisplay = val ? wrLinkedReportDisplay.NewTab : wrLinkedReportDisplay.Cursor;
 					}
 					else
 					{
@@ -3864,7 +3863,7 @@ namespace QuaneVo.Api.Common
                     if (s == null)
                         s = this.GetItem("showdashboarddatafieldssearch", null);  // Old NAMING
                     if (s != null)
-                        this.dataFieldsSearchMode = bool.Parse(s) ? wrDataFieldsSearchMode.Instant : wrDataFieldsSearchMode.OnSubmit;
+                        this.dataFieldsSearchMode = bool.Parse(s) ? wrDataFieldsSearchMode.AsYouType : wrDataFieldsSearchMode.OnSubmit;
                     else
                         this.dataFieldsSearchMode = this.parent.dataFieldsSearchMode;
                 }

@@ -288,7 +288,7 @@ namespace QuaneVo.Api.Common
 
         }
 
-        private SessionData Initialize(SetupData.SetupType setupType, SetupData.SetupPath setupPath, string appPath, ApiUrlData apiUrlData, Boolean deleteApi, Boolean createSession, SessionData sessionData, string languageFile, string configStorageConnStr = null)
+        private SessionData Initialize(SetupData.SetupType setupType, SetupData.SetupPath setupPath, string appPath, ApiUrlData apiUrlData, Boolean deleteApi, Boolean createSession, SessionData sessionData, string languageFile = null, string configStorageConnStr = null)
         {
             SessionData nSessionData;  // New sessiondata to return
 

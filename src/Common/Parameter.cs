@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuaneVo.UI.Files;
 using QuaneVo.Api.Reports;
 
 namespace QuaneVo.Api.Common

@@ -20,10 +20,10 @@ namespace QuaneVo.Api.Common {
 		public static string RemoveCookielessSessionID(string inputPath) {
 			return inputPath;
 		}
-		public static string MapPath(string path, bool throwException) {
+		public static string MapPath(string path, bool throwException = false) {
 			return MapPath("", path, throwException);
 		}
-		public static string MapPath(string basePath, string path, bool throwException) {
+		public static string MapPath(string basePath, string path, bool throwException = false) {
             // Cloud, URL and assembly locators are recognised by key=value markers and are
             // returned unmapped.
             if (IsAzurePathKind(path) || IsS3PathKind(path) || IsUrlPathKind(path) || IsAssemblyPathKind(path)) {

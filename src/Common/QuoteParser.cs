@@ -90,8 +90,8 @@ namespace QuaneVo.Api.Common
 
       if ((inDoubleQuotes || inSingleQuotes))
       {
-        //hit the end of the string still inside a set of quotes.
-        yield return (quoteStart, pos);
+        //hit the end of the string still inside a set of quotes (a trailing escape may have moved pos past it).
+        yield return (quoteStart, System.Math.Min(pos, formulaText.Length));
       }
     }
   }

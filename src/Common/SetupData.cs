@@ -149,7 +149,7 @@ namespace QuaneVo.Api.Common
         /// type. Construction errors are rethrown only for non-admin Normal setups; others keep the
         /// error in Exception.
         /// </summary>
-        public SetupData(PageInfo pageInfo, SetupType setupType, string appPath, string configStorageConnStr)
+        public SetupData(PageInfo pageInfo, SetupType setupType, string appPath, string configStorageConnStr = null)
         {
             using var _ = new PerfLog("SetupData", pageInfo, PerfLog.Level.Info);
 
@@ -423,7 +423,7 @@ namespace QuaneVo.Api.Common
                         // diff it against the state after the events.
                         string curConfigXml = SaveToDataSet(false).GetXml();
 
-                        ServerEvents.Execute(ServerEventType.OnConfigLoadStart);
+                        ServerEvents.Execute(ServerEventType.OnConfigLoadStart, null);
 
                         // With config caching on, the event-modified config must not be treated as
                         // cached. Clearing the flag forces Validate and a re-cache below.
@@ -903,7 +903,7 @@ namespace QuaneVo.Api.Common
 
                 if (apiRptOptions.HasEntityObject)
                 {
-                    Entities.Add(apiRptOptions.CreateEntity(pageInfo), true);
+                    AddEntityToCollection(apiRptOptions.CreateEntity(pageInfo));
                 }
             }
 
@@ -1173,7 +1173,7 @@ namespace QuaneVo.Api.Common
 
         public void FireOnConfigLoadEndEvent()
         {
-            ServerEvents.Execute(ServerEventType.OnConfigLoadEnd);
+            ServerEvents.Execute(ServerEventType.OnConfigLoadEnd, null);
         }
 
         /// <summary>

@@ -80,22 +80,22 @@ namespace QuaneVo.Api.Common
         public static string EncryptData(string data,bool urlEncode=false)
         {
             SymmetricCryptography obj = new SymmetricCryptography();
-            return obj.EncryptData(data, "BASE64_KEY_PLACEHOLDER", "BASE64_IV_PLACEHOLDER", urlEncode);
+            return obj.EncryptData(data, "n3cwrpkdGfva9G5Z7Ecxsg==", "SxrOSv0LxG73Y2n1CtRy6g==", urlEncode);
         }
         public static string DecryptData(string data, bool urlDecode=false)
         {
             SymmetricCryptography obj = new SymmetricCryptography();
-            return obj.DecryptData(data, "BASE64_KEY_PLACEHOLDER", "BASE64_IV_PLACEHOLDER", urlDecode);
+            return obj.DecryptData(data, "n3cwrpkdGfva9G5Z7Ecxsg==", "SxrOSv0LxG73Y2n1CtRy6g==", urlDecode);
         }
         public static byte[] EncryptData(byte[] data)
         {
             SymmetricCryptography obj = new SymmetricCryptography();
-            return obj.EncryptData(data, "BASE64_KEY_PLACEHOLDER", "BASE64_IV_PLACEHOLDER");
+            return obj.EncryptData(data, "n3cwrpkdGfva9G5Z7Ecxsg==", "SxrOSv0LxG73Y2n1CtRy6g==");
         }
         public static byte[] DecryptData(byte[] data)
         {
             SymmetricCryptography obj = new SymmetricCryptography();
-            return obj.DecryptData(data, "BASE64_KEY_PLACEHOLDER", "BASE64_IV_PLACEHOLDER");
+            return obj.DecryptData(data, "n3cwrpkdGfva9G5Z7Ecxsg==", "SxrOSv0LxG73Y2n1CtRy6g==");
         }
     }
 }

@@ -89,7 +89,6 @@ namespace QuaneVo.Api.Common
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@timestamp", data.Timestamp));
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@transactionId", data.TransactionId));
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@detailTransactionType", data.TransactionType.Name));
-                    dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@timestamp", data.Timestamp));
 
                     // All five statements run as one transaction, so the Audit, ReportDetail and
                     // ExecutionDetail rows are written together.
@@ -260,10 +259,10 @@ namespace QuaneVo.Api.Common
             var statsTable = new DataTable("SystemStatistics");
             // Columns are created without a type, so they are string columns and the doubles are
             // stored as text.
-            statsTable.Columns.Add(new DataColumn("hostId"));
-            statsTable.Columns.Add(new DataColumn("type"));
-            statsTable.Columns.Add(new DataColumn("value"));
-            statsTable.Columns.Add(new DataColumn("timestamp"));
+            statsTable.Columns.Add(new System.Data.DataColumn("hostId"));
+            statsTable.Columns.Add(new System.Data.DataColumn("type"));
+            statsTable.Columns.Add(new System.Data.DataColumn("value"));
+            statsTable.Columns.Add(new System.Data.DataColumn("timestamp"));
 
             var row = statsTable.NewRow();
             row["hostId"] = hostname;

@@ -55,7 +55,7 @@ namespace QuaneVo.Api.Common {
 						int minArgs = Convert.ToInt32(row["min_args"]);
 						int maxArgs = Convert.ToInt32(row["max_args"]);
                         for (int i = 0; i < maxArgs; i++) {
-                            function.ArgumentsList.Add( new UdfFunctionArgumentInfo() {
+                            function.ArgumentsList.Add( new Data.FormulaFunctionArgumentInfo() {
                               Name = "arg" + i.ToString(),
                               Description = "", 
                               Required = (i < minArgs)  

@@ -266,8 +266,8 @@ namespace QuaneVo.Api.Common
             // Add Parent id columns          
             string parentIdStr = parentDt.TableName + "_Id";
 
-            DataColumn childParentIdCol = childDt.Columns.Add(parentIdStr, typeof(int)); //int default value 0
-            DataColumn parentIdCol = parentDt.Columns.Add(parentIdStr, typeof(int));
+            System.Data.DataColumn childParentIdCol = childDt.Columns.Add(parentIdStr, typeof(int)); //int default value 0
+            System.Data.DataColumn parentIdCol = parentDt.Columns.Add(parentIdStr, typeof(int));
 
             parentDt.Rows.Add(0);
             foreach (DataRow row in childDt.Rows)
@@ -378,7 +378,7 @@ namespace QuaneVo.Api.Common
         /// <param name="name">Name of the color, i.e. #FFCCDD or DodgerBlue</param>
         /// <param name="setDefaultUponError">Returns the color transparent if set to true.</param> 
         /// <returns></returns>
-        public static Color GetColorFromName(string name, bool setDefaultUponError)
+        public static Color GetColorFromName(string name, bool setDefaultUponError = true)
         {
             Color result;
             if (nameColorCache.TryGetValue(name, out result))
@@ -687,9 +687,9 @@ namespace QuaneVo.Api.Common
         {
             switch(dataType)
             {
-                case (int)wrColumnType.wrColumnTypeDateTime:
-                case (int)wrColumnType.wrColumnTypeDate:
-                case (int)wrColumnType.wrColumnTypeTime:
+                case Constants.DataType.DateTime:
+                case Constants.DataType.Date:
+                case Constants.DataType.Time:
                     return true;
                 default:
                     return false;
@@ -705,10 +705,10 @@ namespace QuaneVo.Api.Common
         {
             switch(dataType)
             {
-                case (int)wrColumnType.wrColumnTypeInt:
-                case (int)wrColumnType.wrColumnTypeFloat:
-                case (int)wrColumnType.wrColumnTypeDbl:
-                case (int)wrColumnType.wrColumnTypeCurrency:
+                case Constants.DataType.Integer:
+                case Constants.DataType.Float:
+                case Constants.DataType.Double:
+                case Constants.DataType.Currency:
                     return true;
                 default:
                     return false;
@@ -1198,6 +1198,8 @@ namespace QuaneVo.Api.Common
                     return "csv";
                 case wrExportType.Empty:
                     return "empty";
+                case wrExportType.Json:
+                    return "json";
                 case wrExportType.Etl:
                     return "etl";
                 default:

@@ -2,8 +2,6 @@ using QuaneVo.Api.Common;
 using System.Web;
 using System.Xml.Serialization;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Services;
-using QuaneVo.Api.Reports.DynFilter;
 
 namespace QuaneVo.Api.Composite
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Reports.DynFilter;
 
 namespace QuaneVo.Api.Composite
 {

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using QuaneVo.Api.Reports.DynFilter;
 using QuaneVo.Api.Common;
 
 namespace QuaneVo.Api.Composite

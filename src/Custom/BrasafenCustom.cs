@@ -3,9 +3,7 @@ using System.Data;
 using System.Text;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.Question;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Schema;
 
 namespace QuaneVo.Api.Custom
 {

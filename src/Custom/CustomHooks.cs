@@ -1,7 +1,5 @@
 using System;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Dashboard;
-using QuaneVo.Api.Question;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.ExecuteData;
 using QuaneVo.Api.Data;

@@ -183,7 +183,7 @@ namespace QuaneVo.Api.Data
             try
             {
                 // Get a host object.
-                host = (mscoree.CorRuntimeHost)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("CB2F6723-AB3A-11D2-9C40-00C04FA30A3E")));
+                host = (mscoree.ICorRuntimeHost)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("CB2F6723-AB3A-11D2-9C40-00C04FA30A3E")));
                 host.EnumDomains(out enumHandle);
                 object domain = null;
                 while (true)

@@ -255,6 +255,10 @@ namespace QuaneVo.Api.Data
 			{
 				blob.UploadFromByteArray(value as byte[], 0, ((byte[])value).Length);
 			}
+
+			// Stamped as SaveFile does, so FileWriteTime can read it for a value too.
+			blob.Metadata["LastWriteTime"] = DateTime.Now.ToString("s");
+			blob.SetMetadata();
 		}
 
 		public override void DeleteValue(string key)

@@ -149,7 +149,7 @@ namespace QuaneVo.Api.Data
                 Microsoft.AnalysisServices.AdomdClient.AdomdCommand cmnd = GetCommand(cnn, sqlStmt);
                 Microsoft.AnalysisServices.AdomdClient.AdomdDataAdapter adptr = GetDataAdapter(cmnd);
 
-                DataTable dt = GetNewInvariantCultureDataTable();
+                DataTable dt = DataObjectBase.GetNewInvariantCultureDataTable();
                 if (execution != null)
                 {
                     // Stored so a failure after a cancel is reported as a cancellation rather than
@@ -202,7 +202,7 @@ namespace QuaneVo.Api.Data
 
                 // reMap converts the column schema into the shape given by CreateSchemaTable.
                 if (reMap)
-                    dt = CreateSchemaTable(dt);
+                    dt = DataObjectBase.CreateSchemaTable(dt, false);
                 return dt;
             }
             catch (Exception x)
@@ -221,7 +221,7 @@ namespace QuaneVo.Api.Data
         /// </summary>
         private void RemoveDelimiters(DataTable dt)
         {
-            foreach (DataColumn col in dt.Columns)
+            foreach (System.Data.DataColumn col in dt.Columns)
             {
                 col.ColumnName = col.ColumnName.Replace("[", "").Replace("]", "");
             }

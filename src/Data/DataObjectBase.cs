@@ -5,12 +5,12 @@ using System.Text;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Roles;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Utilities;
 using QuaneVo.Api.Scheduler;
 using System.Data;
 using QuaneVo.Api.Programmability;
 using System.Globalization;
 using QuaneVo.Api.Execute;
+using DataColumn = QuaneVo.Api.Common.DataColumn;
 
 namespace QuaneVo.Api.Data
 {
@@ -349,7 +349,7 @@ namespace QuaneVo.Api.Data
                     {
                         if (cellVariable is CellDataField)
                         {
-                            string entityName = Utilities.Utilities.GetEntityName(((CellDataField)cellVariable).Name.Replace("{", "").Replace("}", ""));
+                            string entityName = Common.Utilities.GetEntityName(((CellDataField)cellVariable).Name.Replace("{", "").Replace("}", ""));
                             Entity entity = this.pageInfo.SetupData.Entities.GetEntity(entityName);
                             if (!dataSourceIds.Contains(entity.DataSourceId))
                             {
@@ -485,7 +485,7 @@ namespace QuaneVo.Api.Data
         {
             // Names are normalised through the base entity's mnemonic, so the same column reached
             // by different routes is listed once.
-            columnName = Utilities.Utilities.GetColumnName(this.pageInfo.GetDbFromMnemonic(string.Format("{0}.{1}", this.BaseDataObjectName, columnName), null, true, false));
+            columnName = Common.Utilities.GetColumnName(this.pageInfo.GetDbFromMnemonic(string.Format("{0}.{1}", this.BaseDataObjectName, columnName), null, true, false));
             if (!nameList.Contains(columnName))
             {
                 nameList.Add(columnName);
@@ -815,7 +815,7 @@ namespace QuaneVo.Api.Data
         /// A transform object takes its sort from the transform unless preTransform is false. An
         /// empty result returns null.
         /// </summary>
-        public string GetSortString(bool useEntityNames, bool useDbNames, bool addDelimiters, bool setColumnAlias = false, bool addSchema = false, bool preTransform = true, bool isFilterDropdown = false)
+        public string GetSortString(bool useEntityNames, bool useDbNames = false, bool addDelimiters = false, bool setColumnAlias = false, bool addSchema = false, bool preTransform = true, bool isFilterDropdown = false)
         {
             if (this.IsTransform & preTransform)
             {
@@ -1061,7 +1061,7 @@ namespace QuaneVo.Api.Data
                     try
                     {
                         DataTable tempDt = filterListDataTable.Clone();
-                        DataColumn tempDc = tempDt.Columns[dataColumn];
+                        System.Data.DataColumn tempDc = tempDt.Columns[dataColumn];
 
                         switch (dataType)
                         {
@@ -1390,7 +1390,7 @@ namespace QuaneVo.Api.Data
             return nullElement;
         }
 
-        public static DataColumn GetDataColumnFromSort(PageInfo pageInfo, DataTable dt, Sort sort, bool useEntityNames)
+        public static System.Data.DataColumn GetDataColumnFromSort(PageInfo pageInfo, DataTable dt, Sort sort, bool useEntityNames)
         {
             string colName;
             if (useEntityNames)
@@ -1408,7 +1408,7 @@ namespace QuaneVo.Api.Data
                 colName = metaData.ColumnName;
             }
 
-            foreach (DataColumn dc in dt.Columns)
+            foreach (System.Data.DataColumn dc in dt.Columns)
             {
                 if (dc.ColumnName == colName)
                 {
@@ -1470,7 +1470,7 @@ namespace QuaneVo.Api.Data
         /// </summary>
         protected void SetColumnMnemonics(DataTable dataDt)
         {
-            foreach (DataColumn dc in dataDt.Columns)
+            foreach (System.Data.DataColumn dc in dataDt.Columns)
             {
                 string mnemonicKeyName = string.Format("{0}.{1}", this.BaseDataObjectName, dc.ColumnName); //actual mnemonics are saved Entityname.EntityColumn[n] on the report, no schema or table
                 EntityColumn entityColumn = pageInfo.Report.Entities.EntityColumns.GetColumnByActualName(mnemonicKeyName);
@@ -1585,7 +1585,7 @@ namespace QuaneVo.Api.Data
                     {
                         // A GUID column cannot take a range compare. A blank value lists every
                         // non-empty GUID, and any other value must match exactly.
-                        filter.Operator = dropdownValue.Trim() == string.Empty ? wrFilterOperator.NotEmpty : wrFilterOperator.Equals;
+                        filter.Operator = dropdownValue.Trim() == string.Empty ? wrFilterOperator.NotEmpty : wrFilterOperator.EqualTo;
                     }
                     break;
 
@@ -1624,7 +1624,7 @@ namespace QuaneVo.Api.Data
                     fullMnemonicName = columnText;
                 }
 
-                this.BaseDataObjectName = Utilities.Utilities.GetEntityName(fullMnemonicName);
+                this.BaseDataObjectName = Common.Utilities.GetEntityName(fullMnemonicName);
                 this.DropdownInfo.tableName = this.GetTableName(this.BaseDataObjectName, false, true);
                 Entity entity = pageInfo.SetupData.Entities.GetEntity(this.BaseDataObjectName);
                 this.DropdownInfo.schemaTableName = this.GetSchemaDbName(entity, this.DropdownInfo.tableName, true);
@@ -1633,13 +1633,13 @@ namespace QuaneVo.Api.Data
                 if (entity.IsTransformColumn(columnText))
                 {
                     this.DropdownInfo.fullMnemonicName = entity.Transform.GetTransformTableColumnMnemonicName(columnText);
-                    this.DropdownInfo.colName = Utilities.Utilities.GetColumnName(this.DropdownInfo.fullMnemonicName);
+                    this.DropdownInfo.colName = Common.Utilities.GetColumnName(this.DropdownInfo.fullMnemonicName);
                     this.DropdownInfo.fullDbName = pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, this.DbConnect.ColumnDelimiters, true, false);
                 }
                 else
                 {
                     this.DropdownInfo.fullMnemonicName = columnText;
-                    this.DropdownInfo.colName = filter.IsFormula ? filter.GetFormulaSqlString(this.DbConnect, false, false, false, true) : Utilities.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, null, true, true));
+                    this.DropdownInfo.colName = filter.IsFormula ? filter.GetFormulaSqlString(this.DbConnect, false, false, false, true, true) : Common.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, null, true, true));
 
                     this.DropdownInfo.fullDbName = pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, this.DbConnect.ColumnDelimiters, true, true);
                 }
@@ -1648,12 +1648,12 @@ namespace QuaneVo.Api.Data
             }
             else // Joins are necessary
             {
-                this.BaseDataObjectName = Utilities.Utilities.GetEntityName(filter.EntityColumns[0].FullName);
+                this.BaseDataObjectName = Common.Utilities.GetEntityName(filter.EntityColumns[0].FullName);
                 this.DropdownInfo.fullMnemonicName = columnText;
                 this.DropdownInfo.tableName = this.GetTableName(this.BaseDataObjectName, false, true);
                 Entity entity = pageInfo.SetupData.Entities.GetEntity(this.BaseDataObjectName);
                 this.DropdownInfo.schemaTableName = this.GetSchemaDbName(entity, this.DropdownInfo.tableName, true);
-                this.DropdownInfo.colName = Utilities.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, null, true, true));
+                this.DropdownInfo.colName = Common.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, null, true, true));
                 this.DropdownInfo.fullDbName = pageInfo.GetDbFromMnemonic(this.DropdownInfo.fullMnemonicName, this.DbConnect.ColumnDelimiters, true, true);
                 this.DropdownInfo.objectId = entity.Id;
                 // With dependent filters the existing joins are kept. Otherwise a join path
@@ -1664,7 +1664,7 @@ namespace QuaneVo.Api.Data
                 ReportEntityCollection entityCollection = new ReportEntityCollection(pageInfo);
                 entityCollection.AddRange(filter.Entities);
                 Graph<Join> g = ReportJoinCollection.GenerateEntityJoinGraph(pageInfo: pageInfo);
-                this.joinCollection = ReportJoinCollection.GetJoinPathway(pageInfo: pageInfo, entityCollection: entityCollection, joinGraph: g, isFilterDropdown: true);
+                this.joinCollection = ReportJoinCollection.GetJoinPathway(pageInfo: pageInfo, entities: entityCollection, graph: g);
                 }
                 this.Joins.ValidateJoinOrder(this.BaseDataObjectName);
             }
@@ -1759,7 +1759,7 @@ namespace QuaneVo.Api.Data
                 }
                 foreach (EntityColumnMetadata entityColumnData in entity.ColumnMetadatas.Items)
                 {
-                    if (entityColumnData.ColumnSource != wrColumnSource.Schema)
+                    if (entityColumnData.ColumnSource != EntityColumnSource.Data)
                     {
                         DataRow dr = schemaDt.NewRow();
                         dr["column_name"] = entityColumnData.MnemonicName;
@@ -1873,7 +1873,7 @@ namespace QuaneVo.Api.Data
             //http://msdn.microsoft.com/en-us/library/system.data.sqldbtype.aspx
             //and will be mapped to the .Net type:
             //http://msdn.microsoft.com/en-us/library/cc716729.aspx#dotnet10_topic6
-            foreach (DataColumn dc in sourceDt.Columns)
+            foreach (System.Data.DataColumn dc in sourceDt.Columns)
             {
                 DataRow newDataRow = dt.NewRow();
                 
@@ -1963,7 +1963,7 @@ namespace QuaneVo.Api.Data
             }
         }
 
-        public static DataObjectBase GetDataObject(PageInfo pageInfo, Entity entity, bool isSqlSpecific, bool isFilterDropdown)
+        public static DataObjectBase GetDataObject(PageInfo pageInfo, Entity entity, bool isSqlSpecific = false, bool isFilterDropdown = false)
         {
             int dataSourceId = entity.GetEffectiveDataSourceId(isFilterDropdown);
             string objectType = entity.GetEffectiveObjectType(isFilterDropdown);
@@ -1974,7 +1974,7 @@ namespace QuaneVo.Api.Data
         /// Unknown object types fall back to SqlObject, or to SqlTable when isSqlSpecific is set,
         /// in the same way as "table".
         /// </summary>
-        public static DataObjectBase GetDataObject(PageInfo pageInfo, int dataSourceId, string objectType, bool isSqlSpecific)
+        public static DataObjectBase GetDataObject(PageInfo pageInfo, int dataSourceId, string objectType, bool isSqlSpecific = false)
         {
             switch (objectType)
             {

@@ -6,6 +6,7 @@ using QuaneVo.Api.Reports;
 using QuaneVo.Api.Common;
 using Infragistics.WebUI.CalcEngine;
 using Infragistics.WebUI.UltraWebCalcManager;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.Data
 {

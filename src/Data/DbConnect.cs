@@ -476,7 +476,7 @@ namespace QuaneVo.Api.Data
 
         private void FixDataTableColumnNames(DataTable dt)
         {
-            foreach (DataColumn dc in dt.Columns)
+            foreach (System.Data.DataColumn dc in dt.Columns)
             {
                 string oldName = dc.ColumnName;
                 int nullPos = oldName.IndexOf('\0');
@@ -1166,7 +1166,7 @@ namespace QuaneVo.Api.Data
             }
         }
 
-        public bool HasProcedureParams(string procName, string[] paramNames)
+        public bool HasProcedureParams(string procName, params string[] paramNames)
         {
             // An empty name list returns false, not true.
             if (paramNames.Length == 0)

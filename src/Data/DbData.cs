@@ -1,7 +1,6 @@
 using System.Data;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Execute;
-using QuaneVo.Api.Question;
 using System.Text.RegularExpressions;
 
 namespace QuaneVo.Api.Data

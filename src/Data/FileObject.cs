@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Execute;
-using QuaneVo.Api.Metadata;
-using QuaneVo.Api.Metadata.Enums;
 using QuaneVo.Api.Reports;
 
 namespace QuaneVo.Api.Data
@@ -104,7 +102,7 @@ namespace QuaneVo.Api.Data
             {
                 CreateDropdownInfo(entityName);
                 DataSet ds = GetData(GetTableName(this.DropdownInfo.tableName, false), DataObjectCallType.Data);
-                foreach (DataColumn column in ds.Tables[0].Columns)
+                foreach (System.Data.DataColumn column in ds.Tables[0].Columns)
                 {
                     // Columns are renamed to "entity.column" before distinct rows are taken.
                     // Example: column Id of entity Orders becomes Orders.Id.

@@ -8,7 +8,6 @@ using System.Runtime.Remoting;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Execute;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Metadata.Enums;
 
 namespace QuaneVo.Api.Data
 {

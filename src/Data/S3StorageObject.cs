@@ -343,9 +343,8 @@ namespace QuaneVo.Api.Data
                     // the full key by plain concatenation, so it relies on this slash.
                     var key = obj.Key.Substring(skipLength);
                     // The cleanup timestamp object is internal and never listed as a user file or
-                    // key. With the leading slash kept on keys, this check matches only when the
-                    // prefix itself ends in "/".
-                    if (key != BucketMetadataKey) {
+                    // key. The leading slash kept on keys is left out of this check.
+                    if (key.TrimStart('/') != BucketMetadataKey) {
                         result.Add(new ObjectData(key, obj.LastModified));
                     }
                 }

@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Components;
-using QuaneVo.Api.DataSources;
 using QuaneVo.Api.Reports;
 
 namespace QuaneVo.Api.Data {
@@ -47,7 +45,7 @@ namespace QuaneVo.Api.Data {
                     var newDataEntityName = GetSchemaDbName(dataEntity, GetTableName(dataEntity.Name, true), false);
 
                     // Get the schema for the entity.
-                    dataTable = sqlConnect.GetSchema(newDataEntityName, ObjectType);
+                    dataTable = sqlConnect.GetSchema(newDataEntityName, ObjectType, true);
 
                     // Sets the column mnemonics for each table in case they were changed.
                     dataTable = SetColumnMnemonicsAndSort(dataEntity.Name, dataTable, getActualNames);
@@ -78,7 +76,7 @@ namespace QuaneVo.Api.Data {
 
         /// <inheritdoc />
         public override string GetTableName(string entityName, bool forSchema = false, bool forFilterDropdown = false) {
-            var dataEntity = GetEntity(entityName);
+            var dataEntity = GetEntity(entityName, false);
 
             // The call text is the database name for the mnemonic followed by the entity's
             // parameter list in parentheses, and it serves both as the query source and as the

@@ -4,11 +4,11 @@ using System.Linq;
 using QuaneVo.Api.Common;
 using System.Text;
 using System.Text.RegularExpressions;
-using QuaneVo.Api.Shared.DependencyFilter;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Execute;
 using QuaneVo.Api.Programmability;
 using System;
+using DataColumn = QuaneVo.Api.Common.DataColumn;
 
 namespace QuaneVo.Api.Data
 {
@@ -471,7 +471,7 @@ namespace QuaneVo.Api.Data
                 {
                     // Range selection needs a row trim method from the database driver; without a
                     // connection it is off.
-                    if (DbConnect.RowRangeMethod == RowTrim.None)
+                    if (DbConnect.RowRangeMethod == DbConnect.WrRowRangeSqlMethod.None)
                     {
                         return false;
                     }
@@ -674,7 +674,7 @@ namespace QuaneVo.Api.Data
                     }
                     else
                     {
-                        dt = DbConnect.GetSchema(dbName, ObjectType);
+                        dt = DbConnect.GetSchema(dbName, ObjectType, true);
                     }
                     dt = SetColumnMnemonicsAndSort(entity.Name, dt, getActualNames);
                     break;

@@ -170,7 +170,7 @@ namespace QuaneVo.Api.Data
 
             foreach (SqlStmtMacro macro in macroList)
             {
-                if (pageInfo.FunctionMode == PageInfo.FunctionModeType.Edit)
+                if (pageInfo.FunctionMode == FunctionMode.Edit)
                 {
                     StringBuilder sb = new StringBuilder("");
                     foreach (string arg in macro.Arguments)
@@ -202,7 +202,7 @@ namespace QuaneVo.Api.Data
 
                 // Every mode other than Edit selects the executing clause. Like the other macros,
                 // this applies cumulatively to index 0 only.
-                AddSqlStmt(sqlStmtList, sqlStmtList[0].Replace(macro.Expression, pageInfo.FunctionMode != PageInfo.FunctionModeType.Edit ? whenExecuting : whenSelecting));
+                AddSqlStmt(sqlStmtList, sqlStmtList[0].Replace(macro.Expression, pageInfo.FunctionMode != FunctionMode.Edit ? whenExecuting : whenSelecting));
             }
         }
 

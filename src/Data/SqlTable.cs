@@ -4,7 +4,6 @@ using System.Web;
 using System.Xml.XPath;
 using Newtonsoft.Json;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Models;
 
 namespace QuaneVo.Api.Data
 {

@@ -301,7 +301,7 @@ namespace QuaneVo.Api.Data
 							case "string":
 								retVal = responseValue;
 								break;
-							case "int":
+							case "int32":
 								retVal = string.IsNullOrWhiteSpace(responseValue) ? 0 : int.Parse(responseValue);
 								break;
 							case "boolean":

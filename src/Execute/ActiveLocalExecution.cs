@@ -6,8 +6,6 @@ using QuaneVo.Api.Reports;
 using QuaneVo.Api.Common;
 using System.Web;
 using QuaneVo.Api.ExecuteData;
-using QuaneVo.Api.Emails;
-using QuaneVo.Api.ReportDataSets;
 
 namespace QuaneVo.Api.Execute
 {
@@ -52,7 +50,7 @@ namespace QuaneVo.Api.Execute
         // Process overridden by each concrete execution
         protected abstract wrExecuteReturnValue Process();
 
-        public wrExecuteReturnValue ExecuteSync(bool isLowPriority)
+        public wrExecuteReturnValue ExecuteSync(bool isLowPriority = false)
         {
             try
             {

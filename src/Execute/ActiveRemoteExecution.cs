@@ -4,7 +4,6 @@ using QuaneVo.Api.Common;
 using QuaneVo.Api.ExecuteData;
 using QuaneVo.Api.Scheduler;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Visualization.Report;
 using QuaneVo.Api.Execute;
 using System.Linq;
 using QuaneVo.Api.Export;

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.ExecuteData;
 using QuaneVo.Api.Scheduler;
-using QuaneVo.Api.Visualization.Report;
 
 namespace QuaneVo.Api.Execute
 {

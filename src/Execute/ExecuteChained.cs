@@ -177,7 +177,7 @@ namespace QuaneVo.Api.Execute
                             IncludeColumnHeaderText = true,
                             PadSectionsWithBlankRows = !flattenGroups,
                             UseGroupColors = useGroupColors
-                        }, DisableReadonlyProperties: true);
+                        }, true);
 
                         report.Name = ev.Name;
                         report.Id = ev.Id;
@@ -287,7 +287,7 @@ namespace QuaneVo.Api.Execute
                                 IncludeColumnHeaderText = true,
                                 PadSectionsWithBlankRows = !flattenGroups,
                                 UseGroupColors = useGroupColors
-                            }, DisableReadonlyProperties: true);
+                            }, true);
 
                             report.Name = ev.Name;
                             report.Id = ev.Id;
@@ -472,7 +472,7 @@ namespace QuaneVo.Api.Execute
                             IncludeColumnHeaderText = true,
                             PadSectionsWithBlankRows = !flattenGroups,
                             UseGroupColors = useGroupColors
-                        }, DisableReadonlyProperties: true);
+                        }, true);
 
                         report.Name = ev.Name;
                         report.Id = ev.Id;

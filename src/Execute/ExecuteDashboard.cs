@@ -3,24 +3,7 @@ using System.Runtime.CompilerServices;
 using QuaneVo.Api.Composite;
 using QuaneVo.Api.Composite.Dashboard;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Elements;
 using QuaneVo.Api.Export;
-using QuaneVo.Api.Helpers;
-using QuaneVo.Api.InfoClasses;
-using QuaneVo.Api.Parameters;
-using QuaneVo.Api.ReportObjects;
-using QuaneVo.Api.Template;
-using QuaneVo.Api.Identifiers;
-using QuaneVo.Api.Charts.Values;
-using QuaneVo.Api.Execute.Chart;
-using Chart = QuaneVo.Api.Elements.Chart;
-using QuaneVo.Api.Execute.Customize;
-using QuaneVo.Api.Execute.Exceptions;
-using QuaneVo.Api.Interfaces;
-using QuaneVo.Api.AdHoc.Filtering;
-using QuaneVo.Api.AdHoc.Filtering.TopN;
-using QuaneVo.Api.Composite.Miscellaneous;
-using QuaneVo.Api.Clients.SQLClient.Linq;
 
 
 

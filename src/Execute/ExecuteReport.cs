@@ -114,7 +114,7 @@ namespace QuaneVo.Api.Execute
 		{ 
 			ReportFilterCollection filterset = new ReportFilterCollection(pageInfo);
 			if (!String.IsNullOrWhiteSpace(filterStr))
-				filterset.SetFilters(filterStr);
+				filterset.SetFilters(filterStr, true);
 
 			// With every stored filter promptable, the user set replaces the collection wholesale.
 			// An empty or blank string therefore leaves no exec filters at all.
@@ -291,7 +291,7 @@ namespace QuaneVo.Api.Execute
 					pageInfo.FunctionMode = FunctionMode.Execute;
 
 					// Invoke Server Event
-					string msg = Report.ServerEvents.Execute(ServerEventType.OnReportExecuteStart) as string;
+					string msg = Report.ServerEvents.Execute(ServerEventType.OnReportExecuteStart, null) as string;
 					// A non-blank message from the start event aborts the run as a user message.
 					if (!string.IsNullOrWhiteSpace(msg))
 						throw new WrUserMessage(msg, WrUserMessageType.IdOrText, pageInfo);
@@ -600,7 +600,7 @@ namespace QuaneVo.Api.Execute
 
 					// Without an Excel template, the configured Excel target decides the
 					// extension, so xls for the Xls target and xlsx for anything else.
-					return pageInfo.SetupData.General.ExcelExportTarget == ExcelExportTarget.Xls ? "xls" : "xlsx";
+					return pageInfo.SetupData.General.ExcelExportTarget == wrExcelExportTarget.v2003 ? "xls" : "xlsx";
 				case (wrExportType.Rtf):
 					if (templateType != Report.ReportTemplateType.Invalid)
 					{
@@ -663,7 +663,7 @@ namespace QuaneVo.Api.Execute
 		private void PdfDownload(ReportExecutionData exData)
 		{
 			logger.Debug("PdfDownload: Begin");
-			if (Report.TemplateType == Report.ReportTemplateType.None)
+			if (Report.TemplateType == Report.ReportTemplateType.Pdf)
 				new PdfMerger(pageInfo).Export((PdfExportPackage)ExportPackage, exData);
 			else
 				new PdfExporter(pageInfo).Export((PdfExportPackage)ExportPackage, exData);
@@ -693,7 +693,7 @@ namespace QuaneVo.Api.Execute
 		private void PrintDownload(ReportExecutionData exData)
 		{
 			logger.Debug("PrintDownload: Begin");
-			if (Report.TemplateType == Report.ReportTemplateType.None)
+			if (Report.TemplateType == Report.ReportTemplateType.Pdf)
 				new PdfMerger(pageInfo).Export((PdfExportPackage)ExportPackage, exData);
 			else
 				new PdfExporter(pageInfo).Export((PdfExportPackage)ExportPackage, exData);

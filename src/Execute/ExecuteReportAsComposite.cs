@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Managers;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Composite;
-using QuaneVo.Api.ChartServer;
 
 namespace QuaneVo.Api.Execute
 {

@@ -209,7 +209,7 @@ namespace QuaneVo.Api.Execute
                     EntityColumn entityColumn = report.Entities.EntityColumns.GetColumn(inFilter.FilterText, null);
                     // When the column is not found the copy keeps the original text and uses no
                     // format type.
-                    Filter stdFilter = new Filter(pageInfo, entityColumn != null ? entityColumn.FormatDataType : wrFormatDataType.None);
+                    Filter stdFilter = new Filter(pageInfo, entityColumn != null ? entityColumn.FormatDataType : Constants.DataType.None);
                     stdFilter.FilterText = entityColumn != null ? entityColumn.FullName : inFilter.FilterText;
                     stdFilter.Operator = inFilter.Operator;
                     stdFilter.DataValues = inFilter.DataValues;

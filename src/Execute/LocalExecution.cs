@@ -142,7 +142,7 @@ namespace QuaneVo.Api.Execute
         /// </summary>
         public void Save(PageInfo pageInfo)
         {
-            if (!PageInfo.IsSchedulerService && (pageInfo != null) && (pageInfo.SetupData.General.TempCloudServiceType != CloudServiceType.Unknown))
+            if (!PageInfo.IsSchedulerService && (pageInfo != null) && (pageInfo.SetupData.General.TempCloudServiceType != wrCloudServiceType.None))
             {
                 string xml;
                 using (StringWriter writer = new StringWriter())
@@ -180,7 +180,7 @@ namespace QuaneVo.Api.Execute
             get
             {
                 if (null == serializer)
-                    serializer = new XmlSerializer(typeof(LocalExecution), new Type[] { typeof(ChartWidgetDataParcel), typeof(TabularReportWidgetDataParcel), typeof(GaugeWidgetDataParcel) });
+                    serializer = new XmlSerializer(typeof(LocalExecution), new Type[] { typeof(ChartWidgetDataParcel), typeof(TabularReportWidgetDataParcel), typeof(Maps.MapWidgetDataParcel), typeof(GaugeWidgetDataParcel) });
                 return serializer;
             }
         }
@@ -193,7 +193,7 @@ namespace QuaneVo.Api.Execute
         {
             string statusFilePath = System.IO.Path.Combine(tempPath, GetStatusFn(guid));
             
-            if (!PageInfo.IsSchedulerService && (pageInfo != null) && (pageInfo.SetupData.General.TempCloudServiceType != CloudServiceType.Unknown))
+            if (!PageInfo.IsSchedulerService && (pageInfo != null) && (pageInfo.SetupData.General.TempCloudServiceType != wrCloudServiceType.None))
             {
                 byte[] uploadBytes = CloudStorageBase.RetrieveTempFileBytes(pageInfo, LocalExecution.GetStatusFn(guid));
                 if (uploadBytes == null)

@@ -1045,29 +1045,29 @@ namespace QuaneVo.Api.ExecuteData
 
             switch (dataType)
 			{
-				case QuaneVo.Api.Common.DataType.String:
+				case QuaneVo.Api.Common.Constants.DataType.Character:
 					result = getMaxValue ? "\u00FF\u00FF" : "\0\0";
 					break;
-				case QuaneVo.Api.Common.DataType.DateTime:
-				case QuaneVo.Api.Common.DataType.DateOnly:
+				case QuaneVo.Api.Common.Constants.DataType.DateTime:
+				case QuaneVo.Api.Common.Constants.DataType.Date:
                     result = (getMaxValue ? DateTime.MaxValue.Date : DateTime.MinValue.Date).ToString(CultureInfo.InvariantCulture);
 					break;
-				case QuaneVo.Api.Common.DataType.Long:
+				case QuaneVo.Api.Common.Constants.DataType.Long:
                     result = (getMaxValue ? int.MaxValue : int.MinValue).ToString(CultureInfo.InvariantCulture);
 					break;
-				case QuaneVo.Api.Common.DataType.Float:
+				case QuaneVo.Api.Common.Constants.DataType.Float:
                     result = (getMaxValue ? Single.MaxValue : Single.MinValue).ToString(CultureInfo.InvariantCulture);
 					break;
-				case QuaneVo.Api.Common.DataType.Currency:
+				case QuaneVo.Api.Common.Constants.DataType.Currency:
                     result = (getMaxValue ? decimal.MaxValue : decimal.MinValue).ToString(CultureInfo.InvariantCulture);
 					break;
-				case QuaneVo.Api.Common.DataType.NativeInt:
+				case QuaneVo.Api.Common.Constants.DataType.Integer:
                     result = (getMaxValue ? int.MaxValue : int.MinValue).ToString(CultureInfo.InvariantCulture);
 					break;
-				case QuaneVo.Api.Common.DataType.Boolean:
+				case QuaneVo.Api.Common.Constants.DataType.Boolean:
                     result = getMaxValue ? true : false;
 					break;
-				case QuaneVo.Api.Common.DataType.UniqueId:
+				case QuaneVo.Api.Common.Constants.DataType.Guid:
 					result = getMaxValue ? QuaneVo.Api.Reports.Sort.GuidMaxValue : QuaneVo.Api.Reports.Sort.GuidMinValue;
 					break;
 				default:
@@ -1160,9 +1160,9 @@ namespace QuaneVo.Api.ExecuteData
                 Join join = executeDataCommon.pageInfo.SetupData.Joins.GetItem(oneEntityName, entity.Name, false, false);
                 if (join != null)
                 {
-                    if (join.RelationType == RelationType.OneToMany)
+                    if ((RelationType)join.RelationType == RelationType.OneToMany)
                         result.Add(join.EntityToName);
-                    else if (join.RelationType == RelationType.ManyToOne)
+                    else if ((RelationType)join.RelationType == RelationType.ManyToOne)
                         result.Add(join.EntityFromName);
                 }
             }
@@ -1239,10 +1239,10 @@ namespace QuaneVo.Api.ExecuteData
                             int joinCount = 0;
                             if (entity.Name != entityName)
                             {
-                                JoinCollection joinPathway = dataObject.Joins.GetJoinPathway(entityName, entity.Name, true);
+                                Join[] joinPathway = dataObject.Joins.GetJoinPathway(entityName, entity.Name, true);
                                 foreach (Join pathwayJoin in joinPathway)
                                 {
-                                    switch (executeDataCommon.pageInfo.SetupData.Joins.GetRelationType(pathwayJoin.EntityFromName, pathwayJoin.EntityToName))
+                                    switch ((RelationType)executeDataCommon.pageInfo.SetupData.Joins.GetRelationType(pathwayJoin.EntityFromName, pathwayJoin.EntityToName))
                                     {
                                         case RelationType.OneToMany:
                                             joinCount++;

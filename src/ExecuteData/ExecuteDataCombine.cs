@@ -5,6 +5,7 @@ using System.Text;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Data;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.ExecuteData
 {
@@ -342,7 +343,7 @@ namespace QuaneVo.Api.ExecuteData
     {
       foreach (DataColumn dc in drFrom.Table.Columns)
       {
-        if (dc.ColumnName != ExecuteDataBuilderData.USED_FLAG && dc.ColumnName != ExecuteDataBuilderData.CHECKED_FLAG)
+        if (dc.ColumnName != "usedflag" && dc.ColumnName != "checkedflag")
         {
           // A value already filled in by an earlier source is kept, so the first source wins for
           // shared column names.
@@ -352,7 +353,7 @@ namespace QuaneVo.Api.ExecuteData
           }
         }
       }
-      drFrom[ExecuteDataBuilderData.USED_FLAG] = "1";
+      drFrom["usedflag"] = "1";
       ExecuteDataCommon.IncrementRowsProcessed();
     }
 
@@ -366,8 +367,8 @@ namespace QuaneVo.Api.ExecuteData
 
       // Adding fails if the column already exists, so cleanup must run before the same table is
       // combined again.
-      data1.Dt.Columns.Add(ExecuteDataBuilderData.USED_FLAG); // indicates that this row has been joined so that outer joins can omit unused rows
-      data2.Dt.Columns.Add(ExecuteDataBuilderData.USED_FLAG);
+      data1.Dt.Columns.Add("usedflag"); // indicates that this row has been joined so that outer joins can omit unused rows
+      data2.Dt.Columns.Add("usedflag");
 
       return combinedDt;
     }
@@ -401,9 +402,9 @@ namespace QuaneVo.Api.ExecuteData
 
     private void CombineDataCleanup(DataTable dt)
     {
-      if (dt.Columns.Contains(ExecuteDataBuilderData.USED_FLAG))
+      if (dt.Columns.Contains("usedflag"))
       {
-        dt.Columns.Remove(ExecuteDataBuilderData.USED_FLAG);
+        dt.Columns.Remove("usedflag");
       }
     }
   }

@@ -239,7 +239,7 @@ namespace QuaneVo.Api.ExecuteData
                 {
                     if (join.EntityFromName == dataEntity.Name)
                     {
-                        if (join.RelationType == Reports.ereportRelationType.ManyToOneFrom || join.RelationType == Reports.ereportRelationType.ManyToManyFrom)
+                        if ((Reports.ereportRelationType)join.RelationType == Reports.ereportRelationType.ManyToOneFrom || (Reports.ereportRelationType)join.RelationType == Reports.ereportRelationType.ManyToManyFrom)
                         {
                             // Once a copy has been made for this entity, later joins in the same
                             // pass return early and do not add the entity again.
@@ -253,7 +253,7 @@ namespace QuaneVo.Api.ExecuteData
                     }
                 }
 
-                switch (join.RelationType)
+                switch ((Reports.ereportRelationType)join.RelationType)
                 {
                     case (Reports.ereportRelationType.OneToOne):
                         dataEntity.OneJoinCount += 1;
@@ -266,7 +266,7 @@ namespace QuaneVo.Api.ExecuteData
                         // The side whose name is EntityFromName on a ManyToOneFrom join is counted
                         // as the many side and recorded as the parent. Every other case in these
                         // two relation types flips the roles.
-                        if (dataEntity.Name == join.EntityFromName && join.RelationType == Reports.ereportRelationType.ManyToOneFrom)
+                        if (dataEntity.Name == join.EntityFromName && (Reports.ereportRelationType)join.RelationType == Reports.ereportRelationType.ManyToOneFrom)
                         {
                             dataEntity.ManyJoinCount += 1;
                             newEntity.OneJoinCount += 1;

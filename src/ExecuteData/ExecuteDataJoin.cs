@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.ExecuteData {
   public class ExecuteDataJoin {

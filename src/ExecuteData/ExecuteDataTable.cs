@@ -5,6 +5,7 @@ using System.Text;
 using QuaneVo.Api.CloudStorage;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.ExecuteData
 {
@@ -175,11 +176,11 @@ namespace QuaneVo.Api.ExecuteData
         DateTime dt;
         if (obj.GetType() == typeof(DateTime))
         {
-          return columnType == BuilderColumn.Date ? ((DateTime)obj).ToString("yyyy-MM-dd") : ((DateTime)obj).ToString("yyyy-MM-dd HH:mm:ss.fff");
+          return columnType == Constants.DataType.Date ? ((DateTime)obj).ToString("yyyy-MM-dd") : ((DateTime)obj).ToString("yyyy-MM-dd HH:mm:ss.fff");
         }
         else if (DateTime.TryParse(obj.ToString(), out dt))
         {
-          return columnType == BuilderColumn.Date ? dt.ToString("yyyy-MM-dd") : dt.ToString("yyyy-MM-dd HH:mm:ss.fff");
+          return columnType == Constants.DataType.Date ? dt.ToString("yyyy-MM-dd") : dt.ToString("yyyy-MM-dd HH:mm:ss.fff");
         }
         else
         {
@@ -561,7 +562,7 @@ namespace QuaneVo.Api.ExecuteData
           if (pageInfo.Report.Entities.EntityColumns.GetColumn(dc.ColumnName) != null)
           {
             var formatDataType = pageInfo.Report.Entities.EntityColumns.GetColumn(dc.ColumnName).FormatDataType;
-            isColumnDate[dt.Columns[dc.ColumnName].Ordinal] = formatDataType == BuilderColumn.DateTime || formatDataType == BuilderColumn.Date;
+            isColumnDate[dt.Columns[dc.ColumnName].Ordinal] = formatDataType == Constants.DataType.DateTime || formatDataType == Constants.DataType.Date;
             columnTypes[dt.Columns[dc.ColumnName].Ordinal] = formatDataType;
           }
         }

@@ -144,8 +144,8 @@ namespace QuaneVo.Api.ExecuteData
 			{
 				// Values are stored in the filter's sort direction, so descending filters hold the
 				// maximum first.
-				var minStr = ((int)this.filter.SortDirection == (int)wrSortDirectionType.Ascending) ? values[0] : values[1];
-				var maxStr = ((int)this.filter.SortDirection == (int)wrSortDirectionType.Ascending) ? values[1] : values[0];
+				var minStr = ((int)this.filter.SortDirection == (int)wrSortDirection.Ascending) ? values[0] : values[1];
+				var maxStr = ((int)this.filter.SortDirection == (int)wrSortDirection.Ascending) ? values[1] : values[0];
 
 				switch (format)
 				{

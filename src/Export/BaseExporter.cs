@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using QuaneVo.Api.Chart;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Execute;
 using QuaneVo.Api.Export;
-using QuaneVo.Api.Objects;
 using QuaneVo.Api.Programmability;
 using QuaneVo.Api.Reports;
 

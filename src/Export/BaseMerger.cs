@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BaseCommon;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Execute;
-using QuaneVo.Api.Objects;
 using QuaneVo.Api.Programmability;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.CloudStorage;

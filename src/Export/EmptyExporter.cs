@@ -2,8 +2,6 @@ using System;
 
 using QuaneVo.Api.Common;
 using QuaneVo.Api.CloudStorage;
-using QuaneVo.Api.Execute.Reporting;
-using QuaneVo.Api.ProgramData;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.ExecuteData;
 using QuaneVo.Api.Export;

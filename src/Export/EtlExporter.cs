@@ -2,9 +2,6 @@ using System.Linq;
 
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.ProgramData;
-using QuaneVo.Api.Execute.Reporting;
-using QuaneVo.Api.ExecuteConstructor;
 using QuaneVo.Api.ExecuteData;
 
 using QuaneVo.Api.Execute;

@@ -106,7 +106,7 @@ namespace QuaneVo.Api.Export
                                                  this.pageInfo.SetupData.General.DecimalPlaces : 0;
 
             worksheetRowLimit = (this.pageInfo.SetupData.General.ExcelExportTarget ==
-                                    excelExportTarget.ExportExcel97To2003Format)
+                                    wrExcelExportTarget.v2003)
                                     ? 65536
                                     : 1048576;
         }
@@ -686,21 +686,21 @@ namespace QuaneVo.Api.Export
 
                     switch (dataCell.ExecuteReportCell.ExecFormatDataType)
                     {
-                        case ReportExecFormatDataType.Date:
+                        case Constants.DataType.Date:
                             numberFormat = SetDateTimeValue(cell, dataCell, generalDateFormat);
                             break;
-                        case ReportExecFormatDataType.DateTime:
+                        case Constants.DataType.DateTime:
                             numberFormat = SetDateTimeValue(cell, dataCell, generalDateTimeFormat);
                             break;
-                        case ReportExecFormatDataType.Time:
+                        case Constants.DataType.Time:
                             numberFormat = SetDateTimeValue(cell, dataCell, generalTimeFormat);
                             break;
-                        case ReportExecFormatDataType.Integer:
+                        case Constants.DataType.Integer:
                             numberFormat = SetNumberValue(cell, dataCell, generalIntegerFormat);
                             break;
-                        case ReportExecFormatDataType.Float:
-                        case ReportExecFormatDataType.Double:
-                        case ReportExecFormatDataType.Money:
+                        case Constants.DataType.Float:
+                        case Constants.DataType.Double:
+                        case Constants.DataType.Money:
                             numberFormat = SetNumberValue(cell, dataCell, generalDecimalFormat);
                             break;
                         default:

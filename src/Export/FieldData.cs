@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using BaseCommon;
 using QuaneVo.Api.Reports;
 
 namespace QuaneVo.Api.Export

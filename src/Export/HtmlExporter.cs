@@ -12,9 +12,6 @@ using QuaneVo.Api.Programmability;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Widgets;
 using QuaneVo.Api.CloudStorage;
-using QuaneVo.Api.Schedule;
-using QuaneVo.Api.Commands;
-using QuaneVo.Api.Settings;
 
 using System.Web;
 using System.Web.UI;

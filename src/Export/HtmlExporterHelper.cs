@@ -1,6 +1,7 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using QuaneVo.Api.Common;
+using Utilities = QuaneVo.Api.Common.Utilities;
 using QuaneVo.Api.Reports;
 
 namespace QuaneVo.Api.Export

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Cq;
 using QuaneVo.Api.ExecuteData;
 using QuaneVo.Api.Reports;
 using System.IO;

@@ -9,8 +9,6 @@ using System.IO;
 
 namespace QuaneVo.Api.Export
 {
-    using NodaTime.Text;
-
     /// <summary>
     /// Writes the PDF straight to DownloadFn; a non-empty password encrypts it with the same user
     /// and owner password.
@@ -39,7 +37,7 @@ namespace QuaneVo.Api.Export
             {
                 // The same permission value and FIPS flag are used in MergeMultipleFiles, so
                 // merged output is protected the same way.
-                this.Writer.SetEncryption(true, password, password, 2052, useFIPS);
+                this.Writer.SetEncryption(DocWriter.GetIsoBytes(password), DocWriter.GetIsoBytes(password), 2052, useFIPS ? PdfWriter.ENCRYPTION_AES_128 : PdfWriter.STANDARD_ENCRYPTION_128);
             }
         }
 
@@ -67,7 +65,7 @@ namespace QuaneVo.Api.Export
             // has started.
             if (!string.IsNullOrEmpty(password))
             {
-                Writer.SetEncryption(true, password, password, 2052, useFIPS);
+                Writer.SetEncryption(DocWriter.GetIsoBytes(password), DocWriter.GetIsoBytes(password), 2052, useFIPS ? PdfWriter.ENCRYPTION_AES_128 : PdfWriter.STANDARD_ENCRYPTION_128);
             }
 
             document.Open();

@@ -4,9 +4,8 @@ using System.Collections.Generic;
 
 using iTextSharp.text.pdf;
 using iTextSharp.text;
-using BaseCommon;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Extension;
+using Utilities = QuaneVo.Api.Common.Utilities;
 using QuaneVo.Api.Reports;
 
 namespace QuaneVo.Api.Export
@@ -36,7 +35,7 @@ namespace QuaneVo.Api.Export
 
         private void PdfInitialize()
         {
-            iTextSharp.text.pdf.ByteBuffer.HIGH_PRECISION = true;
+            iTextSharp.text.pdf.ByteBuffer.HighPrecision = true;
         }
 
         protected override float TablePadding
@@ -81,7 +80,7 @@ namespace QuaneVo.Api.Export
             {
                 if (pdfPageOrientation == 90)
                 {
-                    this.exportPackage.Document.SetPageSize(this.exportPackage.Document.PageSize.Unrotate());
+                    this.exportPackage.Document.SetPageSize(new Rectangle(this.exportPackage.Document.PageSize.Height, this.exportPackage.Document.PageSize.Width));
                 }
             }
         }
@@ -95,7 +94,7 @@ namespace QuaneVo.Api.Export
             string lowerText = dataCell.Text.ToLower();
             if (lowerText == "pagenumber()" || lowerText == "@pagenumber@")
             {
-                dataCell.Text = pageNumTag.ToString();
+                dataCell.Text = PageNumberMarker.ToString();
             }
         }
 
@@ -165,7 +164,7 @@ namespace QuaneVo.Api.Export
 
             if (dataCellCollections.Count > 0)
             {
-                this.exportPackage.Document.Header = this.CreateHeaderFooter(dataCellCollections, pageNum);
+                this.headerTable = this.CreateHeaderFooter(dataCellCollections, pageNum);
             }
             // Later pages default to overflow breaks unless code sets another type before the next
             // page ends.
@@ -183,55 +182,37 @@ namespace QuaneVo.Api.Export
             this.executionData.SetNumPages(pageNum);
             if (this.footerDataCells.RowCnt > 0)
             {
-                // footerTable is used only to report the footer height from SetHeadersFooters.
-                this.footerTable = CreateTable(true, executionData.ExportColumnWidths);
-                this.FillCells(this.footerDataCells, this.footerTable, false);
-
                 List<ExecuteCellCollection> dataCells = new List<ExecuteCellCollection>();
                 dataCells.Add(this.footerDataCells);
-                this.exportPackage.Document.Footer = this.CreateHeaderFooter(dataCells, pageNum);
+                this.footerTable = this.CreateHeaderFooter(dataCells, pageNum);
             }
         }
 
         /// <summary>
-        /// Page-number placeholders are replaced with pageNum in every chunk after the cells are
+        /// Page-number placeholders are replaced with pageNum in the cell texts before the cells are
         /// filled.
         /// </summary>
-        private HeaderFooter CreateHeaderFooter(List<ExecuteCellCollection> dataCellCollections, int pageNum)
+        private PdfPTable CreateHeaderFooter(List<ExecuteCellCollection> dataCellCollections, int pageNum)
         {
-            Table table = CreateTable();
+            PdfPTable table = CreateTable(true, executionData.ExportColumnWidths);
             foreach (var collection in dataCellCollections)
             {
                 this.CheckHeaderFooterCells(collection.CellArray);
             }
             foreach (var collection in dataCellCollections)
             {
-                base.FillCells(collection, table, true);
-            }
-            for (int i = 0; i < table.Rows.Count; ++i)
-            {
-                if (table.Rows[i] is Row)
+                foreach (Reports.Cell dataCell in collection.CellArray)
                 {
-                    Row row = (Row) table.Rows[i];
-                    for (int j = 0; j < row.Columns; ++j)
+                    if (dataCell != null && dataCell.Text.IndexOf(PageNumberMarker) >= 0)
                     {
-                        iTextSharp.text.Cell cell = row.GetCell(j) as iTextSharp.text.Cell;
-                        if (cell != null)
-                        {
-                            for (int k = 0; k < cell.Chunks.Count; ++k)
-                            {
-                                Chunk chunk = cell.Chunks[k] as Chunk;
-                                if (chunk.Content != null && chunk.Content.IndexOf(pageNumTag) >= 0)
-                                {
-                                    chunk.Content = chunk.Content.Replace(pageNumTag.ToString(), pageNum.ToString());
-                                }
-                            }
-                        }
+                        dataCell.Text = dataCell.Text.Replace(PageNumberMarker.ToString(), pageNum.ToString());
                     }
                 }
+                this.FillCells(collection, table, false);
             }
-            // A header or footer object is fixed per page, so it is rebuilt at each page end.
-            return new PdfHeaderFooter(table) { Border = PdfPCell.NO_BORDER };
+            // A header or footer is fixed per page, so it is rebuilt at each page end and drawn
+            // there by PdfPageEvents.
+            return table;
         }
 
         private void SetWillPrint(bool willPrint)
@@ -295,7 +276,7 @@ namespace QuaneVo.Api.Export
         /// </summary>
         protected void FillCells(Reports.ExecuteCellCollection dataCells, PdfPTable table, bool isHtmlExporter)
         {
-            Table innerTable = this.GetCells(dataCells, true, true); 
+            ITextTableData innerTable = this.GetCells(dataCells, true, true); 
             foreach (iTextSharp.text.Cell cell in innerTable.Cells)
             {
                 PdfPCell pdfCell = null;
@@ -326,6 +307,7 @@ namespace QuaneVo.Api.Export
                 }
 
                 pdfCell.Colspan = cell.Colspan;
+                pdfCell.Rowspan = cell.Rowspan;
                 pdfCell.UseAscender = cell.UseAscender;
                 pdfCell.UseDescender = cell.UseDescender;
                 pdfCell.NoWrap = cell.NoWrap;
@@ -354,11 +336,11 @@ namespace QuaneVo.Api.Export
         {
             if (prefix == string.Empty)
             {
-                return new iTextSharp.text.Cell(new Phrase(PdfRtfBaseExporter.pageNumTag.ToString()));
+                return new iTextSharp.text.Cell(new Phrase(PdfRtfBaseExporter.PageNumberMarker.ToString()));
             }
             else
             {
-                return new iTextSharp.text.Cell(new Phrase(string.Format("{0} {1}", prefix, PdfRtfBaseExporter.pageNumTag)));
+                return new iTextSharp.text.Cell(new Phrase(string.Format("{0} {1}", prefix, PdfRtfBaseExporter.PageNumberMarker)));
             }
         }
 
@@ -426,7 +408,7 @@ namespace QuaneVo.Api.Export
                     font.SetStyle(Font.ITALIC);
                 }
             }
-            if (font.BaseFont != null && font.BaseFont.GetType() == typeof(TrueTypeFont))
+            if (font.BaseFont != null && font.BaseFont.FontType == BaseFont.FONT_TYPE_TT)
             {
                 if (embeddedFonts.ContainsKey(font.BaseFont.PostscriptFontName))
                 {
@@ -437,7 +419,7 @@ namespace QuaneVo.Api.Export
                 {
                     try
                     {
-                        BaseFont newfont = BaseFont.CreateFont(((TrueTypeFont)font.BaseFont).fileName, "Identity-H", true);
+                        BaseFont newfont = FontFactory.GetFont(font.BaseFont.PostscriptFontName, "Identity-H", true).BaseFont;
                         embeddedFonts.Add(font.BaseFont.PostscriptFontName, newfont);
                         font = new Font(newfont, -1, font.Style);
 
@@ -475,8 +457,16 @@ namespace QuaneVo.Api.Export
                     return;
                 }
 
-                pdfExporter.SetHeader(writer.UpcomingRowIdx);
+                // This page's header and footer are drawn in the margins kept for them.
+                pdfExporter.headerTable?.WriteSelectedRows(0, -1, document.Left, document.Top + pdfExporter.headerTable.TotalHeight, writer.DirectContent);
+                pdfExporter.footerTable?.WriteSelectedRows(0, -1, document.Left, document.Bottom, writer.DirectContent);
+
+                // The writer does not tell at which row of the table the page broke; each section
+                // is flushed as its own table, so the break is taken to come before its first row.
+                pdfExporter.SetHeader(0);
                 pdfExporter.SetFooter();
+                float margin = document.LeftMargin;
+                document.SetMargins(margin, margin, margin + (pdfExporter.headerTable?.TotalHeight ?? 0), margin + (pdfExporter.footerTable?.TotalHeight ?? 0));
                 if (--pdfExporter.maxNumPagesForFlush < 0)
                 {
                     throw new WrUserMessage(pdfExporter.pageInfo.LanguageDict.GetInfo("ExecuteReportPageHeaderFooterTooLongMsg", false).Html, 

@@ -14,8 +14,8 @@ namespace QuaneVo.Api.Export
         public BaseFont baseFont;
         public float fontSize;
         public float ascent;
-        public Color textColor;
-        public Color backColor;
+        public BaseColor textColor;
+        public BaseColor backColor;
         public int alignment;
         public float borderWidth;
         public float rotation;

@@ -1,15 +1,13 @@
 using System;
 using System.IO;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Db;
+using Utilities = QuaneVo.Api.Common.Utilities;
 using QuaneVo.Api.Export;
-using QuaneVo.Api.Preferences;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.ReportMgmt;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using System.Xml;
-using iTextSharp.text.xml.xmp;
 
 namespace QuaneVo.Api.Export
 {
@@ -328,7 +326,7 @@ namespace QuaneVo.Api.Export
 
             // Only the first merged widget is decoded, so properties come from the first widget of
             // the field.
-            acroFields.DecodeGenericDictionary((PdfDictionary)item.merged[0], field);
+            acroFields.DecodeGenericDictionary((PdfDictionary)item.Merged[0], field);
             return field;
         }
         #endregion
@@ -402,7 +400,7 @@ namespace QuaneVo.Api.Export
                                 // "Name" on page 3 becomes "Name_3".
                                 TextField text = new TextField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber));
 
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.merged[0], text);
+                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], text);
                                 text.Font = fieldData.baseFont;
                                 text.Text = fieldData.pdfMap.CellValue != null ? fieldData.pdfMap.CellValue : "";
                                 // A single-line field cannot hold the "!nl!" line-break marker, so
@@ -415,7 +413,7 @@ namespace QuaneVo.Api.Export
                                 break;
                             case PdfFieldType.ComboBox:
                                 TextField combo = new TextField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber));
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.merged[0], combo);
+                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], combo);
                                 combo.Font = fieldData.baseFont;
                                 combo.Choices = fieldData.choices;
                                 combo.ChoiceSelection = fieldData.choiceSelection;
@@ -424,7 +422,7 @@ namespace QuaneVo.Api.Export
                                 break;
                             case PdfFieldType.List:
                                 TextField list = new TextField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber));
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.merged[0], list);
+                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], list);
                                 list.Font = fieldData.baseFont;
                                 list.Choices = fieldData.choices;
                                 list.ChoiceSelection = fieldData.choiceSelection;
@@ -434,7 +432,7 @@ namespace QuaneVo.Api.Export
                             case PdfFieldType.Checkbox:
                             case PdfFieldType.RadioButton:
                                 RadioCheckField rb = new RadioCheckField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber), fieldData.pdfMap.FieldName);
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.merged[0], rb);
+                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], rb);
                                 rb.CheckType = fieldData.fieldType == PdfFieldType.Checkbox ? RadioCheckField.TYPE_CHECK : RadioCheckField.TYPE_CIRCLE;
                                 // One widget gives a plain checkbox. Several widgets become a
                                 // radio group with one kid per rectangle, exported as "0", "1" and
@@ -449,7 +447,7 @@ namespace QuaneVo.Api.Export
                                     for (int i = 0; i < fieldData.rectangles.Length; i++)
                                     {
                                         RadioCheckField biCheck = new RadioCheckField(exportPackage.Writer, new Rectangle(fieldData.rectangles[i].Left, fieldData.rectangles[i].Top, fieldData.rectangles[i].Right, fieldData.rectangles[i].Bottom), string.Format("{0}.{1}_{2}", fieldData.pdfMap.FieldName, i, exportPackage.Writer.PageNumber), i.ToString());
-                                        acroFields.DecodeGenericDictionary((PdfDictionary)field.merged[0], biCheck);
+                                        acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], biCheck);
                                         biCheck.CheckType = fieldData.fieldType == PdfFieldType.Checkbox ? RadioCheckField.TYPE_CHECK : RadioCheckField.TYPE_CIRCLE;
                                         checkboxGroup.AddKid(biCheck.RadioField);
                                     }
@@ -458,7 +456,7 @@ namespace QuaneVo.Api.Export
                                 break;
                             case PdfFieldType.Signature:
                                 PdfFormField signature = PdfFormField.CreateSignature(exportPackage.Writer);
-                                signature.SetWidget(new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), PdfAnnotation.HIGHLIGHT_NONE);
+                                signature.SetWidget(new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), PdfAnnotation.HighlightNone);
                                 signature.FieldName = string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber);
                                 signature.SetPage();
                                 anno = signature;
@@ -478,7 +476,7 @@ namespace QuaneVo.Api.Export
                         }
                         else
                         {
-                            cb.ResetRGBColorFill();
+                            cb.ResetRgbColorFill();
                         }
                         cb.SetTextRenderingMode(PdfContentByte.TEXT_RENDER_MODE_FILL);
                         float horizontal = 0;
@@ -560,7 +558,7 @@ namespace QuaneVo.Api.Export
                                 case PdfMapDataType.Image:
                                     // Image values are Base64-encoded image bytes, placed at their
                                     // natural size at the field's lower-left corner.
-                                    Image pdfMapImage = Image.GetInstance((System.Drawing.Image)System.ComponentModel.TypeDescriptor.GetConverter(typeof(System.Drawing.Image)).ConvertFrom(Base64Encoding.Decode(fieldCellValue)), null, false);
+                                    Image pdfMapImage = Image.GetInstance(Base64Encoding.Decode(fieldCellValue));
                                     cb.AddImage(pdfMapImage, pdfMapImage.Width, 0, 0, pdfMapImage.Height, fieldData.rectangles[0].Left, fieldData.rectangles[0].Bottom);
                                     break;
                                 default:

@@ -9,8 +9,6 @@ using System.Drawing;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Widgets;
-using QuaneVo.Api.Shared;
-using QuaneVo.Api.Formula;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -303,11 +301,11 @@ namespace QuaneVo.Api.Export
             documentScaleFactor = width > 100 ? 100 / width : 1;
             if (pageInfo.Report.FitToPageWidth || width > 100)
             {
-                docTable.WidthPercentage = 100;
+                docTable.Width = 100;
             }
             else
             {
-                docTable.WidthPercentage = width;
+                docTable.Width = width;
             }
 
             docTable.Padding = this.TablePadding;
@@ -509,7 +507,7 @@ namespace QuaneVo.Api.Export
                 // land on the new page.
                 AddCellsToTable(tableData, docTable);
 
-                if (!this.HasPreviousSection || this.PreviousSection.Type != Section.SectionType.GroupHeader || this.GroupHeaderBreakState != GroupHeaderBreakOption.There)
+                if (!this.HasPreviousSection || this.PreviousSection.Type != Section.SectionType.GroupHeader || this.GroupHeaderBreakState != BreakState.BeforePageBreak)
                 {
                     groupHeaderPageBreakFired = true;
                     this.NewPage();
@@ -652,7 +650,7 @@ namespace QuaneVo.Api.Export
 
                             if (dataCell.ForegroundColor != Constants.NoColor)
                             {
-                                font.Color = new iTextSharp.text.Color(dataCell.ForegroundColor);
+                                font.Color = new iTextSharp.text.BaseColor(dataCell.ForegroundColor);
                                 AddColor(font.Color);
                             }
                         }
@@ -670,7 +668,7 @@ namespace QuaneVo.Api.Export
                             content = dataCell.RichText == "" ? " " : dataCell.RichText;
                         }
 
-                        var formatted = GetStyledPhrase(content);
+                        var formatted = BaseExporter.GetStyledPhrase(content);
                         iTextSharp.text.Phrase phrase;
 
                         if (formatted != null)
@@ -698,7 +696,7 @@ namespace QuaneVo.Api.Export
 
                         // Computes RenderedHeight and RenderedLineHeight, which the leading and
                         // MaxLines logic below depend on.
-                        dataCell.CalculateHeight(this.executionData.ExportColumnWidths, hideCellContent: true);
+                        dataCell.CalculateHeight(this.executionData.ExportColumnWidths, calculateExact: true);
 
                         // Leading is the line height, RenderedLineHeight stores the line height of
                         // the first line of text in the cell (RenderedLineHeight may be -1 if
@@ -807,7 +805,7 @@ namespace QuaneVo.Api.Export
 
                     if (dataCell.BackgroundColor != Constants.NoColor)
                     {
-                        cell.BackgroundColor = new iTextSharp.text.Color(dataCell.BackgroundColor);
+                        cell.BackgroundColor = new iTextSharp.text.BaseColor(dataCell.BackgroundColor);
                         AddColor(cell.BackgroundColor);
                     }
 
@@ -939,10 +937,10 @@ namespace QuaneVo.Api.Export
             switch (pageInfo.Report.PageSize)
             {
                 case "Letter":
-                    docPageSize = PageSize.LETTER;
+                    docPageSize = PageSize.Letter;
                     break;
                 case "Legal":
-                    docPageSize = PageSize.LEGAL;
+                    docPageSize = PageSize.Legal;
                     break;
                 case "A4":
                     docPageSize = PageSize.A4;
@@ -954,13 +952,13 @@ namespace QuaneVo.Api.Export
                     docPageSize = PageSize.B5;
                     break;
                 case "Executive":
-                    docPageSize = PageSize.EXECUTIVE;
+                    docPageSize = PageSize.Executive;
                     break;
                 case "Ledger":
-                    docPageSize = PageSize.LEDGER;
+                    docPageSize = PageSize.Ledger;
                     break;
                 case "Tabloid":
-                    docPageSize = PageSize.TABLOID;
+                    docPageSize = PageSize.Tabloid;
                     break;
                 case "A0":
                     docPageSize = PageSize.A0;
@@ -1314,7 +1312,7 @@ namespace QuaneVo.Api.Export
                 }
                 else
                 {
-                    Image scaledImage = Image.GetInstance(cell.ImageData, System.Drawing.Imaging.ImageFormat.Png);
+                    Image scaledImage = Image.GetInstance(Base64Encoding.GetByteArrayFromImage(cell.ImageData));
 
                     int cellWidth = this.GetCellWidth(iTextCell, tableData);
                     int borderXWidth = Utilities.PointsToPixels(cell.Style.BorderLeftWidth + cell.Style.BorderRightWidth);
@@ -1422,7 +1420,7 @@ namespace QuaneVo.Api.Export
             return width;
         }
 
-        protected virtual void AddColor(iTextSharp.text.Color color)
+        protected virtual void AddColor(iTextSharp.text.BaseColor color)
         {
 
         }
@@ -1445,9 +1443,9 @@ namespace QuaneVo.Api.Export
             return rowData;
         }
 
-        private iTextSharp.text.Color GetiTextColorFromName(string colorName)
+        private iTextSharp.text.BaseColor GetiTextColorFromName(string colorName)
         {
-            return new iTextSharp.text.Color(Utilities.GetColorFromName(colorName, true));
+            return new iTextSharp.text.BaseColor(Utilities.GetColorFromName(colorName, true));
         }
 
         /// <summary>
@@ -1465,11 +1463,7 @@ namespace QuaneVo.Api.Export
                 table.AddCell(newCell);
             }
 
-            int rowCount = table.Rows.Count - tableData.RowData.Count;
-            foreach (RowData rowInfo in tableData.RowData)
-            {
-                table.Rows[rowCount++].Height = rowInfo.rowHeight;
-            }
+            // The package's table rows take the height of their content; it has no fixed row height.
         }
 
         /// <summary>
@@ -1527,19 +1521,19 @@ namespace QuaneVo.Api.Export
             switch (pageSize)
             {
                 case "Letter":
-                    exportPackage.Document.SetPageSize(PageSize.LETTER);
+                    exportPackage.Document.SetPageSize(PageSize.Letter);
                     break;
                 case "Legal":
-                    exportPackage.Document.SetPageSize(PageSize.LEGAL);
+                    exportPackage.Document.SetPageSize(PageSize.Legal);
                     break;
                 case "Executive":
-                    exportPackage.Document.SetPageSize(PageSize.EXECUTIVE);
+                    exportPackage.Document.SetPageSize(PageSize.Executive);
                     break;
                 case "Ledger":
-                    exportPackage.Document.SetPageSize(PageSize.LEDGER);
+                    exportPackage.Document.SetPageSize(PageSize.Ledger);
                     break;
                 case "Tabloid":
-                    exportPackage.Document.SetPageSize(PageSize.TABLOID);
+                    exportPackage.Document.SetPageSize(PageSize.Tabloid);
                     break;
                 case "A4":
                     exportPackage.Document.SetPageSize(PageSize.A4);
@@ -1674,7 +1668,7 @@ namespace QuaneVo.Api.Export
         protected virtual iTextSharp.text.Cell CreateImageHyperlinkCell(Cell dataCell, iTextSharp.text.Image image)
         {
             var cell = this.GetHyperlinkImageCell(dataCell, image);
-            cell.LineHeight = dataCell.RenderedLineHeight == -1 ? 8 : Utilities.PixelsToPoints(dataCell.RenderedLineHeight);
+            cell.Leading = dataCell.RenderedLineHeight == -1 ? 8 : Utilities.PixelsToPoints(dataCell.RenderedLineHeight);
             return cell;
         }
 
@@ -1700,7 +1694,7 @@ namespace QuaneVo.Api.Export
                 cell = CreatePageNumberCell(dataCell.pageNumberPrefix, font);
             }
 
-            cell.LineHeight = dataCell.RenderedLineHeight == -1 ? 8 : Utilities.PixelsToPoints(dataCell.RenderedLineHeight);
+            cell.Leading = dataCell.RenderedLineHeight == -1 ? 8 : Utilities.PixelsToPoints(dataCell.RenderedLineHeight);
 
             return cell;
         }

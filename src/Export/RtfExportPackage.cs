@@ -11,14 +11,14 @@ namespace QuaneVo.Api.Export
     {
         private static readonly Logger logger = Log.GetLogger("Lanvalin Logger");
 
-        public RtfWriter Writer { get; private set; }
+        public RtfWriter2 Writer { get; private set; }
 
         public RtfExportPackage(string downloadFn)
             : base(downloadFn)
         {
             var fileStream = new FileStream(DownloadFn, FileMode.Create);
             logger.DebugFormat("CreateDocument: Fn={0}", DownloadFn);
-            this.Writer = RtfWriter.GetInstance(this.Document, fileStream);
+            this.Writer = RtfWriter2.GetInstance(this.Document, fileStream);
         }
 
         /// <summary>

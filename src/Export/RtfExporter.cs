@@ -8,6 +8,8 @@ using iTextSharp.text.rtf;
 using iTextSharp.text.rtf.style;
 using iTextSharp.text.rtf.graphic;
 using iTextSharp.text.rtf.document.output;
+using iTextSharp.text.rtf.field;
+using iTextSharp.text.rtf.headerfooter;
 using Cell = QuaneVo.Api.Reports.Cell;
 
 namespace QuaneVo.Api.Export
@@ -52,13 +54,13 @@ namespace QuaneVo.Api.Export
         {
             // Marks the cell so a live RTF page number field is put in place of the designator
             // character.
-            if (dataCell.Text.IndexOf((char)pageNumberDesignator) >= 0)
+            if (dataCell.Text.IndexOf((char)PageNumberMarker) >= 0)
             {
-                dataCell.pageNumberPrefix = dataCell.Text.Replace((char)pageNumberDesignator, pageNumberDesignator);
+                dataCell.pageNumberPrefix = dataCell.Text.Replace((char)PageNumberMarker, PageNumberMarker);
             }
             if (dataCell.Text.ToLower() == "pagenumber()" || dataCell.Text.ToLower() == "@pagenumber@")
             {                
-                dataCell.pageNumberPrefix = pageNumberDesignator.ToString();
+                dataCell.pageNumberPrefix = PageNumberMarker.ToString();
             }
         }
 
@@ -66,7 +68,7 @@ namespace QuaneVo.Api.Export
         {
             this.allCellSpans.Clear();
             Table table = this.CreateTable();
-            this.pageInfo.SetupData.Parameters.PageNumberStr = this.pageNumberDesignator.ToString();
+            this.pageInfo.SetupData.Parameters.PageNumberStr = PageNumberMarker.ToString();
             // The header is built from page 1's data, with the designator standing in for the page
             // number until RTF fills it in.
             ExecuteCellCollection headerCells = this.executionData.GetPageHeader(1, false);
@@ -85,7 +87,7 @@ namespace QuaneVo.Api.Export
         {
             this.allCellSpans.Clear();
             Table table = this.CreateTable();
-            this.pageInfo.SetupData.Parameters.PageNumberStr = this.pageNumberDesignator.ToString();
+            this.pageInfo.SetupData.Parameters.PageNumberStr = PageNumberMarker.ToString();
             ExecuteCellCollection footerCells = this.executionData.GetPageFooter(1, false);
             // Fixes the page count at 1 for the footer evaluation, because the real count is only
             // known when the RTF is viewed.
@@ -99,17 +101,6 @@ namespace QuaneVo.Api.Export
                 footer.Border = 0;
                 this.exportPackage.Document.Footer = footer;
             }
-        }
-
-        protected override void AddColor(Color color)
-        {
-            ((RtfExportPackage)this.exportPackage).Writer.AddColor(color);
-        }
-
-        protected override void AddFont(Font font)
-        {
-            ((RtfExportPackage)this.exportPackage).Writer.AddFont(font);
-
         }
 
         protected override void AddPage()
@@ -147,14 +138,12 @@ namespace QuaneVo.Api.Export
         {
             // Where vertically adjacent cells both have borders of different widths, both are set
             // to the wider one so the shared edge draws as a single line.
-            for (int i = 0 ; i < table.Rows.Count - 1; i++)
+            for (int i = 0 ; i < table.Size - 1; i++)
             {
-                Row row = (Row)table.Rows[i];
-                Row nextRow = (Row)table.Rows[i + 1];
                 for (int j = 0; j < table.Columns; j++)
                 {
-                    iTextSharp.text.Cell cell = (iTextSharp.text.Cell)row.GetCell(j);
-                    iTextSharp.text.Cell nextCell = (iTextSharp.text.Cell)nextRow.GetCell(j);
+                    iTextSharp.text.Cell cell = (iTextSharp.text.Cell)table.GetElement(i, j);
+                    iTextSharp.text.Cell nextCell = (iTextSharp.text.Cell)table.GetElement(i + 1, j);
 
                     if (cell != null && nextCell != null && cell.BorderWidthBottom > 0 && nextCell.BorderWidthTop > 0 && cell.BorderWidthBottom != nextCell.BorderWidthTop)
                     {
@@ -192,7 +181,20 @@ namespace QuaneVo.Api.Export
 
         protected override iTextSharp.text.Cell CreatePageNumberCell(string prefix, Font font)
         {
-            return new iTextSharp.text.Cell(new RtfPageNumber(prefix, font));
+            // The prefix is the cell text with the marker where the page number goes. The parts are
+            // inserted by position, and the cell gets a paragraph, so the field is not merged into
+            // a plain chunk.
+            Paragraph paragraph = new Paragraph();
+            string[] parts = prefix.Split(PageNumberMarker);
+            for (int i = 0; i < parts.Length; i++)
+            {
+                if (i > 0)
+                {
+                    paragraph.Add(paragraph.Count, new RtfPageNumber(font));
+                }
+                paragraph.Add(paragraph.Count, new Chunk(parts[i], font));
+            }
+            return new iTextSharp.text.Cell(paragraph);
         }
 
         protected override Image GetImage(Cell dataCell)

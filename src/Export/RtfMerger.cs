@@ -6,9 +6,9 @@ using System.Text;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.ReportMgmt;
-using QuaneVo.Api.Permissions;
 using Syncfusion.DocIO.DLS;
 using Syncfusion.DocIO;
+using Entity = Syncfusion.DocIO.DLS.Entity;
 using System.Drawing;
 
 namespace QuaneVo.Api.Export

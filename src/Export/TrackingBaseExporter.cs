@@ -5,9 +5,6 @@ using System.Drawing.Imaging;
 
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Execute.Reporting;
-using QuaneVo.Resources.Shared;
-using NodaTime;
 
 namespace QuaneVo.Api.Export {
     /// <summary>

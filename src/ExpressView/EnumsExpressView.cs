@@ -24,6 +24,7 @@ namespace QuaneVo.Api.ExpressView
 
     public enum ExpressViewFormattingHorizontalAlign 
 	{
+        NotSet = -1,
         Left, 
         Center, 
         Right, 
@@ -32,6 +33,7 @@ namespace QuaneVo.Api.ExpressView
 
     public enum ExpressViewFormattingVerticalAlign 
 	{
+        NotSet = -1,
         Top, 
         Middle, 
         Bottom 
@@ -39,6 +41,7 @@ namespace QuaneVo.Api.ExpressView
 
     public enum ExpressViewFormattingFontWeight
 	{
+        NotSet = -1,
         Normal,
         Bold, 
         Italic, 
@@ -47,6 +50,7 @@ namespace QuaneVo.Api.ExpressView
 
     public enum ExpressViewFormattingUnderline 
 	{
+        NotSet = -1,
         None, 
         Single, 
         Double 

@@ -10,11 +10,9 @@ using System.Xml.Serialization;
 using NodaTime.Text;
 using QuaneVo.Api.Charts;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.OData;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.ReportMgmt;
 using QuaneVo.Api.Theme;
-using QuaneVo.Shared.Utilities;
 
 namespace QuaneVo.Api.ExpressView
 {
@@ -484,7 +482,7 @@ namespace QuaneVo.Api.ExpressView
 					// GetEntity is dereferenced directly, so an entity that cannot be found throws
 					// here. Missing metadata counts as sortable, and only an explicit False
 					// excludes the sort.
-					isSortable = PageInfo.SetupData.Entities.GetEntity(sort.SortText).ColumnMetadatas.GetMetadata(Utilities.GetColumnName(sort.SortText))?.IsSortable != ConditionalBoolean.False;
+					isSortable = PageInfo.SetupData.Entities.GetEntity(sort.SortText).ColumnMetadatas.GetMetadata(Utilities.GetColumnName(sort.SortText), true)?.IsSortable != ConditionalBoolean.False;
 				}
 				if (!isSortable)
 				{
@@ -826,7 +824,7 @@ namespace QuaneVo.Api.ExpressView
 
 			if (expressView.Chart != null)
 			{
-				if (expressView.Chart.ChartLocation == ExpressViewChartDesignPaneLocation.Unknown)
+				if (expressView.Chart.ChartLocation == ExpressViewChartDesignPaneLocation.None)
 				{
 					expressView.Chart.ChartLocation = ExpressViewChartDesignPaneLocation.Top;
 					expressView.Chart.ShowChart = false;
@@ -842,7 +840,7 @@ namespace QuaneVo.Api.ExpressView
 					expressView.Chart.Appearance.SortDataByDirection = "Ascending";
 				}
 				ConvertChartFieldObjects(expressView);
-				if (expressView.Chart.Appearance.DataColorInfo.Type == ReportColorInfoType.Theme && expressView.Chart.Appearance.DataColorInfo.ThemeColors.Count == 0) {
+				if (expressView.Chart.Appearance.DataColorInfo.Type == ChartDataColorType.Theme && expressView.Chart.Appearance.DataColorInfo.ThemeColors.Count == 0) {
 					expressView.Chart.Appearance.DataColorInfo.ThemeColors = ColorTheme.GetColors(pageInfo, expressView.Chart.Appearance.DataColorInfo.ThemeName, ReportTheme.ReportThemeType.Chart).ToList();
 				}
 			}

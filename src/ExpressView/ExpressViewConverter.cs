@@ -1246,7 +1246,7 @@ namespace QuaneVo.Api.ExpressView
                 case ChartTitlePosition.TopLeft:
                     horizontalAlign = "left";
                     break;
-                case ChartTitlePosition.Top:
+                case ChartTitlePosition.TopCenter:
                 case ChartTitlePosition.BottomCenter:
                     horizontalAlign = "center";
                     break;
@@ -1258,7 +1258,7 @@ namespace QuaneVo.Api.ExpressView
             }
 
             isVertical = expressView.Chart.Appearance.Style.TitlePosition == ChartTitlePosition.TopLeft ||
-                         expressView.Chart.Appearance.Style.TitlePosition == ChartTitlePosition.Top ||
+                         expressView.Chart.Appearance.Style.TitlePosition == ChartTitlePosition.TopCenter ||
                         expressView.Chart.Appearance.Style.TitlePosition == ChartTitlePosition.TopRight;
 
             FusionChartAttribute alignProp = new FusionChartAttribute();

@@ -81,10 +81,10 @@ namespace QuaneVo.Api.Gauges
                 ExecutionData = isSampleMode ? null : new GaugeWidgetExecutionData()
                     {
                         Value = this.value,
-                        DataRangeMin = this.DataRangeType == DataRangeType.AutoDetect
+                        DataRangeMin = this.DataRangeType == DataRangeType.StaticValue
                             ? this.DataRangeMin ?? 0
                             : this.dataRangeMin,
-                        DataRangeMax = this.DataRangeType == DataRangeType.AutoDetect
+                        DataRangeMax = this.DataRangeType == DataRangeType.StaticValue
                             ? this.DataRangeMax ?? 0
                             : this.dataRangeMax,
                         ColorBoundaries = this.ColorBoundaries

@@ -17,6 +17,7 @@ using QuaneVo.Api.Common;
 using QuaneVo.Api.Export;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Widgets;
+using QuaneVo.Api.Charts;
 using System.Threading;
 
 namespace QuaneVo.Api.Maps
@@ -771,73 +772,73 @@ namespace QuaneVo.Api.Maps
 				var latIndex = Array.IndexOf(regionTypes, "latitude");
 				if (latIndex != -1)
 				{
-					var temp = new Parameter("lat_value", locationData[latIndex]);
+					var temp = new Parameter("lat_value", locationData[latIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var longIndex = Array.IndexOf(regionTypes, "longitude");
 				if (longIndex != -1)
 				{
-					var temp = new Parameter("long_value", locationData[longIndex]);
+					var temp = new Parameter("long_value", locationData[longIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var latLongIndex = Array.IndexOf(regionTypes, "latitude, longitude");
 				if (latLongIndex != -1)
 				{
-					var temp = new Parameter("lat_long_value", locationData[latLongIndex]);
+					var temp = new Parameter("lat_long_value", locationData[latLongIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var houseNumIndex = Array.IndexOf(regionTypes, "house number");
 				if (houseNumIndex != -1)
 				{
-					var temp = new Parameter("house_num_value", locationData[houseNumIndex]);
+					var temp = new Parameter("house_num_value", locationData[houseNumIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var streetNameIndex = Array.IndexOf(regionTypes, "street name");
 				if (streetNameIndex != -1)
 				{
-					var temp = new Parameter("street_name_value", locationData[streetNameIndex]);
+					var temp = new Parameter("street_name_value", locationData[streetNameIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var streetAddressIndex = Array.IndexOf(regionTypes, "street address");
 				if (streetAddressIndex != -1)
 				{
-					var temp = new Parameter("street_address_value", locationData[streetAddressIndex]);
+					var temp = new Parameter("street_address_value", locationData[streetAddressIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var cityIndex = Array.IndexOf(regionTypes, "city");
 				if (cityIndex != -1)
 				{
-					var temp = new Parameter("city_value", locationData[cityIndex]);
+					var temp = new Parameter("city_value", locationData[cityIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var stateIndex = Array.IndexOf(regionTypes, "admin1");
 				if (stateIndex != -1)
 				{
-					var temp = new Parameter("state_value", locationData[stateIndex]);
+					var temp = new Parameter("state_value", locationData[stateIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var cityStateIndex = Array.IndexOf(regionTypes, "city, admin1");
 				if (cityStateIndex != -1)
 				{
-					var temp = new Parameter("city_state_value", locationData[cityStateIndex]);
+					var temp = new Parameter("city_state_value", locationData[cityStateIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var zipCodeIndex = Array.IndexOf(regionTypes, "zipcode");
 				if (zipCodeIndex != -1)
 				{
-					var temp = new Parameter("zipcode_value", locationData[zipCodeIndex]);
+					var temp = new Parameter("zipcode_value", locationData[zipCodeIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var countyIndex = Array.IndexOf(regionTypes, "admin2");
 				if (countyIndex != -1)
 				{
-					var temp = new Parameter("county_value", locationData[countyIndex]);
+					var temp = new Parameter("county_value", locationData[countyIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var countryIndex = Array.IndexOf(regionTypes, "country");
 				if (countryIndex != -1)
 				{
-					var temp = new Parameter("country_value", locationData[countryIndex]);
+					var temp = new Parameter("country_value", locationData[countryIndex], false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 
@@ -845,7 +846,7 @@ namespace QuaneVo.Api.Maps
 				// in DataLabels order.
 				for (var i = 0; i < metricLabels.Count(); i++)
 				{
-					var temp = new Parameter("metric_value_" + (i + 1), metricValues[i].ToString());
+					var temp = new Parameter("metric_value_" + (i + 1), metricValues[i].ToString(), false, false, null);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using QuaneVo.Api.Widgets;
+using QuaneVo.Api.Charts;
 
 namespace QuaneVo.Api.Maps {
     /// <summary>

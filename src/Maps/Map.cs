@@ -7,11 +7,9 @@ using QuaneVo.Api.Theme;
 using System.Linq;
 using QuaneVo.Api.Charts;
 using System.ComponentModel;
-using QuaneVo.Api.CommonEnums;
 using QuaneVo.Api.Maps;
 using QuaneVo.Api.Reports;
 using System.Drawing;
-using QuaneVo.Api.CommonAPIs;
 
 namespace QuaneVo.Api.Maps {
     /// <summary>
@@ -578,6 +576,6 @@ namespace QuaneVo.Api.Maps {
         public string errorText;
         public string designCellWarningText;
         public string mapKey;
-        public JavascriptActionData OnLoadJavascriptActionData;
+        public Programmability.JavascriptActionData OnLoadJavascriptActionData;
     }
 }

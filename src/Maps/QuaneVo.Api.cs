@@ -585,7 +585,11 @@ namespace QuaneVo.Api.Widgets
         Map,
         GoogleMap,
         TabularReport,
-        Gauge
+        Gauge,
+        /// <summary>
+        /// No widget chosen yet; a visualization suggestion picks one from its columns.
+        /// </summary>
+        Empty
     }
 }
 #endregion

@@ -13,14 +13,7 @@ using QuaneVo.Api.Common;
 using Newtonsoft.Json;
 using System.Web;
 using Newtonsoft.Json.Linq;
-using QuaneVo.Mobile;
-using QuaneVo.Mobile.ApiControllers;
-using QuaneVo.Mobile.ApiModels;
 using QuaneVo.Api.Export;
-using QuaneVo.Api.ProgramData;
-using QuaneVo.Api.Execute.Reporting;
-using QuaneVo.Api.FileExchange;
-using QuaneVo.Api.Export.Html;
 using QuaneVo.Api.Reports;
 using SessionInfo = QuaneVo.Api.Common.SessionInfo;
 

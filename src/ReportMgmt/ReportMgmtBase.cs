@@ -397,7 +397,7 @@ namespace QuaneVo.Api.ReportMgmt
     // SearchReports
     protected XmlDocument SearchReports(XmlDocument xmlDoc, string text, bool searchReportDescription)
     {
-      SearchText searchTextObj = new SearchText(text.ToLower());
+      wr.SearchText searchTextObj = new wr.SearchText(text.ToLower());
       XmlDocument xmlDocOut = new XmlDocument();
       xmlDocOut.AppendChild(xmlDocOut.CreateElement("reportlist"));
       // The search result is flat. Every match is appended directly under a new "reportlist" root
@@ -405,7 +405,7 @@ namespace QuaneVo.Api.ReportMgmt
       SearchReportsRecursive(xmlDoc.DocumentElement, xmlDocOut.DocumentElement, "", searchTextObj, searchReportDescription);
       return xmlDocOut;
     }
-    private void SearchReportsRecursive(XmlElement parentElem, XmlElement searchElem, string parentName, SearchText searchTextObj,
+    private void SearchReportsRecursive(XmlElement parentElem, XmlElement searchElem, string parentName, wr.SearchText searchTextObj,
                                         bool searchReportDescription)
     {
       foreach (XmlElement entityElem in parentElem.ChildNodes)
@@ -435,7 +435,7 @@ namespace QuaneVo.Api.ReportMgmt
         }
       }
     }
-    protected abstract bool SearchReportDescription(string fullReportName, wrReportType reportType, SearchText searchTextObj, XmlElement reportElem);
+    protected abstract bool SearchReportDescription(string fullReportName, wrReportType reportType, wr.SearchText searchTextObj, XmlElement reportElem);
 
     private void NormalizeReportElement(XmlElement elem)
     {

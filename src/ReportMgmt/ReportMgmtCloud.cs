@@ -418,7 +418,7 @@ namespace QuaneVo.Api.ReportMgmt
     {
       // Chart and map themes are stored as a comma-joined list of the colours in the first cell of
       // the "colors" table. Every other theme type is stored as the DataSet's XML.
-      string themeXml = ((themeType == "chart" || themeType == "map") ? String.Join(",", (string[])ds.Tables["colors"].Rows[0][0]) 
+      string themeXml = ((themeType.ToLower() == "chart" || themeType.ToLower() == "map") ? String.Join(",", (string[])ds.Tables["colors"].Rows[0][0]) 
                                                                       : ds.GetXml());
 
       GetThemeCloudObject().SetValue(String.Format("{0}{1}", themeName, ReportTheme.GetExtension(themeType)), themeXml);

@@ -55,7 +55,7 @@ public class ReportMgmtFileSystem : ReportMgmtBase {
     }
 
 
-    protected override bool SearchReportDescription(string fullReportName, wrReportType reportType, SearchText searchTextObj, XmlElement reportElem) {
+    protected override bool SearchReportDescription(string fullReportName, wrReportType reportType, Data.SearchText searchTextObj, XmlElement reportElem) {
         if(reportType == wrReportType.Dashboard) {
             return searchTextObj.Search(Composite.Dashboard.DashboardReport.GetDescriptionSearchText(pageInfo, fullReportName).ToLower());
         }
@@ -371,7 +371,7 @@ public class ReportMgmtFileSystem : ReportMgmtBase {
 
     public override void SaveTheme(string themeType, string themeName, DataSet ds) {
         var themeFn = CheckInReportPath(Path.Combine(this.reportPath, themeName) + ReportTheme.GetExtension(themeType));
-        if(themeType == "chart" || themeType == "map") {
+        if(themeType.ToLower() == "chart" || themeType.ToLower() == "map") {
             // Chart and map themes are stored as comma delimited text files.
             File.WriteAllText(themeFn, String.Join(",", (string[])ds.Tables["colors"].Rows[0][0]));
         }

@@ -63,7 +63,7 @@ namespace QuaneVo.Api.ReportMgmt
         {
             // Only a direct "description" child is searched; a report without one never matches.
             XmlElement desc = (XmlElement)reportElem.SelectSingleNode("description");
-            return desc != null && searchTextObj.Search(desc.InnerText);
+            return desc != null && searchTextObj.Search(desc.InnerText.ToLower());
         }
 
         //----------------------------------------------------------------------
@@ -669,10 +669,10 @@ namespace QuaneVo.Api.ReportMgmt
             {
                 // The assembly is loaded from the data source path on every such call.
                 var module = System.Reflection.Assembly.LoadFrom(this.method.DataSource.Assembly);
-                var type = module.CreateInstance(this.method.DataSource.Class).GetType();
+                var instance = module.CreateInstance(this.method.DataSource.Class);
 
-                return type.GetMethod(methodName)
-                    .Invoke(type, arr);
+                return instance.GetType().GetMethod(methodName)
+                    .Invoke(instance, arr);
             }
 
             return method.Invoke(methodName, arr, false);

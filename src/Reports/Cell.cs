@@ -1055,7 +1055,7 @@ namespace QuaneVo.Api.Reports
 			if (this.executeText.StartsWith("=") || Cell.IsExcelFormula(this.pageInfo, this.executeText) || this.conditionals.Count > 0)
 			{
 				CellVariableCollection collection = variableCollection.BuildCollection(this,
-					CellVariableCollectionFilter.Datafield | CellVariableCollectionFilter.LocalNumber | CellVariableCollectionFilter.Parameter | CellVariableCollectionFilter.Setup);
+					CellVariableCollectionFilter.DataField | CellVariableCollectionFilter.AggFunction | CellVariableCollectionFilter.Parameter | CellVariableCollectionFilter.CellReference);
 
 				if (this.executeText.StartsWith("=") || Cell.IsExcelFormula(this.pageInfo,this.executeText))
 				{
@@ -1767,7 +1767,7 @@ namespace QuaneVo.Api.Reports
 			this.Type = CellType.Text;
 		}
 
-		public string GetImageFn(bool includePath)
+		public string GetImageFn(bool includePath = true)
 		{
 			return this.GetImageFn(this.Text, includePath);
 		}

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Text;
 using QuaneVo.Api.Common;
 using System.Collections;
-using QuaneVo.Api.Editor;
 using QuaneVo.Api.Data;
 using QuaneVo.Api.Programmability;
 
@@ -725,7 +724,7 @@ namespace QuaneVo.Api.Reports
             try
             {
                 object[] results = this.EvaluateAndTryParse(cellVariableDataProvider);
-                compiler.Aggregate(results, isPreview: false);
+                compiler.Aggregate(results);
             }
             catch (Exception ex)
             {

@@ -163,7 +163,7 @@ namespace QuaneVo.Api.Reports
         //converts the {columnId} to {alias}
         public static string ConvertDbToAliasNames(PageInfo pageInfo, string formula)
         {
-            var idList = EntityColumnsCollection.GetColumnNames(pageInfo, formula, isColumnAlias: false, cleanupColumnNames: false);
+            var idList = EntityColumnsCollection.GetColumnNames(pageInfo, formula, isMnemonic: false);
             foreach (var id in idList)
             {
                 // Every occurrence of the braced id is replaced, so an id listed twice is simply a
@@ -175,7 +175,7 @@ namespace QuaneVo.Api.Reports
 
         public static string ConvertDbToAliasNamesNoReport(PageInfo pageInfo, string formula)
         {
-            var idList = pageInfo.SetupData.Entities.GetColumnNames(pageInfo, formula, isColumnAlias: false);
+            var idList = pageInfo.SetupData.Entities.GetColumnNames(pageInfo, formula, isMnemonic: false);
             foreach (var id in idList)
             {
                 formula = formula.Replace($"{{{id}}}", $"{{{pageInfo.GetMnemonicFromId(id)}}}");
@@ -185,7 +185,7 @@ namespace QuaneVo.Api.Reports
 
         public static string ConvertDbToAliasNamesNoReportUsingMetadata(PageInfo pageInfo, string formula)
         {
-            var idList = pageInfo.SetupData.Entities.GetColumnNamesUsingMetadata(pageInfo, formula, isColumnAlias: false);
+            var idList = pageInfo.SetupData.Entities.GetColumnNamesUsingMetadata(pageInfo, formula, isMnemonic: false);
             foreach (var id in idList)
             {
                 formula = formula.Replace($"{{{id}}}", $"{{{pageInfo.GetMnemonicFromIdUsingMetadata(id)}}}");
@@ -196,7 +196,7 @@ namespace QuaneVo.Api.Reports
         //converts the {alias} to {columnId}
         public static string ConvertAliasToDbNames(PageInfo pageInfo, string formula)
         {
-            var aliasList = EntityColumnsCollection.GetColumnNames(pageInfo, formula, isColumnAlias: true, cleanupColumnNames: false);
+            var aliasList = EntityColumnsCollection.GetColumnNames(pageInfo, formula, isMnemonic: true);
             foreach (var alias in aliasList)
             {
                 // Replacement is plain text, so a braced alias that is also a substring of another
@@ -208,7 +208,7 @@ namespace QuaneVo.Api.Reports
 
         public static string ConvertAliasToDbNamesNoReport(PageInfo pageInfo, string formula)
         {
-            var aliasList = pageInfo.SetupData.Entities.GetColumnNames(pageInfo, formula, isColumnAlias: true);
+            var aliasList = pageInfo.SetupData.Entities.GetColumnNames(pageInfo, formula, isMnemonic: true);
             foreach (var alias in aliasList)
             {
                 formula = formula.Replace($"{{{alias}}}", $"{{{pageInfo.GetIdFromMnemonic(alias)}}}");
@@ -218,7 +218,7 @@ namespace QuaneVo.Api.Reports
 
         public static string ConvertAliasToDbNamesNoReportUsingMetadata(PageInfo pageInfo, string formula)
         {
-            var aliasList = pageInfo.SetupData.Entities.GetColumnNamesUsingMetadata(pageInfo, formula, isColumnAlias: true);
+            var aliasList = pageInfo.SetupData.Entities.GetColumnNamesUsingMetadata(pageInfo, formula, isMnemonic: true);
             foreach (var alias in aliasList)
             {
                 formula = formula.Replace($"{{{alias}}}", $"{{{pageInfo.GetIdFromMnemonicUsingMetadata(alias)}}}");

@@ -396,7 +396,7 @@ namespace QuaneVo.Api.Reports
                 string formattedDate = "";
                 if (dateTime != "")
                 {
-                    var date = new DataValue(pageInfo, (int)DbType.Date);
+                    var date = new DataValue(pageInfo, Constants.DataType.Date);
                     date.Value = dateTime;
                     DateTime time = DateTime.Parse(dateTime);
                     formattedDate = date.FormattedDataValue + time.ToString(" hh:mm tt");
@@ -426,7 +426,7 @@ namespace QuaneVo.Api.Reports
                 string formattedDate = "";
                 if (dateTime != "")
                 {
-                    var dateVal = new DataValue(pageInfo, (int)DbType.DateTime);
+                    var dateVal = new DataValue(pageInfo, Constants.DataType.DateTime);
                     dateVal.Value = dateTime;
                     formattedDate = dateVal.FormattedDataValue;
                 }
@@ -455,7 +455,7 @@ namespace QuaneVo.Api.Reports
                 string formattedDate = "";
                 if (dateTime != "")
                 {
-                    var dateVal = new DataValue(pageInfo, (int)DbType.Date);
+                    var dateVal = new DataValue(pageInfo, Constants.DataType.Date);
                     dateVal.Value = dateTime;
                     formattedDate = dateVal.FormattedDataValue;
                 }
@@ -532,7 +532,7 @@ namespace QuaneVo.Api.Reports
                         {
                             value = pageInfo.Report.ExecFilters[filterIndex].DataValues[valueIndex].CalculatedFormattedValue;
                         }
-                        else if (!inWorkNotInWork && pageInfo.Report.ExecFilters[filterIndex].DataType == (int)DbType.Date)
+                        else if (!inWorkNotInWork && pageInfo.Report.ExecFilters[filterIndex].DataType == Constants.DataType.Date)
                         {
                             string dateSqlInWork = pageInfo.Report.ExecFilters[filterIndex].DataValues[valueIndex].StoredValue(true);
 

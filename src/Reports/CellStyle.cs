@@ -7,7 +7,6 @@ using System.Data;
 
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.Dashboards;
 #endregion
 
 namespace QuaneVo.Api.Reports

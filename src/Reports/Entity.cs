@@ -6,7 +6,7 @@ using QuaneVo.Api.Data;
 using QuaneVo.Api.ExecuteData;
 
 using System.Collections.Generic;
-using QuaneVo.Api.Common.EntityCollection;
+using static QuaneVo.Api.Common.EntityCollection;
 using System.Text.RegularExpressions;
 using System.Drawing;
 
@@ -205,7 +205,7 @@ namespace QuaneVo.Api.Reports
             }
             else
             {
-                if (SchemaAccessType != wrSchemaAccessType.SetupDefault)
+                if (SchemaAccessType != wrSchemaAccessType.Default)
                 {
                     return SchemaAccessType;
                 }

@@ -15,7 +15,7 @@ namespace QuaneVo.Api.Reports
         /// </summary>
         private PageInfo pageInfo
         {
-            get { return PageInfoCache.GetPageInfo(loadLanguageDict: true); }
+            get { return PageInfoCache.GetPageInfo(logInfo: true); }
         }
 
         /// <summary>

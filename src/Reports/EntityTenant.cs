@@ -312,7 +312,7 @@ namespace QuaneVo.Api.Reports
 
             // No error is thrown if a tenant isn't set for a Text column, we allow this because
             // the SchedulerModel uses PRead/Write Security and utilizes <null>
-            if (ParamValue == null && ParamType == (int)EntityColumnTypes.Text)
+            if (ParamValue == null && ParamType == Constants.DataType.Character)
             {
                 filter.Value = "";
                 filter.DataType = ParamType;

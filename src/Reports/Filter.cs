@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Common.Constants;
 using QuaneVo.Api.Data;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
@@ -1015,7 +1014,7 @@ namespace QuaneVo.Api.Reports
 			if (isDataSetFilter)
 			{
 				// Dataset filters use bracketed entity and column names; see GetDataSetFilterName.
-				filterName = useDbNames ? pageInfo.GetDbFromMnemonic(filterText, isFilterDropdown : isFilterDropdown) : filterText;
+				filterName = useDbNames ? pageInfo.GetDbFromMnemonic(filterText, forFilterDropdown: isFilterDropdown) : filterText;
 				filterName = GetDataSetFilterName(filterName, useEntityNames);
 			}
 			else
@@ -1045,11 +1044,11 @@ namespace QuaneVo.Api.Reports
 					}
 					else if (useColumnDelimiters)
 					{
-						filterName = dbConnect.ColumnDelimiters[0].ToString() + QuaneVo.Api.Common.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(filterText,isFilterDropdown: isFilterDropdown)) + dbConnect.ColumnDelimiters[1].ToString();
+						filterName = dbConnect.ColumnDelimiters[0].ToString() + QuaneVo.Api.Common.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(filterText, forFilterDropdown: isFilterDropdown)) + dbConnect.ColumnDelimiters[1].ToString();
 					}
 					else
 					{
-						filterName = QuaneVo.Api.Common.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(filterText,isFilterDropdown: isFilterDropdown));
+						filterName = QuaneVo.Api.Common.Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(filterText, forFilterDropdown: isFilterDropdown));
 					}
 				}
 			}

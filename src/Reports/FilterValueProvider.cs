@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using QuaneVo.Api.Common;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.Reports
 {
@@ -105,9 +106,8 @@ namespace QuaneVo.Api.Reports
             }
             else
             {
-                // throwError is true, so an unknown mnemonic throws here instead of returning a
-                // null column name.
-                return Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(fullFieldName, throwError : true));
+                // An unknown mnemonic comes back unchanged, so its own column part is used.
+                return Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(fullFieldName));
             }
         }
     }

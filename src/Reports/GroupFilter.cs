@@ -196,7 +196,7 @@ namespace QuaneVo.Api.Reports
                 {
                     // An unknown column is treated as Text.
                     EntityColumn entityColumn = pageInfo.Report.Entities.EntityColumns.GetColumn(Name,null);
-                    dataType = entityColumn != null ? entityColumn.DataType : (int) EntityColumnTypes.Text;
+                    dataType = entityColumn != null ? entityColumn.DataType : Constants.DataType.Character;
                 }
                 return dataType;
             }
@@ -212,18 +212,18 @@ namespace QuaneVo.Api.Reports
 
                     // DateTime is narrowed by the report-wide setting; any other setting keeps
                     // DateTime.
-                    if (effectiveDataType == (int) EntityColumnTypes.DateTime)
+                    if (effectiveDataType == Constants.DataType.DateTime)
                     {
                         switch (pageInfo.SetupData.General.DateTimeTreatedAs)
                         {
                             case wrDateTimeTreatedAs.Date:
-                                effectiveDataType = (int)EntityColumnTypes.Date;
+                                effectiveDataType = Constants.DataType.Date;
                                 break;
                             case wrDateTimeTreatedAs.DateTime:
-                                effectiveDataType = (int)EntityColumnTypes.DbDateTime;
+                                effectiveDataType = Constants.DataType.DateTimeType;
                                 break;
                             case wrDateTimeTreatedAs.Time:
-                                effectiveDataType = (int)EntityColumnTypes.Time;
+                                effectiveDataType = Constants.DataType.Time;
                                 break;
                         }
                     }

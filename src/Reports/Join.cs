@@ -662,7 +662,7 @@ namespace QuaneVo.Api.Reports
                     //join_joincol, key
                     childRows = dr.GetChildRows("join_key");
                     // Old-format key and joincol rows both become equality clauses joined by AND
-                    // at level 0; a side is typed DbFormula when SqlObject recognises it as one,
+                    // at level 0; a side is typed Expression when SqlObject recognises it as one,
                     // else Column.
                     foreach (DataRow row2 in childRows)
                     {
@@ -670,11 +670,11 @@ namespace QuaneVo.Api.Reports
                         string to = row2["col_to_name"].ToString();
 
                         this.JoinColumns.Add(
-                            expressionType: SqlObject.IsDbFormula(from) ? JoinExpressionType.DbFormula : JoinExpressionType.Column,
+                            expressionType: SqlObject.IsDbFormula(from) ? JoinExpressionType.Expression : JoinExpressionType.Column,
                             fromEntity: this.EntityFromName,
                             fromColumn: from,
                             comparison: JoinComparison.EQ,
-                            toType: SqlObject.IsDbFormula(to) ? JoinExpressionType.DbFormula : JoinExpressionType.Column,
+                            toType: SqlObject.IsDbFormula(to) ? JoinExpressionType.Expression : JoinExpressionType.Column,
                             toEntity: this.EntityToName,
                             toColumn: to,
                             conjunction: JoinConjunction.AND,
@@ -689,11 +689,11 @@ namespace QuaneVo.Api.Reports
                         string to = row3["col_to_name"].ToString();
 
                         this.JoinColumns.Add(
-                            expressionType: SqlObject.IsDbFormula(from) ? JoinExpressionType.DbFormula : JoinExpressionType.Column,
+                            expressionType: SqlObject.IsDbFormula(from) ? JoinExpressionType.Expression : JoinExpressionType.Column,
                             fromEntity: this.EntityFromName,
                             fromColumn: from,
                             comparison: JoinComparison.EQ,
-                            toType: SqlObject.IsDbFormula(to) ? JoinExpressionType.DbFormula : JoinExpressionType.Column,
+                            toType: SqlObject.IsDbFormula(to) ? JoinExpressionType.Expression : JoinExpressionType.Column,
                             toEntity: this.EntityToName,
                             toColumn: to,
                             conjunction: JoinConjunction.AND,

@@ -61,10 +61,10 @@ namespace QuaneVo.Api.Reports
         /// <remarks>
         /// This version of Add is used to add a column that is either a column or an expression.
         /// </remarks>
-        public JoinColumn Add(JoinExpressionType fromType, string fromEntityName, string fromKeyName, JoinComparison comparison, 
-            JoinExpressionType toType, string toEntityName, string toKeyName, JoinConjunction conjunction, int level)
+        public JoinColumn Add(JoinExpressionType expressionType, string fromEntity, string fromColumn, JoinComparison comparison, 
+            JoinExpressionType toType, string toEntity, string toColumn, JoinConjunction conjunction, int level)
         {
-		    JoinColumn joinColumn = new JoinColumn(new KeyColumn(fromEntityName, fromKeyName, fromType), comparison, new KeyColumn(toEntityName, toKeyName, toType) ,conjunction, level);
+		    JoinColumn joinColumn = new JoinColumn(new KeyColumn(fromEntity, fromColumn, expressionType), comparison, new KeyColumn(toEntity, toColumn, toType) ,conjunction, level);
             Add(joinColumn);
 		    return joinColumn;
         }

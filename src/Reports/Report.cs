@@ -12,7 +12,6 @@ using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
 using QuaneVo.Api.Execute;
 using QuaneVo.Api.ExecuteData;
-using QuaneVo.Api.Layout;
 using QuaneVo.Api.Programmability;
 using QuaneVo.Api.ReportMgmt;
 using QuaneVo.Api.Scheduler;
@@ -954,7 +953,7 @@ namespace QuaneVo.Api.Reports
         public void ReportExecuteInit()
         {
             // When "execute the report" this does fire.
-            var returnResult = ServerEvents.Execute(ServerEventType.OnReportExecuteInit);
+            var returnResult = ServerEvents.Execute(ServerEventType.OnReportExecuteInit, null);
             var message = returnResult as string;
             if (!string.IsNullOrEmpty(message))
             {
@@ -1899,7 +1898,7 @@ namespace QuaneVo.Api.Reports
             TopNItems.SaveData(ds);
             GroupFilters.SaveData(ds);
             Widgets.SaveData(ds);
-            CrossTabs.Save(ds); // crosstab serialized columns contain formatting serialized directly from ReportColumnCollection
+            CrossTabs.Save(ds, null); // crosstab serialized columns contain formatting serialized directly from ReportColumnCollection
             DynamicFilters.Save(PageInfo, ds);
             PdfMaps.SaveData(ds);
             ServerEvents.SaveData(ds);
@@ -1953,7 +1952,7 @@ namespace QuaneVo.Api.Reports
         [Obsolete("api.Report.Copy is deprecated, please use api.ReportObjectFactory.Copy instead.")]
         public void Copy(string name)
         {
-            PageInfo.ReportObjectFactory.Copy(this, name);
+            PageInfo.ReportObjectFactory.Copy(this, name, null);
         }
         #endregion
 
@@ -2079,7 +2078,7 @@ namespace QuaneVo.Api.Reports
             {
 // ReSharper disable once InconsistentNaming
                 var s = new ReportScheduler(PageInfo, true);
-                returnResult = s.SynchronousExecute(this, savedReport.ExecExportType);
+                returnResult = s.SynchronousExecute(this, ExecExportType);
             }
             else
             {
@@ -2128,7 +2127,7 @@ namespace QuaneVo.Api.Reports
             var eConn = new ExecuteDataCommon(PageInfo, this, null);
             var eDataCommon = eConn;
             var dataCollection = new ExecuteDataGenerate(eDataCommon, false, PageInfo);
-            eDataCommon.DataCollectionFull = dataCollection.GenerateReportData(false);
+            eDataCommon.DataCollectionFull = dataCollection.GenerateReportData(false, false);
             eDataCommon.DataCollectionCartesian = eDataCommon.DataCollectionFull;
             eDataCommon.DataCollectionMultiDataSource = eDataCommon.DataCollectionFull;
             var edataObject = new ExecuteDataObject(eDataCommon, PageInfo);

@@ -506,7 +506,7 @@ namespace QuaneVo.Api.Reports
                         {
                             // When any column named in the formula has no metadata, the column
                             // types cannot be known, so no type error is reported.
-                            if (cell.Text.StartsWith("=") && EntityColumnsCollection.GetColumnNames(pageInfo, cell.Text).ToList().Exists(cn => null == pageInfo.SetupData.Entities.GetColumnMetaData(cn)))
+                            if (cell.Text.StartsWith("=") && EntityColumnsCollection.GetColumnNames(pageInfo, cell.Text, true).ToList().Exists(cn => null == pageInfo.SetupData.Entities.GetColumnMetaData(cn)))
                             {
                                 // if we cannot determine the columns involved we don't check data types
                                 continue;
@@ -639,7 +639,7 @@ namespace QuaneVo.Api.Reports
                         // wrapped in parentheses so their contents keep their precedence. For
                         // example, if A1 holds "=B1+C1" and the target is "=[A1]*2", the result is
                         // "=(B1+C1)*2" rather than "=B1+C1*2".
-                        if (c.Type == CellType.Formula || (c.Type == CellType.Data && c.SumFlag) || c.FormatDataType == (int)FormatDataType.Formula)
+                        if (c.Type == CellType.Formula || (c.Type == CellType.Data && c.SumFlag) || c.FormatDataType == Constants.DataType.AmbiguousFormula)
                         {
                             // parenthetical expression to isolate the formula cell contents
                             cell.ExecuteText = cell.ExecuteText.Replace(referenceVal, "(" + replacementString + ")");
@@ -750,7 +750,7 @@ namespace QuaneVo.Api.Reports
                         // since after this section processing the session summary report header optimization will find refs to cells in group header
                         // like Sess!A1 to refer to a footer cell, then we wouldn't re-populate the actual formulas in the footer
                         if (secondTime || section.Type != Section.SectionType.GroupHeader 
-                            && section.Type != Section.SectionType.Header
+                            && section.Type != Section.SectionType.ReportHeader
                             || cell == null || !cell.HasCellReferences
                             || cell.Type != CellType.Formula || !AggFunctionParser.IsMatch(pageInfo, cell.ExecuteText)) 
                         {

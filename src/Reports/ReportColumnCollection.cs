@@ -95,7 +95,7 @@ namespace QuaneVo.Api.Reports
                         CellFormula formula = CellFormula.CreateFormula(pageInfo, flattenedFormula, CellVariableCollectionFilter.DataField | CellVariableCollectionFilter.Parameter);
                         // The missing-field check runs before the syntax check. A formula that has
                         // both faults reports only the missing field.
-                        if (!EntityColumnsCollection.IsAllColumnNamesValid(pageInfo, reportColumn.SortBy))
+                        if (!EntityColumnsCollection.IsAllColumnNamesValid(pageInfo, reportColumn.SortBy, true))
                         {
                             pageInfo.Report.ValidationErrors.Add(new ReportValidationError(ReportValidationErrorType.ColumnSortByFieldNotFound, new[] { Utilities.IndexToLetter(i), reportColumn.SortBy }));
                             reportColumn.SortBy = string.Empty;

@@ -5,21 +5,8 @@ using System.Xml.Serialization;
 namespace QuaneVo.Api.Reports
 {
 	[Serializable()]
-	public class ReportDockedDynamicFilter : ReportDynamicFilter
+	public partial class ReportDockedDynamicFilter : ReportDynamicFilter
     {
-        internal static ReportDockedDynamicFilter LoadSpecific(DataRow dr)
-        {
-            return new ReportDockedDynamicFilter();
-        }
-        
-        public override wrFilterType FilterType
-        {
-            get
-            {
-                return wrFilterType.Docked;
-            }
-        }
-
         public override wrFilterOperator FilterOperator
         {
             get

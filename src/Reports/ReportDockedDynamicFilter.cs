@@ -1,14 +1,13 @@
 using System.Data;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.Definitions;
 
 namespace QuaneVo.Api.Reports
 {
 	/// <summary>
 	/// A docked dynamic filter
 	/// </summary>
-	public class ReportDockedDynamicFilter : ReportDynamicFilter
+	public partial class ReportDockedDynamicFilter : ReportDynamicFilter
 	{
 		/// <summary>The id of the companion filter, if any</summary>
 		public string CompanionId { get; set; }
@@ -16,11 +15,6 @@ namespace QuaneVo.Api.Reports
 		public override wrFilterType FilterType
 		{
 			get { return wrFilterType.Docked; }
-		}
-
-		public override wrFilterOperator FilterOperator
-		{
-			get { return wrFilterOperator.EqualTo; }
 		}
 
 		internal static ReportDockedDynamicFilter LoadSpecific(DataRow dr)
@@ -35,6 +29,15 @@ namespace QuaneVo.Api.Reports
 			}
 
 			return dynamicFilter;
+		}
+
+		/// <summary>
+		/// Writes the companion id read back by LoadSpecific.
+		/// </summary>
+		protected override void SaveSpecific(DataRow headerDr)
+		{
+			if (!string.IsNullOrWhiteSpace(CompanionId))
+				headerDr["companionid"] = CompanionId;
 		}
 	}
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.Definitions;
 
 namespace QuaneVo.Api.Reports
 {

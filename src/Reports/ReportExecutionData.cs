@@ -327,7 +327,7 @@ namespace QuaneVo.Api.Reports
                 foreach (TopNItem topNItem in this.report.TopNItems)
                 {
                     var columnNameText = this.pageInfo.Report.Cells.GetCellById(this.report.TopNItems[0].CellId).RichText;
-                    var actionText = this.report.TopNItems[0].Action == wrTopNActionType.Top ? this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNTop", false).Html : this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNBottom", false).Html;
+                    var actionText = this.report.TopNItems[0].Action == TopNAction.top ? this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNTop", false).Html : this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNBottom", false).Html;
                     // Every pass reads TopNItems[0] and ForEachGroup[0], not the current loop
                     // item.
                     sb.Append(string.Format("{0} {1} {2}", actionText, this.report.TopNItems[0].Number, columnNameText));

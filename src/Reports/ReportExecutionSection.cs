@@ -100,11 +100,11 @@ namespace QuaneVo.Api.Reports
                 writePageFooter = false;
             }
 
-            // The first row is read before anything is written. With no rows and NoRender, no file
+            // The first row is read before anything is written. With no rows and ShowMessage, no file
             // is written and reader stays null, so NextSection is only usable when Results is not
             // NoDataMessage.
             bool dataExists = SetFirstDataRow();
-            if (!dataExists && (this.report.NoDataRenderType == NoDataRenderType.NoRender))
+            if (!dataExists && (this.report.NoDataRenderType == Report.ReportNoDataRenderType.ShowMessage))
             {
                 dataResults = DataResults.NoDataMessage;
                 logger.Warn("Export: No Data");

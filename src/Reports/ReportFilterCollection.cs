@@ -130,7 +130,7 @@ namespace QuaneVo.Api.Reports {
 						foreach (CellVariable v in filter.Formula.VariableCollection.Variables) {
 							if (v is CellDataField) {
 								string name = ((CellDataField)v).Name.Replace("{", "").Replace("}", "");
-								Column column = pageInfo.SetupData.Entities.GetColumn(name, false);
+								EntityColumn column = pageInfo.SetupData.Entities.GetColumn(name, false);
 
 								if (column == null) {
 									pageInfo.Report.ValidationErrors.Add(new ReportValidationError(ReportValidationErrorType.FilterDataFieldNotFound, new string[] { name }));
@@ -692,7 +692,7 @@ namespace QuaneVo.Api.Reports {
 
 			Filter filter = tempFilters[dropdownIdx];
 
-			if (filter.DataType == (int)Wr_Types.wr_bool && filter.IsFormula && !filter.CanTranslateFormulaToSql()) {
+			if (filter.DataType == Constants.DataType.Boolean && filter.IsFormula && !filter.CanTranslateFormulaToSql()) {
 				return new EditCtrlDropDownReturnValue(new List<EditCtrlValue> {
 					new EditCtrlValue { Value = "0", Title = LanguageDictionary.GetLanguageInfo("False", false).Html },
 					new EditCtrlValue { Value = "1", Title = LanguageDictionary.GetLanguageInfo("True", false).Html }
@@ -723,7 +723,7 @@ namespace QuaneVo.Api.Reports {
 
 			// REQ 18573 - If any filters have a guid value, we need to validate the value before running the filter dropdown.
 			foreach (Filter f in tempFilters) {
-				if (f.DataType == (int)Wr_Types.wr_guid) {
+				if (f.DataType == Constants.DataType.Guid) {
 					foreach (DataValue dv in f.DataValues) {
 						if (!f.IsLikeOperatorType && !string.IsNullOrEmpty(dv.Value) && !System.Text.RegularExpressions.Regex.IsMatch(dv.Value, "^[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
 
@@ -758,7 +758,7 @@ namespace QuaneVo.Api.Reports {
 				if (!valueTracker.Contains(value)) {
 					string title = dr[1].ToString();
 
-					if (filter.DataType == (int)Wr_Types.wr_bool)
+					if (filter.DataType == Constants.DataType.Boolean)
 						title = (value == "0" || value.Equals("false", StringComparison.CurrentCultureIgnoreCase) ? LanguageDictionary.GetLanguageInfo("False", false).Html : LanguageDictionary.GetLanguageInfo("True", false).Html);
 
 					valueTracker.Add(value);

@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml.Serialization;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.Definitions;
 using QuaneVo.Api.Programmability;
 using QuaneVo.Api.Scheduler;
 
@@ -746,44 +745,6 @@ namespace QuaneVo.Api.Reports
 		}
 	}
 	#region ReportValidationError
-	public enum ReportValidationErrorType
-	{
-		None,
-		SortFormulaSyntaxError,
-		FilterFormulaSyntaxError,
-		CellDataFieldNotFound,
-		ChartDataFieldNotFound,
-		ChartCellIdNotFound,
-		DataObjectNotFound,
-		FilterDataFieldNotFound,
-		JoinDataFieldNotFound,
-		JoinDataObjectNotFound,
-		JoinNotFound,
-		MinMaxFilterDataFieldNotFound,
-		RowGroupNameNotFound,
-		RowGroupFormulaNameNotFound,
-		SortDataFieldNotFound,
-		LinkedDataFieldNotFound,
-		ColumnSortByFieldNotFound,
-		ColumnSortByFormulaSyntaxError,
-		CrossTabIdNotFound,
-		CrossTabCellIdNotFound,
-		ChildReportNotFound,
-		ExpressViewColumnMissingField,
-		ExpressViewGroupMissingField,
-		ExpressViewFilterMissingField,
-		ExpressViewChartMissingField,
-		EtlReportDesignerModeNotEtl,
-		EtlReportTypeNotAdvanced,
-		EtlDataTypeNotSet,
-		EtlDataTypeNotFound,
-		EtlReportFormatInvalid,
-		EtlCellBlank,
-		EtlHeaderCellValueDuplicate,
-		EtlPossibleDataTypeError,
-		EtlCellSpan,
-        ReportParameterNameUsed
-    }
 
 	/// <summary>
 	/// Used to store validation errors

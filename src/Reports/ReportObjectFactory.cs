@@ -6,7 +6,6 @@ using QuaneVo.Api.CloudStorage;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Composite.Chained;
 using QuaneVo.Api.Composite.Dashboard;
-using QuaneVo.Api.Express;
 using QuaneVo.Api.ExpressView;
 using QuaneVo.Api.ReportMgmt;
 using QuaneVo.Api.Scheduler;
@@ -312,7 +311,7 @@ namespace QuaneVo.Api.Reports
                 // was given.
                 reportObject.Id = Utilities.GetGuid();
                 reportObject.ResetForCopy();
-                reportMgmt.DuplicateReport(reportObject.ReportType, newName, reportObject.SerializeData());
+                reportMgmt.DuplicateReport(reportObject.ReportType, newName, reportObject.SerializeData(false));
             }
             catch (WrUserMessage)
             {

@@ -1,7 +1,6 @@
 using System.Data;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.Definitions;
 
 namespace QuaneVo.Api.Reports
 {

@@ -504,7 +504,7 @@ namespace QuaneVo.Api.Reports
 				if (this.entity == null)
 					return this.executeBreakField.BreakFields;
 				else
-					return this.entity.KeyColumns.ToList().AsReadOnly();
+					return this.entity.KeyColumns.Select(keyColumn => keyColumn.FullKeyName).ToList().AsReadOnly();
 			}
 		}
 

@@ -74,7 +74,7 @@ namespace QuaneVo.Api.Reports
 			get
 			{
 				if (this.SortText.StartsWith("=")) return false; //it is a formula, don't get the column
-				EntityColumnMetadata col = this.pageInfo.SetupData.Entities.GetColumnMetaData(this.SortText, throwExIfNotFound: false);
+				EntityColumnMetadata col = this.pageInfo.SetupData.Entities.GetColumnMetaData(this.SortText);
 				return col != null && col.ColumnSource == EntityColumnSource.LanvalinFormula;
 			}
 		}
@@ -167,14 +167,14 @@ namespace QuaneVo.Api.Reports
 			get
 			{
 				// An unknown column gives an array holding one null element, not an empty array.
-				if (IsFormula == false) return new EntityColumn[] { pageInfo.SetupData.Entities.GetColumn(SortText, throwExIfNotFound: false) };
+				if (IsFormula == false) return new EntityColumn[] { pageInfo.SetupData.Entities.GetColumn(SortText) };
 				List<EntityColumn> ret = new List<EntityColumn>();
 				foreach (CellVariable cellVar in Formula.VariableCollection.Variables)
 				{
 					if (cellVar is CellDataField)
 					{
 						string sortTextAdd = ((CellDataField)cellVar).Name.Replace("{", "").Replace("}", "");
-						EntityColumn col = pageInfo.SetupData.Entities.GetColumn(sortTextAdd, throwExIfNotFound: false);
+						EntityColumn col = pageInfo.SetupData.Entities.GetColumn(sortTextAdd);
 						if (!ret.Contains(col)) ret.Add(col);
 					}
 				}
@@ -205,7 +205,7 @@ namespace QuaneVo.Api.Reports
 
 		public bool CanTranslateFormulaToSql()
 		{
-			EntityColumnMetadata colMetaData = pageInfo.SetupData.Entities.GetColumnMetaData(this.sortText, throwExIfNotFound: false);
+			EntityColumnMetadata colMetaData = pageInfo.SetupData.Entities.GetColumnMetaData(this.sortText);
 			// Translation requires database evaluation to be on and the sort to be a formula, and
 			// a custom column must not be explicitly hidden.
 			if (!(pageInfo.SetupData.General.EvaluateFormulasInDatabase
@@ -258,7 +258,7 @@ namespace QuaneVo.Api.Reports
 			formulaSql = FormulaToSQL.GetParameterValueForSQLConversion(this.pageInfo, formulaSql);
 			formulaSql = FormulaToSQL.GetMonthNameSQLConversion(this.pageInfo, formulaSql);
 			// Boolean results are wrapped in FormulaToSQL.BooleanSQLString.
-			if (dataType == (int)WrDataType.Boolean)
+			if (dataType == Constants.DataType.Boolean)
 				formulaSql = String.Format(FormulaToSQL.BooleanSQLString, formulaSql);
 
 			return formulaSql;
@@ -280,7 +280,7 @@ namespace QuaneVo.Api.Reports
 				throw new Exception("Error: GetSqlSortName is not intended for formulas.");
 
 			string SqlSortName = "";
-			EntityColumnMetadata columnMetaData = pageInfo.SetupData.Entities.GetColumnMetaData(sortText, throwExIfNotFound: false);
+			EntityColumnMetadata columnMetaData = pageInfo.SetupData.Entities.GetColumnMetaData(sortText);
 			if (columnMetaData != null)
 			{
 				if (columnMetaData.ColumnSource == EntityColumnSource.SqlFormula)
@@ -290,7 +290,7 @@ namespace QuaneVo.Api.Reports
 				}
 				else if (useDbNames && useEntityNames)
 				{
-					EntityColumn column = pageInfo.SetupData.Entities.GetColumn(sortText, throwExIfNotFound: false);
+					EntityColumn column = pageInfo.SetupData.Entities.GetColumn(sortText);
 					if (column == null) throw new Exception("Error: Could not find EntityColumn for sort " + sortText);
 					string entityName = QuaneVo.Api.Common.Utilities.GetEntityName(sortText);
 					// column is never null at this point because the line above throws first, so
@@ -350,7 +350,7 @@ namespace QuaneVo.Api.Reports
 		public void GetParameters(ReportParameterCollection parameters)
 		{
 			if (!this.IsFormula) return;
-			List<string> paramIds = pageInfo.SetupData.Parameters.GetEmbeddedParameterIds(this.SortText);
+			string[] paramIds = pageInfo.SetupData.Parameters.GetEmbeddedParameterIds(this.SortText);
 			foreach (string id in paramIds)
 			{
 				parameters.Add(id);

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using QuaneVo.Api.Common;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.Reports
 {
@@ -96,7 +97,7 @@ namespace QuaneVo.Api.Reports
             }
             else
             {
-                return Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(fullFieldName, throwError : true));
+                return Utilities.GetColumnName(pageInfo.GetDbFromMnemonic(fullFieldName));
             }
         }
     }

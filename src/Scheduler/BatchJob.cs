@@ -176,9 +176,9 @@ namespace QuaneVo.Api.Scheduler
                 schedulerJob.Report.ExportType = wrExportType.Empty;
             }
 
-            // A job whose result is already known is not executed again. Only a job still at
-            // Unknown runs here.
-            if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Unknown)
+            // A job whose load failed is not executed. Only a job still at
+            // Success runs here.
+            if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Success)
             {
                 schedulerJob.Execute(this.JobInfo.JobId, this.BaseJobId, reportType);
             }
@@ -263,7 +263,7 @@ namespace QuaneVo.Api.Scheduler
         //
         private wrExecuteReturnValue reExecuteBaseReport(SchedulerJob schedulerJob, wrReportType? reportType)
         {
-            if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Unknown)
+            if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Success)
             {
                 schedulerJob.Execute(this.JobInfo.JobId, this.BaseJobId, reportType);
             }
@@ -1060,7 +1060,7 @@ namespace QuaneVo.Api.Scheduler
         {
             // A job is synchronous only when it is an Immediate pattern and also flagged as
             // synchronous.
-            get { return this.scheduleInfo.RecurrencePattern == ReportScheduleInfo.RecurrencePatternType.Immediate && this.scheduleInfo.IsSynchronous; }
+            get { return this.scheduleInfo.RecurrencePattern == ReportScheduleInfo.RecurrencePatternType.Once && this.scheduleInfo.IsSynchronous; }
         }
 
         private bool IsAbendable

@@ -120,9 +120,9 @@ namespace QuaneVo.Api.Scheduler
 
                 QuaneVo.Api.Data.EtlJobObject etlObject = schedulerJob.PageInfo.SetupData.EtlObjects.GetItem(scheduleInfo.EtlName);
 
-                // After LoadXml, any result other than Uninitialized means loading already ended
-                // the run. Only Uninitialized means the report is ready to execute.
-                if (schedulerJob.ExecuteResult != wrExecuteReturnValue.Uninitialized)
+                // After LoadXml, any result other than Success means loading already ended
+                // the run. Only Success means the report is ready to execute.
+                if (schedulerJob.ExecuteResult != wrExecuteReturnValue.Success)
                 {
                     SetResultStatus(schedulerJob);
                     return false;
@@ -239,13 +239,13 @@ namespace QuaneVo.Api.Scheduler
             }
 
             // If the report threw an error, just leave and let scheduler handle it
-            if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Uninitialized)
+            if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Success)
             {
                 // Export Data To ETL Target
                 string tenantMessage = new EtlJobExport(schedulerJob.PageInfo, scheduleInfo).Process(clearData);
                 // Checked again after export so a message is recorded only while the result still
                 // shows no failure.
-                if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Uninitialized)
+                if (schedulerJob.ExecuteResult == wrExecuteReturnValue.Success)
                 {
                     tenantMsgs.Add(tenantMessage);
                 }
@@ -318,7 +318,7 @@ namespace QuaneVo.Api.Scheduler
             {
                 allMsgs.AppendLine(msg);
             }
-            Api.Common.EventLogger.SendEmailMsg(allMsgs.ToString(), false);
+            EventLogger.SendEmailMsg(allMsgs.ToString(), false);
         }
 
         #endregion

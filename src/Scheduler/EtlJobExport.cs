@@ -7,6 +7,7 @@ using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
 using QuaneVo.Api.Etl;
 using QuaneVo.Api.Reports;
+using DataColumn = System.Data.DataColumn;
 
 namespace QuaneVo.Api.Scheduler
 {
@@ -199,7 +200,7 @@ namespace QuaneVo.Api.Scheduler
         {
             string schemaQualifiedEtlTableName = (string.IsNullOrWhiteSpace(dataSource.Schema) ? "" : $"{dataSource.Schema}.") + etlObject.ObjectName;
 
-            DataTable etlTableSchema = dbConnect.GetSchema(schemaQualifiedEtlTableName, "table");
+            DataTable etlTableSchema = dbConnect.GetSchema(schemaQualifiedEtlTableName, "table", false);
 
             for (int i = 0; i < columnInfo.Length; i++)
             {
@@ -314,7 +315,7 @@ namespace QuaneVo.Api.Scheduler
             // Check to make sure all columns exist and create otherwise
             string schemaQualifiedEtlTableName = (string.IsNullOrWhiteSpace(dataSource.Schema) ? "" : $"{dataSource.Schema}.") + etlObject.ObjectName;
 
-            DataTable schema = this.dbConnect.GetSchema(schemaQualifiedEtlTableName,"table");
+            DataTable schema = this.dbConnect.GetSchema(schemaQualifiedEtlTableName, "table", false);
 
             // Add any missing columns - we don't care about change in type sizes, just add missing columns
             for (int i = 0; i < this.columnInfo.Length; i++)

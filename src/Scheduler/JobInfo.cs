@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using QuaneVo.Api.Application;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Lanvalin_API_Interface_Classes;
 using NodaTime;
 using NodaTime.Text;
 

@@ -16,8 +16,6 @@ using log4net;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Execute;
 using QuaneVo.Api.Scheduler;
-using QuaneVo.Api.Chart;
-using QuaneVo.Api.Query;
 
 using NodaTime;
 
@@ -205,7 +203,7 @@ namespace QuaneVo.Api.Scheduler
                     // A job is picked only when it can be scheduled, has no worker thread, is Idle
                     // and is due; among those the earliest NextExecuteDate wins, so a job due at
                     // 09:00 runs before one due at 09:05 even if listed later.
-                    if (j.IsScheduleable && j.ActiveJobInfo.thread == null && j.JobInfo.Status == JobStatus.Idle && j.JobInfo.NextExecuteDate <= DateTime.Now) {
+                    if (j.IsScheduleable && j.ActiveJobInfo.thread == null && j.JobInfo.Status == JobStatus.Ready && j.JobInfo.NextExecuteDate <= DateTime.Now) {
                         if (nextJob == null || j.JobInfo.NextExecuteDate < nextJob.JobInfo.NextExecuteDate)
                             nextJob = j;
                     }
@@ -382,9 +380,9 @@ namespace QuaneVo.Api.Scheduler
                 List<string> cachedJobsList = new List<string>();
                 foreach (Job j in jobList) {
                     if (j is WebReportJob && j.JobInfo.ReportId == reportId && j.JobInfo.IsExecutionCache) {
-                        // Only Idle or Running cache jobs count; finished or deleted ones are
+                        // Only Ready or Running cache jobs count; finished or deleted ones are
                         // ignored.
-                        if (j.JobInfo.Status == JobStatus.Idle || j.JobInfo.Status == JobStatus.Running) {
+                        if (j.JobInfo.Status == JobStatus.Ready || j.JobInfo.Status == JobStatus.Running) {
                             if (checkViewLevel && !IsUserViewable(j.JobInfo.CompanyId, j.JobInfo.UserId, j.JobInfo.CacheVisibility, companyId, userId)) {
                                 if (log.IsDebugEnabled)
                                     log.Debug(string.Format("Found a cache job {0} but the user has no rights to it", j.JobInfo.JobId));
@@ -483,7 +481,7 @@ namespace QuaneVo.Api.Scheduler
                 foreach (Job j in jobList) {
                     // Counts with the same test GetNextReadyJob uses, but Immediate jobs are not
                     // counted.
-                    if (j.IsScheduleable && j.ActiveJobInfo.thread == null && j.JobInfo.Status == JobStatus.Idle && j.JobInfo.NextExecuteDate <= DateTime.Now)
+                    if (j.IsScheduleable && j.ActiveJobInfo.thread == null && j.JobInfo.Status == JobStatus.Ready && j.JobInfo.NextExecuteDate <= DateTime.Now)
                         count++;
                 }
 
@@ -797,7 +795,7 @@ namespace QuaneVo.Api.Scheduler
         //==================================================
         public void SetDelete()
         {
-            if (job.JobInfo.Status == JobStatus.Idle || job.JobInfo.Status == JobStatus.Running)
+            if (job.JobInfo.Status == JobStatus.Ready || job.JobInfo.Status == JobStatus.Running)
             {
                 job.SetKillStatus();
             }

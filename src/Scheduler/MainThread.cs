@@ -256,7 +256,7 @@ namespace QuaneVo.Api.Scheduler
 					}
 
 					// Reschedule runs before Save so the next run time is what gets stored.
-					if (job.JobInfo.Status == JobStatus.Scheduled)
+					if (job.JobInfo.Status == JobStatus.Ready)
 					{
 						job.Reschedule();
 					}
@@ -503,7 +503,7 @@ namespace QuaneVo.Api.Scheduler
 						completedJobList.Add(job);
 
 						// A job that was aborted while Scheduled needs no status change.
-						if (job.JobInfo.Status == JobStatus.Scheduled)
+						if (job.JobInfo.Status == JobStatus.Ready)
 						{
 							// we ok
 						}
@@ -599,10 +599,10 @@ namespace QuaneVo.Api.Scheduler
 			HashSet<string> activeJobs = new HashSet<string>();
 			JobQueue jobQueue = new JobQueue();
 			List<JobInfo> jobInfoList = jobQueue.GetJobStatusList(false, wrScheduleManagerViewLevel.All,
-				startDate: null, endDate: null, onlyPendingJobs: false, allJobsButDone: false);
+				null, null, false, false);
 			foreach (JobInfo jobInfo in jobInfoList)
 			{
-				if (jobInfo.Status == JobStatus.Scheduled &&
+				if (jobInfo.Status == JobStatus.Ready &&
 					jobInfo.IsExecutionCache)
 				{
 					string checkJobId = jobInfo.CacheJobId != Guid.Empty ? jobInfo.CacheJobId.ToString() : jobInfo.JobId.ToString();
@@ -757,7 +757,7 @@ namespace QuaneVo.Api.Scheduler
 					{
 						if (job.IsSynchronous)
 						{
-							if (job.JobInfo.Status == JobStatus.Scheduled ||
+							if (job.JobInfo.Status == JobStatus.Ready ||
 								job.JobInfo.Status == JobStatus.Running)
 							{
 								count++;
@@ -781,7 +781,7 @@ namespace QuaneVo.Api.Scheduler
 						{
 							if (!job.IsSuspendable)
 							{
-								if (job.JobInfo.Status == JobStatus.Scheduled ||
+								if (job.JobInfo.Status == JobStatus.Ready ||
 									job.JobInfo.Status == JobStatus.Running)
 								{
 									count++;
@@ -801,7 +801,7 @@ namespace QuaneVo.Api.Scheduler
 					{
 						if (job.IsSuspendable)
 						{
-							if (job.JobInfo.Status == JobStatus.Scheduled ||
+							if (job.JobInfo.Status == JobStatus.Ready ||
 								job.JobInfo.Status == JobStatus.Running)
 							{
 								SuspendThread.Suspend(job.ActiveJobInfo.thread.ManagedThreadId);

@@ -105,7 +105,7 @@ public abstract class ReportScheduleInfo
     private int repeatEveryMinutes;
     private LocalTime repeatEveryEndTime;
 
-    private QuaneVo.Api.Common.wrReportType? reportType;
+    private QuaneVo.Api.wrReportType? reportType;
     private int version;
     private string clientTimeZoneName;
     private string etlName;

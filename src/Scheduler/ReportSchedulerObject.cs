@@ -678,7 +678,7 @@ namespace QuaneVo.Api.Scheduler
 
                     // Load the setupData and config into the pageinfo
                     pageInfo.LoadFromXml(CompressString.Decompress(configXml), Config.TempDirectory, Config.ExportDirectory);
-                    pageInfo.Report.LoadXml(CompressString.Decompress(reportXml));
+                    pageInfo.Report.LoadXml(CompressString.Decompress(reportXml), true);
 
                     // Determine if the Filter is a report filter or setup level filter
                     Entity entity = null;
@@ -694,7 +694,7 @@ namespace QuaneVo.Api.Scheduler
                         entity = pageInfo.SetupData.Entities.GetEntity(dropdownFilterColumnName, false);
 
                     // Now build the data object necessary to grab data in the filter dropdown
-                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity, false);
+                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity, false, true);
 
                     if (parameterDropdownContent != null)
                     {
@@ -767,7 +767,7 @@ namespace QuaneVo.Api.Scheduler
             {
                 PageInfo pageInfo = active.PageInfo;
                 pageInfo.LoadFromXml(CompressString.Decompress(configXml), Config.TempDirectory, Config.ExportDirectory);
-                pageInfo.Report.LoadXml(CompressString.Decompress(reportXml));
+                pageInfo.Report.LoadXml(CompressString.Decompress(reportXml), true);
 
                 return pageInfo.Report.Entities.CanAllRangeSelect;
             }
@@ -795,11 +795,11 @@ namespace QuaneVo.Api.Scheduler
                     Entity entity = pageInfo.SetupData.Entities.GetEntity(entityName, isDbName);
 
                     // Now build the data object necessary to grab data
-                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity.DataSourceId, entity.ObjectType);
+                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity.DataSourceId, entity.ObjectType, true);
                     dataObject.BaseDataObjectName = entityName; //in this case the user is only requesting columns for a single entity
 
                     DataTable dt = dataObject.GetEntityColumns(entityName, includeEntityName, isDbName, getActualNames);
-                    string serializedXml = Serialize.SerializeDataTable(dt, false);
+                    string serializedXml = Serialize.SerializeDataTable(dt, false, true);
                     return serializedXml;
                 }
             }

@@ -1,7 +1,6 @@
 using NodaTime;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Contracts.Scheduler;
-using static QuaneVo.Api.Contracts.Scheduler.ReportScheduleInfo;
+using static QuaneVo.Api.Scheduler.ReportScheduleInfo;
 
 namespace QuaneVo.Api.Scheduler
 {

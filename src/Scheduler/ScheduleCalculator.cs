@@ -6,9 +6,7 @@ using QuaneVo.Api.Common;
 
 namespace QuaneVo.Api.Scheduler
 {
-	using static QuaneVo.Api.Contracts.Scheduler.ReportScheduleInfo;
-	using Contracts;
-	using Contracts.Scheduler;
+	using static QuaneVo.Api.Scheduler.ReportScheduleInfo;
 
 
 	/// <summary>
@@ -111,7 +109,7 @@ namespace QuaneVo.Api.Scheduler
 				case RecurrencePatternType.Monthly:
 					{
 						var info = (ReportScheduleInfoMonthly)scheduleInfo;
-						if (info.MonthlyPattern == MonthlyPatternType.Day)
+						if (info.MonthlyPattern == MonthlyPatternType.SpecificDayOfMonth)
 						{
 							var dayOfMonth = info.SpecificDayOfMonth;
 							// A day past the month's length is clamped to the last day. For
@@ -135,14 +133,14 @@ namespace QuaneVo.Api.Scheduler
 				case RecurrencePatternType.Weekly:
 					{
 						var info = (ReportScheduleInfoWeekly)scheduleInfo;
-						// The array is indexed by the IsoDayOfWeek number, Monday=1 through
-						// Sunday=7, so it needs at least eight entries.
-						return info.IsDayOfWeek[(int)blockStart.DayOfWeek];
+						// The array runs Sunday=0 through Saturday=6; IsoDayOfWeek numbers
+						// Sunday 7, hence the % 7 (as in NextWeeklyDate).
+						return info.IsDayOfWeek[(int)blockStart.DayOfWeek % 7];
 					}
 				case RecurrencePatternType.Yearly:
 					{
 						var info = (ReportScheduleInfoYearly)scheduleInfo;
-						return info.YearlyPattern != YearlyPatternType.Month ||
+						return info.YearlyPattern != YearlyPatternType.SpecificDayOfYear ||
 							(blockStart.Month == info.SpecificMonthOfYear && blockStart.Day == info.SpecificDayOfMonth);
 					}
 				default:
@@ -188,8 +186,8 @@ namespace QuaneVo.Api.Scheduler
 						// Moves to the first of the month before adding months, so a clamped day
 						// such as the 28th does not carry into later months.
 						newDate = new LocalDate(newDate.Year, newDate.Month, 1);
-						newDate = newDate.PlusMonths(info.MonthlyPattern == MonthlyPatternType.Day ? specificMonths : relativeMonths);
-						if (info.MonthlyPattern == MonthlyPatternType.Day)
+						newDate = newDate.PlusMonths(info.MonthlyPattern == MonthlyPatternType.SpecificDayOfMonth ? specificMonths : relativeMonths);
+						if (info.MonthlyPattern == MonthlyPatternType.SpecificDayOfMonth)
 						{
 							var dayOfMonth = info.SpecificDayOfMonth;
 							// If the target month is too short for the requested day, the last day
@@ -223,7 +221,7 @@ namespace QuaneVo.Api.Scheduler
 				case RecurrencePatternType.Yearly:
 					{
 						var info = (ReportScheduleInfoYearly)scheduleInfo;
-						if (info.YearlyPattern == YearlyPatternType.Month)
+						if (info.YearlyPattern == YearlyPatternType.SpecificDayOfYear)
 						{
 							// No clamping is done here. LocalDate throws if the month and day do
 							// not exist in the next year, such as 29 February.
@@ -372,7 +370,7 @@ namespace QuaneVo.Api.Scheduler
 				case RecurrencePatternType.Once:
 					{
 						var info = (ReportScheduleInfoOnce)scheduleInfo;
-						if (info.OncePattern == OncePatternType.Run)
+						if (info.OncePattern == OncePatternType.Immediately)
 						{
 							result = now;
 						}
@@ -412,7 +410,7 @@ namespace QuaneVo.Api.Scheduler
 							nowLocal.Date : info.RangeStartDate;
 
 						// Determine which type of monthly pattern.
-						if (info.MonthlyPattern == MonthlyPatternType.Day)
+						if (info.MonthlyPattern == MonthlyPatternType.SpecificDayOfMonth)
 						{
 							firstDay = new LocalDate(firstDay.Year, firstDay.Month, 1);
 							var dayOfMonth = info.SpecificDayOfMonth;
@@ -458,7 +456,7 @@ namespace QuaneVo.Api.Scheduler
 							nowLocal.Date : info.RangeStartDate;
 
 						// Determine which type of yearly pattern.
-						if (info.YearlyPattern == YearlyPatternType.Month)
+						if (info.YearlyPattern == YearlyPatternType.SpecificDayOfYear)
 						{
 							// Compute Absolute Date.
 							firstDay = new LocalDate(compareDate.Year, info.SpecificMonthOfYear, info.SpecificDayOfMonth);

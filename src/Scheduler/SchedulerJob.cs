@@ -10,7 +10,6 @@ using System.Web;
 using System.IO.Compression;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Security;
 using QuaneVo.Api.Composite.Chained;
 using QuaneVo.Api.Charts;
 using QuaneVo.Api.Execute;
@@ -21,7 +20,6 @@ using QuaneVo.Api.TabularReports;
 using QuaneVo.Api.Gauges;
 using QuaneVo.Api.Maps;
 using Newtonsoft.Json;
-using QuaneVo.Api.DataAccess;
 using Encoding = System.Text.Encoding;
 
 namespace QuaneVo.Api.Scheduler
@@ -245,7 +243,7 @@ namespace QuaneVo.Api.Scheduler
 
             if (!found)
             {
-                pageInfo.SetupData.Parameters.Add(new Parameter(paramId, value));
+                pageInfo.SetupData.Parameters.Add(new Parameter(paramId, value, false, false));
 
                 var parameterNode = xmlDoc.CreateNode(XmlNodeType.Element, "parameter", xmlDoc.NamespaceURI);
 
@@ -586,10 +584,10 @@ namespace QuaneVo.Api.Scheduler
             pageInfo.LoadFromXml(xmlDoc.GetNode("config").OuterXml, tempPath, binPath, exportPath, null, null);
 
             Report rep = new Report(pageInfo);
-            rep.LoadXml(xmlDoc.GetNode("report").OuterXml);
+            rep.LoadXml(xmlDoc.GetNode("report").OuterXml, true);
 
             Report repNew = new Report(pageInfo);
-            repNew.LoadXml(newReportXml);
+            repNew.LoadXml(newReportXml, true);
 
             // The new definition keeps the scheduled export type and filters. Filters that use an
             // entity missing from the new query are removed afterwards.

@@ -91,7 +91,7 @@ namespace QuaneVo.Api.Scheduler {
 
             // After ten failed calls the job stops retrying and ends in Error; before that, Ready
             // lets Reschedule queue another try.
-            JobInfo.Status=m_retry_count<10? JobStatus.Ready: JobStatus.Error;
+            JobInfo.Status=m_retry_count<10? JobStatus.Ready: JobStatus.Abended;
 
             return false;
         }

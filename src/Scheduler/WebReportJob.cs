@@ -286,7 +286,7 @@ namespace QuaneVo.Api.Scheduler {
         /// <summary>
         /// Only a one-off schedule, with no recurrence pattern, can run synchronously.
         /// </summary>
-        public override bool IsSynchronous => scheduleInfo.RecurrencePattern == ReportScheduleInfo.RecurrencePatternType.None && scheduleInfo.IsSynchronous;
+        public override bool IsSynchronous => scheduleInfo.RecurrencePattern == ReportScheduleInfo.RecurrencePatternType.Once && scheduleInfo.IsSynchronous;
         protected virtual bool IsAbendable => IsSynchronous || Config.AbendUponReportError;
 
         protected void LoadJobInfo(bool createNewJobId) {

@@ -3,7 +3,6 @@ using QuaneVo.Api.Charts;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Composite;
 using QuaneVo.Api.Composite.Dashboard;
-using QuaneVo.Api.Main;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.TabularReports;
 using QuaneVo.Api.Widgets;

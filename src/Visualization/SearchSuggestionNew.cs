@@ -269,7 +269,7 @@ namespace QuaneVo.Api.Visualization
                 else
                 {
                     // skip paths with no join pathway
-                    if (ReportJoinCollection.GetJoinPathway(pageInfo, newSuggestion.GetReportEntities(pageInfo), null) != null)
+                    if (ReportJoinCollection.GetJoinPathwayOld(pageInfo, newSuggestion.GetReportEntities(pageInfo), null) != null)
                         suggestions.Add(newSuggestion);
                 }
             }

@@ -7,7 +7,6 @@ using QuaneVo.Api.Charts;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Widgets;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Common.Constants;
 
 namespace QuaneVo.Api.Visualization
 {
@@ -154,7 +153,7 @@ namespace QuaneVo.Api.Visualization
 		{
 			// Returns false rather than throwing when no join path links the entities, so the
 			// caller can report a user message.
-			ReportJoinCollection joins = ReportJoinCollection.GetJoinPathway(pageInfo, pageInfo.Report.Entities, Columns[0].CategoryName);
+			ReportJoinCollection joins = ReportJoinCollection.GetJoinPathwayOld(pageInfo, pageInfo.Report.Entities, Columns[0].CategoryName);
 			if (joins == null)
 			{
 				return false;
@@ -339,7 +338,7 @@ namespace QuaneVo.Api.Visualization
 			// Set the value with aggregate function cell and remove that column from consideration.
 			foreach (SuggestionColumn sc in columns)
 			{
-				if ((DataType.IsNumeric(sc.DataType)
+				if ((Constants.DataType.IsNumeric(sc.DataType)
 					|| sc.AggregateType == CellAggFunction.AggMethod.Count
 					|| sc.AggregateType == CellAggFunction.AggMethod.DistinctCount) && sc.GroupBy == false)
 				{
@@ -439,11 +438,11 @@ namespace QuaneVo.Api.Visualization
 			{
 				// With no suggested type, multiple series default to stacked columns and one
 				// series to 3D bars.
-				newType = (seriesChart ? ChartType.stackedColumn2d : ChartType.bar3d);
+				newType = (seriesChart ? ChartType.stackcolumn : ChartType.bar3d);
 			}
 			else if (seriesChart)
 			{
-				newType = (FusionChart.CanTypeBeMultiSeries(suggestedChartType.Value) ? suggestedChartType.Value : ChartType.stackedColumn2d);
+				newType = (FusionChart.CanTypeBeMultiSeries(suggestedChartType.Value) ? suggestedChartType.Value : ChartType.stackcolumn);
 			}
 			else
 			{
@@ -464,7 +463,7 @@ namespace QuaneVo.Api.Visualization
 					// Preserving the parcel keeps the client's legend position.
 					if (!preserveWidgetParcel)
 					{
-						fusionChart.LegendLocation = (seriesChart ? ChartLegendLocation.Right : ChartLegendLocation.No);
+						fusionChart.LegendLocation = (seriesChart ? LegacyChartLegendLocation.Right : LegacyChartLegendLocation.No);
 					}
                     fusionChart.LabelFont = pageInfo.SetupData.General.DefaultChartFont;
 
@@ -482,7 +481,7 @@ namespace QuaneVo.Api.Visualization
 			}
 			fusionChart = new FusionChart(new SessionInfo(pageInfo));
 			fusionChart.Type = newType;
-			fusionChart.LegendLocation = (seriesChart ? ChartLegendLocation.Right : ChartLegendLocation.No);
+			fusionChart.LegendLocation = (seriesChart ? LegacyChartLegendLocation.Right : LegacyChartLegendLocation.No);
             fusionChart.LabelFont = pageInfo.SetupData.General.DefaultChartFont;
             if (newType == ChartType.bar3d || newType == ChartType.doughnut)
             {
@@ -498,7 +497,7 @@ namespace QuaneVo.Api.Visualization
 		public static Suggestion InferBestSuggestion(PageInfo pageInfo, Suggestion initialSuggestion)
 		{
 			// Check whether there is a join path that works for this.
-			if (ReportJoinCollection.GetJoinPathway(pageInfo, initialSuggestion.GetReportEntities(pageInfo), null) == null)
+			if (ReportJoinCollection.GetJoinPathwayOld(pageInfo, initialSuggestion.GetReportEntities(pageInfo), null) == null)
 			{
 				throw new WrUserMessage("VisualizationEditInvalidDataFieldCombination");
 			}

@@ -7,30 +7,12 @@ using System.Xml;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Widgets;
 using QuaneVo.Api.Data;
-using QuaneVo.Api.QueryEngine;
-using QuaneVo.Api.Getters;
-using QuaneVo.Api.Filters;
-using QuaneVo.Api.DataSources;
-using QuaneVo.Api.Database;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.XmlData;
 using QuaneVo.Api.Charts;
 using QuaneVo.Api.Programmability;
-using QuaneVo.Api.Sorting;
-using QuaneVo.Api.CommonEnums;
 using QuaneVo.Api.Export;
-using QuaneVo.Api.Background;
-using QuaneVo.Api.Schedule;
-using QuaneVo.Api.Security;
-using QuaneVo.Api.Internationalization;
-using QuaneVo.Api.Readers;
-using QuaneVo.Api.Alerts;
 using QuaneVo.Api.Gauges;
-using QuaneVo.Api.Costs;
-using QuaneVo.Api.CommonAPIs;
 using QuaneVo.Api.TabularReports;
-using QuaneVo.Api.Admin;
-using QuaneVo.Api.BroadcastGroups;
 using QuaneVo.Api.SqlUtils;
 
 namespace QuaneVo.Api.Visualization
@@ -322,9 +304,28 @@ namespace QuaneVo.Api.Visualization
     public class Visualization
     {
 
+        private object widgetDataField;
+
         private string widgetTypeField;
 
         private List<VisualizationColumn> columnsField;
+
+        private List<SerializableFilter> filtersField;
+
+        /// <summary>
+        /// Data parcel of the visualization's widget (a chart, tabular report or gauge parcel)
+        /// </summary>
+        public object WidgetData
+        {
+            get
+            {
+                return this.widgetDataField;
+            }
+            set
+            {
+                this.widgetDataField = value;
+            }
+        }
 
         /// <remarks/>
         public string WidgetType
@@ -352,6 +353,25 @@ namespace QuaneVo.Api.Visualization
             set
             {
                 this.columnsField = value;
+            }
+        }
+
+        /// <summary>
+        /// Filters the visualization applies
+        /// </summary>
+        [System.Xml.Serialization.XmlArrayItemAttribute("Filter")]
+        public List<SerializableFilter> Filters
+        {
+            get
+            {
+                if (this.filtersField == null)
+                    this.filtersField = new List<SerializableFilter>();
+
+                return this.filtersField;
+            }
+            set
+            {
+                this.filtersField = value;
             }
         }
     }

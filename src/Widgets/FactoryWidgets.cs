@@ -4,6 +4,7 @@ using System.Linq;
 using QuaneVo.Api.Maps;
 using QuaneVo.Api.TabularReports;
 using QuaneVo.Api.Common;
+using QuaneVo.Api.Charts;
 
 namespace QuaneVo.Api.Widgets
 {

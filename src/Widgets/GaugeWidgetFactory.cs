@@ -79,7 +79,7 @@ namespace QuaneVo.Api.Widgets
             g.DataRangeType = (QuaneVo.Api.Gauges.DataRangeType)Enum.Parse(typeof(QuaneVo.Api.Gauges.DataRangeType), d.DataRangeType);
             // Min and max are kept only for a Custom range; every other range type clears them so
             // stale bounds never reach the gauge.
-            if (g.DataRangeType == Gauges.DataRangeType.Custom)
+            if (g.DataRangeType == Gauges.DataRangeType.StaticValue)
             {
                 g.DataRangeMin = d.DataRangeMin;
                 g.DataRangeMax = d.DataRangeMax;
@@ -117,7 +117,7 @@ namespace QuaneVo.Api.Widgets
             QuaneVo.Api.Gauges.Gauge g = new QuaneVo.Api.Gauges.Gauge(sessionInfo);
             g.Type = (QuaneVo.Api.Gauges.GaugeType)Enum.Parse(typeof(QuaneVo.Api.Gauges.GaugeType), dr["type"].ToString());
             g.DataRangeType = (QuaneVo.Api.Gauges.DataRangeType)Enum.Parse(typeof(QuaneVo.Api.Gauges.DataRangeType), dr["data_range_type"].ToString());
-            if (g.DataRangeType == Gauges.DataRangeType.Custom)
+            if (g.DataRangeType == Gauges.DataRangeType.StaticValue)
             {
                 // double.Parse uses the current culture, so the stored text must match the
                 // separator convention in effect when it was written.
@@ -187,7 +187,7 @@ namespace QuaneVo.Api.Widgets
             dr["data_range_type"] = g.DataRangeType.ToString();
             // Range and color columns are written only when set; otherwise the row keeps whatever
             // those columns already held.
-            if (g.DataRangeType == Gauges.DataRangeType.Custom)
+            if (g.DataRangeType == Gauges.DataRangeType.StaticValue)
             {
                 dr["data_range_min"] = g.DataRangeMin;
                 dr["data_range_max"] = g.DataRangeMax;

@@ -1,9 +1,7 @@
 using System;
 using System.Web.UI;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Main;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Shared;
 using QuaneVo.Api.Visualization;
 
 namespace QuaneVo.Api.Widgets

@@ -152,11 +152,4 @@ namespace QuaneVo.Api.Widgets
             return ret;
         }
     }
-
-    public class ConditionalFormatItem
-    {
-        // Modify the constructor in ConditionalFormatPanel.cs to add or remove properties to this class.
-        public string formula;
-        public string color;
-    }
 }

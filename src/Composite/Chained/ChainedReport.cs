@@ -12,8 +12,6 @@ namespace QuaneVo.Api.Composite.Chained
     using System.IO;
     using System.Linq;
     using QuaneVo.Api.Charts;
-    using QuaneVo.Api.Dashboards;
-    using QuaneVo.Api.ExpressView.Interactive;
 
     /// <summary>
     /// A report that runs a list of saved child reports in order for export; its persisted state
@@ -380,7 +378,7 @@ namespace QuaneVo.Api.Composite.Chained
                     {
                         ((Report)ro).DocumentPassword = this.DocumentPassword;
                     }
-                    if (ro is ExpressView.ExpressView)
+                    if (ro is global::QuaneVo.Api.ExpressView.ExpressView)
                     {
                         item.ReportType = "ExpressView";
                     }
@@ -411,8 +409,7 @@ namespace QuaneVo.Api.Composite.Chained
                 {
                     ro = this.PageInfo.ReportObjectFactory.LoadFromRepository(
                         reportItem.Report,
-                        reportItem.UdfData,
-                        raiseLoadData: false);
+                        reportItem.UdfData);
                 }
                 else
                 {
@@ -422,8 +419,7 @@ namespace QuaneVo.Api.Composite.Chained
                         reportItem.EmbeddedReport,
                         (wrReportType)Enum.Parse(typeof(wrReportType), reportItem.ReportType),
                         reportItem.Report,
-                        false,
-                        raiseLoadData: false);
+                        false);
                 }
 
                 if (isFirst)
@@ -507,16 +503,15 @@ namespace QuaneVo.Api.Composite.Chained
                 {
                     childReport = this.PageInfo.ReportObjectFactory.LoadFromRepository(
                         item.Report,
-                        item.UdfData,
-                        raiseLoadData: true);
+                        item.UdfData);
                 } 
                 else
                 {
-                    // An empty type falls back to Basic and parsing ignores case, so older items
+                    // An empty type falls back to Advanced and parsing ignores case, so older items
                     // without a type still load.
                     var reportType = !string.IsNullOrEmpty(item.ReportType)
                         ? (wrReportType)Enum.Parse(typeof(wrReportType), item.ReportType, true)
-                        : wrReportType.Basic;
+                        : wrReportType.Advanced;
                     childReport = this.PageInfo.ReportObjectFactory.LoadFromXml(
                         item.EmbeddedReport,
                         reportType,
@@ -633,8 +628,7 @@ namespace QuaneVo.Api.Composite.Chained
                             {
                                 pageInfo.ReportObjectFactory.LoadFromRepository(
                                    item.Report,
-                                   item.UdfData,
-                                   raiseLoadData: true);
+                                   item.UdfData);
                             }
                             else
                             {
@@ -1035,14 +1029,17 @@ namespace QuaneVo.Api.Composite.Chained
         }
 
         /// <summary>
-        /// Orders by top, then left. Ties return 1 rather than 0, so equal tiles have no defined
-        /// order, and List.Sort may throw when a tile is compared with itself.
+        /// Orders by top, then left. Tiles at the same place compare equal.
         /// </summary>
         private static int CompareTileByBound(ReportItem newTile, ReportItem addedTile)
         {
             if (newTile.TileBoundsTop < addedTile.TileBoundsTop || (newTile.TileBoundsTop == addedTile.TileBoundsTop && newTile.TileBoundsLeft < addedTile.TileBoundsLeft))
             {
                 return -1;
+            }
+            if (newTile.TileBoundsTop == addedTile.TileBoundsTop && newTile.TileBoundsLeft == addedTile.TileBoundsLeft)
+            {
+                return 0;
             }
             return 1;
         }

@@ -1,7 +1,6 @@
 namespace QuaneVo.Api.Composite.Chained
 {
     using QuaneVo.Api.Common;
-    using QuaneVo.Api.Querying;
     using QuaneVo.Api.Reports;
     using System.ComponentModel;
 

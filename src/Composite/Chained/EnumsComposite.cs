@@ -27,7 +27,11 @@ namespace QuaneVo.Api.Composite.Dashboard
 	{
 		All,
 		Width,
-		None
+		None,
+		/// <summary>
+		/// No fit chosen; text tiles load with it as None.
+		/// </summary>
+		Unknown
 	}
 
 	public enum DashboardExpressViewTileState

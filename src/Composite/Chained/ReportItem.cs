@@ -1,6 +1,5 @@
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.KPI;
 using QuaneVo.Api.Reports;
 using QuaneVo.Api.Widgets;
 

@@ -4,28 +4,19 @@ using System.ComponentModel;
 using System.Linq;
 
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Globalization;
 using QuaneVo.Api.Reports;
 using System.Web.Script.Serialization;
 using System.Collections;
 using System.Data;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using QuaneVo.Api.Global.ConnectionFactory;
-using QuaneVo.Api.Tables;
-using QuaneVo.Api.Mapping;
 using System.IO.Compression;
 using System.Xml.Serialization;
 using NodaTime;
 using QuaneVo.Api.Composite.Dashboard;
 using QuaneVo.Api.TabularReports;
-using QuaneVo.Api.FileIO;
 using QuaneVo.Api.ExpressView;
-using QuaneVo.Api.Global.DatasourceHandler;
-using QuaneVo.Api.DataEngines.MicrosoftOLAP;
 using QuaneVo.Api.Charts;
-using QuaneVo.Api.Models;
-using QuaneVo.Api.WebResource;
 using Syncfusion.XlsIO;
 
 namespace QuaneVo.Api.Composite.Dashboard

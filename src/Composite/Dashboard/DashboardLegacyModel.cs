@@ -3,17 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using QuaneVo.Api.Authorization;
 using QuaneVo.Api.Charts;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Composite.Dashboard;
-using QuaneVo.Api.Composite.XmlLegacyModel;
 using QuaneVo.Api.ExpressView;
-using QuaneVo.Api.FileIO;
 using QuaneVo.Api.Gauges;
-using QuaneVo.Api.Models;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Scheduling;
 using QuaneVo.Api.TabularReports;
 
 namespace QuaneVo.Api.Composite.Dashboard

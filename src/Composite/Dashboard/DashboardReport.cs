@@ -766,7 +766,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 paramPrompt.Description = legacyParamPrompt.PromptText;
                 // An inherited prompt setting uses the general dashboard default. Otherwise the
                 // legacy flag decides.
-                paramPrompt.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Inherited ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
+                paramPrompt.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Default ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
                 paramPrompt.Interactive = true;
 
                 Parameter param = pageInfo.SetupData.Parameters.GetParameter(paramPrompt.Name, true);
@@ -787,7 +787,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 fi.FilterLevel = "Dashboard";
                 fi.IsFromReport = true;
                 fi.FieldName = legacyFiltrPrompt.Name;
-                fi.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Inherited ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
+                fi.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Default ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
                 fi.Interactive = true;
                 fi.PullReportSettings = true;
 
@@ -927,7 +927,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                     paramPrompt.ParameterLevel = "Report";
                     paramPrompt.Name = legacyParamPrompt.Name;
                     paramPrompt.Description = legacyParamPrompt.PromptText;
-                    paramPrompt.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Inherited ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
+                    paramPrompt.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Default ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
                     paramPrompt.Interactive = true;
                     paramPrompt.ReportTiles.Add(newAdvReportItem.Id);
 
@@ -965,7 +965,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                     fi.FilterLevel = "Report";
                     fi.IsFromReport = true;
                     fi.FieldName = legacyFilterPrompt.Name;
-                    fi.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Inherited ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
+                    fi.Prompting = (legacyReport.Main.PromptAtExecution == DefaultBoolean.Default ? pageInfo.SetupData.General.IsDashboardPromptAtExecution : legacyReport.Main.PromptAtExecution == DefaultBoolean.True);
                     fi.Interactive = true;
                     fi.ReportTiles.Add(newAdvReportItem.Id);
                     fi.PullReportSettings = true;
@@ -1366,8 +1366,8 @@ namespace QuaneVo.Api.Composite.Dashboard
                     ExpressView.ExpressView.ConvertChartFieldObjects(item.ExpressView);
                     DashboardVisualizationItem visualizationItem = new DashboardVisualizationItem();
                     
-                    // TileState has ExpressView and Chart as options (0 and 1 respectively), so if TileState is 0, this is a chart type, otherwise, it's tabular
-                    visualizationItem.ChartType = (item.TileState == LegacyExpressViewTileState.ExpressView) ? item.ExpressView.Chart.ChartType.ToLower() : "tabular";
+                    // TileState 0 (Chart) means a chart type, otherwise, it's tabular
+                    visualizationItem.ChartType = (item.TileState == DashboardExpressViewTileState.Chart) ? item.ExpressView.Chart.ChartType.ToLower() : "tabular";
                     visualizationItem.Id = item.Id;
                     if (visualizationItem.ChartType == "tabular")
                     {
@@ -2232,19 +2232,19 @@ namespace QuaneVo.Api.Composite.Dashboard
             // The order matters: a series label always means the three-column layout. Data labels,
             // or any plain non-aggregated value, mean series in columns. Only a set made entirely
             // of aggregated values with no labels uses points in rows.
-            data.dataMethod = (vizItem.SeriesLabel != null ? (int)Charts.ChartDataMethod.ThreeColumnLegacy :
+            data.dataMethod = (vizItem.SeriesLabel != null ? (int)Charts.ChartDataMethod.Legacy :
                 (vizItem.DataLabels.Count > 0 ? (int)Charts.ChartDataMethod.SeriesInColumns :
-                  (vizItem.DataValues.Exists(dv => !dv.IsAggFormula && dv.AggType == CellAggFunction.AggMethod.None) ? (int)Charts.ChartDataMethod.SeriesInColumns : (int)Charts.ChartDataMethod.PointsInRows)));
+                  (vizItem.DataValues.Exists(dv => !dv.IsAggFormula && dv.AggType == CellAggFunction.AggMethod.None) ? (int)Charts.ChartDataMethod.SeriesInColumns : (int)Charts.ChartDataMethod.PointsInCells)));
             // Multiple series means either several values laid out as columns or a series label
             // splitting one value. Data labels stay aligned unless multiple series are sorted by
             // value.
-            bool multipleSeriesDisplayed = (data.dataMethod == (int)Charts.ChartDataMethod.SeriesInColumns && vizItem.DataValues.Count > 1) || (data.dataMethod == (int)Charts.ChartDataMethod.ThreeColumnLegacy && vizItem.SeriesLabel != null);
+            bool multipleSeriesDisplayed = (data.dataMethod == (int)Charts.ChartDataMethod.SeriesInColumns && vizItem.DataValues.Count > 1) || (data.dataMethod == (int)Charts.ChartDataMethod.Legacy && vizItem.SeriesLabel != null);
             data.alignDataLabels = !multipleSeriesDisplayed || vizItem.VizAdvanced.SortDataBy != Charts.ChartDataSortType.SortByDataValues;
             data.dataForSeriesInColumns = new Charts.ChartDataSeriesInColumns();
             data.dataForPointsInCells = new Charts.ChartDataPointsInCells[0];
             data.dataForLegacy = new Charts.ChartDataLegacy();
             data.dataForScatterMultiSeries = new Charts.ChartDataScatterMultiSeries[0];
-            data.conditionalFormats = new List<ConditionalFormatItem>();
+            data.conditionalFormats = new List<Charts.ConditionalFormatItem>();
             data.labelFont = vizItem.VizStyle.AxisLabelFontFamily;
 
             data.yAxes = new Charts.ChartYAxesCollection();
@@ -2453,7 +2453,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                     }
                     break;
 
-                case (int)Charts.ChartDataMethod.PointsInRows:
+                case (int)Charts.ChartDataMethod.PointsInCells:
                     List<Charts.ChartDataPointsInCells> cells = new List<Charts.ChartDataPointsInCells>();
                     for (int i = 0; i < vizItem.DataValues.Count; i++)
                     {
@@ -2469,7 +2469,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                     data.dataForPointsInCells = cells.ToArray();
                     break;
 
-                case (int)Charts.ChartDataMethod.ThreeColumnLegacy:
+                case (int)Charts.ChartDataMethod.Legacy:
                     int dataLabelsCellId = -1;
                     // A scatter chart in the three-column layout takes its x field from slot 0 and
                     // y from slot 1 of the interleaved value ids. Other charts take the first

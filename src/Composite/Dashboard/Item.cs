@@ -9,9 +9,7 @@ using System.Web.Services;
 using System.Xml.Serialization;
 using QuaneVo.Api.Charts;
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Main;
 using QuaneVo.Api.Reports;
-using QuaneVo.Api.Shared;
 using QuaneVo.Api.Visualization;
 using QuaneVo.Api.Widgets;
 

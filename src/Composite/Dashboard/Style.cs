@@ -1,22 +1,15 @@
 using System.ComponentModel;
 
 using QuaneVo.Api.Common;
-using QuaneVo.Api.Globalization;
 using QuaneVo.Api.Reports;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using QuaneVo.Api.Global.ConnectionFactory;
-using QuaneVo.Api.Tables;
-using QuaneVo.Api.Mapping;
 using System.IO.Compression;
 using NodaTime;
 using QuaneVo.Api.Composite.Dashboard;
 using QuaneVo.Api.TabularReports;
-using QuaneVo.Api.FileIO;
 using QuaneVo.Api.ExpressView;
-using QuaneVo.Api.Global.DatasourceHandler;
-using QuaneVo.Api.DataEngines.MicrosoftOLAP;
 
 namespace QuaneVo.Api.Composite.Dashboard
 {

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace QuaneVo.Api.Common
+{
+    /// <summary>
+    /// The values of a filter, in order.
+    /// </summary>
+    public class DataValueCollection : List<DataValue>
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace QuaneVo.Api.Common
+{
+    /// <summary>
+    /// Raised when the user cancels an operation.
+    /// </summary>
+    public class WrUserCanceled : ApplicationException
+    {
+        /// <summary>
+        /// Creates the exception.
+        /// </summary>
+        public WrUserCanceled()
+            : base("Canceled by the user")
+        {
+        }
+    }
+}
