@@ -1,7 +1,7 @@
 -- The sample database of the example, the tests and the scheduler: a few related tables.
-DROP TABLE IF EXISTS order_lines;
-DROP TABLE IF EXISTS orders;
-DROP TABLE IF EXISTS customers;
+DROP TABLE IF EXISTS order_lines CASCADE;
+DROP TABLE IF EXISTS orders CASCADE;
+DROP TABLE IF EXISTS customers CASCADE;
 
 CREATE TABLE customers
 (
@@ -24,11 +24,11 @@ CREATE TABLE orders
 
 CREATE TABLE order_lines
 (
-    line_id     integer PRIMARY KEY,
+    line_no     integer PRIMARY KEY,
     order_id    integer NOT NULL REFERENCES orders (order_id),
     product     varchar(100) NOT NULL,
     quantity    integer NOT NULL,
-    unit_price  numeric(12, 2) NOT NULL
+    price       numeric(12, 2) NOT NULL
 );
 
 INSERT INTO customers VALUES

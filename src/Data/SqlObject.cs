@@ -545,7 +545,7 @@ namespace QuaneVo.Api.Data
             bool isSql = (objectType == "sql");
             bool isTable = (objectType == "table" || objectType == "view" || objectType == "function");
             // SQL-type entities are inline statements, so no schema prefix is added to them.
-            string schema = (addSchema && !isSql) ? entity.GetEffectiveSchema(IsFilterDropdown) : "";
+            string schema = (addSchema && !isSql) ? entity.GetEffectiveSchema(IsFilterDropdown, false) : "";
 
             // Add object (enclosed in colDelim if not SQL)
             string tableName = dataObject.GetTableName(entityName, false, IsFilterDropdown);
