@@ -55,3 +55,19 @@ INSERT INTO order_lines VALUES
     (6, 105, 'Atlas', 2, 21.00),
     (7, 106, 'Novel', 1, 99.99),
     (8, 107, 'Yeast', 3, 6.25);
+
+-- A view, read as a view data object.
+CREATE OR REPLACE VIEW open_orders AS
+    SELECT order_id, customer_id, order_date, amount FROM orders WHERE status = 'open';
+
+-- A set-returning function used as a stored procedure data object (parameter: the minimum amount),
+-- and one used as a function data object.
+CREATE OR REPLACE FUNCTION orders_over(min_amount numeric)
+    RETURNS TABLE (order_id integer, customer_id integer, amount numeric)
+    LANGUAGE sql AS
+$$ SELECT o.order_id, o.customer_id, o.amount FROM orders o WHERE o.amount >= min_amount ORDER BY o.order_id $$;
+
+CREATE OR REPLACE FUNCTION customer_totals(min_total numeric)
+    RETURNS TABLE (customer_id integer, total numeric)
+    LANGUAGE sql AS
+$$ SELECT o.customer_id, sum(o.amount) FROM orders o GROUP BY o.customer_id HAVING sum(o.amount) >= min_total $$;

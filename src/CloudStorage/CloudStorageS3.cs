@@ -22,7 +22,7 @@ namespace QuaneVo.Api.CloudStorage
             // The parameter string must supply region, bucketname, accesskey and secretkey; the
             // prefix keeps this store's keys apart from other prefixes in the same bucket.
             var paramStr = new ParameterString(pageInfo.SetupData.General.TempCloudService);
-            s3Object = new S3StorageObject(pageInfo, paramStr.GetParam("region"), paramStr.GetParam("bucketname"), prefix, paramStr.GetParam("accesskey"), paramStr.GetParam("secretkey"));
+            s3Object = new S3StorageObject(pageInfo, paramStr.GetParam("region"), paramStr.GetParam("bucketname"), prefix, paramStr.GetParam("accesskey"), paramStr.GetParam("secretkey"), paramStr.GetParam("endpoint"));
         }
 
         public override byte[] GetValue(string key)

@@ -9,7 +9,7 @@ namespace QuaneVo.Api.Common
 {
     /// <summary>
     /// A column a data object selects: "Entity.Column" (entity and column by their mnemonic
-    /// names, or by database column name when created with isDbName), a formula "=..." over
+    /// names, or by database column name), a formula "=..." over
     /// fields "{Entity.Column}", or raw database SQL "+...".
     /// </summary>
     public class DataColumn
@@ -17,17 +17,16 @@ namespace QuaneVo.Api.Common
         private static readonly Regex DataFieldRegex = new Regex(@"(?<={)[^{}]+(?=})", RegexOptions.Compiled);
 
         private readonly PageInfo pageInfo;
-        private readonly bool isDbName;
 
         /// <summary>
-        /// Creates a column from its full name; isDbName tells that the column part is already
-        /// the database column name (as for key columns), so no alias is looked up.
+        /// Creates a column from its full name; isDbName marks a key or join column, whose name a
+        /// report holds in mnemonic form and a setup join in database form: the alias lookup maps
+        /// the first and leaves the second as given.
         /// </summary>
         public DataColumn(PageInfo pageInfo, string name, bool isDbName = false)
         {
             this.pageInfo = pageInfo;
             this.Name = name;
-            this.isDbName = isDbName;
         }
 
         /// <summary>Full name as given.</summary>
@@ -126,7 +125,7 @@ namespace QuaneVo.Api.Common
         /// <summary>Database name "table.column" of the column; the name itself for formulas.</summary>
         public string DbName
         {
-            get { return IsFormula || IsDbFormula ? Name : pageInfo.GetDbFromMnemonic(Name, null, !isDbName); }
+            get { return IsFormula || IsDbFormula ? Name : pageInfo.GetDbFromMnemonic(Name, null); }
         }
 
         /// <summary>Database name of the column without its table.</summary>
@@ -140,7 +139,7 @@ namespace QuaneVo.Api.Common
         /// </summary>
         public string GetDbName(char[] delimiters, bool findColumnAlias, bool forFilterDropdown)
         {
-            return pageInfo.GetDbFromMnemonic(Name, delimiters, findColumnAlias && !isDbName, forFilterDropdown);
+            return pageInfo.GetDbFromMnemonic(Name, delimiters, findColumnAlias, forFilterDropdown);
         }
 
         /// <summary>

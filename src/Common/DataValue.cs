@@ -733,7 +733,8 @@ namespace QuaneVo.Api.Common
 					}
 				case Constants.DataType.Double:
 					{
-						if(dbDataType != Constants.DataType.Double)
+						// Decimal columns share the Double type code but arrive as decimal values.
+						if(dbDataType != Constants.DataType.Double || value is decimal)
 							value = Convert.ToDouble(value);
 						break;
 					}

@@ -407,12 +407,23 @@ namespace QuaneVo.Api.Common
         }
 
         /// <summary>
-        /// Uploads to the fixed bucket in the USWest2 region. Content type is set only when given.
+        /// Uploads to the fixed bucket in the USWest2 region, at the endpoint of the appSetting
+        /// Debug.S3ServiceUrl when it is set. Content type is set only when given.
         /// </summary>
         private static void UploadToS3(byte[] payload, string keyName, string contentType = null)
         {
             IAmazonS3 client;
-            client = new AmazonS3Client(accessKey, secret, Amazon.RegionEndpoint.USWest2);
+            // The appSetting Debug.S3ServiceUrl points the upload at another S3 endpoint (e.g. an
+            // emulator); the bucket and the region stay.
+            string serviceUrl = System.Configuration.ConfigurationManager.AppSettings["Debug.S3ServiceUrl"];
+            if (string.IsNullOrEmpty(serviceUrl))
+            {
+                client = new AmazonS3Client(accessKey, secret, Amazon.RegionEndpoint.USWest2);
+            }
+            else
+            {
+                client = new AmazonS3Client(accessKey, secret, new AmazonS3Config { ServiceURL = serviceUrl, ForcePathStyle = true, AuthenticationRegion = Amazon.RegionEndpoint.USWest2.SystemName });
+            }
             using (System.IO.MemoryStream memStreamIn = new System.IO.MemoryStream(payload))
             {
                 // Rewinds the stream to the start so the whole payload is sent.

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace QuaneVo.Api.Common
@@ -16,6 +17,8 @@ namespace QuaneVo.Api.Common
         [DllImport("kernel32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool GetThreadTimes(IntPtr hThread, out long lpCreationTime, out long lpExitTime, out long lpKernelTime, out long lpUserTime);
+
+        private const string ThreadStatFile = "/proc/thread-self/stat";
 
         private long startTicks;
         private long elapsedTicks;
@@ -80,8 +83,8 @@ namespace QuaneVo.Api.Common
         }
 
         /// <summary>
-        /// Kernel plus user time of the current thread in 100ns ticks. Windows gives it directly;
-        /// elsewhere the operating-system thread is found among the process threads.
+        /// Kernel plus user time of the current thread in 100ns ticks. Windows gives it directly,
+        /// Linux in /proc; elsewhere the operating-system thread is found among the process threads.
         /// </summary>
         private static long CurrentThreadTicks()
         {
@@ -93,10 +96,19 @@ namespace QuaneVo.Api.Common
                     return kernel + user;
                 }
             }
+            if (File.Exists(ThreadStatFile))
+            {
+                // Linux: utime and stime, fields 14 and 15 (the 12th and 13th after the name's
+                // closing parenthesis), in clock ticks of 1/100 s.
+                string stat = File.ReadAllText(ThreadStatFile);
+                string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                return (long.Parse(fields[11]) + long.Parse(fields[12])) * (TimeSpan.TicksPerSecond / 100);
+            }
             int osThreadId = AppDomain.GetCurrentThreadId();
             foreach (ProcessThread thread in Process.GetCurrentProcess().Threads)
             {
-                if (thread.Id == osThreadId)
+                // Mono lists the threads as null entries.
+                if (thread != null && thread.Id == osThreadId)
                 {
                     return thread.TotalProcessorTime.Ticks;
                 }

@@ -193,8 +193,9 @@ namespace QuaneVo.Api.Common
                 foreach (ProcessThread thread in Process.GetCurrentProcess().Threads)
                 {
                     // AppDomain.GetCurrentThreadId gives the OS thread id, which ProcessThread.Id
-                    // also holds. The managed thread id would not match.
-                    if (thread.Id == AppDomain.GetCurrentThreadId())
+                    // also holds. The managed thread id would not match. Mono lists the threads
+                    // as null entries, so no thread matches there and the time is zero.
+                    if (thread != null && thread.Id == AppDomain.GetCurrentThreadId())
                     {
                         return thread.TotalProcessorTime;
                     }

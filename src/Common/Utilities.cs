@@ -1773,7 +1773,7 @@ namespace QuaneVo.Api.Common
         }
 
         /// <summary>
-        /// Attempts to parse a filepath into a Uri for use in other Utility functions, if a conversion isn't possible, returns null.
+        /// Parses a filepath into a Uri for use in other Utility functions; an existing file gives its folder.
         /// </summary>
         /// <remarks>
         /// A Uri can sometimes have no trailing directory, causing DotIsBaseOf relative-path checking to operate incorrectly, 
@@ -1791,13 +1791,10 @@ namespace QuaneVo.Api.Common
                 fullPath = Path.GetDirectoryName(path);
                 fullPath = Path.GetFullPath(fullPath);
             }
-            else if (Directory.Exists(path))
-            {
-                fullPath = Path.GetFullPath(path);
-            }
             else
             {
-                return null;
+                // A folder, or a file or folder not made yet (a report or folder about to be saved).
+                fullPath = Path.GetFullPath(path);
             }
 
             //Last character should always be a directory separator

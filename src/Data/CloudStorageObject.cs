@@ -90,7 +90,7 @@ namespace QuaneVo.Api.Data
                         return new AzureStorageBlob(pageInfo, ps.GetParam("storagekey", ';'), ps.GetParam("credentials", ';')); 
                     }
                 case "s3":
-                    return new S3StorageObject(pageInfo, ps.GetParam("region", ';'), ps.GetParam("bucketname", ';'), prefix, ps.GetParam("accesskey", ';'), ps.GetParam("secretkey", ';'));
+                    return new S3StorageObject(pageInfo, ps.GetParam("region", ';'), ps.GetParam("bucketname", ';'), prefix, ps.GetParam("accesskey", ';'), ps.GetParam("secretkey", ';'), ps.GetParam("endpoint", ';'));
                 default:
                     throw new Exception(string.Format("Cloud Service type not supported: {0}", type));
             }

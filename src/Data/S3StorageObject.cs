@@ -16,12 +16,16 @@ namespace QuaneVo.Api.Data
         protected string bucketName;
         protected string prefix;
 
-        public S3StorageObject(PageInfo pageInfo, string region, string bucketName, string prefix, string accessKey, string secretKey) : base(pageInfo)
+        public S3StorageObject(PageInfo pageInfo, string region, string bucketName, string prefix, string accessKey, string secretKey, string serviceUrl = null) : base(pageInfo)
         {
             RegionEndpoint rEndpoint = RegionEndpoint.GetBySystemName(region);
+            // An "endpoint" setting points the client at another S3 endpoint (e.g. an emulator),
+            // with path-style bucket addresses; the region still signs the requests.
+            if (!string.IsNullOrEmpty(serviceUrl)) {
+                client = new AmazonS3Client(accessKey, secretKey, new AmazonS3Config { ServiceURL = serviceUrl, ForcePathStyle = true, AuthenticationRegion = region });
             // The literal "ec2" (in any case) selects the SDK's default credential chain instead
             // of explicit keys.
-            if (accessKey.ToLower() == "ec2") {
+            } else if (accessKey.ToLower() == "ec2") {
                 client = new AmazonS3Client(rEndpoint);
             } else {
                 client = new AmazonS3Client(accessKey, secretKey, rEndpoint);

@@ -581,7 +581,7 @@ namespace QuaneVo.Api.ExecuteData
             //add columns contained in formula
             foreach (string columnName in EntityColumnsCollection.GetColumnNames(ExecuteDataCommon.pageInfo, text, true))
             {
-                if (InDataEntities(data, new Cell(ExecuteDataCommon.pageInfo, columnName)))
+                if (InDataEntities(data, new Cell(ExecuteDataCommon.pageInfo, columnName, true)))
                 {
                     AddColumn(data, columnName, columns.GetColumn(columnName).DataType);
                 }

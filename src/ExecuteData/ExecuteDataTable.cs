@@ -543,6 +543,8 @@ namespace QuaneVo.Api.ExecuteData
       }
 
       var writer = System.IO.File.CreateText(fn);
+      // FileReader counts rows with CRLF endings, whatever the platform's own line ending.
+      writer.NewLine = "\r\n";
       try
       {
         StringBuilder sb = new StringBuilder("");

@@ -452,14 +452,14 @@ namespace QuaneVo.Api.Export
             /// </summary>
             public override void OnEndPage(PdfWriter writer, Document document)
             {
+                // This page's header and footer are drawn in the margins kept for them, the last
+                // page's too (the package clears Document before it closes it).
+                pdfExporter.headerTable?.WriteSelectedRows(0, -1, document.Left, document.Top + pdfExporter.headerTable.TotalHeight, writer.DirectContent);
+                pdfExporter.footerTable?.WriteSelectedRows(0, -1, document.Left, document.Bottom, writer.DirectContent);
                 if (pdfExporter.exportPackage.Document == null)
                 {
                     return;
                 }
-
-                // This page's header and footer are drawn in the margins kept for them.
-                pdfExporter.headerTable?.WriteSelectedRows(0, -1, document.Left, document.Top + pdfExporter.headerTable.TotalHeight, writer.DirectContent);
-                pdfExporter.footerTable?.WriteSelectedRows(0, -1, document.Left, document.Bottom, writer.DirectContent);
 
                 // The writer does not tell at which row of the table the page broke; each section
                 // is flushed as its own table, so the break is taken to come before its first row.

@@ -109,7 +109,8 @@ namespace QuaneVo.Api.ReportMgmt
                                                filePathArr.GetParam("bucketname", ';'), 
                                                storageTag, 
                                                filePathArr.GetParam("accesskey", ';'), 
-                                               filePathArr.GetParam("secretkey", ';'));
+                                               filePathArr.GetParam("secretkey", ';'),
+                                               filePathArr.GetParam("endpoint", ';'));
       }
 
       throw new Exception("Service type not support for file management: " + type);

@@ -233,7 +233,7 @@ public class ReportMgmtFileSystem : ReportMgmtBase {
 
 
     public override void AddFolder(string parentName, string name) {
-        var parentFullName = Path.Combine(this.reportPath, parentName);
+        var parentFullName = Path.Combine(this.reportPath, parentName.Replace('\\', Path.DirectorySeparatorChar));
         if(Directory.Exists(CheckInReportPath(Path.Combine(parentFullName, name)))) {
             throw new WrUserMessage("ReportFoldersExistFolderMsg", new string[] { name });
         }
@@ -454,6 +454,8 @@ public class ReportMgmtFileSystem : ReportMgmtBase {
 
 
     private string CheckInReportPath(string fullPath) {
+        // Names separate folders with '\'; the disk may use another separator.
+        fullPath = fullPath.Replace('\\', Path.DirectorySeparatorChar);
         if(!Utilities.IsPathASubPath(fullPath, this.reportPath)) {
             throw new WrUserMessage("ReportFolderNotSubdirectory");
         }

@@ -754,8 +754,9 @@ namespace QuaneVo.Api.Reports
                     else
                     {
                         retVal = compiler.Evaluate(new object[0], true);
-                        if(retVal is Microsoft.JScript.DateObject)
-                            retVal = new DateTime((long)(Microsoft.JScript.Convert.ToNumber((Microsoft.JScript.DateObject)retVal) * TimeSpan.TicksPerMillisecond) + new DateTime(1970, 1, 1).Ticks);
+                        // Matched by name: Mono has no Microsoft.JScript (see FromJScriptDate).
+                        if(retVal != null && retVal.GetType().FullName == "Microsoft.JScript.DateObject")
+                            retVal = FromJScriptDate(retVal);
                         return retVal.ToString();
                     }
                 }
@@ -770,6 +771,14 @@ namespace QuaneVo.Api.Reports
         }
         public override CellAggFunction.AggMethod AggMethodType { get { return CellAggFunction.AggMethod.Unknown; } } 
         #endregion
+
+        /// <summary>
+        /// A JScript date as a DateTime; kept apart so the JScript types load only for a JScript result.
+        /// </summary>
+        private static DateTime FromJScriptDate(object retVal)
+        {
+            return new DateTime((long)(Microsoft.JScript.Convert.ToNumber((Microsoft.JScript.DateObject)retVal) * TimeSpan.TicksPerMillisecond) + new DateTime(1970, 1, 1).Ticks);
+        }
     }
     #endregion
 }

@@ -67,12 +67,11 @@ namespace QuaneVo.Api.Reports
                 {
                     result = compiler.Evaluate(args, true);
                 }
-                if (result is DateObject)
+                // The type is matched by name: Mono has no Microsoft.JScript, so the
+                // conversion stays in a method of its own that only a JScript date reaches.
+                if (result != null && result.GetType().FullName == "Microsoft.JScript.DateObject")
                 {
-                    // A JScript date is in milliseconds since 1970 UTC; times 10000 gives ticks,
-                    // plus the 1970 epoch in .NET ticks. Example: 0 ms gives 1970-01-01.
-                    var secs = Microsoft.JScript.Convert.ToNumber((DateObject)result) * 10000;
-                    result = new DateTime((long)secs + 621355968000000000L);
+                    result = FromJScriptDate(result);
                 }
                 return new UltraCalcValue(result);
             }
@@ -80,6 +79,14 @@ namespace QuaneVo.Api.Reports
             {
                 return new UltraCalcValue(ex.Message);
             }
+        }
+
+        private static DateTime FromJScriptDate(object result)
+        {
+            // A JScript date is in milliseconds since 1970 UTC; times 10000 gives ticks,
+            // plus the 1970 epoch in .NET ticks. Example: 0 ms gives 1970-01-01.
+            var secs = Microsoft.JScript.Convert.ToNumber((DateObject)result) * 10000;
+            return new DateTime((long)secs + 621355968000000000L);
         }
 
         public override CellAggMethod GetCellAggMethod(PageInfo pageInfo, string[] args,

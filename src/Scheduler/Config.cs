@@ -89,10 +89,7 @@ namespace QuaneVo.Api.Scheduler
             if (!QuaneVo.Api.Common.PageInfo.IsSchedulerService)
                 return Environment.CurrentDirectory;
 
-            // Plain concatenation with a backslash. A working directory of "C:\\Sched" and "temp"
-            // gives "C:\\Sched\\temp". A trailing backslash in the setting yields a doubled
-            // separator.
-            return m_working_directory + "\\" + fileName;
+            return Path.Combine(m_working_directory, fileName);
         }
 
         public static string GetFilename(string jobId)
@@ -390,7 +387,7 @@ namespace QuaneVo.Api.Scheduler
                 // so this still catches every unresolved case.
                 if (configFile == null)
                 {
-                    configFile = installDir + "\\eQuaneVoScheduler.xml";
+                    configFile = Path.Combine(installDir, "eQuaneVoScheduler.xml");
                     if (log.IsInfoEnabled)
                         log.InfoFormat("Using Default LogFile '{0}'", configFile);
                 }
@@ -489,10 +486,10 @@ namespace QuaneVo.Api.Scheduler
                                 case "working_directory":
                                     m_working_directory = reader.ReadContentAsString();
                                     // The prefix "[INSTALLDIR]" is 12 characters.
-                                    // "[INSTALLDIR]\\data" becomes the install folder, a backslash
-                                    // and "\\data", which gives a doubled separator.
+                                    // "[INSTALLDIR]data" becomes the install folder, a separator
+                                    // and "data".
                                     if (m_working_directory.StartsWith("[INSTALLDIR]"))
-                                        m_working_directory = installDir + "\\" + m_working_directory.Substring(12);
+                                        m_working_directory = installDir + Path.DirectorySeparatorChar + m_working_directory.Substring(12);
                                     // The folders are created when this element is read, so they
                                     // follow this value. CreateDirectory rethrows, and that is
                                     // caught below as a bad setting.
@@ -523,7 +520,7 @@ namespace QuaneVo.Api.Scheduler
                                 case "report_path":
                                     m_report_path = reader.ReadContentAsString();
                                     if (m_report_path.StartsWith("[INSTALLDIR]"))
-                                        m_report_path = installDir + "\\" + m_report_path.Substring(12);
+                                        m_report_path = installDir + Path.DirectorySeparatorChar + m_report_path.Substring(12);
                                     // An empty or blank report path creates no folder.
                                     if (!string.IsNullOrWhiteSpace(ReportPath))
                                         CreateDirectory(ReportPath, "reports");

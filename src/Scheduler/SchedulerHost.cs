@@ -336,7 +336,8 @@ namespace QuaneVo.Api.Scheduler
                 if (channel.GetType() != this.ChannelType) { ChannelServices.UnregisterChannel(channel); }
                 else if (this.ChannelType == typeof(TcpClientChannel))
                 {
-                    if (((TcpClientChannel)channel).IsSecured != this.pageInfo.SetupData.General.IsUseSecureRemotingChannel)
+                    // Mono's TCP channels have no IsSecured (they are never secured).
+                    if (((channel as ISecurableChannel)?.IsSecured ?? false) != this.pageInfo.SetupData.General.IsUseSecureRemotingChannel)
                     {
                         ChannelServices.UnregisterChannel(channel);
                     }

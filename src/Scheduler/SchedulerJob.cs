@@ -479,7 +479,7 @@ namespace QuaneVo.Api.Scheduler
                 // Add image data
                 foreach (string imageName in xmlDoc.GetStrings("image_name"))
                 {
-                    xmlDoc.AddNode("image_data", Base64Encoding.CreateEmbeddedImage(tempPath + "\\" + imageName));
+                    xmlDoc.AddNode("image_data", Base64Encoding.CreateEmbeddedImage(Path.Combine(tempPath, imageName)));
                 }
             }
         }
@@ -495,7 +495,7 @@ namespace QuaneVo.Api.Scheduler
             string downloadFn = xmlDoc.GetString("download_name");
             string path = (exportType == "html" || exportType == "json" ? tempPath : exportPath);
 
-            string fn = path + @"\" + downloadFn;
+            string fn = Path.Combine(path, downloadFn);
             // Substring(1) assumes download_name has an extension; a name without one throws here.
             string ext = Path.GetExtension(downloadFn).Substring(1).ToLower();
 
