@@ -22,12 +22,13 @@ namespace QuaneVo.Example
                 return 2;
             }
 
+            // The configuration file lies in the Config folder of the application folder, whose Temp
+            // folder takes the execution files and whose report folder holds the reports.
             string configFn = Path.GetFullPath(args[0]);
-            string workPath = Path.Combine(Path.GetDirectoryName(configFn), "Temp");
-            Directory.CreateDirectory(workPath);
+            string appPath = Path.GetDirectoryName(Path.GetDirectoryName(configFn));
 
             var pageInfo = new PageInfo();
-            pageInfo.LoadFromXml(File.ReadAllText(configFn), workPath, workPath);
+            pageInfo.LoadFromApi(SetupData.SetupPath.Config, appPath, Path.GetFileName(configFn), null, null);
 
             var report = (Report)pageInfo.ReportObjectFactory.LoadFromRepository(args[1], null);
             var exportType = (wrExportType)Enum.Parse(typeof(wrExportType), args[2], true);
@@ -35,7 +36,7 @@ namespace QuaneVo.Example
             var result = ExecutionManager.ExecuteSync(pageInfo, execution, false);
             if (result != wrExecuteReturnValue.Success)
             {
-                Console.Error.WriteLine("The report did not execute: " + result);
+                Console.Error.WriteLine("The report did not execute: " + result + (execution.Exception == null ? "" : ": " + execution.Exception.Message));
                 return 1;
             }
 

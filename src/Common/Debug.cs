@@ -415,7 +415,7 @@ namespace QuaneVo.Api.Common
             IAmazonS3 client;
             // The appSetting Debug.S3ServiceUrl points the upload at another S3 endpoint (e.g. an
             // emulator); the bucket and the region stay.
-            string serviceUrl = System.Configuration.ConfigurationManager.AppSettings["Debug.S3ServiceUrl"];
+            string serviceUrl = SystemConfiguration.DebugS3ServiceUrl;
             if (string.IsNullOrEmpty(serviceUrl))
             {
                 client = new AmazonS3Client(accessKey, secret, Amazon.RegionEndpoint.USWest2);

@@ -41,6 +41,8 @@ namespace QuaneVo.Api.Common
         private static int maxWaitForPuppeteerResource = 60;
         private static SameSiteCookiesMode sameSiteCookiesMode = SameSiteCookiesMode.Default;
         private static string corsAllowedOrigins = null;
+        private static string googleMapGeocodeUrl = "https://maps.googleapis.com/maps/api/geocode/xml";
+        private static string debugS3ServiceUrl = null;
         private static string accessControlAllowCredentials = null;
 
         /// <summary>
@@ -205,6 +207,22 @@ namespace QuaneVo.Api.Common
         }
 
         /// <summary>
+        /// Gets the address of the geocoding service GoogleMap calls (its XML form); Google's by default.
+        /// </summary>
+        public static string GoogleMapGeocodeUrl
+		{
+			get { return googleMapGeocodeUrl; }
+        }
+
+        /// <summary>
+        /// Gets the S3 endpoint the debug package is uploaded to (e.g. an emulator); null for AWS.
+        /// </summary>
+        public static string DebugS3ServiceUrl
+		{
+			get { return debugS3ServiceUrl; }
+        }
+
+        /// <summary>
         /// Gets the value of Access-Control-Allow-Credentials Cors header.
         /// </summary>
         public static string AccessControlAllowCredentials
@@ -291,6 +309,10 @@ namespace QuaneVo.Api.Common
             SetEnum<SameSiteCookiesMode>("SameSiteCookiesMode", ref sameSiteCookiesMode);
 
             SetString("CorsAllowedOrigins", ref corsAllowedOrigins);
+
+            SetString("googleMapGeocodeUrl", ref googleMapGeocodeUrl);
+
+            SetString("Debug.S3ServiceUrl", ref debugS3ServiceUrl);
 
             SetString("AccessControlAllowCredentials", ref accessControlAllowCredentials);
 

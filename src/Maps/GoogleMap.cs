@@ -1562,7 +1562,7 @@ namespace QuaneVo.Api.Maps
 			var gr = new GoogleGeocodeReturn();
 
 			var geocodeRequest = (HttpWebRequest)WebRequest
-					.Create(string.Format("https://maps.googleapis.com/maps/api/geocode/xml?address={0}&language=en&sensor=false&key={1}", Uri.EscapeDataString(searchString), Uri.EscapeDataString(GoogleMapKey)));
+					.Create(string.Format("{0}?address={1}&language=en&sensor=false&key={2}", SystemConfiguration.GoogleMapGeocodeUrl, Uri.EscapeDataString(searchString), Uri.EscapeDataString(GoogleMapKey)));
 
 			geocodeRequest.KeepAlive = pageInfo.SetupData.General.WebRequestKeepAlive;
 			geocodeRequest.ProtocolVersion = pageInfo.SetupData.General.WebRequestProtocolVersion;
@@ -1608,7 +1608,7 @@ namespace QuaneVo.Api.Maps
 			string GoogleMapKey,
 			ref ConcurrentBag<GoogleGeocodeReturn> geocodeResults)
 			{
-				HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(string.Format("https://maps.googleapis.com/maps/api/geocode/xml?address={0}&language=en&sensor=false&key={1}", Uri.EscapeDataString(locationToSearch.LocationName), Uri.EscapeDataString(GoogleMapKey))));
+				HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(string.Format("{0}?address={1}&language=en&sensor=false&key={2}", SystemConfiguration.GoogleMapGeocodeUrl, Uri.EscapeDataString(locationToSearch.LocationName), Uri.EscapeDataString(GoogleMapKey))));
 				
 				request.KeepAlive = pageInfo.SetupData.General.WebRequestKeepAlive;
 				request.ProtocolVersion = pageInfo.SetupData.General.WebRequestProtocolVersion;

@@ -221,8 +221,11 @@ namespace QuaneVo.Api.Reports
                     throw new WrUserMessage(string.Format(pageInfo.LanguageDict.GetInfo("ExecuteAggInAggCellMsg").Html, cell.RefString));
                 }
 
-                var formula = new wrFormula(match.Value);
-                var registeredFunctions = CellFunction.CreateFunctionList(pageInfo, match.Value);
+                // The short names (sum, avg, min, max, count, distinctcount) have no function of
+                // their own: they run as the aggregate of the same name with the agg prefix.
+                var aggCall = new[] { FuncSum, FuncAvg, FuncMin, FuncMax, FuncCnt, FuncDCnt }.Contains(match.FuncName.ToLower()) ? "agg" + match.Value : match.Value;
+                var formula = new wrFormula(aggCall);
+                var registeredFunctions = CellFunction.CreateFunctionList(pageInfo, aggCall);
                 foreach (var function in registeredFunctions)
                 {
                     formula.RegisterFunction(function);

@@ -613,6 +613,7 @@ namespace QuaneVo.Api.Widgets {
 			Common.Utilities.VerifyColumnName(dr.Table, "scroll_position");
 			Common.Utilities.VerifyColumnName(dr.Table, "spc_benchmark_lines");
 			Common.Utilities.VerifyColumnName(dr.Table, "is_spc");
+			Common.Utilities.VerifyColumnName(dr.Table, "isTransposeData");
 
 			dr["type"] = Enum.GetName(typeof(ChartType), widgetAsChart.Type);
 			dr["is_3d"] = widgetAsChart.Is3d.ToString();
@@ -707,6 +708,7 @@ namespace QuaneVo.Api.Widgets {
 			dr["benchmark_lines"] = Common.Json.Serialize(widgetAsChart.BenchmarkLines, false);
 			dr["spc_benchmark_lines"] = Common.Json.Serialize(widgetAsChart.SpcBenchmarkLines, false);
 			dr["is_spc"] = widgetAsChart.IsSpc.ToString();
+			dr["isTransposeData"] = widgetAsChart.TransposeData.ToString();
 			dr["conditionalFormats"] = Common.Json.Serialize(widgetAsChart.ConditionalFormats, false);
 			dr["label_font"] = widgetAsChart.LabelFont;
 
