@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.IO;
 using System.Web.Services;
@@ -22,6 +23,37 @@ namespace QuaneVo.Example.Host
             var writer = new StringWriter();
             new DataMethods().Products(callType, columns, filter, sort).WriteXml(writer, XmlWriteMode.WriteSchema);
             return writer.ToString();
+        }
+
+        /// <summary>A temp file's bytes (StoreMethods.GetValue), the web-service temp-file store.</summary>
+        [WebMethod]
+        public byte[] GetValue(string companyId, string userId, string key)
+        {
+            return new StoreMethods().GetValue(companyId, userId, key);
+        }
+
+        [WebMethod]
+        public void SetValue(string companyId, string userId, string key, byte[] value)
+        {
+            new StoreMethods().SetValue(companyId, userId, key, value);
+        }
+
+        [WebMethod]
+        public void DeleteValue(string companyId, string userId, string key)
+        {
+            new StoreMethods().DeleteValue(companyId, userId, key);
+        }
+
+        [WebMethod]
+        public DateTime GetValueWriteTime(string companyId, string userId, string key)
+        {
+            return new StoreMethods().GetValueWriteTime(companyId, userId, key);
+        }
+
+        [WebMethod]
+        public void Cleanup(string companyId, string userId, int maxTempFileAge)
+        {
+            new StoreMethods().Cleanup(companyId, userId, maxTempFileAge);
         }
     }
 }

@@ -58,16 +58,25 @@ namespace QuaneVo.Example.Host
                 XNamespace ns = DataService.Namespace;
                 XElement call = XDocument.Load(context.Request.InputStream).Descendants(Soap + "Body").Elements().First();
                 MethodInfo method = typeof(DataService).GetMethod(call.Name.LocalName);
-                object[] args = method.GetParameters().Select(p => Convert.ChangeType((string)call.Element(ns + p.Name), p.ParameterType)).ToArray();
+                object[] args = method.GetParameters().Select(p => Argument((string)call.Element(ns + p.Name), p.ParameterType)).ToArray();
                 object result = method.Invoke(new DataService(), args);
+                // A void method or a null result answers an empty response element; bytes go as base64.
                 new XDocument(new XElement(Soap + "Envelope", new XElement(Soap + "Body",
-                    new XElement(ns + (method.Name + "Response"), new XElement(ns + (method.Name + "Result"), result))))).Save(body);
+                    new XElement(ns + (method.Name + "Response"), result == null ? null : new XElement(ns + (method.Name + "Result"), result is byte[] bytes ? Convert.ToBase64String(bytes) : result))))).Save(body);
             }
-            byte[] bytes = body.ToArray();
             context.Response.ContentType = "text/xml; charset=utf-8";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.ContentLength64 = body.Length;
+            body.WriteTo(context.Response.OutputStream);
             context.Response.Close();
+        }
+
+        private static object Argument(string text, Type type)
+        {
+            if (text == null)
+            {
+                return null;
+            }
+            return type == typeof(byte[]) ? Convert.FromBase64String(text) : Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }
