@@ -48,10 +48,10 @@ namespace QuaneVo.Api.Data
             return this.FirstOrDefault(ds => ds.DataConnStr == dataConnStr);
         }
 
-        /// <summary>Returns a copy of a data source (not added to the collection).</summary>
+        /// <summary>Returns a copy of a data source under a new id, one past the largest (not added to the collection).</summary>
         public DataSource Clone(DataSource dataSource)
         {
-            return new DataSource(dataSource);
+            return new DataSource(dataSource) { Id = this.Max(ds => ds.Id) + 1 };
         }
 
         /// <summary>Writes the local data sources into the "datasource" table.</summary>
