@@ -692,7 +692,8 @@ namespace QuaneVo.Api.Common
 			}
 			else
 			{
-				// The incoming Value, not its display value, becomes the display value.
+				// The incoming Value becomes both the value formulas read and the display value.
+				oldParam.Value = param.Value;
 				oldParam.DisplayValue = param.Value;
 			}
 		}

@@ -89,7 +89,7 @@ namespace QuaneVo.Api.Execute
         {
             // Read on the request thread because IndicatePhaseException uses it on the worker
             // thread.
-            this.pageInfo.ShowErrorDetail = (bool)Settings.GetValue("ShowErrorDetail");
+            this.pageInfo.ShowErrorDetail = (bool?)Settings.GetValue("ShowErrorDetail") ?? SystemConfiguration.ShowErrorDetail;
 
             // Captured here because HttpContext.Current and the Windows identity do not flow to a
             // new thread; both are reapplied inside it.

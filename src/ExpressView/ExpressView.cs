@@ -482,7 +482,7 @@ namespace QuaneVo.Api.ExpressView
 					// GetEntity is dereferenced directly, so an entity that cannot be found throws
 					// here. Missing metadata counts as sortable, and only an explicit False
 					// excludes the sort.
-					isSortable = PageInfo.SetupData.Entities.GetEntity(sort.SortText).ColumnMetadatas.GetMetadata(Utilities.GetColumnName(sort.SortText), true)?.IsSortable != ConditionalBoolean.False;
+					isSortable = PageInfo.SetupData.Entities.GetEntity(sort.SortText, true).ColumnMetadatas.GetMetadata(Utilities.GetColumnName(sort.SortText), true)?.IsSortable != ConditionalBoolean.False;
 				}
 				if (!isSortable)
 				{

@@ -702,10 +702,9 @@ namespace QuaneVo.Api.Maps
 									}
 									break;
 								case "DistinctCount":
-									// The distinct set is shared by all metrics of one location,
-									// so a value already seen under another metric is not counted
-									// again here.
-									if (!distinctValues.Contains(valueDictionary[key][aggTypeIndex][metricIndex]))
+									// The distinct set of a location holds (metric, value) pairs, so
+									// each metric counts its own distinct values.
+									if (!distinctValues.Contains(Tuple.Create(aggTypeIndex, valueDictionary[key][aggTypeIndex][metricIndex])))
 									{
 										if (aggregate.Count() > aggTypeIndex)
 										{
@@ -715,7 +714,7 @@ namespace QuaneVo.Api.Maps
 										{
 											aggregate.Add((object)1);
 										}
-										distinctValues.Add(valueDictionary[key][aggTypeIndex][metricIndex]);
+										distinctValues.Add(Tuple.Create(aggTypeIndex, valueDictionary[key][aggTypeIndex][metricIndex]));
 									}
 									break;
 								// None keeps the last value seen for the location.

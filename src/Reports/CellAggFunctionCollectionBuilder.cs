@@ -235,9 +235,10 @@ namespace QuaneVo.Api.Reports
                     throw new WrUserMessage(match.Value + ": " + formula.SyntaxError);
                 }
                 var formulaParser = formula.GetFormulaParser(GetFunctionDictionary());
-                // The root node names the called function; a function that is not a
-                // CellFunction_Aggregate gives null here and the next lines throw.
-                var aggFunction = registeredFunctions.ToList().Find(f => f.Name == formulaParser.Ast.Root.Name) as CellFunction_Aggregate;
+                // The root node names the called function (in lower case; a custom aggregate keeps
+                // its own case); a function that is not a CellFunction_Aggregate gives null here
+                // and the next lines throw.
+                var aggFunction = registeredFunctions.ToList().Find(f => string.Equals(f.Name, formulaParser.Ast.Root.Name, StringComparison.OrdinalIgnoreCase)) as CellFunction_Aggregate;
                 var formulaArgs = formulaParser.Ast.Root.Children.Select(c => GetFormulaArgExpressions(c)).ToArray();
                 var cellAggMethod = aggFunction.GetCellAggMethod(pageInfo, formulaArgs, this.variableCollection);
 
