@@ -25,6 +25,43 @@ namespace QuaneVo.Example.Host
             return writer.ToString();
         }
 
+        /// <summary>The report list of StoreMethods, the web-service report store (ReportMgmtMethod).</summary>
+        [WebMethod]
+        public string GetReportList(string companyId, string userId)
+        {
+            return new StoreMethods().GetReportList(companyId, userId);
+        }
+
+        [WebMethod]
+        public string GetReport(string companyId, string userId, string reportName)
+        {
+            return new StoreMethods().GetReport(companyId, userId, reportName);
+        }
+
+        [WebMethod]
+        public string SaveReport(string companyId, string userId, string reportName, string xml)
+        {
+            return new StoreMethods().SaveReport(companyId, userId, reportName, xml);
+        }
+
+        [WebMethod]
+        public string DeleteReport(string companyId, string userId, string reportName)
+        {
+            return new StoreMethods().DeleteReport(companyId, userId, reportName);
+        }
+
+        [WebMethod]
+        public string RenameReport(string companyId, string userId, string oldName, string newName)
+        {
+            return new StoreMethods().RenameReport(companyId, userId, oldName, newName);
+        }
+
+        [WebMethod]
+        public string AddFolder(string companyId, string userId, string folderName)
+        {
+            return new StoreMethods().AddFolder(companyId, userId, folderName);
+        }
+
         /// <summary>A temp file's bytes (StoreMethods.GetValue), the web-service temp-file store.</summary>
         [WebMethod]
         public byte[] GetValue(string companyId, string userId, string key)

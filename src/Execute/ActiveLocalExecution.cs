@@ -130,8 +130,8 @@ namespace QuaneVo.Api.Execute
                     }
                     catch (ThreadAbortException e)
                     {
-                        // An abort carrying WrReportAbortInfo (the timeout) sets its own phase;
-                        // any other abort, such as Cancel, is recorded as an exception.
+                        // An abort carrying WrReportAbortInfo (the timeout or Cancel) sets its
+                        // own phase; any other abort is recorded as an exception.
                         WrReportAbortInfo info = e.ExceptionState as WrReportAbortInfo;
                         if (info != null)
                             this.Phase = info.PostAbortPhase;
@@ -190,7 +190,7 @@ namespace QuaneVo.Api.Execute
             // the cancel.
             this.Phase = ExecutionPhase.Canceled;
             if (null != thread)
-                thread.Abort();
+                thread.Abort(new WrReportAbortInfo(ExecutionPhase.Canceled));
         }
 
         public void Transmit(PageInfo pageInfo)

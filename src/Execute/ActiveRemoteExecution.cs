@@ -129,6 +129,7 @@ namespace QuaneVo.Api.Execute
                     sched.AddReport(toSchedule, out jobId, out outHostIdx);
                     RemoteHostIdx = outHostIdx;
                 }
+                pageInfo.SetupData.Parameters.CopyValues(tempParameters);
                 // Throws if the scheduler returns a job id that is not a valid Guid.
                 RemoteJobId = new Guid(jobId);
 

@@ -104,10 +104,10 @@ namespace QuaneVo.Api.Execute
         {
             get
             {
-                // Default, Json and Empty outputs are in the temp path; every other type is in the
-                // export path. The paths are joined without a separator, so they must end with
-                // one.
-                return (((ExportType == wrExportType.Default) || (ExportType == wrExportType.Json) || (ExportType == wrExportType.Empty)) ? tempPath : exportPath) + DownloadName;
+                // Html, Default, Json and Empty outputs are in the temp path (where their page and
+                // meta files are read); every other type is in the export path. The paths are
+                // joined without a separator, so they must end with one.
+                return (((ExportType == wrExportType.Html) || (ExportType == wrExportType.Default) || (ExportType == wrExportType.Json) || (ExportType == wrExportType.Empty)) ? tempPath : exportPath) + DownloadName;
             }
         }
 
@@ -131,7 +131,7 @@ namespace QuaneVo.Api.Execute
         {
             get
             {
-                return (((ExportType == wrExportType.Default) || (ExportType == wrExportType.Json) || (ExportType == wrExportType.Empty)) ? tempPath : exportPath) + DownloadNameNoExtension;
+                return (((ExportType == wrExportType.Html) || (ExportType == wrExportType.Default) || (ExportType == wrExportType.Json) || (ExportType == wrExportType.Empty)) ? tempPath : exportPath) + DownloadNameNoExtension;
             }
         }
 

@@ -1586,6 +1586,8 @@ namespace QuaneVo.Api.Maps
 			{
 				xdoc = XDocument.Load(xmlReader);
 			}
+			// Closing the response frees its connection for the next request.
+			webResponse.Close();
 			// A response without a result element gives a null Result, while the status is still
 			// set.
 			var result = xdoc.Element("GeocodeResponse").Element("result");

@@ -21,6 +21,7 @@ namespace QuaneVo.Api.Programmability
 
 		private MethodInfo methodInfo;
 		private Type methodType;
+		private object methodObject;
 
 		public int DataSourceId { get; set; }
 		public string FunctionName { get; set; }
@@ -108,6 +109,7 @@ namespace QuaneVo.Api.Programmability
 					var assem = Assembly.LoadFrom(dataSource.Assembly);
 					var type = assem.CreateInstance(dataSource.Class);
 
+					this.methodObject = type;
 					this.methodType = type.GetType();
 					this.methodInfo = methodType.GetMethod(FunctionName);
 
@@ -137,9 +139,8 @@ namespace QuaneVo.Api.Programmability
 
 				try
 				{
-					// The Type object is passed as the target, which works only for static
-					// methods; the created instance is used only to get its type.
-					return methodInfo.Invoke(methodType, args);
+					// The created instance is the target (a static method ignores it).
+					return methodInfo.Invoke(methodObject, args);
 				}
 				catch
 				{

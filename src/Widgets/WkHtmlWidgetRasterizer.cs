@@ -81,9 +81,10 @@ namespace QuaneVo.Api.Widgets
 			try
 			{
 				// The page sets window.status to 'complete' from its render callback, which tells
-				// the tool the page is ready to capture. The crop is the widget size times the
-				// zoom, for example 400 x 1.5 = 600 pixels.
-				p.StartInfo.Arguments = $"--debug-javascript --stop-slow-scripts --window-status complete --zoom {zoomFactor} --crop-h {widget.Height * zoomFactor} --crop-w {widget.Width * zoomFactor} \"{outputHtmlPath}\" \"{outputImagePath}\"";
+				// the tool the page is ready to capture. Local file access lets the page load the
+				// parcel file beside it (newer builds of the tool block it by default). The crop is
+				// the widget size times the zoom, for example 400 x 1.5 = 600 pixels.
+				p.StartInfo.Arguments = $"--enable-local-file-access --debug-javascript --stop-slow-scripts --window-status complete --zoom {zoomFactor} --crop-h {widget.Height * zoomFactor} --crop-w {widget.Width * zoomFactor} \"{outputHtmlPath}\" \"{outputImagePath}\"";
 				if (logger.IsDebugEnabled)
 				{
 					logger.Debug(p.StartInfo.FileName + " " + p.StartInfo.Arguments);
