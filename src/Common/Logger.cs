@@ -53,9 +53,6 @@ namespace QuaneVo.Api.Common
         /// <summary>True when errors are written.</summary>
         public bool IsErrorEnabled { get { return Log.IsLoggingEnabled && logger.IsErrorEnabled; } }
 
-        /// <summary>True when fatal messages are written.</summary>
-        public bool IsFatalEnabled { get { return Log.IsLoggingEnabled && logger.IsFatalEnabled; } }
-
         /// <summary>Writes a debug message.</summary>
         public void Debug(object message)
         {
@@ -138,12 +135,6 @@ namespace QuaneVo.Api.Common
         public void Fatal(object message, Exception exception)
         {
             if (Log.IsLoggingEnabled) logger.Fatal(message, exception);
-        }
-
-        /// <summary>Writes a formatted fatal message.</summary>
-        public void FatalFormat(string format, params object[] args)
-        {
-            if (Log.IsLoggingEnabled) logger.FatalFormat(format, args);
         }
     }
 }

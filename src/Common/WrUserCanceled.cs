@@ -7,12 +7,5 @@ namespace QuaneVo.Api.Common
     /// </summary>
     public class WrUserCanceled : ApplicationException
     {
-        /// <summary>
-        /// Creates the exception.
-        /// </summary>
-        public WrUserCanceled()
-            : base("Canceled by the user")
-        {
-        }
     }
 }

@@ -20,11 +20,10 @@ namespace QuaneVo.Api.Data
         {
             RegionEndpoint rEndpoint = RegionEndpoint.GetBySystemName(region);
             // An "endpoint" setting points the client at another S3 endpoint (e.g. an emulator),
-            // with path-style bucket addresses; the region still signs the requests.
+            // with path-style bucket addresses; the region still signs the requests. The literal
+            // "ec2" (in any case) selects the SDK's default credential chain instead of explicit keys.
             if (!string.IsNullOrEmpty(serviceUrl)) {
                 client = new AmazonS3Client(accessKey, secretKey, new AmazonS3Config { ServiceURL = serviceUrl, ForcePathStyle = true, AuthenticationRegion = region });
-            // The literal "ec2" (in any case) selects the SDK's default credential chain instead
-            // of explicit keys.
             } else if (accessKey.ToLower() == "ec2") {
                 client = new AmazonS3Client(rEndpoint);
             } else {

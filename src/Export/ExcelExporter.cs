@@ -493,7 +493,7 @@ namespace QuaneVo.Api.Export
 
                 // If we need to scale the image down, create a clone of the image that's cropped to fit.
                 // The image will be distorted unless we maintain the image aspect ratio in widget.GetImage().
-                if (!widget.FitToCell && cellHeight != -1)
+                if (widgetImage != null && !widget.FitToCell && cellHeight != -1)
                 {
                     Bitmap scaledImage = new Bitmap(widgetImage, widget.Width, widget.Height);
 

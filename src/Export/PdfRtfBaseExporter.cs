@@ -1178,7 +1178,7 @@ namespace QuaneVo.Api.Export
                                     // cell height, each capped at the bitmap's own size.
                                     // Coordinates are scaled by ZoomFactor: a 100x40 target
                                     // becomes a 500x200 crop at ZoomFactor 5.
-                                    if (!widget.FitToCell && cellHeight != -1)
+                                    if (bmp != null && !widget.FitToCell && cellHeight != -1)
                                     {
                                         Bitmap unZoomed = new Bitmap(bmp);
                                         // The names are swapped here: height holds the unzoomed

@@ -1898,13 +1898,15 @@ namespace QuaneVo.Api.Maps
 
 			strBuilder.Append("?");
 
-			cmd.Parameters.Add(new SQLiteParameter(searchStrings[0] + "0", searchStrings[0]));
+			// The names start with a letter: a name of digits only (a blank or numeric search
+			// string) would bind by its number instead of its position.
+			cmd.Parameters.Add(new SQLiteParameter("p" + searchStrings[0] + "0", searchStrings[0]));
 
 			for (var i = 1; i < searchStrings.Count(); i++)
 			{
 				strBuilder.Append(", ?");
 
-				cmd.Parameters.Add(new SQLiteParameter(searchStrings[i] + i, searchStrings[i]));
+				cmd.Parameters.Add(new SQLiteParameter("p" + searchStrings[i] + i, searchStrings[i]));
 			}
 			return strBuilder.ToString();
 		}

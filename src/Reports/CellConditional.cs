@@ -63,14 +63,6 @@ namespace QuaneVo.Api.Reports
 		/// </summary>
 		public string ExecuteAttribute { get; set; }
 
-		/// <summary>
-		/// The execution formula of the condition; null before CreateExecutionFormula.
-		/// </summary>
-		public CellFormula ExecutionFormula
-		{
-			get { return formula; }
-		}
-
 		private bool IsAttributeFormula
 		{
 			get { return Attribute != null && Attribute.ToString().StartsWith("="); }

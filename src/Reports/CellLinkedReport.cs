@@ -13,55 +13,27 @@ namespace QuaneVo.Api.Reports
 	/// </summary>
 	public class CellLinkedReport : CellVariable
 	{
+		/// <summary>Joins the field values of one row.</summary>
 		public const string FieldSeparator = "[wrFieldSeparator]";
+		/// <summary>Joins the rows of a conditional link.</summary>
 		public const string RowSeparator = "|^|";
 
-		private Cell cell;
 		private List<string> fromNames;
 		private List<string> toNames;
-		private string udfData;
 		private string condition;
 		private CellFormula conditionFormula;
 		private List<string> conditionalValues = new List<string>();
 		private bool conditionalValuesRead;
 
+		/// <summary>
+		/// Creates the link of a cell to the linked report, passing the "from" fields' values to the "to" fields.
+		/// </summary>
 		public CellLinkedReport(PageInfo pageInfo, Cell cell, string linkedReportName, string token, List<string> fromNames, List<string> toNames, string udfData, string condition)
 			: base(pageInfo, linkedReportName, token)
 		{
-			this.cell = cell;
 			this.fromNames = fromNames ?? new List<string>();
 			this.toNames = toNames ?? new List<string>();
-			this.udfData = udfData;
 			this.condition = condition;
-		}
-
-		/// <summary>
-		/// The cell holding the link.
-		/// </summary>
-		public Cell Cell
-		{
-			get { return cell; }
-		}
-
-		public string LinkedReportName
-		{
-			get { return Name; }
-		}
-
-		/// <summary>
-		/// The fields of this report whose values are passed.
-		/// </summary>
-		public List<string> FromNames
-		{
-			get { return fromNames; }
-		}
-
-		/// <summary>
-		/// The fields of the linked report that the values filter.
-		/// </summary>
-		public List<string> ToNames
-		{
-			get { return toNames; }
 		}
 
 		/// <summary>
@@ -70,11 +42,6 @@ namespace QuaneVo.Api.Reports
 		public string LinkedFieldNameStr
 		{
 			get { return string.Join(FieldSeparator, toNames); }
-		}
-
-		public string UdfData
-		{
-			get { return udfData; }
 		}
 
 		/// <summary>

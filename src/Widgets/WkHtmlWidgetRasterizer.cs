@@ -118,7 +118,8 @@ namespace QuaneVo.Api.Widgets
 			}
 			catch (Exception e)
 			{
-				string error = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+				// A program that did not start has no output to read.
+				string error = e is System.ComponentModel.Win32Exception ? "" : p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
 
 				logger.Error("Error running wkhtmltoimage to process image output. Message: " + e.Message);
 				logger.Error("wkhtmltoimage stdout/stderr: " + error);

@@ -94,7 +94,6 @@ namespace Infragistics.WebUI.CalcEngine
 			Add("exp", 1, 1, a => N(Math.Exp(a[0].ToDouble())));
 			Add("ln", 1, 1, a => a[0].ToDouble() <= 0 ? Error(UltraCalcErrorCode.Num, "LN of a number not above 0") : N(Math.Log(a[0].ToDouble())));
 			Add("log", 1, 2, a => a[0].ToDouble() <= 0 ? Error(UltraCalcErrorCode.Num, "LOG of a number not above 0") : N(Math.Log(a[0].ToDouble(), a.Length > 1 ? a[1].ToDouble() : 10)));
-			Add("log10", 1, 1, a => a[0].ToDouble() <= 0 ? Error(UltraCalcErrorCode.Num, "LOG10 of a number not above 0") : N(Math.Log10(a[0].ToDouble())));
 			Add("ceiling", 1, 2, a => { double s = a.Length > 1 ? a[1].ToDouble() : 1; return N(s == 0 ? 0 : Math.Ceiling(a[0].ToDouble() / s) * s); });
 			Add("floor", 1, 2, a => { double s = a.Length > 1 ? a[1].ToDouble() : 1; return s == 0 ? Error(UltraCalcErrorCode.Div, "FLOOR with significance 0") : N(Math.Floor(a[0].ToDouble() / s) * s); });
 			Add("sign", 1, 1, a => N(Math.Sign(a[0].ToDouble())));

@@ -291,17 +291,17 @@ namespace Infragistics.WebUI.CalcEngine
 		/// <summary>Function name as written in formulas (compared ignoring case).</summary>
 		public abstract string Name { get; }
 		/// <summary>Fewest arguments allowed.</summary>
-		public virtual int MinArgs { get { return 0; } }
+		public abstract int MinArgs { get; }
 		/// <summary>Most arguments allowed.</summary>
-		public virtual int MaxArgs { get { return int.MaxValue; } }
+		public abstract int MaxArgs { get; }
 		/// <summary>Argument names.</summary>
-		public virtual string[] ArgList { get { return new string[0]; } }
+		public abstract string[] ArgList { get; }
 		/// <summary>Argument descriptions.</summary>
-		public virtual string[] ArgDescriptors { get { return new string[0]; } }
+		public abstract string[] ArgDescriptors { get; }
 		/// <summary>Category shown to users.</summary>
-		public virtual string Category { get { return ""; } }
+		public abstract string Category { get; }
 		/// <summary>Description shown to users.</summary>
-		public virtual string Description { get { return ""; } }
+		public abstract string Description { get; }
 
 		/// <summary>Computes the result from the argumentCount values on the stack.</summary>
 		protected abstract UltraCalcValue Evaluate(UltraCalcNumberStack numberStack, int argumentCount);

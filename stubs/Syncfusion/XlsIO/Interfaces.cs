@@ -1,5 +1,5 @@
 // Replacement of the Syncfusion API, written from the code's calls (Syncfusion.XlsIO interfaces); the classes
-// in Implementation.cs hand the work on to NPOI (HSSF for .xls, XSSF for .xlsx/.xlsm).
+// in Workbook.cs, Worksheet.cs and Range.cs hand the work on to NPOI (HSSF for .xls, XSSF for .xlsx/.xlsm).
 using System;
 using System.Collections;
 using System.IO;
