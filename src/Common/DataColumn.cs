@@ -14,8 +14,6 @@ namespace QuaneVo.Api.Common
     /// </summary>
     public class DataColumn
     {
-        private static readonly Regex DataFieldRegex = new Regex(@"(?<={)[^{}]+(?=})", RegexOptions.Compiled);
-
         private readonly PageInfo pageInfo;
 
         /// <summary>
@@ -73,7 +71,7 @@ namespace QuaneVo.Api.Common
                 var names = new List<string>();
                 if (IsFormula)
                 {
-                    foreach (Match match in DataFieldRegex.Matches(Name))
+                    foreach (Match match in EntityColumnsCollection.DataFieldRegex.Matches(Name))
                     {
                         string entityName = Utilities.GetEntityName(match.Value);
                         if (!names.Contains(entityName))
@@ -179,7 +177,7 @@ namespace QuaneVo.Api.Common
                 formulaSql = variable.UnTokenize(formulaSql);
             }
 
-            foreach (Match match in DataFieldRegex.Matches(formulaSql))
+            foreach (Match match in EntityColumnsCollection.DataFieldRegex.Matches(formulaSql))
             {
                 string field = match.Value;
                 string sqlName = pageInfo.SetupData.Entities.GetDataObjectNameForSql(Utilities.GetEntityName(field), dbConnect.EntityDelimiters, false, true, isFilterDropdown)

@@ -63,6 +63,9 @@ namespace QuaneVo.Api.Reports
 			get { return method; }
 		}
 
+		/// <summary>
+		/// The aggregate kind of the method.
+		/// </summary>
 		public AggMethod AggMethodType
 		{
 			get { return method.AggMethodType; }

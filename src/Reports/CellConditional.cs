@@ -31,6 +31,9 @@ namespace QuaneVo.Api.Reports
 		private CellFormula formula;
 		private CellFormula attributeFormula;
 
+		/// <summary>
+		/// Creates an empty conditional of the session.
+		/// </summary>
 		public CellConditional(PageInfo pageInfo)
 		{
 			this.pageInfo = pageInfo;
@@ -41,6 +44,9 @@ namespace QuaneVo.Api.Reports
 		/// </summary>
 		public string Formula { get; set; } = "";
 
+		/// <summary>
+		/// What the conditional does when its formula is true.
+		/// </summary>
 		public ActionTypes Action { get; set; }
 
 		/// <summary>

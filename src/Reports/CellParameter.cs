@@ -7,6 +7,9 @@ namespace QuaneVo.Api.Reports
 	/// </summary>
 	public class CellParameter : CellVariable
 	{
+		/// <summary>
+		/// Creates the variable of the parameter name, replaced in formula text by the token.
+		/// </summary>
 		public CellParameter(PageInfo pageInfo, string name, string token)
 			: base(pageInfo, name, token)
 		{

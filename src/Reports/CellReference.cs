@@ -23,6 +23,9 @@ namespace QuaneVo.Api.Reports
 		private string cacheValue;
 		private ICellVariableValueProvider cacheProvider;
 
+		/// <summary>
+		/// Creates the reference to the cell, replaced in formula text by the token.
+		/// </summary>
 		public CellReference(PageInfo pageInfo, Cell cell, string token)
 			: base(pageInfo, cell.RefString, token)
 		{
@@ -193,6 +196,9 @@ namespace QuaneVo.Api.Reports
 		/// </summary>
 		public static readonly Regex ReferenceRegex = new Regex(@"\[([a-zA-Z]+)(\d+)\]", RegexOptions.Compiled);
 
+		/// <summary>
+		/// Creates the builder of the session.
+		/// </summary>
 		public CellReferenceCollectionBuilder(PageInfo pageInfo)
 			: base(pageInfo, "rtok!:")
 		{

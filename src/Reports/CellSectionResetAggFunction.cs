@@ -8,6 +8,9 @@ namespace QuaneVo.Api.Reports
 	/// </summary>
 	public class CellSectionResetAggFunction : CellAggFunction
 	{
+		/// <summary>
+		/// Creates the aggregate of the method, replaced in formula text by the token.
+		/// </summary>
 		public CellSectionResetAggFunction(PageInfo pageInfo, string name, string token, CellAggMethod method, string cellTextFragment)
 			: base(pageInfo, name, token, method, cellTextFragment)
 		{

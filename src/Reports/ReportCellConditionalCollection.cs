@@ -19,13 +19,19 @@ namespace QuaneVo.Api.Reports
 		/// </summary>
 		public class EvaluateReturnData
 		{
+			/// <summary>The row is not written.</summary>
 			public bool SuppressRow;
+			/// <summary>The section instance is not written.</summary>
 			public bool SuppressSection;
+			/// <summary>A page break is set at the row.</summary>
 			public bool PageBreak;
 		}
 
 		private PageInfo pageInfo;
 
+		/// <summary>
+		/// Creates an empty collection of the session.
+		/// </summary>
 		public ReportCellConditionalCollection(PageInfo pageInfo)
 		{
 			this.pageInfo = pageInfo;
@@ -58,6 +64,9 @@ namespace QuaneVo.Api.Reports
 			}
 		}
 
+		/// <summary>
+		/// Prepares every conditional for the variable builders.
+		/// </summary>
 		public void SetExecutionReady()
 		{
 			foreach (CellConditional conditional in this)
@@ -122,6 +131,9 @@ namespace QuaneVo.Api.Reports
 			return formulas;
 		}
 
+		/// <summary>
+		/// Builds the execution formulas of every conditional.
+		/// </summary>
 		public void CreateExecutionFormula(CellVariableCollection variableCollection)
 		{
 			foreach (CellConditional conditional in this)
@@ -139,6 +151,8 @@ namespace QuaneVo.Api.Reports
 		public EvaluateReturnData Evaluate(ICellVariableValueProvider cellVariableDataProvider, Cell executeCell, bool applyFormatting = false)
 		{
 			EvaluateReturnData data = new EvaluateReturnData();
+			// CellValue() in a condition or attribute reads the executed cell.
+			pageInfo.Report.Cells.CurrentExecuteCell = executeCell;
 			foreach (CellConditional conditional in this)
 			{
 				if (!conditional.IsTrue(cellVariableDataProvider))
@@ -184,6 +198,7 @@ namespace QuaneVo.Api.Reports
 						break;
 				}
 			}
+			pageInfo.Report.Cells.CurrentExecuteCell = null;
 			return data;
 		}
 	}

@@ -102,10 +102,8 @@ namespace QuaneVo.Api.Scheduler
                     case (JobStatus.Running):
                         if (job.JobInfo.Type == "WebReport") {
                             IActiveExecution ae = ExecutionManager.GetActiveExecution(argJobId);
-                            var ar = ae as ExecuteReport;
-                            // Only a WebReport execution that is not an ExecuteReport is cancelled
-                            // here; an ExecuteReport execution is left running.
-                            if (ae != null && ar == null)
+                            // The run's execution, an ExecuteReport or any other kind, is cancelled.
+                            if (ae != null)
                                 ae.Cancel();
                         }
                         if (job.JobInfo.Type != "WebReport") {

@@ -498,7 +498,9 @@ namespace QuaneVo.Api.Scheduler
 						completedJobList.Add(job);
 						break;
 
+					// Mono reports a thread ended by an abort as Stopped | AbortRequested.
 					case System.Threading.ThreadState.Aborted:
+					case System.Threading.ThreadState.Stopped | System.Threading.ThreadState.AbortRequested:
 						job.ActiveJobInfo.thread = null;
 						completedJobList.Add(job);
 

@@ -220,11 +220,13 @@ namespace QuaneVo.Api.Scheduler {
                 return schedulerJob.ExecuteResult != wrExecuteReturnValue.ExceptionThrown &&
                             schedulerJob.ExecuteResult != wrExecuteReturnValue.ReportLoadErrors;
             } catch (ThreadAbortException ta) {
-                // Only an abort flagged with the Timedout phase counts as a timeout; other aborts
-                // are Abended.
+                // Only an abort flagged with the Timedout phase counts as a timeout, and one flagged
+                // Canceled (a killed job) as a user abort; other aborts are Abended.
                 WrReportAbortInfo abortInfo = ta.ExceptionState as WrReportAbortInfo;
                 if (abortInfo != null && abortInfo.PostAbortPhase == ExecutionPhase.Timedout)
                     JobInfo.Status = JobStatus.Timedout;
+                else if (abortInfo != null && abortInfo.PostAbortPhase == ExecutionPhase.Canceled)
+                    JobInfo.Status = JobStatus.UserAbort;
                 else {
                     log.Error("Caught exception running WebReportJob", ta);
                     JobInfo.Status = JobStatus.Abended;

@@ -189,7 +189,7 @@ namespace Infragistics.WebUI.CalcEngine
 			{
 				return S(a[0].ToDateTime().ToString(format, CultureInfo.CurrentCulture));
 			}
-			if (a[0].TryToDouble(out d))
+			if (a[0].ToString().Length > 0 && a[0].TryToDouble(out d))
 			{
 				return S(d.ToString(format, CultureInfo.CurrentCulture));
 			}

@@ -57,11 +57,14 @@ namespace QuaneVo.Api.Tests
                 new[] { "Orders.Order Id", "=If({Orders.Amount} > @minAmount@, \"big\", \"small\")", "=MonthName({Orders.Order Date})", "=[A2] * 2", "=StripHtmlTags(Bold(\"x\") & Italic(\"y\"))", "=RunningSum({Orders.Amount})" },
                 new[] { "=AggSum({Orders.Amount})", "=count({Orders.Order Id})" },
                 new[] { "=sum({Orders.Amount})", "=AggCount({Orders.Order Id})", "=AggMax({Orders.Amount}) - AggMin({Orders.Amount})", "=DataRowCount()", "=ExportType()" },
-                r => r.Cells.GetCell(1, 1).Conditionals.Add(new CellConditional(pageInfo) { Formula = "={Orders.Amount} < 20", Action = CellConditional.ActionTypes.ChangeText, Attribute = "tiny" }));
+                r => r.Cells.GetCell(1, 1).Conditionals.AddRange(new[] {
+                    new CellConditional(pageInfo) { Formula = "=CellValue() = \"small\"", Action = CellConditional.ActionTypes.ChangeText, Attribute = "=CellValue() & \"!\"" },
+                    new CellConditional(pageInfo) { Formula = "={Orders.Amount} < 20", Action = CellConditional.ActionTypes.ChangeText, Attribute = "tiny" } }));
 
             Assert.Equal(new[] { "1" }, csv[0]);
             Assert.Equal(new[] { "101", "big", "January", "202", "xy", "250" }, csv[1]);
-            Assert.Equal(new[] { "102", "small", "February", "204", "xy", "325.5" }, csv[2]);
+            // A conditional's CellValue() reads the cell it formats.
+            Assert.Equal(new[] { "102", "small!", "February", "204", "xy", "325.5" }, csv[2]);
             // The first group (customer 1: orders 101, 102 and 107) ends after its three rows.
             Assert.Equal(new[] { "107", "tiny", "March", "214", "xy", "344.25" }, csv[3]);
             Assert.Equal(new[] { "344.25", "3" }, csv[4]);

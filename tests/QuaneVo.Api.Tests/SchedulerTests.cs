@@ -347,6 +347,39 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void KilledRunningJobStopsAndEndsDeleted()
+        {
+            PageInfo pageInfo = LoadWithReport(wrExportType.Csv);
+            var scheduler = new ReportScheduler(pageInfo);
+            using (var conn = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Username=quanevo;Password=quanevo;Database=quanevo"))
+            {
+                conn.Open();
+                // The run's query waits on the lock until the transaction ends.
+                using (var tx = conn.BeginTransaction())
+                {
+                    new Npgsql.NpgsqlCommand("LOCK TABLE orders IN ACCESS EXCLUSIVE MODE", conn, tx).ExecuteNonQuery();
+                    string jobId = scheduler.CreateImmediateSchedule("Killed", null);
+                    for (int i = 0; i < 120 && scheduler.GetJobStatus(0, new Guid(jobId)).phase != QuaneVo.Api.Execute.ExecutionPhase.DatabaseQuery; i++)
+                    {
+                        Thread.Sleep(500);
+                    }
+                    Assert.Equal(JobStatus.Running, FindJob(scheduler, jobId).Status);
+
+                    // Marked UserAbort, the run is stopped while the lock still holds it, and the job ends Deleted.
+                    scheduler.KillJob(0, new Guid(jobId));
+                    JobInfo job = FindJob(scheduler, jobId);
+                    for (int i = 0; i < 60 && (job.Status == JobStatus.Running || job.Status == JobStatus.UserAbort); i++)
+                    {
+                        Thread.Sleep(500);
+                        job = FindJob(scheduler, jobId);
+                    }
+                    Assert.Equal(JobStatus.Deleted, job.Status);
+                    tx.Rollback();
+                }
+            }
+        }
+
+        [Fact]
         public void RemoteDataCallsRunInTheService()
         {
             PageInfo pageInfo = LoadWithReport(wrExportType.Csv);
@@ -436,6 +469,22 @@ namespace QuaneVo.Api.Tests
             List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 1, 1, 8, 0), 3);
 
             Assert.Equal(new[] { new LocalDateTime(2027, 1, 12, 9, 0), new LocalDateTime(2027, 2, 9, 9, 0), new LocalDateTime(2027, 3, 9, 9, 0) }, runs);
+        }
+
+        [Fact]
+        public void YearlyOnTheSecondTuesdayOfMarch()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            var info = (ReportScheduleInfoYearly)NewSchedule(pageInfo, ReportScheduleInfo.RecurrencePatternType.Yearly);
+            info.YearlyPattern = ReportScheduleInfo.YearlyPatternType.RelativeDayOfYear;
+            info.RelativeWeekOfMonth = ReportScheduleInfo.WeekOfMonthType.Second;
+            info.RelativeDayOfWeek = ReportScheduleInfo.DayOfWeekType.Tuesday;
+            info.RelativeMonthOfYear = 3;
+
+            // From April 2027, after this year's date (9 March): the first run is next year's.
+            List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 4, 1, 8, 0), 2);
+
+            Assert.Equal(new[] { new LocalDateTime(2028, 3, 14, 9, 0), new LocalDateTime(2029, 3, 13, 9, 0) }, runs);
         }
     }
 }
