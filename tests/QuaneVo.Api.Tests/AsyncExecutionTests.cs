@@ -97,7 +97,7 @@ namespace QuaneVo.Api.Tests
             Guid id = ExecutionManager.ExecuteAsync(pageInfo, new ExecuteReport(pageInfo, report, wrExportType.Csv), false);
             WaitForEnd(pageInfo, id);
             // The worker writes the final status file just after its phase turns to Success.
-            for (int i = 0; i < 50 && LocalExecution.Load(pageInfo, pageInfo.SetupData.TempPath, pageInfo.SetupData.ExportPath, id).Phase != ExecutionPhase.Success; i++)
+            for (int i = 0; i < 50 && !SavedAsSuccess(pageInfo, id); i++)
             {
                 Thread.Sleep(100);
             }
@@ -113,6 +113,19 @@ namespace QuaneVo.Api.Tests
             ExecutionManager.PurgeExecution(pageInfo.SetupData.TempPath, id);
             Assert.False(File.Exists(statusFn));
             Assert.Null(ExecutionManager.GetExecution(pageInfo, id));
+        }
+
+        // A read may meet the status file half written.
+        private static bool SavedAsSuccess(PageInfo pageInfo, Guid id)
+        {
+            try
+            {
+                return LocalExecution.Load(pageInfo, pageInfo.SetupData.TempPath, pageInfo.SetupData.ExportPath, id).Phase == ExecutionPhase.Success;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         [Fact]
