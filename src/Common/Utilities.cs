@@ -32,7 +32,7 @@ namespace QuaneVo.Api.Common
     /// <summary>
     /// Class for ReportDll Utilities
     /// </summary>
-    public class Utilities
+    public static class Utilities
     {
          private static readonly Logger logger = Log.GetLogger("Lanvalin Logger");
         private const char SavedDirectorySeparatorChar = '\\';
@@ -148,7 +148,7 @@ namespace QuaneVo.Api.Common
         /// </summary>
         /// <param name="dt">DataTable object</param>
         /// <param name="colName">Column name</param>
-        public static void VerifyColumnName(DataTable dt, string colName)
+        public static void VerifyColumnName(this DataTable dt, string colName)
         {
             if (!(dt.Columns.Contains(colName)))
                 dt.Columns.Add(colName);
