@@ -47,7 +47,7 @@ namespace QuaneVo.Api.Common
 		/// <param name="isInternal">If the parameter is internal (read-only)</param>
 		/// <param name="isHidden">If the parameter is hidden from the report</param>
 		/// <param name="displayValue">The display value of the parameter.</param>
-		public Parameter(string id, string value, bool isInternal, bool isHidden, string displayValue = null)
+		public Parameter(string id, string value, bool isInternal = false, bool isHidden = false, string displayValue = null)
 		{
 			// The check uses the incoming id because the field is not assigned yet. A value
 			// containing "@id@" would expand into itself during placeholder substitution.

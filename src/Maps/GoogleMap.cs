@@ -771,73 +771,73 @@ namespace QuaneVo.Api.Maps
 				var latIndex = Array.IndexOf(regionTypes, "latitude");
 				if (latIndex != -1)
 				{
-					var temp = new Parameter("lat_value", locationData[latIndex], false, false, null);
+					var temp = new Parameter("lat_value", locationData[latIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var longIndex = Array.IndexOf(regionTypes, "longitude");
 				if (longIndex != -1)
 				{
-					var temp = new Parameter("long_value", locationData[longIndex], false, false, null);
+					var temp = new Parameter("long_value", locationData[longIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var latLongIndex = Array.IndexOf(regionTypes, "latitude, longitude");
 				if (latLongIndex != -1)
 				{
-					var temp = new Parameter("lat_long_value", locationData[latLongIndex], false, false, null);
+					var temp = new Parameter("lat_long_value", locationData[latLongIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var houseNumIndex = Array.IndexOf(regionTypes, "house number");
 				if (houseNumIndex != -1)
 				{
-					var temp = new Parameter("house_num_value", locationData[houseNumIndex], false, false, null);
+					var temp = new Parameter("house_num_value", locationData[houseNumIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var streetNameIndex = Array.IndexOf(regionTypes, "street name");
 				if (streetNameIndex != -1)
 				{
-					var temp = new Parameter("street_name_value", locationData[streetNameIndex], false, false, null);
+					var temp = new Parameter("street_name_value", locationData[streetNameIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var streetAddressIndex = Array.IndexOf(regionTypes, "street address");
 				if (streetAddressIndex != -1)
 				{
-					var temp = new Parameter("street_address_value", locationData[streetAddressIndex], false, false, null);
+					var temp = new Parameter("street_address_value", locationData[streetAddressIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var cityIndex = Array.IndexOf(regionTypes, "city");
 				if (cityIndex != -1)
 				{
-					var temp = new Parameter("city_value", locationData[cityIndex], false, false, null);
+					var temp = new Parameter("city_value", locationData[cityIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var stateIndex = Array.IndexOf(regionTypes, "admin1");
 				if (stateIndex != -1)
 				{
-					var temp = new Parameter("state_value", locationData[stateIndex], false, false, null);
+					var temp = new Parameter("state_value", locationData[stateIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var cityStateIndex = Array.IndexOf(regionTypes, "city, admin1");
 				if (cityStateIndex != -1)
 				{
-					var temp = new Parameter("city_state_value", locationData[cityStateIndex], false, false, null);
+					var temp = new Parameter("city_state_value", locationData[cityStateIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var zipCodeIndex = Array.IndexOf(regionTypes, "zipcode");
 				if (zipCodeIndex != -1)
 				{
-					var temp = new Parameter("zipcode_value", locationData[zipCodeIndex], false, false, null);
+					var temp = new Parameter("zipcode_value", locationData[zipCodeIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var countyIndex = Array.IndexOf(regionTypes, "admin2");
 				if (countyIndex != -1)
 				{
-					var temp = new Parameter("county_value", locationData[countyIndex], false, false, null);
+					var temp = new Parameter("county_value", locationData[countyIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 				var countryIndex = Array.IndexOf(regionTypes, "country");
 				if (countryIndex != -1)
 				{
-					var temp = new Parameter("country_value", locationData[countryIndex], false, false, null);
+					var temp = new Parameter("country_value", locationData[countryIndex]);
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 
@@ -845,7 +845,7 @@ namespace QuaneVo.Api.Maps
 				// in DataLabels order.
 				for (var i = 0; i < metricLabels.Count(); i++)
 				{
-					var temp = new Parameter("metric_value_" + (i + 1), metricValues[i].ToString(), false, false, null);
+					var temp = new Parameter("metric_value_" + (i + 1), metricValues[i].ToString());
 					WidgetParcel.UpdateParameter(this.sessionInfo.PageInfo, temp);
 				}
 

@@ -243,7 +243,7 @@ namespace QuaneVo.Api.Scheduler
 
             if (!found)
             {
-                pageInfo.SetupData.Parameters.Add(new Parameter(paramId, value, false, false));
+                pageInfo.SetupData.Parameters.Add(new Parameter(paramId, value));
 
                 var parameterNode = xmlDoc.CreateNode(XmlNodeType.Element, "parameter", xmlDoc.NamespaceURI);
 
