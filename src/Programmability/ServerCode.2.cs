@@ -369,7 +369,7 @@ namespace QuaneVo.Api.Programmability {
                 compilerParms.GenerateExecutable = false;
                 compilerParms.GenerateInMemory = true;
                 compilerParms.TreatWarningsAsErrors = false;
-                compilerParms.CompilerOptions = CompilerOptions(AppDomain.CurrentDomain.RelativeSearchPath);
+                compilerParms.CompilerOptions = CompilerOptions(AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar));
                 // Debug builds are written to disk in TEMP and the temp files are kept, so the
                 // generated source and symbols remain available for a debugger.
                 if (pageInfo.SetupData.General.IsDebugging) {

@@ -72,6 +72,23 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void CSharpFunctionCompilesWhenTheCurrentFolderIsAnother()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                string[][] csv = ExecuteToCsv(pageInfo, new[] { "Orders.Order Id", "=QuarterName({Orders.Order Date})" }, null, new string[0]);
+                Assert.Equal(new[] { "101", "Q1" }, csv[0]);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
+        }
+
+        [Fact]
         public void VarianceMedianAndModeFollowTheirRules()
         {
             PageInfo pageInfo = TestConfig.Load();
