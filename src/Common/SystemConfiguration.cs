@@ -42,6 +42,7 @@ namespace QuaneVo.Api.Common
         private static SameSiteCookiesMode sameSiteCookiesMode = SameSiteCookiesMode.Default;
         private static string corsAllowedOrigins = null;
         private static string googleMapGeocodeUrl = "https://maps.googleapis.com/maps/api/geocode/xml";
+        private static string googleCompleteSearchUrl = "http://www.google.com/complete/search";
         private static string debugS3ServiceUrl = null;
         private static string accessControlAllowCredentials = null;
 
@@ -215,6 +216,14 @@ namespace QuaneVo.Api.Common
         }
 
         /// <summary>
+        /// Gets the address of the completion service search suggestions call (its toolbar XML form); Google's by default.
+        /// </summary>
+        public static string GoogleCompleteSearchUrl
+		{
+			get { return googleCompleteSearchUrl; }
+        }
+
+        /// <summary>
         /// Gets the S3 endpoint the debug package is uploaded to (e.g. an emulator); null for AWS.
         /// </summary>
         public static string DebugS3ServiceUrl
@@ -311,6 +320,7 @@ namespace QuaneVo.Api.Common
             SetString("CorsAllowedOrigins", ref corsAllowedOrigins);
 
             SetString("googleMapGeocodeUrl", ref googleMapGeocodeUrl);
+            SetString("googleCompleteSearchUrl", ref googleCompleteSearchUrl);
 
             SetString("Debug.S3ServiceUrl", ref debugS3ServiceUrl);
 

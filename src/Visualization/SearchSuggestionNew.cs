@@ -315,7 +315,7 @@ namespace QuaneVo.Api.Visualization
             {
                 // search google for the closest match
                 WebClient wc = new WebClient();
-                string downloadData = wc.DownloadString(string.Format("http://www.google.com/complete/search?output=toolbar&q={0}", HttpUtility.UrlEncode(Text)));
+                string downloadData = wc.DownloadString(string.Format("{0}?output=toolbar&q={1}", SystemConfiguration.GoogleCompleteSearchUrl, HttpUtility.UrlEncode(Text)));
                 // parse for Text Items
                 XmlDocument xmldoc = new XmlDocument();
                 // A null resolver keeps the downloaded XML from loading external entities.

@@ -1,12 +1,19 @@
-// Stand-in for Google's geocoding service (maps/api/geocode/xml), which GoogleMap's static runs call
-// to turn location names into coordinates and region names: that service can't be had here. It
-// answers the same request form (GET .../geocode/xml?address=...&language=..&sensor=..&key=..) on
-// 127.0.0.1 (port from the first argument, 5380 by default) with the same XML response form
+// Stand-in for Google's geocoding and completion services, which can't be had here. Geocoding
+// (maps/api/geocode/xml), which GoogleMap's static runs call to turn location names into
+// coordinates and region names: it answers the same request form (GET
+// .../geocode/xml?address=...&language=..&sensor=..&key=..) with the same XML response form
 // (GeocodeResponse: status, result with address_component, geometry/location and place_id), from
 // the small place table it ships (places.tsv beside it, or the file named by the second argument).
 // An address is read as comma-separated parts, each with a trailing "City", "country" or "zipcode"
 // unit word left out: the first part names the place, and every other part must be one of its
-// region names. Nothing found gives ZERO_RESULTS, no address INVALID_REQUEST.
+// region names. Nothing found gives ZERO_RESULTS, no address INVALID_REQUEST. Completion
+// (complete/search), which search suggestions call for a phrase that names no column: it
+// answers the same request form (GET .../complete/search?output=toolbar&q=...) with the same XML
+// response form (toplevel, a CompleteSuggestion with a suggestion data="..." for each completion),
+// from the small completion table it ships (completions.tsv beside it, or the file named by the
+// third argument). A completion is offered when each word of the query, in turn, starts its word
+// or is at most two edits from it; the closest come first, none gives an empty toplevel. Both
+// answer on 127.0.0.1 (port from the first argument, 5380 by default).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -110,31 +117,93 @@ namespace Geocoder
             return new XDocument(new XDeclaration("1.0", "UTF-8", null), new XElement("GeocodeResponse", new XElement("status", "OK"), result));
         }
 
+        /// <summary>The number of letters to insert, delete or replace to turn one word into the other.</summary>
+        private static int Distance(string a, string b)
+        {
+            int[] row = Enumerable.Range(0, b.Length + 1).ToArray();
+            for (int i = 1; i <= a.Length; i++)
+            {
+                int diagonal = row[0];
+                row[0] = i;
+                for (int j = 1; j <= b.Length; j++)
+                {
+                    int above = row[j];
+                    row[j] = Math.Min(Math.Min(above, row[j - 1]) + 1, diagonal + (a[i - 1] == b[j - 1] ? 0 : 1));
+                    diagonal = above;
+                }
+            }
+            return row[b.Length];
+        }
+
+        /// <summary>The edits the query's words are from the completion's first words; -1 when it is no completion of them.</summary>
+        private static int Closeness(string[] words, string completion)
+        {
+            string[] parts = completion.Split(' ');
+            if (words.Length == 0 || words.Length > parts.Length)
+            {
+                return -1;
+            }
+            int edits = 0;
+            for (int i = 0; i < words.Length; i++)
+            {
+                int d = parts[i].StartsWith(words[i]) ? 0 : Distance(words[i], parts[i]);
+                if (d > 2)
+                {
+                    return -1;
+                }
+                edits += d;
+            }
+            return edits;
+        }
+
+        internal static XDocument Complete(List<string> completions, string query)
+        {
+            string[] words = (query ?? "").ToLowerInvariant().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            var toplevel = new XElement("toplevel");
+            foreach (string completion in completions.Where(c => Closeness(words, c) >= 0).OrderBy(c => Closeness(words, c)))
+            {
+                toplevel.Add(new XElement("CompleteSuggestion", new XElement("suggestion", new XAttribute("data", completion))));
+            }
+            return new XDocument(new XDeclaration("1.0", "UTF-8", null), toplevel);
+        }
+
         private static int Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 5380;
             string fn = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "places.tsv");
             List<Place> places = LoadPlaces(fn);
+            string completionsFn = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "completions.tsv");
+            List<string> completions = File.ReadAllLines(completionsFn, Encoding.UTF8).Select(l => l.Trim().ToLowerInvariant()).Where(l => l != "" && !l.StartsWith("#")).ToList();
 
             var listener = new HttpListener();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             listener.Start();
-            Console.WriteLine("Geocoding on 127.0.0.1:{0}, {1} places", port, places.Count);
+            Console.WriteLine("Geocoding and completing on 127.0.0.1:{0}, {1} places, {2} completions", port, places.Count, completions.Count);
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
                 try
                 {
                     string path = context.Request.Url.AbsolutePath;
-                    if (!path.EndsWith("/geocode/xml"))
+                    XDocument answer = null;
+                    if (path.EndsWith("/geocode/xml"))
+                    {
+                        string address = context.Request.QueryString["address"];
+                        answer = Answer(places, address);
+                        Console.WriteLine("{0} -> {1}", address, answer.Root.Element("status").Value);
+                    }
+                    else if (path.EndsWith("/complete/search"))
+                    {
+                        string q = context.Request.QueryString["q"];
+                        answer = Complete(completions, q);
+                        Console.WriteLine("{0} -> {1} completions", q, answer.Root.Elements().Count());
+                    }
+                    if (answer == null)
                     {
                         context.Response.StatusCode = 404;
                     }
                     else
                     {
-                        string address = context.Request.QueryString["address"];
-                        XDocument answer = Answer(places, address);
-                        Console.WriteLine("{0} -> {1}", address, answer.Root.Element("status").Value);
                         byte[] body = Encoding.UTF8.GetBytes(answer.Declaration + "\n" + answer.Root);
                         context.Response.ContentType = "application/xml; charset=UTF-8";
                         context.Response.ContentLength64 = body.Length;

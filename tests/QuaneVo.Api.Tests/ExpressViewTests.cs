@@ -174,5 +174,26 @@ namespace QuaneVo.Api.Tests
             Assert.Equal(Widgets.BuiltInWidgetType.TabularReport, Keyword.Suggest(pageInfo, "amount by customer", null).Single().WidgetType);
             Assert.Null(Keyword.Suggest(pageInfo, " ", null));
         }
+
+        [Fact]
+        public void APhraseThatNamesNoColumnIsSearchedAsItsCompletion()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            SuggestionCollection suggestions, none;
+            // The completion service of the tests' setting is the stand-in (stubs/Geocoder): it
+            // completes "custmer nme" to "customer name" and "zebra stripes" to nothing.
+            using (WidgetTests.StartGeocoder())
+            {
+                suggestions = Keyword.Suggest(pageInfo, "amount, custmer nme", null);
+                none = Keyword.Suggest(pageInfo, "amount, zebra stripes", null);
+            }
+            Assert.Null(none);
+            Suggestion suggestion = suggestions.Single();
+            Assert.Equal(new[] { "=aggsum({Orders.Amount})", "Customers.Name" }, suggestion.Columns.Select(c => c.CellText));
+
+            pageInfo.ReportObjectFactory.Create(wrReportType.Advanced, true);
+            Report report = Suggestion.CreateReport(pageInfo, Suggestion.InferBestSuggestion(pageInfo, suggestion), false);
+            Assert.Equal(new[] { "Alder Foods=344.25", "Birch Tools=1510.25", "Cedar Books=141.99" }, ChartPoints(HtmlParcels(pageInfo, Run(pageInfo, report, wrExportType.Html)).Single()));
+        }
     }
 }

@@ -182,7 +182,7 @@ namespace QuaneVo.Api.Tests
         /// The geocoding replacement (stubs/Geocoder) on the port of the tests' googleMapGeocodeUrl
         /// setting, started unless something listens there already; disposing stops what was started.
         /// </summary>
-        private static IDisposable StartGeocoder()
+        internal static IDisposable StartGeocoder()
         {
             int port = new Uri(SystemConfiguration.GoogleMapGeocodeUrl).Port;
             if (Listening(port))
