@@ -257,7 +257,7 @@ namespace QuaneVo.Api.Data
         {
             var res = new List<string>();
             foreach (var obj in GetObjectsList()) {
-                res.Add(obj.Key);
+                res.Add(obj.Key.TrimStart('/'));
             }
             return res;
         }

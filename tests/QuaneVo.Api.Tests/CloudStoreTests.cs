@@ -48,7 +48,13 @@ namespace QuaneVo.Api.Tests
         [Fact]
         public void S3ReportStore()
         {
-            RoundTrip(string.Format(S3, Unique));
+            string reportPath = string.Format(S3, Unique);
+            RoundTrip(reportPath);
+
+            // A template loads by the name the list gives.
+            ReportMgmtBase repo = ReportMgmtBase.GetObject(TestConfig.Load(), reportPath);
+            repo.SaveTemplate("letter.docx", new byte[] { 1, 2, 3 });
+            Assert.Equal(new byte[] { 1, 2, 3 }, repo.GetTemplate(Assert.Single(repo.GetTemplateList())));
         }
 
         [Fact]

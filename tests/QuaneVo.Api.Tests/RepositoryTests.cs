@@ -99,6 +99,20 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void ACellOnAMissingFieldLoadsWithTheValidationMessage()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            var report = (Report)NewReport(pageInfo, wrReportType.Advanced, "Cells");
+            report.Entities.Add(pageInfo.SetupData.Entities.First(e => e.Name == "Customers"));
+            report.Cells.Add(new Cell(pageInfo, "Customers.Name", true) { Row = 1, Col = 0 });
+            ReportMgmtBase.GetObject(pageInfo, null).SaveReportXml(wrReportType.Advanced, "Cells", report.SerializeData(false).Replace("customers.name", "customers.shoe"));
+
+            var loaded = (Report)pageInfo.ReportObjectFactory.LoadFromRepository("Cells", true);
+            Assert.Equal("The cell on the data field 'Customers.shoe' was changed to text because the field no longer exists.",
+                         Assert.Single(loaded.ValidationErrors).GetErrorHtml(pageInfo));
+        }
+
+        [Fact]
         public void SearchFindsReportsByDescription()
         {
             PageInfo pageInfo = TestConfig.Load();
