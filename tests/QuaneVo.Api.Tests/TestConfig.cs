@@ -14,6 +14,15 @@ namespace QuaneVo.Api.Tests
     /// </summary>
     internal static class TestConfig
     {
+        /// <summary>
+        /// Mono reads the providers of App.config when DbProviderFactories is first asked; once a web
+        /// service client has run (the cloud store tests), it no longer finds them there. They are read first.
+        /// </summary>
+        static TestConfig()
+        {
+            System.Data.Common.DbProviderFactories.GetFactoryClasses();
+        }
+
         /// <summary>The repository's root folder.</summary>
         public static string RepoRoot
         {
