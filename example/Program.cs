@@ -31,6 +31,11 @@ namespace QuaneVo.Example
             pageInfo.LoadFromApi(SetupData.SetupPath.Config, appPath, Path.GetFileName(configFn), null, null);
 
             var report = (Report)pageInfo.ReportObjectFactory.LoadFromRepository(args[1], null);
+            if (report == null)
+            {
+                Console.Error.WriteLine("The report was not found: " + args[1]);
+                return 1;
+            }
             var exportType = (wrExportType)Enum.Parse(typeof(wrExportType), args[2], true);
             var execution = new ExecuteReport(pageInfo, report, exportType);
             var result = ExecutionManager.ExecuteSync(pageInfo, execution, false);

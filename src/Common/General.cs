@@ -3655,10 +3655,10 @@ namespace QuaneVo.Api.Common
 				// parent is used only when the column is absent.
 				string s = this.GetItem("defaultoutputtype", null);
 				this.defaultOutputType = ((s == null) ? this.parent.defaultOutputType : Utilities.GetExportType(s));
-				// The default output type must never be Default. Any stored value that maps to
-				// Default becomes Pdf.
-				if (this.defaultOutputType == wrExportType.Default)
-					this.defaultOutputType = wrExportType.Pdf; // not allowed to hold 'Default'
+				// The default output type must never be None. Any stored value that maps to None
+				// becomes Pdf.
+				if (this.defaultOutputType == wrExportType.None)
+					this.defaultOutputType = wrExportType.Pdf; // not allowed to hold 'None'
 				// The stored value is "Run" or "Export", as SaveData writes it. Any other stored
 				// text reads as false.
 				s = this.GetItem("reporttreeshortcut", null);

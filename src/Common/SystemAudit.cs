@@ -89,6 +89,7 @@ namespace QuaneVo.Api.Common
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@timestamp", data.Timestamp));
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@transactionId", data.TransactionId));
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@detailTransactionType", data.TransactionType.Name));
+                    dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@timestamp", data.Timestamp));
 
                     // All five statements run as one transaction, so the Audit, ReportDetail and
                     // ExecutionDetail rows are written together.

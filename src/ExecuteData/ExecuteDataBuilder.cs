@@ -471,6 +471,9 @@ namespace QuaneVo.Api.ExecuteData
 
 	public class ExecuteDataBuilderData
 	{
+		// Working columns that mark the rows a join has used or checked.
+		public const string USED_FLAG = "usedflag";
+		public const string CHECKED_FLAG = "checkedflag";
 		private ExecuteDataCommon executeDataCommon;
 		private DataTable dt;
 		public List<Entity> entities = new List<Entity>();

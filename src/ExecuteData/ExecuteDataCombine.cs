@@ -343,7 +343,7 @@ namespace QuaneVo.Api.ExecuteData
     {
       foreach (DataColumn dc in drFrom.Table.Columns)
       {
-        if (dc.ColumnName != "usedflag" && dc.ColumnName != "checkedflag")
+        if (dc.ColumnName != ExecuteDataBuilderData.USED_FLAG && dc.ColumnName != ExecuteDataBuilderData.CHECKED_FLAG)
         {
           // A value already filled in by an earlier source is kept, so the first source wins for
           // shared column names.
@@ -353,7 +353,7 @@ namespace QuaneVo.Api.ExecuteData
           }
         }
       }
-      drFrom["usedflag"] = "1";
+      drFrom[ExecuteDataBuilderData.USED_FLAG] = "1";
       ExecuteDataCommon.IncrementRowsProcessed();
     }
 
@@ -367,8 +367,8 @@ namespace QuaneVo.Api.ExecuteData
 
       // Adding fails if the column already exists, so cleanup must run before the same table is
       // combined again.
-      data1.Dt.Columns.Add("usedflag"); // indicates that this row has been joined so that outer joins can omit unused rows
-      data2.Dt.Columns.Add("usedflag");
+      data1.Dt.Columns.Add(ExecuteDataBuilderData.USED_FLAG); // indicates that this row has been joined so that outer joins can omit unused rows
+      data2.Dt.Columns.Add(ExecuteDataBuilderData.USED_FLAG);
 
       return combinedDt;
     }
@@ -402,9 +402,9 @@ namespace QuaneVo.Api.ExecuteData
 
     private void CombineDataCleanup(DataTable dt)
     {
-      if (dt.Columns.Contains("usedflag"))
+      if (dt.Columns.Contains(ExecuteDataBuilderData.USED_FLAG))
       {
-        dt.Columns.Remove("usedflag");
+        dt.Columns.Remove(ExecuteDataBuilderData.USED_FLAG);
       }
     }
   }

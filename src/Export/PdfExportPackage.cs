@@ -9,6 +9,8 @@ using System.IO;
 
 namespace QuaneVo.Api.Export
 {
+    using NodaTime.Text;
+
     /// <summary>
     /// Writes the PDF straight to DownloadFn; a non-empty password encrypts it with the same user
     /// and owner password.

@@ -8,6 +8,7 @@ using QuaneVo.Api.ReportMgmt;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using System.Xml;
+using iTextSharp.text.xml.xmp;
 
 namespace QuaneVo.Api.Export
 {

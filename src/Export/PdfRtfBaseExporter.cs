@@ -1450,8 +1450,7 @@ namespace QuaneVo.Api.Export
 
         /// <summary>
         /// Widgets are rendered and placed before the cells are added, so their images are already
-        /// in the cells. The heights of the rows just added are then set from RowData, counting
-        /// back from the end of the table.
+        /// in the cells.
         /// </summary>
         private void AddCellsToTable(ITextTableData tableData, Table table)
         {

@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Reports;
+using NodaTime;
 
 namespace QuaneVo.Api.Export {
     /// <summary>

@@ -694,7 +694,7 @@ namespace QuaneVo.Api.Scheduler
                         entity = pageInfo.SetupData.Entities.GetEntity(dropdownFilterColumnName, false);
 
                     // Now build the data object necessary to grab data in the filter dropdown
-                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity, false, true);
+                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity, false);
 
                     if (parameterDropdownContent != null)
                     {
@@ -795,7 +795,7 @@ namespace QuaneVo.Api.Scheduler
                     Entity entity = pageInfo.SetupData.Entities.GetEntity(entityName, isDbName);
 
                     // Now build the data object necessary to grab data
-                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity.DataSourceId, entity.ObjectType, true);
+                    DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, entity.DataSourceId, entity.ObjectType);
                     dataObject.BaseDataObjectName = entityName; //in this case the user is only requesting columns for a single entity
 
                     DataTable dt = dataObject.GetEntityColumns(entityName, includeEntityName, isDbName, getActualNames);

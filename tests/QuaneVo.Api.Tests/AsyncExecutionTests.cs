@@ -12,7 +12,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J12: the sample report run through ExecutionManager.ExecuteAsync outside a web request, polled
+    /// The sample report run through ExecutionManager.ExecuteAsync outside a web request, polled
     /// through GetExecution(id).GetStatus(), cancelled, deleted and purged; then run on the scheduler
     /// service (remote execution, and cache reporting over a cache job) and brought back.
     /// </summary>

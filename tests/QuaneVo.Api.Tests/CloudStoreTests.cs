@@ -9,7 +9,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J3: report stores in S3 (moto_server on 127.0.0.1:5000), Azure blob (Azurite on 127.0.0.1:10000)
+    /// Report stores in S3 (moto_server on 127.0.0.1:5000), Azure blob (Azurite on 127.0.0.1:10000)
     /// and the example host's methods (its assembly, or its web service served here), and the temp-file
     /// store of each kind. The endpoints are the settings' own.
     /// </summary>

@@ -18,9 +18,9 @@ using ReportItem = QuaneVo.Api.Composite.Chained.ReportItem;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J11: the sample chained report "Orders and Cities" (the reports "Orders by Customer", then
+    /// The sample chained report "Orders and Cities" (the reports "Orders by Customer", then
     /// "Customer Cities": every customer's name and city) and the sample dashboard "Sales Dashboard"
-    /// (a text tile over tiles of the same two reports) of config/reports, with J10's sample
+    /// (a text tile over tiles of the same two reports) of config/reports, with the sample
     /// ExpressView "Amounts by Customer" as a tile, and a legacy dashboard.
     /// </summary>
     public class CompositeTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J1: configuring the library.</summary>
+    /// <summary>Configuring the library.</summary>
     public class ConfigTests
     {
         [Fact]

@@ -15,7 +15,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J7: the sample cross-tab report "Order Amounts by Customer and Month" (config/reports): the
+    /// The sample cross-tab report "Order Amounts by Customer and Month" (config/reports): the
     /// order amounts of the sample database summed per customer (rows, total at the bottom) and per
     /// month of the order date (columns, total on the right), customers joined left outer to their
     /// orders so that the customer without orders falls under the blank (null) month header. The

@@ -12,7 +12,7 @@ using DataColumn = QuaneVo.Api.Common.DataColumn;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J15: the other data sources of config/Config/Sources.xml, through DataObjectBase.GetDataObject.</summary>
+    /// <summary>The other data sources of config/Config/Sources.xml, through DataObjectBase.GetDataObject.</summary>
     public class DataSourceTests
     {
         private static string DataDir => Path.Combine(TestConfig.RepoRoot, "tests", "QuaneVo.Api.Tests", "Data", "DataSources");

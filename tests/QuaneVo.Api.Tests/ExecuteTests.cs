@@ -15,7 +15,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J4: the sample standard report "Orders by Customer" (config/reports) executed as a host runs it,
+    /// The sample standard report "Orders by Customer" (config/reports) executed as a host runs it,
     /// to each format, the download file read back. The report groups the orders of the sample
     /// database on the customer, keeps those over 40, sorts them by name and latest date first, and
     /// totals the amount and a formula column (amount * 1.2) per customer and for the report.

@@ -19,9 +19,9 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J10: the sample ExpressView "Amounts by Customer" (config/reports, saved through
+    /// The sample ExpressView "Amounts by Customer" (config/reports, saved through
     /// SaveToRepository) groups the orders on the customer, counts the orders and sums the amount
-    /// per customer and for the report, and charts the sums. J17: natural-language searches over
+    /// per customer and for the report, and charts the sums. Also natural-language searches over
     /// the entities' columns. The expected values are psql's over the sample database:
     /// Alder Foods 3 orders 344.25, Birch Tools 2 1510.25, Cedar Books 2 141.99, all 7 1996.49.
     /// </summary>

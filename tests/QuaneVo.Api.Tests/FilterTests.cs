@@ -13,7 +13,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J6: filters, sorts, groups, TopN, group filters, parameters, dynamic filters, re-execution
+    /// Filters, sorts, groups, TopN, group filters, parameters, dynamic filters, re-execution
     /// and drill-through, on reports built over the sample entities; rows are checked against psql.
     /// </summary>
     public class FilterTests

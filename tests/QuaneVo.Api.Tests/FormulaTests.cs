@@ -11,7 +11,7 @@ using Xunit;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J5 and J16: cell formulas, aggregates and user code as report execution runs them.</summary>
+    /// <summary>Cell formulas, aggregates and user code as report execution runs them.</summary>
     public class FormulaTests
     {
         /// <summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J20: host hooks through the external interface, and time zones.</summary>
+    /// <summary>Host hooks through the external interface, and time zones.</summary>
     public class HostHookTests
     {
         [Fact]

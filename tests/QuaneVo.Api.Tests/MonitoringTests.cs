@@ -15,7 +15,7 @@ using Xunit;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J18: monitoring and upkeep; J19: languages.</summary>
+    /// <summary>Monitoring and upkeep, and languages.</summary>
     public class MonitoringTests
     {
         [Fact]

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J2: the report repository on disk (the file-system store of ReportMgmtBase).</summary>
+    /// <summary>The report repository on disk (the file-system store of ReportMgmtBase).</summary>
     public class RepositoryTests
     {
         /// <summary>A new report of the given type, as the designer hands it to SaveToRepository.</summary>

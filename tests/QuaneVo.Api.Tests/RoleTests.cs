@@ -12,7 +12,7 @@ using DataColumn = QuaneVo.Api.Common.DataColumn;
 
 namespace QuaneVo.Api.Tests
 {
-    /// <summary>J21: a role's data permissions, and ETL tenants.</summary>
+    /// <summary>A role's data permissions, and ETL tenants.</summary>
     public class RoleTests
     {
         /// <summary>The sample configuration whose role "sales" may see only orders, those over minAmount.</summary>

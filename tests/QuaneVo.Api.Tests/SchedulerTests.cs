@@ -79,7 +79,7 @@ namespace QuaneVo.Api.Tests
         }
     }
 
-    /// <summary>J13/J14: schedules made through ReportScheduler, run by the scheduler service.</summary>
+    /// <summary>Schedules made through ReportScheduler, run by the scheduler service.</summary>
     public class SchedulerTests : IClassFixture<SchedulerServiceFixture>
     {
         private readonly SchedulerServiceFixture service;

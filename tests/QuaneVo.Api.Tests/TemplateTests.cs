@@ -16,7 +16,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J8: reports with a template (the sample templates of config/reports) export through PdfMerger,
+    /// Reports with a template (the sample templates of config/reports) export through PdfMerger,
     /// RtfMerger and ExcelMerger; GetFields lists a template's fields; PdfExportPackage joins PDFs.
     /// </summary>
     public class TemplateTests

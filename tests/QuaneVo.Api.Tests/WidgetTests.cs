@@ -20,7 +20,7 @@ using Xunit;
 namespace QuaneVo.Api.Tests
 {
     /// <summary>
-    /// J9: widgets in the cells of the sample report "Orders by Customer" (orders over 40 grouped by
+    /// Widgets in the cells of the sample report "Orders by Customer" (orders over 40 grouped by
     /// customer). Each widget is made from its client parcel (WidgetFactory.LoadFromWidgetParcel), put
     /// in a cell, saved with the report and loaded back (SaveToDataRow, LoadFromDataRow), then fed
     /// by the execution from the report's cells.
