@@ -4,7 +4,7 @@
 // QuaneVo.Api's PuppeteerWidgetRasterizer calls by reflection, and GetImage returns an image of the
 // size asked for, framed, with the name of the widget's script class written in it, so exports
 // that place widget images (PDF, RTF, Excel, self-contained HTML) get an image where each widget
-// stands. For drawn charts, turn on the useWkHtmlToImage setting (wkhtmltoimage).
+// stands. wkhtmltoimage (the useWkHtmlToImage setting) draws no chart either: the client scripts are stand-ins.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
