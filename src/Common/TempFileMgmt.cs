@@ -74,6 +74,8 @@ namespace QuaneVo.Api.Common
         {
             logger.Info("Checking For Config Items");
 
+            isEnabled = SystemConfiguration.TempFileMgmtEnabled;
+
             if(SystemConfiguration.TempFileMgmt_ThreadSleepTime > 1)
             {
                 threadSleepTime = SystemConfiguration.TempFileMgmt_ThreadSleepTime;

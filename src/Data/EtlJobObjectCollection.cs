@@ -104,8 +104,9 @@ namespace QuaneVo.Api.Data
                 // Disabled jobs store the empty Guid string, which loading reads back as
                 // Guid.Empty.
                 row["job_id"] = o.JobId.ToString();
-                // Every job needs a ScheduleInfo before saving or this line throws.
-                row["schedule_info"] = o.ScheduleInfo.GetXml();
+                // A job without a ScheduleInfo is saved without schedule_info, as loading reads it.
+                if (o.ScheduleInfo != null)
+                    row["schedule_info"] = o.ScheduleInfo.GetXml();
                 row["enabled"] = o.IsEnabled;
                 row["clear_existing_data"] = o.ClearExistingData;
                 dt.Rows.Add(row);

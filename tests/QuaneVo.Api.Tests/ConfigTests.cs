@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using QuaneVo.Api.Common;
+using QuaneVo.Api.Data;
 using Xunit;
 
 namespace QuaneVo.Api.Tests
@@ -12,13 +13,30 @@ namespace QuaneVo.Api.Tests
         public void LoadSaveLoadGivesTheSameConfiguration()
         {
             string app = TestConfig.NewAppFolder();
-            SetupData setup = TestConfig.Load(app).SetupData;
+            PageInfo pageInfo = TestConfig.Load(app);
+            SetupData setup = pageInfo.SetupData;
             Assert.Equal(1, setup.DataSources.Count);
             Assert.Equal(3, setup.Entities.Count());
             Assert.Equal("sales", setup.Roles.ActiveRole.Id);
+            setup.EtlObjects.Add(new EtlJobObject(pageInfo) { Name = "Unscheduled", DataSourceId = 1, ObjectName = "copy", ReportName = "Sales" });
 
             setup.SaveData("Saved.xml", true);
             Assert.Equal(setup.GetXml(), TestConfig.Load(app, "Saved.xml").SetupData.GetXml());
+        }
+
+        [Fact]
+        public void SavedConfigurationsAreListedUnderTheirType()
+        {
+            string app = TestConfig.NewAppFolder();
+            PageInfo pageInfo = TestConfig.Load(app);
+            pageInfo.SetupData.ConfigOptions.ConfigurationType = ConfigType.STATIC;
+            pageInfo.SetupData.SaveData("Static.xml");
+            pageInfo.SetupData.ConfigOptions.ConfigurationType = ConfigType.DYNAMIC;
+            pageInfo.SetupData.SaveData("Dynamic.xml");
+
+            Assert.Equal(new[] { "Static.xml" }, PageInfo.GetConfigList(pageInfo, ConfigType.STATIC).Select(Path.GetFileName));
+            Assert.Equal(new[] { "Dynamic.xml", "QuaneVo.xml", "Sources.xml" },
+                PageInfo.GetConfigList(pageInfo, ConfigType.DYNAMIC).Select(Path.GetFileName).OrderBy(f => f));
         }
 
         [Fact]
@@ -37,7 +55,7 @@ namespace QuaneVo.Api.Tests
         {
             string app = TestConfig.NewAppFolder();
             File.WriteAllText(Path.Combine(app, "Config", "Child.xml"),
-                "<quanevo><config><type>DYNAMIC</type><parent>QuaneVo</parent></config>" +
+                "<quanevo><config type=\"DYNAMIC\"><parent>QuaneVo</parent></config>" +
                 "<datasource><id>2</id><name>Other</name><db_type>mysql</db_type><conn_str>Server=127.0.0.1</conn_str></datasource></quanevo>");
 
             SetupData child = TestConfig.Load(app, "Child.xml").SetupData;

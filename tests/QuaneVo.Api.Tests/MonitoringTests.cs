@@ -50,15 +50,8 @@ namespace QuaneVo.Api.Tests
 
             Assert.True(WaitUntilRemoved(OldFile(temp, "old1.txt"), () => Cleanup.Execute(pageInfo)));
 
-            TempFileMgmt.IsEnabled = true;
-            try
-            {
-                Assert.True(WaitUntilRemoved(OldFile(temp, "old2.txt"), () => TempFileMgmt.RegisterPath(pageInfo)));
-            }
-            finally
-            {
-                TempFileMgmt.IsEnabled = false;
-            }
+            // Temp file management is on with the default settings (appSetting TempFileManagement).
+            Assert.True(WaitUntilRemoved(OldFile(temp, "old2.txt"), () => TempFileMgmt.RegisterPath(pageInfo)));
             Assert.True(File.Exists(fresh));
         }
 
