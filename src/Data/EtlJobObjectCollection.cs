@@ -46,11 +46,9 @@ namespace QuaneVo.Api.Data
                     // scheduled job.
                     if (dt.Columns.Contains("job_id") && !string.IsNullOrWhiteSpace(row["job_id"].ToString()))
                         o.JobId = new Guid(row["job_id"].ToString());
-                    if (dt.Columns.Contains("schedule_info"))
+                    if (dt.Columns.Contains("schedule_info") && row["schedule_info"] != DBNull.Value)
                     {
                         var scheduleInfo = new ReportSchedule(this.pageInfo);
-                        // Assumes schedule_info holds a string; a DBNull value would make this
-                        // cast throw.
                         scheduleInfo.LoadXml((string)row["schedule_info"]);
                         o.ScheduleInfo = scheduleInfo.ScheduleInfo;
                     }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using QuaneVo.Api.Common;
 using QuaneVo.Api.Data;
+using QuaneVo.Api.Scheduler;
 using Xunit;
 
 namespace QuaneVo.Api.Tests
@@ -19,6 +20,7 @@ namespace QuaneVo.Api.Tests
             Assert.Equal(3, setup.Entities.Count());
             Assert.Equal("sales", setup.Roles.ActiveRole.Id);
             setup.EtlObjects.Add(new EtlJobObject(pageInfo) { Name = "Unscheduled", DataSourceId = 1, ObjectName = "copy", ReportName = "Sales" });
+            setup.EtlObjects.Add(new EtlJobObject(pageInfo) { Name = "Daily", DataSourceId = 1, ObjectName = "copy2", ReportName = "Sales", ScheduleInfo = new ReportScheduleInfoDaily { ClientTimeZoneName = "UTC", ReportType = wrReportType.Advanced } });
 
             setup.SaveData("Saved.xml", true);
             Assert.Equal(setup.GetXml(), TestConfig.Load(app, "Saved.xml").SetupData.GetXml());
