@@ -1201,15 +1201,18 @@ namespace QuaneVo.Api.Scheduler
 
         private ReportScheduleInfo RecreateReportScheduleInfo(ReportScheduleInfo package, 
                                                                 ReportScheduleInfo.RecurrencePatternType targetRecurrencePattern,
-                                                                string exportType = "pdf")
+                                                                string exportType = null)
         {
             ReportSchedule reportSchedule = new ReportSchedule(pageInfo);
 
 
-            // The export type is written to the page's report, not to the schedule. "print" maps
-            // to Pdf, and any unknown string throws before the schedule info is built.
+            // The export type is written to the page's report, not to the schedule; with none the
+            // report keeps its own. "print" maps to Pdf, and any unknown string throws before the
+            // schedule info is built.
             switch (exportType)
             {
+                case null:
+                    break;
                 case "excel":
                     pageInfo.Report.ExportType = wrExportType.Excel;
                     break;
@@ -1300,7 +1303,7 @@ namespace QuaneVo.Api.Scheduler
                                                                 DateTime? onceDate = null)
         {
             var info = (ReportScheduleInfoOnce)RecreateReportScheduleInfo(scheduleInfo,
-                                            ReportScheduleInfo.RecurrencePatternType.Once, "pdf");
+                                            ReportScheduleInfo.RecurrencePatternType.Once);
 
             // The flag is written to the passed-in scheduleInfo, not to the returned info. The
             // returned info keeps the IsImmediate value copied from the package.
@@ -1328,7 +1331,7 @@ namespace QuaneVo.Api.Scheduler
                                                                 int everyNDays = 1)
         {
             var info = (ReportScheduleInfoDaily)RecreateReportScheduleInfo(scheduleInfo,
-                ReportScheduleInfo.RecurrencePatternType.Daily, "pdf");
+                ReportScheduleInfo.RecurrencePatternType.Daily);
 
             if (isEveryNDays)
             {
@@ -1346,7 +1349,7 @@ namespace QuaneVo.Api.Scheduler
                                                                 int everyNWeeks, bool[] dayOfWeek)
         {
             var info = (ReportScheduleInfoWeekly)RecreateReportScheduleInfo(scheduleInfo,
-                ReportScheduleInfo.RecurrencePatternType.Weekly, "pdf");
+                ReportScheduleInfo.RecurrencePatternType.Weekly);
 
             info.EveryNWeeks = everyNWeeks;
             // dayOfWeek must have at least 7 entries, ordered Sunday through Saturday, or indexing
@@ -1367,7 +1370,7 @@ namespace QuaneVo.Api.Scheduler
                                                                     int relativeEveryNMonths = 1)
         {
             var info = (ReportScheduleInfoMonthly)RecreateReportScheduleInfo(scheduleInfo,
-                ReportScheduleInfo.RecurrencePatternType.Monthly, "pdf");
+                ReportScheduleInfo.RecurrencePatternType.Monthly);
 
             if (isSpecificDayofMonth)
             {
@@ -1395,7 +1398,7 @@ namespace QuaneVo.Api.Scheduler
                                                                     int relativeMonthOfYear = 1)
         {
             var info = (ReportScheduleInfoYearly)RecreateReportScheduleInfo(scheduleInfo,
-                ReportScheduleInfo.RecurrencePatternType.Yearly, "pdf");
+                ReportScheduleInfo.RecurrencePatternType.Yearly);
 
             if (isSpecificDayOfYear)
             {
@@ -1443,9 +1446,8 @@ namespace QuaneVo.Api.Scheduler
         {
             ReportSchedule reportSchedule = new ReportSchedule(pageInfo);
             reportSchedule.CreateScheduleInfo(package.RecurrencePattern, true);
-            // This replaces the info built on the line above. The recreated info always goes
-            // through the "pdf" export path, which resets the page report's ExportType to Pdf.
-            reportSchedule.ScheduleInfo = RecreateReportScheduleInfo(package,package.RecurrencePattern);
+            // This replaces the info built on the line above.
+            reportSchedule.ScheduleInfo = package;
 
 
             // The update is sent through a new scheduler on the default host list. It is not sent

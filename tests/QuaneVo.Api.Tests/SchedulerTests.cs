@@ -347,6 +347,39 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void UpdateExistingScheduleKeepsThePatternAndTheExportType()
+        {
+            PageInfo pageInfo = LoadWithReport(wrExportType.Csv);
+            var scheduler = new ReportScheduler(pageInfo);
+            DateTime start = new DateTime(2030, 1, 2); // a Wednesday
+            string monthlyId = scheduler.CreateMonthlyScheduleByNumericDay("Monthly", 1, 31, start, new TimeSpan(9, 0, 0));
+            string weeklyId = scheduler.CreateWeeklySchedule("Weekly", 1, new List<DayOfWeek> { DayOfWeek.Tuesday, DayOfWeek.Thursday }, start, new TimeSpan(9, 0, 0));
+
+            // Renamed and sent back.
+            ReportScheduleInfo monthly = scheduler.GetReportScheduleInfoByJobId(monthlyId);
+            monthly.ScheduleName = "Monthly renamed";
+            scheduler.UpdateExistingSchedule(monthly, monthlyId);
+            Assert.Equal(31, ((ReportScheduleInfoMonthly)scheduler.GetReportScheduleInfoByJobId(monthlyId)).SpecificDayOfMonth);
+            Assert.Equal(new DateTime(2030, 1, 31, 9, 0, 0), FindJob(scheduler, monthlyId).NextExecuteDate);
+
+            // On the 12th instead, still to Csv.
+            scheduler.UpdateExistingSchedule(scheduler.SetRecurrencePatternMonthly(scheduler.GetReportScheduleInfoByJobId(monthlyId), true, 12), monthlyId);
+            Assert.Equal(new DateTime(2030, 1, 12, 9, 0, 0), FindJob(scheduler, monthlyId).NextExecuteDate);
+            PageInfo stored = TestConfig.Load();
+            new SchedulerJob(stored).LoadXml(scheduler.GetJobInfoXml(0, monthlyId), true);
+            Assert.Equal(wrExportType.Csv, stored.Report.ExportType);
+
+            // The weekly one last: sent back without its days, it hung the service.
+            ReportScheduleInfo weekly = scheduler.GetReportScheduleInfoByJobId(weeklyId);
+            weekly.ScheduleName = "Weekly renamed";
+            scheduler.UpdateExistingSchedule(weekly, weeklyId);
+            Assert.Equal(new[] { false, false, true, false, true, false, false }, ((ReportScheduleInfoWeekly)scheduler.GetReportScheduleInfoByJobId(weeklyId)).IsDayOfWeek);
+            Assert.Equal(new DateTime(2030, 1, 3, 9, 0, 0), FindJob(scheduler, weeklyId).NextExecuteDate);
+            scheduler.KillJob(0, new Guid(monthlyId));
+            scheduler.KillJob(0, new Guid(weeklyId));
+        }
+
+        [Fact]
         public void KilledRunningJobStopsAndEndsDeleted()
         {
             PageInfo pageInfo = LoadWithReport(wrExportType.Csv);
