@@ -15,12 +15,15 @@ namespace QuaneVo.Api.Tests
     internal static class TestConfig
     {
         /// <summary>
-        /// Mono reads the providers of App.config when DbProviderFactories is first asked; once a web
-        /// service client has run (the cloud store tests), it no longer finds them there. They are read first.
+        /// Mono reads App.config when DbProviderFactories or a setting is first asked; once a web service
+        /// description has been read (the web-service store tests), it no longer finds App.config. The
+        /// providers and the settings that the library keeps in static fields are read first.
         /// </summary>
         static TestConfig()
         {
             System.Data.Common.DbProviderFactories.GetFactoryClasses();
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SystemConfiguration).TypeHandle);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(AuditTransactionType).TypeHandle);
         }
 
         /// <summary>The repository's root folder.</summary>
