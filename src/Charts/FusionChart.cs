@@ -44,6 +44,10 @@ namespace QuaneVo.Api.Charts
         private void ExecuteWithSampleData(Report report)
         {
             Cell dataLabelCell = report.Cells.GetCellById(DataCellIds[1]);
+            if (dataLabelCell == null || (DataCellIds[2] != -1 && report.Cells.GetCellById(DataCellIds[2]) == null))
+            {
+                return;
+            }
             if (!dataLabelCell.IsData)
             {
                 throw new Exception("Expected data labels cell to be a data cell");
