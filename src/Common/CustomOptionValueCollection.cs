@@ -35,8 +35,8 @@ namespace QuaneVo.Api.Common
             this.Clear();
             if (dt != null)
             {
-                Utilities.VerifyColumnName(dt, "custom_value_id");
-                Utilities.VerifyColumnName(dt, "custom_value_value");
+                Utilities.VerifyColumnName(dt, "id");
+                Utilities.VerifyColumnName(dt, "value");
 
                 foreach (DataRow dr in dt.Rows)
                 {
