@@ -37,7 +37,14 @@ namespace QuaneVo.Api.Common
             fileNode.AppendChild(AddFileElement("filetype", fileType));
             fileNode.AppendChild(AddFileElement("filename", fileName));
             // Wrap file contents in CDATA block to preserve XML structure, prevent junk from being interpreted as XML
-            fileNode.AppendChild(AddFileElement("filecontents", "<![CDATA[" + fileContents + "]]>"));
+            XmlNode contentsNode = xmlDoc.CreateElement("filecontents");
+            // A "]]>" in the contents would end the section, so it is split over two sections.
+            string[] parts = (fileContents ?? "").Split(new string[] { "]]>" }, System.StringSplitOptions.None);
+            for (int i = 0; i < parts.Length; i++)
+            {
+                contentsNode.AppendChild(xmlDoc.CreateCDataSection((i == 0 ? "" : ">") + parts[i] + (i == parts.Length - 1 ? "" : "]]")));
+            }
+            fileNode.AppendChild(contentsNode);
         }
 
         private XmlNode AddFileElement(string elementName, string elementText)
