@@ -258,8 +258,9 @@ namespace QuaneVo.Api.Common
 				foreach (var ed in ParentCollection.GetEntityDataEnumerator())
 				{
 					// A local entry under the same id, hidden or not, masks the parent entry. The
-					// check uses checkParent false so only local data counts.
-					if (!entityList.ContainsKey(ed.id) && FindEntityDataById(ed.id, false) == null)
+					// check reads localCollection directly so only local data counts. A parent's
+					// hidden entry is not yielded either.
+					if (ed.affinity != ObjectAffinity.Hide && !entityList.ContainsKey(ed.id) && !localCollection.ContainsKey(ed.id))
 					{
 						yield return GetNewEntity(ed, false);
 					}
@@ -287,7 +288,7 @@ namespace QuaneVo.Api.Common
 			{
 				foreach (var ed in ParentCollection.localCollection.Values)
 				{
-					if (this.FindEntityDataById(ed.id, true) == null)
+					if (!localCollection.ContainsKey(ed.id))
 					{
 						yield return ed;
 					}
@@ -347,7 +348,6 @@ namespace QuaneVo.Api.Common
 		/// </summary>
 		private void LoadData(PageInfo pageInfo, DataTable dt, bool isStatic)
 		{
-			this.Clear();
 			if (pageInfo.SetupData.ParentConfig != null)
 			{
 				// The parent must be set before any rows load, because the uniqueness checks, the
@@ -355,6 +355,7 @@ namespace QuaneVo.Api.Common
 				this.ParentCollection = pageInfo.SetupData.ParentConfig?.Entities;
 				logger.Info($"Using parent configuration '{pageInfo.SetupData.ConfigOptions.Parent}' which contains {this.ParentCollection.EntityCount} entities.");
 			}
+			this.Clear();
 			if (dt != null)
 			{
 				Utilities.VerifyColumnName(dt, "category");
@@ -1543,9 +1544,9 @@ namespace QuaneVo.Api.Common
 			if (ed != null)
 				return ed.affinity == ObjectAffinity.Hide ? null : ed;
 			if (!checkParent) return null;
-			// The parent lookup leaves out dataSourceId, so the parent match ignores the data
+			// The parent lookup passes dataSourceId on, so the parent match respects the data
 			// source.
-			return this.ParentCollection?.FindEntityDataByDbName( dbName);
+			return this.ParentCollection?.FindEntityDataByDbName( dbName, true, dataSourceId);
 		}
 		private EntityData FindEntityDataById(string id, bool checkParent = true)
 		{
@@ -1730,6 +1731,7 @@ namespace QuaneVo.Api.Common
 					pageInfo.SetupData.Joins.Remove(join);
 				}
 
+				entityList.Remove(entityData.id);
 				localCollection.Remove(entityData.id);
 			}
 		}
