@@ -61,7 +61,11 @@ namespace QuaneVo.Api.Common
 		public Color Color
 		{
 			get { return color; }
-			set { color = value; }
+			set
+			{
+				color = value;
+				hsb = RGB_to_HSB();
+			}
 		}
 
 		public void AdjustBrightness(double adjust)
