@@ -42,16 +42,44 @@ namespace QuaneVo.Api.Common
 
         public string ReadNext()
         {
-            var line = streamReader.ReadLine();
+            int endLen;
+            var line = ReadLineWithEnding(out endLen);
             if (line != null)
             {
                 // FilePosition is the start of the line just returned; e.g. lines "ab" and "c"
-                // give 0, then 4.
+                // give 0, then 4 with CRLF endings.
                 filePos += prevLineLen;
-                // Counts each line as UTF-8 bytes plus a two-byte CRLF ending.
-                prevLineLen = Encoding.UTF8.GetBytes(line).Length + CRLF_bytes.Length;
+                // Counts each line as UTF-8 bytes plus the bytes of its actual line ending.
+                prevLineLen = Encoding.UTF8.GetBytes(line).Length + endLen;
             }
             return line;
+        }
+
+        private string ReadLineWithEnding(out int endLen)
+        {
+            endLen = 0;
+            var sb = new StringBuilder();
+            int ch;
+            while ((ch = streamReader.Read()) != -1)
+            {
+                if (ch == '\n')
+                {
+                    endLen = 1;
+                    return sb.ToString();
+                }
+                if (ch == '\r')
+                {
+                    endLen = 1;
+                    if (streamReader.Peek() == '\n')
+                    {
+                        streamReader.Read();
+                        endLen = 2;
+                    }
+                    return sb.ToString();
+                }
+                sb.Append((char)ch);
+            }
+            return sb.Length == 0 ? null : sb.ToString();
         }
 
         public void Dispose()
