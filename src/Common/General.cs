@@ -672,7 +672,7 @@ namespace QuaneVo.Api.Common
 				if (pageInfo.ReportObjectFactory.Active != null && pageInfo.ReportObjectFactory.Active.DbRowLimitCounter >= 0 && this.DbRowLimitStepSize > 0)
 				{
 					//compute next stepsize
-					var rows = (pageInfo.Report.DbRowLimitCounter + 1) * this.DbRowLimitStepSize;
+					var rows = (pageInfo.ReportObjectFactory.Active.DbRowLimitCounter + 1) * this.DbRowLimitStepSize;
 					// The step total is capped by DbRowLimit when one is set. Example: 300 rows
 					// against a limit of 250 returns 250. A limit of 0 or less leaves the step
 					// total unbounded.
