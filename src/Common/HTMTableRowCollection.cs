@@ -99,7 +99,7 @@ namespace QuaneVo.Api.Common
             string rowsPattern = @"(?<=<tr\s?)[^>]*>.*?(?=</tr>)";
             // Each match holds the row's attributes and inner HTML, from just after "<tr" up to
             // "</tr>".
-            MatchCollection mc = Regex.Matches(html, rowsPattern, RegexOptions.IgnoreCase);
+            MatchCollection mc = Regex.Matches(html, rowsPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             foreach (Match m in mc)
             {
@@ -126,7 +126,14 @@ namespace QuaneVo.Api.Common
         public void Sort(PageInfo pageInfo, string colKey, int dataType, bool descending)
         {
             // List.Sort is not stable, so rows with equal values may change order.
-            Sort(new HtmTableRowComparer(pageInfo, colKey, dataType, descending));
+            // Only data rows are sorted; header rows keep their positions on the list.
+            System.Collections.Generic.List<HtmTableRow> dataRows = FindAll(r => !r.IsHeader);
+            dataRows.Sort(new HtmTableRowComparer(pageInfo, colKey, dataType, descending));
+            int next = 0;
+            for (int i = 0; i < Count; i++)
+            {
+                if (!this[i].IsHeader) this[i] = dataRows[next++];
+            }
         }
     }
 
