@@ -92,7 +92,7 @@ namespace QuaneVo.Api.Common {
                         }
                     }
                 }
-                else {
+                else if (match.Groups["key"].Index < GetInnerHtmlStartPos(html)) {
                     // Unlike the style branch, the &-quot; and &-gt; markers are turned back into
                     // quote and '>' characters here.
                     value = value.Replace("&-quot;", "\"").Replace("&-gt;", ">");
@@ -105,7 +105,8 @@ namespace QuaneVo.Api.Common {
             // Second pass for unquoted values such as colspan=2; the first character after '='
             // must not be a quote.
             string intValueRegex = "([\\w-]+?)=([^'\"].*?)([>\\s]|$)";
-            foreach (Match match in Regex.Matches(html, intValueRegex, RegexOptions.IgnoreCase)) {
+            string openTag = Regex.Replace(html.Substring(0, GetInnerHtmlStartPos(html)), keyValueRegex, " ", RegexOptions.IgnoreCase);
+            foreach (Match match in Regex.Matches(openTag, intValueRegex, RegexOptions.IgnoreCase)) {
                 string key = match.Groups[1].Value.ToLower();
                 string value = match.Groups[2].Value;
                 HtmlTableCell.Attributes.Add(key, value);
@@ -113,7 +114,7 @@ namespace QuaneVo.Api.Common {
 
             // InnerHtml is everything after the first '>' in the string, even a '>' inside a
             // quoted value.
-            Match matchInnerHtml = Regex.Match(html, "(?<=.*?>).*");
+            Match matchInnerHtml = Regex.Match(html, "(?<=.*?>).*", RegexOptions.Singleline);
             HtmlTableCell.InnerHtml = matchInnerHtml.Value.Replace("&-quot;", "\"").Replace("&-gt;", ">");
         }
 
