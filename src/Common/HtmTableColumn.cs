@@ -99,6 +99,7 @@ namespace QuaneVo.Api.Common {
                     case HtmTableColumnType.RowHeader:
                         AddAttribute("data-header", 1);
                         AddAttribute("data-class", "grRh");
+                        RemoveAttribute("data-numbered");
                         break;
                     case HtmTableColumnType.Numbered:
                         AddAttribute("data-header", 1);
@@ -154,8 +155,8 @@ namespace QuaneVo.Api.Common {
             }
             cell.CssClass = this.HeaderCssClass;
 
-            // A null Text throws here; grCh replaces any HeaderCssClass set just above.
-            if (!variableWidth && !Resizable && !cell.Text.StartsWith("<")) {
+            // A null Text counts as plain text; grCh replaces any HeaderCssClass set just above.
+            if (!variableWidth && !Resizable && !(cell.Text ?? "").StartsWith("<")) {
                 cell.AddAttribute("class", "grCh");
             }
             return cell;
