@@ -122,6 +122,8 @@ namespace QuaneVo.Api.Common {
         /// missing Value falls back to Text; both are written back onto the shared items.
         /// </summary>
         public string Render(HtmTableCell cell) {
+            this.selectedIndex = 0;
+            this.selectedValue = "";
             foreach (HtmlTableColumnTemplateDropdownItem item in this.Items) {
                 if(item.Text == null) {
                     LanguageInfo info = cell.Column.Columns.Table.languageDict.GetInfo(item.Id, false);
@@ -138,15 +140,15 @@ namespace QuaneVo.Api.Common {
                 if((cell.SelectedValue != null && item.Value == cell.SelectedValue)
                     || (cell.SelectedValue == null && cell.SelectedIndex == this.Items.IndexOf(item))
                 ) {
-                    // When nothing matches, the selection from the previous Render stays, since
-                    // these fields live on the column template, not the cell.
+                    // When nothing matches, the defaults set at the start of this Render stay,
+                    // since these fields live on the column template, not the cell.
                     this.selectedIndex = this.Items.IndexOf(item);
                     this.selectedValue = item.Value;
                 }
             }
 
             StringBuilder sb = new StringBuilder("");
-            // Only the opening select tag is written here; no closing tag is appended.
+            // The opening select tag is written here; the closing tag is appended after the items.
             sb.AppendFormat("<select id=\"{0}_DD\" class=\"grDD\" data-selidx=\"{1}\" data-selval=\"{2}\" onchange=\"this.setAttribute('data-selidx', this.selectedIndex); this.setAttribute('data-selval', Utilities.HtmlAttributeEncode(this.options[this.selectedIndex].value));\">", cell.Column.Id, this.selectedIndex, HttpUtility.HtmlAttributeEncode(this.selectedValue));
             foreach (HtmlTableColumnTemplateDropdownItem item in this.Items) {
                 switch(item.Type) {
@@ -167,6 +169,7 @@ namespace QuaneVo.Api.Common {
                         break;
                 }
             }
+            sb.Append("</select>");
 
             return sb.ToString();
         }
