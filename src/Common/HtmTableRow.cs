@@ -20,7 +20,7 @@ namespace QuaneVo.Api.Common {
             this.Initialize(rows);
             // Only the text before the first td or th is parsed as row attributes, so cell styles
             // do not leak into the row.
-            Match match = Regex.Match(html, "^.*?(<td |<th |$)", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(html, "^.*?(<td |<th |$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if(match.Success)
                 Parse(match.Value);
             // Header cells are all added before data cells, so a row mixing th and td keeps its
@@ -35,10 +35,10 @@ namespace QuaneVo.Api.Common {
         }
 
         private void ParseCells(string html, bool isHeader) {
-            // Requires whitespace after the tag name, so a bare <td> without attributes is not
-            // matched.
-            string cellRegex = String.Format("(?<=<{0}\\s)[^>]*>.*?(?=</{0}>)", isHeader? "th": "td");
-            foreach (Match match in Regex.Matches(html, cellRegex, RegexOptions.IgnoreCase)) {
+            // Requires whitespace or the closing bracket after the tag name, so a bare <td>
+            // without attributes is matched too.
+            string cellRegex = String.Format("(?:(?<=<{0}\\s)|(?<=<{0})(?=>))[^>]*>.*?(?=</{0}>)", isHeader? "th": "td");
+            foreach (Match match in Regex.Matches(html, cellRegex, RegexOptions.IgnoreCase | RegexOptions.Singleline)) {
                 HtmTableCell cell = new HtmTableCell(this, this.Rows.Table.Columns, match.Value);
                 this.Cells.Add(cell);
             }
