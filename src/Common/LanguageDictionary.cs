@@ -188,6 +188,7 @@ namespace QuaneVo.Api.Common {
         public LanguageInfo GetInfo(string id, bool textFallback = false) {
             if (!String.IsNullOrEmpty(id) && ContainsKey(id)) {
                 var info = Dict[id];
+                lock (info) {
                 if (!String.IsNullOrEmpty(SetupData.SetupRawData.webAppBaseUrl)) {
                     if (!String.IsNullOrEmpty(info.Tooltip)) {
                         var tooltipMatch = RelativeUrls.Match(info.Tooltip);
@@ -208,6 +209,7 @@ namespace QuaneVo.Api.Common {
                             info.Html = newHtml;
                         }
                     }
+                }
                 }
                 return info;
             }
