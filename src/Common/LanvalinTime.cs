@@ -40,7 +40,7 @@ namespace QuaneVo.Api.Common
       var serverOffset = GetTimeZoneOffsetasTimespan(LocalDateTimeZone);
       var requestOffset = serverOffset.Add(offset);
 
-      if (serverOffset.Minutes == 0)
+      if (requestOffset.Minutes == 0)
       {
         //The offset is in hours.  This means that we're probably dealing with a Etc GMT TimeZone. 
         //We'll see if the timezone we calculate can match.
