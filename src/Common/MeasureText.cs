@@ -63,7 +63,7 @@ namespace QuaneVo.Api.Common {
                 return new Size((int)size.Width, (int)size.Height);
             }
 
-            return TextRenderer.MeasureText(text, font, new Size((int)rect.Width, (int)rect.Height));
+            return TextRenderer.MeasureText(text, font, new Size(boxWidth, int.MaxValue), wrap ? TextFormatFlags.WordBreak : TextFormatFlags.Default);
         }
     }
 }
