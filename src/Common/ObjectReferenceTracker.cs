@@ -52,28 +52,31 @@ namespace QuaneVo.Api.Common
             }
             sb.Append("<h2>Object Cache</h2>");
             sb.Append(string.Format("Current Thread Count:{0}<br>", Process.GetCurrentProcess().Threads.Count));
-            // The dictionary is read without LockObject, so a concurrent Register can make this
-            // enumeration throw.
-            foreach (var key in cache.Keys)
+            // The dictionary is read under LockObject, so a concurrent Register waits until the
+            // enumeration ends.
+            lock (LockObject)
             {
-                int active = 0;
-                int inactive = 0;
-                foreach (MemoryRef o in cache[key])
+                foreach (var key in cache.Keys)
                 {
-                    if (o.weakReference.IsAlive) { active += 1; }
-                    else { inactive += 1; }
-                }
-                sb.Append(string.Format("ObjectReferenceTracker {0} active:{1} inactive:{2}<br>", key, active, inactive));
-            }
-            if (cache.ContainsKey("PageInfo"))
-            {
-                foreach (var o in cache["PageInfo"])
-                {
-                    if (o.weakReference.IsAlive)
+                    int active = 0;
+                    int inactive = 0;
+                    foreach (MemoryRef o in cache[key])
                     {
-                        // Target is read after the IsAlive check, so the object may be collected
-                        // in between and Target be null.
-                        sb.Append(string.Format("PageInfo at {0:s} {1} {2}<br>", o.timeStamp, ((PageInfo)o.weakReference.Target).PageInfoId, o.ajaxRequest));
+                        if (o.weakReference.IsAlive) { active += 1; }
+                        else { inactive += 1; }
+                    }
+                    sb.Append(string.Format("ObjectReferenceTracker {0} active:{1} inactive:{2}<br>", key, active, inactive));
+                }
+                if (cache.ContainsKey("PageInfo"))
+                {
+                    foreach (var o in cache["PageInfo"])
+                    {
+                        if (o.weakReference.IsAlive)
+                        {
+                            // Target is read after the IsAlive check, so the object may be collected
+                            // in between and Target be null.
+                            sb.Append(string.Format("PageInfo at {0:s} {1} {2}<br>", o.timeStamp, ((PageInfo)o.weakReference.Target).PageInfoId, o.ajaxRequest));
+                        }
                     }
                 }
             }
@@ -83,16 +86,19 @@ namespace QuaneVo.Api.Common
         public static void LogStatus()
         {
             // Does nothing until tracking is enabled, since the cache stays empty.
-            foreach (var key in cache.Keys)
+            lock (LockObject)
             {
-                int active = 0;
-                int inactive = 0;
-                foreach (MemoryRef o in cache[key])
+                foreach (var key in cache.Keys)
                 {
-                    if (o.weakReference.IsAlive) { active += 1; }
-                    else { inactive += 1; }
+                    int active = 0;
+                    int inactive = 0;
+                    foreach (MemoryRef o in cache[key])
+                    {
+                        if (o.weakReference.IsAlive) { active += 1; }
+                        else { inactive += 1; }
+                    }
+                    logger.Info(string.Format("ObjectReferenceTracker {0} active:{1} inactive:{2}", key, active, inactive));
                 }
-                logger.Info(string.Format("ObjectReferenceTracker {0} active:{1} inactive:{2}", key, active, inactive));
             }
         }
     }
