@@ -77,6 +77,7 @@ namespace QuaneVo.Api.Common
 				throw new Exception("A parameter cannot reference itself");
 			}
 
+			this.id = Id;
 			this.dataType = dataType;
 			// Setting this through the property makes the display type equal the data type. While
 			// the field is -1, DisplayDataType would fall back to DataType anyway.
