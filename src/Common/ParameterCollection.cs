@@ -134,9 +134,9 @@ namespace QuaneVo.Api.Common
 					{
 						// Only the first dropdown child row is used.
 						var ddRow = ddRows[0];
-						// Empty cells hold DBNull rather than null, so these checks pass. ToString
+						// Empty cells hold DBNull rather than null, so the string checks pass. ToString
 						// on DBNull gives "".
-						p.DropdownDataSourceId = ddRow["datasource_id"] != null ? Int32.Parse(ddRow["datasource_id"].ToString()) : -1;
+						p.DropdownDataSourceId = ddRow["datasource_id"] != null && ddRow["datasource_id"] != DBNull.Value ? Int32.Parse(ddRow["datasource_id"].ToString()) : -1;
 						p.DropdownDbName = ddRow["db_name"] != null ? ddRow["db_name"].ToString() : null;
 						p.DropdownSqlStmt = ddRow["sql_stmt"] != null ? ddRow["sql_stmt"].ToString() : null;
 						p.DropdownObjectType = ddRow["object_type"] != null ? ddRow["object_type"].ToString() : null;
