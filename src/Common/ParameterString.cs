@@ -29,7 +29,7 @@ namespace QuaneVo.Api.Common {
 			// them change the match. The match is case-insensitive and may hit a longer name
 			// ending in paramName; e.g. "xid=1;id=2" for "id" yields "1".
 			Match m = System.Text.RegularExpressions.Regex.Match(sourceStr,
-                string.Format("{0}=(?<value>.+?)(?:{1}|$)",
+                string.Format("{0}=(?<value>.*?)(?:{1}|$)",
                 paramName, delimChar),
 		      RegexOptions.IgnoreCase);
 
@@ -39,12 +39,12 @@ namespace QuaneVo.Api.Common {
 				// appear inside it, e.g. a="x;y" yields x;y.
 				if (value.StartsWith("\"")) {
 					m = System.Text.RegularExpressions.Regex.Match(sourceStr,
-			            string.Format("{0}=\"(?<value>.+?)\"",
+			            string.Format("{0}=\"(?<value>.*?)\"",
 			            paramName), RegexOptions.IgnoreCase);
 
 				} else if (value.StartsWith("\'")) {
 					m = System.Text.RegularExpressions.Regex.Match(sourceStr,
-			            string.Format("{0}='(?<value>.+?)'",
+			            string.Format("{0}='(?<value>.*?)'",
 			            paramName), RegexOptions.IgnoreCase);
 				}
 			}
