@@ -2391,6 +2391,8 @@ namespace QuaneVo.Api.Common
             serverEvents = null;
             actionEvents = null;
             configOptions = null;
+            hides = null;
+            customOptions = null;
 
         }
 
