@@ -41,7 +41,7 @@ namespace QuaneVo.Api.Common
                     PageInfo pageInfo = pageInfoActive.PageInfo;
                     pageInfo.LoadStaticConfig(name + ".xml", appPath);
                     // Add throws if the name is already cached, so Load is only called under the
-                    // lock after a second missing-key check.
+                    // lock after a missing-key check.
                     Configurations.Add(name, new PageInfoData(pageInfo));
                 }
             }
@@ -69,28 +69,25 @@ namespace QuaneVo.Api.Common
                 return null;
             }
             #region Unload Old Config
-            if (Configurations.ContainsKey(name))
-            { // we have this value cached
-                lock (LockObject)
-                { // we then lock it
-                    if (Configurations.ContainsKey(name))
-                    { // check this again inside lock
-                        // LifeSpan is read from the cached configuration itself and is in seconds.
-                        // Zero or negative keeps the entry for the life of the process.
-                        int lifeSpan = 0;
-                        using (var pageInfoActive = new PageInfoActive(Configurations[name].pageInfo, "StaticConfig.GetConfig"))
+            lock (LockObject)
+            { // we lock it
+                if (Configurations.ContainsKey(name))
+                { // we have this value cached
+                    // LifeSpan is read from the cached configuration itself and is in seconds.
+                    // Zero or negative keeps the entry for the life of the process.
+                    int lifeSpan = 0;
+                    using (var pageInfoActive = new PageInfoActive(Configurations[name].pageInfo, "StaticConfig.GetConfig"))
+                    {
+                        lifeSpan = pageInfoActive.PageInfo.SetupData.ConfigOptions.LifeSpan;
+                    }
+                    if (lifeSpan > 0)
+                    { // only if life span is valid
+                        DateTime loadTime = Configurations[name].loadTime;
+                        // check if we need to unload this config
+                        if ((DateTime.Now - loadTime).TotalSeconds > lifeSpan)
                         {
-                            lifeSpan = pageInfoActive.PageInfo.SetupData.ConfigOptions.LifeSpan;
-                        }
-                        if (lifeSpan > 0)
-                        { // only if life span is valid
-                            DateTime loadTime = Configurations[name].loadTime;
-                            // check if we need to unload this config
-                            if ((DateTime.Now - loadTime).TotalSeconds > lifeSpan)
-                            {
-                                logger.Warn(string.Format("Unloading Static Config '{0}' loaded '{1:s}'", name, loadTime));
-                                Configurations.Remove(name);
-                            }
+                            logger.Warn(string.Format("Unloading Static Config '{0}' loaded '{1:s}'", name, loadTime));
+                            Configurations.Remove(name);
                         }
                     }
                 }
@@ -99,20 +96,19 @@ namespace QuaneVo.Api.Common
 
             #region Load
             // A failed load rethrows, so nothing is cached and the next call tries again.
-            if (!Configurations.ContainsKey(name))
+            PageInfoData data;
+            //If PageInfo was not found for the currently loaded config file, create it
+            lock (LockObject)
             {
-                //If PageInfo was not found for the currently loaded config file, create it
-                lock (LockObject)
+                if (!Configurations.ContainsKey(name))
                 {
-                    if (!Configurations.ContainsKey(name))
-                    {
-                        Load(name, appPath);
-                    }
+                    Load(name, appPath);
                 }
+                data = Configurations[name];
             }
             #endregion
 
-            using (var pageInfoActive = new PageInfoActive(Configurations[name].pageInfo, "StaticConfig.GetConfig"))
+            using (var pageInfoActive = new PageInfoActive(data.pageInfo, "StaticConfig.GetConfig"))
                 return pageInfoActive.PageInfo.SetupData;
         }
     }
