@@ -5,26 +5,32 @@ namespace QuaneVo.Api.Common {
     public static class SuspendThread {
 
 		/// <summary>
-		/// A plain Dictionary with no locking. Unsuspend resumes every thread at once, not just
+		/// A plain Dictionary guarded by a lock on itself. Unsuspend resumes every thread at once, not just
 		/// one.
 		/// </summary>
 		private static Dictionary<int, bool> suspendedThreads = new Dictionary<int, bool>();
 
 		public static void Suspend(int threadId) {
-			if (!suspendedThreads.ContainsKey(threadId)) {
-				suspendedThreads.Add(threadId, true);
+			lock (suspendedThreads) {
+				if (!suspendedThreads.ContainsKey(threadId)) {
+					suspendedThreads.Add(threadId, true);
+				}
 			}
 		}
 
 		public static void Unsuspend() {
-			suspendedThreads.Clear();
+			lock (suspendedThreads) {
+				suspendedThreads.Clear();
+			}
 		}
 
 		public static bool IsSuspended {
 			get {
 				// Suspension only takes effect inside the scheduler service; elsewhere this is
 				// always false.
-				return PageInfo.IsSchedulerService && suspendedThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId);
+				lock (suspendedThreads) {
+					return PageInfo.IsSchedulerService && suspendedThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId);
+				}
 			}
 		}
 		public static void WaitUntilUnsuspended() {
