@@ -207,11 +207,19 @@ namespace QuaneVo.Api.Common
                     maxAuditId = (long)queryResult;
                     logger.Info($"Monitoring Extract: Extracting records through auditId: {maxAuditId}");
 
+                    // Existing audits can gain execution details during the extract, so the
+                    // maximum ExecutionDetail rowid is fixed as well and bounds its read and delete.
                     dbSql.Clear();
-                    dbSql.Stmt = $"SELECT auditId, transactionId, transactionType, timestamp FROM ExecutionDetail WHERE auditId < @auditId";
+                    dbSql.Stmt = "SELECT max(rowid) FROM ExecutionDetail;";
+                    object detailResult = dbSql.ExecuteScalarCmd();
+                    long maxDetailRowId = (detailResult != null && detailResult != DBNull.Value) ? Convert.ToInt64(detailResult) : 0;
+
+                    dbSql.Clear();
+                    dbSql.Stmt = $"SELECT auditId, transactionId, transactionType, timestamp FROM ExecutionDetail WHERE auditId < @auditId AND rowid <= @maxDetailRowId";
                     // The bound is exclusive: with a maximum id of 42 it is 43, so ids 1 through
                     // 42 are selected.
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@auditId", maxAuditId + 1));
+                    dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@maxDetailRowId", maxDetailRowId));
                     auditData.Add("ExecutionDetail", dbSql.ExecuteReadCmd());
 
                     dbSql.Clear();
@@ -227,10 +235,11 @@ namespace QuaneVo.Api.Common
                     // Detail rows are deleted before their Audit rows, in one transaction, using
                     // the same bound as the reads.
                     dbSql.Clear();
-                    dbSql.SqlTxnCmds.Add(new SqlTxnObject("DELETE FROM ExecutionDetail WHERE auditId < @auditId", 0));
+                    dbSql.SqlTxnCmds.Add(new SqlTxnObject("DELETE FROM ExecutionDetail WHERE auditId < @auditId AND rowid <= @maxDetailRowId", 0));
                     dbSql.SqlTxnCmds.Add(new SqlTxnObject("DELETE FROM ReportDetail WHERE auditId < @auditId", 0));
                     dbSql.SqlTxnCmds.Add(new SqlTxnObject("DELETE FROM Audit WHERE id < @auditId", 1));
                     dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@auditId", maxAuditId + 1));
+                    dbSql.SqlParams.Add(DbObjectFactory.GetParameter(db, "@maxDetailRowId", maxDetailRowId));
                     dbSql.ExecTransaction();
                 }
                 else
