@@ -156,7 +156,7 @@ namespace QuaneVo.Api.Common
                         this.timerExpiration = DateTime.Now.AddSeconds(cacheDuration);
                     }
                 }
-                else if (DateTime.Now.AddSeconds(cacheDuration) < this.timerExpiration)
+                else if (cacheDuration > 0 && DateTime.Now.AddSeconds(cacheDuration) < this.timerExpiration)
                 {
                     this.expirationTimer.Stop();
                     this.expirationTimer.Interval = (double)(cacheDuration * 1000);
@@ -175,7 +175,12 @@ namespace QuaneVo.Api.Common
         {
             lock (this.lockObj)
             {
-                this.cacheData.Remove(key);
+                Cache entry;
+                if (this.cacheData.TryGetValue(key, out entry))
+                {
+                    this.cacheExpirations[entry.expiration].Remove(key);
+                    this.cacheData.Remove(key);
+                }
             }
         }
 
