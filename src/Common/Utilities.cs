@@ -261,7 +261,7 @@ namespace QuaneVo.Api.Common
         {
             DataSet parentDs = childDt.DataSet;
             DataTable parentDt = parentDs.Tables.Contains(parentTableName) ? parentDs.Tables[parentTableName]
-                                                                           : new DataTable(parentTableName);
+                                                                           : parentDs.Tables.Add(parentTableName);
 
             // Add Parent id columns          
             string parentIdStr = parentDt.TableName + "_Id";
@@ -794,6 +794,7 @@ namespace QuaneVo.Api.Common
                         {
                            maxWord--;
                         }
+                        maxWord = Math.Max(maxWord, 1);
 
                         output.Add(word.Substring(0, maxWord));
                         word = word.Substring(maxWord);
@@ -1364,7 +1365,7 @@ namespace QuaneVo.Api.Common
 
         #region IsValidEmail
 
-        private static Regex emailRegex = new Regex(@"^[\w\!#\$%\&'\*\+/=\?\^_`{|}~\-]+[\w\._\-\&\!#\$%'\*\+/=\?\^`{|}~\\\:]*[\w_\-\&\!#\$%'\*\+/=\?\^`{|}~\\\:]*@(?:[\w\-]+\.?)*[\w]\.[a-zA-Z]{2,63}$");
+        private static Regex emailRegex = new Regex(@"^[\w\!#\$%\&'\*\+/=\?\^_`{|}~\-]+[\w\._\-\&\!#\$%'\*\+/=\?\^`{|}~\\\:]*[\w_\-\&\!#\$%'\*\+/=\?\^`{|}~\\\:]*@(?:[\w\-]+\.?)*[\w]\.[a-zA-Z]{2,63}$", RegexOptions.None, TimeSpan.FromSeconds(5));
         /// <summary>
         /// Checks the Regex pattern for an email.
         /// </summary>
@@ -1372,7 +1373,14 @@ namespace QuaneVo.Api.Common
         /// <returns>True if it is a valid email format otherwise false.</returns>
         public static bool IsValidEmail(string email)
         {
-            return emailRegex.Match(email).Success;
+            try
+            {
+                return emailRegex.Match(email).Success;
+            }
+            catch (RegexMatchTimeoutException)
+            {
+                return false;
+            }
         }
 
         #endregion
