@@ -374,6 +374,10 @@ namespace QuaneVo.Api.Composite.Chained
                 if (item.EmbeddedReport == null)
                 {
                     ReportObject ro = this.PageInfo.ReportObjectFactory.LoadFromRepository(item.Report, false, item.UdfData, false);
+                    if (ro == null)
+                    {
+                        continue;
+                    }
                     if (ro is Report)
                     {
                         ((Report)ro).DocumentPassword = this.DocumentPassword;
@@ -391,8 +395,9 @@ namespace QuaneVo.Api.Composite.Chained
 
         /// <summary>
         /// Merges entities across all child reports, using the first child's cloned collection as
-        /// the base. With onlyCommonEntities, entities not in the base are queued for removal
-        /// rather than added; with it off they are added. Returns null when there are no items.
+        /// the base. With onlyCommonEntities, base entities missing from a later child are queued
+        /// for removal; with it off, entities not in the base are added. Returns null when there
+        /// are no items.
         /// </summary>
         public ReportEntityCollection GetEntities(bool onlyCommonEntities = true)
         {
@@ -413,13 +418,20 @@ namespace QuaneVo.Api.Composite.Chained
                 }
                 else
                 {
-                    // ReportType must name a wrReportType member, matched case-sensitively; an
-                    // empty or unknown value throws here, unlike in ValidateData.
+                    // An empty type falls back to Advanced and parsing ignores case, as in
+                    // ValidateData; an unknown value throws here.
                     ro = this.PageInfo.ReportObjectFactory.LoadFromXml(
                         reportItem.EmbeddedReport,
-                        (wrReportType)Enum.Parse(typeof(wrReportType), reportItem.ReportType),
+                        !string.IsNullOrEmpty(reportItem.ReportType)
+                            ? (wrReportType)Enum.Parse(typeof(wrReportType), reportItem.ReportType, true)
+                            : wrReportType.Advanced,
                         reportItem.Report,
                         false);
+                }
+
+                if (ro == null)
+                {
+                    continue;
                 }
 
                 if (isFirst)
@@ -431,15 +443,23 @@ namespace QuaneVo.Api.Composite.Chained
                     continue;
                 }
 
-                foreach (var entityItem in ro.Entities)
+                var childEntities = ro.Entities;
+                if (onlyCommonEntities)
+                {
+                    foreach (var entityItem in primaryEntityCollection)
+                    {
+                        if (childEntities.GetEntity(entityItem.Id, true) == null && !nonCommonEntities.Contains(entityItem))
+                        {
+                            nonCommonEntities.Add(entityItem);
+                        }
+                    }
+                    continue;
+                }
+
+                foreach (var entityItem in childEntities)
                 {
                     if (!primaryEntityCollection.Contains(entityItem))
                     {
-                        if (onlyCommonEntities)
-                        {
-                            nonCommonEntities.Add(entityItem);
-                            continue;
-                        }
                         primaryEntityCollection.Add(entityItem);
                     }
                 }
@@ -469,7 +489,10 @@ namespace QuaneVo.Api.Composite.Chained
                 // report.
                 var report = new ReportObjectFactory(this.PageInfo)
                     .LoadFromRepository(reportItem.Report, reportItem.UdfData, false);
-                widgetSet.UnionWith(report.ContainsWidgetTypes());
+                if (report != null)
+                {
+                    widgetSet.UnionWith(report.ContainsWidgetTypes());
+                }
             }
 
             return widgetSet;
@@ -634,7 +657,9 @@ namespace QuaneVo.Api.Composite.Chained
                             {
                                 pageInfo.ReportObjectFactory.LoadFromXml(
                                     item.EmbeddedReport,
-                                    (wrReportType)Enum.Parse(typeof(wrReportType), item.ReportType),
+                                    !string.IsNullOrEmpty(item.ReportType)
+                                        ? (wrReportType)Enum.Parse(typeof(wrReportType), item.ReportType, true)
+                                        : wrReportType.Advanced,
                                     item.Report,
                                     true,
                                     false);
@@ -776,8 +801,8 @@ namespace QuaneVo.Api.Composite.Chained
 
                 ReportItem newReport = new ReportItem(pageInfo);
                 newReport.Report = advReport.Report;
-                newReport.FilterPrompts = advReport.FilterPrompts;
-                newReport.FilterValues = advReport.FilterValues;
+                newReport.FilterPrompts = advReport.FilterPrompts?.ToList();
+                newReport.FilterValues = advReport.FilterValues?.ToList();
                 newReport.TileBoundsLeft = advReport.Bounds.left;
                 newReport.TileBoundsTop = advReport.Bounds.top;
                 newReport.UdfData = advReport.UdfData;
