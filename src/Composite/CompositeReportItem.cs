@@ -133,8 +133,7 @@ namespace QuaneVo.Api.Composite
             foreach (FilterValue fv in FilterValues)
             {
                 // Compares against the stored id, but a new filter sets DisplayName, which turns a
-                // readable name into an id; a caller passing a readable name will not match an
-                // existing entry and adds a new one.
+                // readable name into an id; a readable name is matched below after that lookup.
                 if (fv.Name == filterName)
                 {
                     fv.Operator = filterOperator;
@@ -144,11 +143,21 @@ namespace QuaneVo.Api.Composite
             }
 
             // Needs PageInfo set, because the DisplayName setter uses it to look up the id.
-            FilterValues.Add(new FilterValue(this.PageInfo) {
+            FilterValue newValue = new FilterValue(this.PageInfo) {
                 DisplayName = filterName,
                 Operator = filterOperator,
                 Values = this.ConvertStringToValue(filterValues)
-            });
+            };
+            foreach (FilterValue fv in FilterValues)
+            {
+                if (fv.Name == newValue.Name)
+                {
+                    fv.Operator = filterOperator;
+                    fv.Values = newValue.Values;
+                    return;
+                }
+            }
+            FilterValues.Add(newValue);
         }
 
         /// <summary>
