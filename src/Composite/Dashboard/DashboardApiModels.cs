@@ -189,9 +189,9 @@ namespace QuaneVo.Api.Composite.Dashboard
         public List<ParameterPrompt> ParameterPrompts;
 
         /// <summary>
-        /// Replaces the operator and values of the first filter whose Name matches exactly,
-        /// otherwise appends a new one. FilterValues has no initializer, so it must be set before
-        /// calling.
+        /// Replaces the operator and values of the first filter whose Name matches the name or its
+        /// id, otherwise appends a new one. FilterValues has no initializer, so it must be set
+        /// before calling.
         /// </summary>
         public void SetFilterValue(string filterName, wrFilterOperator filterOperator, List<string> filterValues, PageInfo pageInfo)
         {
@@ -210,12 +210,22 @@ namespace QuaneVo.Api.Composite.Dashboard
             }
 
             // if the value doesn't exist, then create a new one and add it to the list
-            this.FilterValues.Add(new FilterValue(pageInfo)
+            var newValue = new FilterValue(pageInfo)
             {
                 DisplayName = filterName,
                 Operator = filterOperator,
                 Values = ConvertStringToValue(filterValues)
-            });
+            };
+            foreach (var filterValue in this.FilterValues)
+            {
+                if (filterValue.Name == newValue.Name)
+                {
+                    filterValue.Operator = filterOperator;
+                    filterValue.Values = newValue.Values;
+                    return;
+                }
+            }
+            this.FilterValues.Add(newValue);
         }
 
         /// <summary>
@@ -533,6 +543,7 @@ namespace QuaneVo.Api.Composite.Dashboard
             if (canvasDefaults != null)
             {
                 // set from the dashboard top level canvas defaults
+                this.HasTileBackground = canvasDefaults.DefaultTileHasBackground;
                 this.TileBackgroundColor = canvasDefaults.DefaultTileBackgroundColor;
                 this.TileBackgroundOpacity = canvasDefaults.DefaultTileBackgroundOpacity;
                 this.TileTitleBackgroundColor = canvasDefaults.DefaultTileTitleBackgroundColor;
