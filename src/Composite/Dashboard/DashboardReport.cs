@@ -176,9 +176,11 @@ namespace QuaneVo.Api.Composite.Dashboard
                 //Combine the report entities of all child reports in this dashboard tile
                 foreach (DashboardAdvancedReportItem arTile in this.Layout.AdvancedReportItems)
                 {
-                    // The child is cast with 'as' and used without a null check, so every advanced
-                    // report tile must load.
+                    // The child is cast with 'as', and a tile whose child report does not load is
+                    // skipped.
                     Report childReport = this.PageInfo.ReportObjectFactory.LoadFromRepository(arTile.Report, arTile.UdfData, true) as Report;
+                    if (childReport == null)
+                        continue;
                     foreach (Entity ent in childReport.Entities)
                     {
                         if (!addedEntities.Contains(ent.Id))
@@ -543,11 +545,13 @@ namespace QuaneVo.Api.Composite.Dashboard
             foreach (DashboardParameterModel param in report.ParameterModels)
             {
                 // Parameters without their own default take their current value and types from
-                // setup data. GetParameter is called with true, and its result is used without a
-                // null check.
+                // setup data. GetParameter is called with true, and a parameter missing from
+                // setup data leaves the model as it is.
                 if (!param.HasDefaultValue)
                 {
                     Parameter parameter = pageInfo.SetupData.Parameters.GetParameter(param.Name, true);
+                    if (parameter == null)
+                        continue;
                     param.Value = parameter.Value;
                     param.DisplayValue = parameter.DisplayValue;
                     param.DataType = parameter.DataType;
@@ -1108,8 +1112,10 @@ namespace QuaneVo.Api.Composite.Dashboard
                 filter.PullFromDatabase = false;
                 filter.FilterTitle = "";
 
-                // Unlike the other tile types, a missing filter Style is not replaced with an
+                // As with the other tile types, a missing filter Style is replaced with an
                 // empty one before use.
+                if (legacyFilterItem.Style == null)
+                    legacyFilterItem.Style = new LegacyDashboardItemStyle();
                 LoadLegacyTileStyle(legacyFilterItem.Style, filter.Format, pageInfo);
 
                 //DEV-16977
