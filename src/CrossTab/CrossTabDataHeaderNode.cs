@@ -102,11 +102,11 @@ namespace QuaneVo.Api.CrossTab
             var childHeaderDefValue = childHeaderDef.GetValue(cellVariableDataProvider);
             string hvString = "";
 
-            // A null value becomes a null key, and the Dictionary lookup below throws on a null
-            // key.
+            // A null value becomes the empty key, since the Dictionary lookup below cannot take a
+            // null key.
             if (childHeaderDefValue == null)
             {
-                hvString = null;
+                hvString = "";
             }
             else if (childHeaderDefValue.GetType() == typeof (UdfLoadImageData))
             {
