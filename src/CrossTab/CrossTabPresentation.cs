@@ -113,8 +113,8 @@ namespace QuaneVo.Api.CrossTab
 
             FillCrossTabHeader(cells, 0, 0, true);
 
-            // Data starts below the full set of column headers.
-            FillCrossTabData(null, cells, this.crossTab.ColumnHeaders.Count, 0);
+            // Data starts below the shown column header rows.
+            FillCrossTabData(null, cells, this.NumberRowsInHeader, 0);
 
             return cells;
         }
@@ -230,7 +230,7 @@ namespace QuaneVo.Api.CrossTab
             // total follows the last header's setting.
             int thisHeaderIndex = headerNum == 0 ? crossTab.ColumnHeaders.Count - 1 : headerNum - 1;
             var retVal = 0;
-            var suppressLabel = this.style.IsSuppressed(crossTab.ColumnHeaders[headerNum]);
+            var suppressLabel = crossTab.ColumnHeaders.Count > 0 && this.style.IsSuppressed(crossTab.ColumnHeaders[headerNum]);
             if (crossTab.ColumnHeaders.Count > 0 && crossTab.ColumnHeaders[thisHeaderIndex].TotalPlacement == ReportCrossTab.TotalPlacement.Left)
             { //note that this will always be the first node the first iteration of this function
                 if (!suppressLabel)
