@@ -75,16 +75,17 @@ namespace QuaneVo.Api.CrossTab
 			{
 				String v = entity.KeyColumns.GetKeyValues(valueProviderEdt);
 
-				// Blank keys are skipped, so rows whose header keys are all blank share one
-				// bucket.
+				// Blank keys add only a separator, so rows whose header keys are all blank share
+				// one bucket.
 				if (!String.IsNullOrWhiteSpace(v))
-					keys.Append(v);
+					keys.Append(v.Length).Append(':').Append(v);
+				keys.Append('|');
 			}
 
 			List<HashSet<String>> seenRow;
 
-			// The key is a plain concatenation, so values like "1","12" and "11","2" would land in
-			// the same bucket.
+			// Each value is length-prefixed and separated, so values like "1","12" and "11","2"
+			// land in different buckets.
 			if (!this.seen.TryGetValue(keys.ToString(), out seenRow))
 			{
 				seenRow = new List<HashSet<String>>();
@@ -106,7 +107,8 @@ namespace QuaneVo.Api.CrossTab
                     String v = entity.KeyColumns.GetKeyValues(valueProviderEdt);
 
                     if (!String.IsNullOrWhiteSpace(v))
-                        tabKeys.Append(v);
+                        tabKeys.Append(v.Length).Append(':').Append(v);
+                    tabKeys.Append('|');
                 }
 
                 // The first time a key is seen under this header combination the record is
