@@ -374,6 +374,11 @@ namespace QuaneVo.Api.Data
 			using (var ms = new MemoryStream())
 			{
 				fromFile.DownloadToStream(ms);
+				fromFile.FetchAttributes();
+				foreach (KeyValuePair<string, string> entry in fromFile.Metadata)
+				{
+					toFile.Metadata[entry.Key] = entry.Value;
+				}
 				ms.Seek(0, SeekOrigin.Begin);
 				toFile.UploadFromStream(ms);
 				fromFile.Delete();
