@@ -678,7 +678,7 @@ namespace QuaneVo.Api.Data
                     }
                     else
                     {
-                        whereClause += " AND " + rowWhereClause;
+                        whereClause = "(" + whereClause + ") AND (" + rowWhereClause + ")";
                     }
                 }
             }

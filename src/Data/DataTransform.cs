@@ -78,12 +78,13 @@ namespace QuaneVo.Api.Data
                 }
             }
 
-            // The active role's row filter for this entity is appended verbatim as SQL.
+            // The active role's row filter for this entity is appended as SQL in parentheses.
             DataObjectRow dataObjectRow = pageInfo.SetupData.Roles.ActiveRole.Security.DataObjectRows.GetDataObjectRow(entity.DbName);
             if (dataObjectRow != null)
             {
-                sqlSb.Append(" AND ");
+                sqlSb.Append(" AND (");
                 sqlSb.Append(dataObjectRow.FilterString);
+                sqlSb.Append(")");
             }
 
             sqlSb.Append(CustomSchemaSortString);
