@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -16,8 +17,17 @@ namespace QuaneVo.Api.Data {
         /// </summary>
         public static DataSet ImportExcelXLS(HttpPostedFile file, bool schemaOnly, string tableName) {
             string FileName = Path.GetTempFileName();
-            file.SaveAs(FileName);
-            return ImportExcelXLS(FileName, schemaOnly, tableName);
+            try {
+                file.SaveAs(FileName);
+                return ImportExcelXLS(FileName, schemaOnly, tableName);
+            }
+            finally {
+                try {
+                    File.Delete(FileName);
+                }
+                catch (IOException) {
+                }
+            }
         }
 
         /// <summary>
@@ -160,9 +170,16 @@ namespace QuaneVo.Api.Data {
                     // row 1.
                     int startRow = 0;
                     if (hasHeaders) {
-                        foreach (XmlNode col in rows[0].SelectNodes("ss:Cell/ss:Data", man)) {
+                        foreach (XmlNode headerCell in rows[0].SelectNodes("ss:Cell", man)) {
+                            if (headerCell.Attributes["ss:Index"] != null) {
+                                for (int i = tbl.Columns.Count; i < ParseCellIndex(headerCell); i++) {
+                                    columnTypes.Add(getDefaultType());
+                                    tbl.Columns.Add("Column" + i.ToString(), typeof(string));
+                                }
+                            }
+                            XmlNode col = headerCell.SelectSingleNode("ss:Data", man);
                             columnTypes.Add(new ColumnType(typeof(string)));
-                            tbl.Columns.Add(col.InnerText, typeof(string));
+                            tbl.Columns.Add(col != null ? col.InnerText : "Column" + tbl.Columns.Count.ToString(), typeof(string));
                         }
                         startRow++;
                     }
@@ -188,6 +205,10 @@ namespace QuaneVo.Api.Data {
                             }
                             ColumnType cType = getType(cell.SelectSingleNode("ss:Data", man));
                             if (actualIndex >= tbl.Columns.Count) {
+                                for (int g = tbl.Columns.Count; g < actualIndex; g++) {
+                                    tbl.Columns.Add("Column" + g.ToString(), typeof(string));
+                                    columnTypes.Add(getDefaultType());
+                                }
                                 tbl.Columns.Add("Column" + actualIndex.ToString(), cType.type);
                                 columnTypes.Add(cType);
                             }
@@ -239,10 +260,10 @@ namespace QuaneVo.Api.Data {
                                 tbl.Columns.Add("Column" + actualIndex.ToString(), typeof(string));
                                 columnTypes.Add(cType);
                             }
-                            // A cell without ss:Data leaves the field DBNull; otherwise the raw
-                            // text is assigned.
+                            // A cell without ss:Data leaves the field DBNull; otherwise the text
+                            // is parsed for the column type.
                             if (data != null) {
-                                newRow[actualIndex] = data.InnerText;
+                                newRow[actualIndex] = new ColumnType(tbl.Columns[actualIndex].DataType).ParseString(data.InnerText);
                             }
 
                             actualIndex++;
@@ -268,18 +289,18 @@ namespace QuaneVo.Api.Data {
             }
 
             public object ParseString(string input) {
-                // Empty input becomes DBNull instead of a parse failure.
-                if (string.IsNullOrEmpty(input)) {
+                // Empty input becomes DBNull instead of a parse failure; text stays empty.
+                if (string.IsNullOrEmpty(input) && name != "system.string") {
                     return DBNull.Value;
                 }
                 switch (name) {
                     case "system.datetime":
-                        // Parses with the current culture, so formats depend on the server locale.
-                        return DateTime.Parse(input);
+                        // Parses with the invariant culture, as the table does.
+                        return DateTime.Parse(input, CultureInfo.InvariantCulture);
                     case "system.decimal":
-                        return decimal.Parse(input);
+                        return decimal.Parse(input, CultureInfo.InvariantCulture);
                     case "system.boolean":
-                        return bool.Parse(input);
+                        return input == "1" || (input != "0" && bool.Parse(input));
                     default:
                         return input;
                 }
@@ -314,7 +335,7 @@ namespace QuaneVo.Api.Data {
             string format = null;
 
 
-            if (data.Attributes["ss:Type"] == null || data.Attributes["ss:Type"].Value == null) {
+            if (data == null || data.Attributes["ss:Type"] == null || data.Attributes["ss:Type"].Value == null) {
                 format = "";
             }
             else {
