@@ -83,7 +83,7 @@ namespace QuaneVo.Api.Data
 
             if (formulaInfoReturnType == null) // is a UDF
             {
-                UdfFunction udfFunc = pageInfo.SetupData.Functions.FirstOrDefault(x => x.Name == functionName);
+                UdfFunction udfFunc = pageInfo.SetupData.Functions.FirstOrDefault(x => x.Name.ToLower() == functionName.ToLower());
                 if(udfFunc == null)
                 {
                     return (int)FilterValueDataType.STRING;
@@ -241,7 +241,7 @@ namespace QuaneVo.Api.Data
                     }
                     else if (childFormulaInfo == null) // is a UDF
                     {
-                        UdfFunction udfFunc = pageInfo.SetupData.Functions.FirstOrDefault(x => x.Name == child.Name);
+                        UdfFunction udfFunc = pageInfo.SetupData.Functions.FirstOrDefault(x => x.Name.ToLower() == child.Name.ToLower());
                         if(udfFunc != null)
                         {
                             currentChildReturnType = GetFunctionReturnType(udfFunc.FilterReturnType);
@@ -441,9 +441,8 @@ namespace QuaneVo.Api.Data
                 string entColAlias = match.Value;
                 EntityCollection entities = pageInfo.SetupData.Entities;
                 bool isCircular = false;
-                // Formula columns are stored as true. Meeting one again within the same shared
-                // dictionary throws, so a formula column used twice in one formula is reported as
-                // circular as well.
+                // Formula columns are stored as true while they are being expanded. Meeting one
+                // again during its own expansion throws.
                 if(seenColumns.ContainsKey(entColAlias) && seenColumns[entColAlias])
                 {
                     throw new Exception("Circular formula detected in " + entColAlias);
@@ -459,6 +458,7 @@ namespace QuaneVo.Api.Data
                     seenColumns.Add(entColAlias, isCircular);
                     string columnFormulaText = col.ColumnValue;
                     columnFormulaText = FlattenFormulaFilterText(pageInfo, columnFormulaText, seenColumns);
+                    seenColumns.Remove(entColAlias);
 
                     //replace formula field with full formula text and recurse
                     newFormulaText = newFormulaText.Replace(columnText, columnFormulaText);
