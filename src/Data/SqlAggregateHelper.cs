@@ -367,9 +367,10 @@ namespace QuaneVo.Api.Data
 
             foreach (CellAggFunction var in vars) 
             {
-                if (var.AggMethodType == CellAggFunction.AggMethod.Average) 
+                if (var.AggMethodType == CellAggFunction.AggMethod.Average ||
+                    var.AggMethodType == CellAggFunction.AggMethod.DistinctCount) 
                 {
-                    // avg function in formula and not in the innermost groupion
+                    // avg or distinct count function in formula and not in the innermost groupion
                     return false;
                 }
             }
@@ -683,8 +684,8 @@ namespace QuaneVo.Api.Data
                             break;
                         // Distinct counts per group are also combined by Sum. This matches the
                         // outer distinct count only when a value cannot occur in two groups, which
-                        // is why AVG and similar cases are screened out earlier by
-                        // CanReAggregateAggFunctions.
+                        // is why distinct counts outside the innermost group are screened out
+                        // earlier by CanReAggregateAggFunctions.
                         case CellAggFunction.AggMethod.DistinctCount:
                             funcTemplate = dbConfig.DistinctCountSql ?? "COUNT(DISTINCT {0})";
                             columnNamePrefix = "dcnt";
