@@ -107,6 +107,9 @@ namespace QuaneVo.Api.Data
                 // the AND flag is false
                 if ((isPrevGroup || (!isPrevGroup & isPrev)) && (!filter.GroupWithNext && !filter.AndFlag))
                     break;
+
+                if (!filter.GroupWithNext)
+                    prevGroupWithNextOffset = offset - 1;
             }
 
             // Filters before offset are removed, leaving only the contiguous run that qualified.
