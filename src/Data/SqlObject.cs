@@ -717,9 +717,9 @@ namespace QuaneVo.Api.Data
 
             foreach (DataRow row in dt.Rows)
             {
-                // A DBNull schema value is not null, so it gives an empty string and the name then
-                // starts with ".".
-                var tableName = (row["schemaname"] != null ? (row["schemaname"].ToString() + ".") : "") + row["tablename"].ToString();
+                // A null or DBNull schema value adds no prefix, so the name then has no leading
+                // ".".
+                var tableName = (row["schemaname"] != null && row["schemaname"] != DBNull.Value ? (row["schemaname"].ToString() + ".") : "") + row["tablename"].ToString();
                 // Rows for one table are merged into one entry, so each composite key becomes a
                 // single item with several column names.
                 PrimaryKeyInfo pkInfo = pkInfoList.GetPrimaryKeyInfo(tableName,true);
