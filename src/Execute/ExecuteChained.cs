@@ -344,11 +344,23 @@ namespace QuaneVo.Api.Execute
 
                             // Add a hidden parameter that will be past to any subreports, even nested ones. The
                             // subreports can then apply it to sections they want to be distinct by.
-                            item.ParameterValues.Add(new ParameterValue()
+                            ParameterValue collateParam = null;
+                            foreach (ParameterValue pv in item.ParameterValues)
                             {
-                                Name = "CollateFilter",
-                                Value = collateValue
-                            });
+                                if (pv.Name == "CollateFilter")
+                                {
+                                    collateParam = pv;
+                                    break;
+                                }
+                            }
+                            if (collateParam != null)
+                                collateParam.Value = collateValue;
+                            else
+                                item.ParameterValues.Add(new ParameterValue()
+                                {
+                                    Name = "CollateFilter",
+                                    Value = collateValue
+                                });
                             Prepare(Current, item);
 
                             var execResult = Current.ExecuteSync();
