@@ -66,8 +66,8 @@ namespace QuaneVo.Api.Execute
         }
 
         /// <summary>
-        /// Restores saved filters whose entity is still on the report. Filters are added once per
-        /// matching entity name, so a filter can be added more than once.
+        /// Restores saved filters whose entity is still on the report. Each filter is added at most
+        /// once, however many of its entity names match.
         /// </summary>
         private void AddBaseReportFilters(string filterStr)
         {
@@ -85,6 +85,7 @@ namespace QuaneVo.Api.Execute
                         Report.ExecFilters.Add(filter);
                         // Wrap the filter group in ()
                         CheckFilterGroup(filter);
+                        break;
                     }
                 }
             }
