@@ -57,12 +57,12 @@ namespace QuaneVo.Api.Execute
         #endregion
         #region Status
         /// <summary>
-        /// Writes to exportPath, while Load reads from tempPath; the file is also pushed to cloud
+        /// Writes to tempPath, where Load reads it; the file is also pushed to cloud
         /// temp storage.
         /// </summary>
         public void Save(PageInfo pageInfo)
         {
-            var fileName = string.Format("{0}{1}", exportPath, GetStatusFn(Id));
+            var fileName = string.Format("{0}{1}", tempPath, GetStatusFn(Id));
             logger.InfoFormat("Writing remote status file: {0}", fileName);
             // A single static lock orders every status write and read in this process.
             lock (lockObject)
