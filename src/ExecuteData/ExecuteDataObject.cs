@@ -125,9 +125,7 @@ namespace QuaneVo.Api.ExecuteData
                     {
                         foreach (LinkedReportField field in cell.LinkedReportData.LinkedReportFields)
                         {
-                            // This checks the cell's own entity, not the entity of
-                            // field.FromField.
-                            if (InDataEntities(data, cell))
+                            if (data.ContainsEntityName(Common.Utilities.GetEntityName(field.FromField)))
                             {
                                 AddColumn(data, field.FromField, columns.GetColumn(field.FromField).DataType);
                             }
@@ -495,8 +493,8 @@ namespace QuaneVo.Api.ExecuteData
                 }
                 
 
-                // Each data source id is written as digits with no separator. The single-character
-                // parsing below reads a multi-digit id as separate characters.
+                // Each data source id is written as digits with no separator. The parsing below
+                // reads each id up to the next operator.
                 formula.Append(filtersInFilter[0]);
                 if (!filter.GroupWithNext & wasgrouped)
                 {
@@ -519,7 +517,7 @@ namespace QuaneVo.Api.ExecuteData
                 formula.Append(")");
             }
 
-            string formulastr = formula.ToString();
+            string formulastr = "(" + formula.ToString() + ")";
 
             while (true)
             {
@@ -543,20 +541,27 @@ namespace QuaneVo.Api.ExecuteData
                     {
                         if (innerFormula[i] == '|')
                         {
+                            int end = innerFormula.IndexOfAny(new[] { '&', '|' }, i + 1);
+                            if (end < 0) end = innerFormula.Length - 1;
+                            string nextId = innerFormula.Substring(i + 1, end - i - 1);
                             if(testList.Count > 1 ||
-                               (testList.Count == 1 && (innerFormula[i+1].ToString() != testList[0])))  
+                               (testList.Count == 1 && (nextId != testList[0])))  
                             {
                                 SingleDS = false;
                                 break;
                             }
-                            i++; //skip next char; 
+                            i = end - 1; //skip next id; 
                         }
                         else if ( innerFormula[i] != '&')
                         {
-                               if(!testList.Contains((innerFormula[i]).ToString()))
+                               int end = innerFormula.IndexOfAny(new[] { '&', '|' }, i);
+                               if (end < 0) end = innerFormula.Length - 1;
+                               string id = innerFormula.Substring(i, end - i);
+                               if(!testList.Contains(id))
                                {
-                                    testList.Add((innerFormula[i]).ToString());
+                                    testList.Add(id);
                                }
+                               i = end - 1;
                         }
                     }
 
