@@ -478,7 +478,7 @@ namespace QuaneVo.Api.ExecuteData
 				throw new Exception("Column: [" + columnName + "] not found in DataSet");
 			}
       // Rows written with fewer fields than columns read as blank or null rather than failing.
-      if (dataInfo.data == null || rowCnt == 0 || dataInfo.data.Length <= i)
+      if (dataInfo.Data == null || rowCnt == 0 || dataInfo.data.Length <= i)
       {
         return (convertNullToBlank) ? "" : null;
       }
