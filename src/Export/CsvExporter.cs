@@ -76,7 +76,7 @@ namespace QuaneVo.Api.Export
                     //embed the url within the text, so it doesnt need a formula editor, as that was vulnerable
                     if (!string.IsNullOrEmpty(text))
                     {
-                        sb.AppendFormat("=HYPERLINK(\"\"{0}\"\",\"\"{1}\"\")", url, text);
+                        sb.AppendFormat("=HYPERLINK(\"\"{0}\"\",\"\"{1}\"\")", url, text.Replace("\"", "\"\""));
                     }
                     else
                     {
