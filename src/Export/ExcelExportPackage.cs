@@ -95,10 +95,10 @@ namespace QuaneVo.Api.Export
         {
             if (Workbook != null)
             {                
-              // OpenOrCreate does not truncate an existing file. The workbook is saved before the
+              // Create truncates an existing file. The workbook is saved before the
               // engine is disposed, because disposing the engine first would leave nothing to
               // save.
-              using (FileStream fs = File.Open(DownloadFn, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+              using (FileStream fs = File.Open(DownloadFn, FileMode.Create, FileAccess.Write, FileShare.None))
               {
                 Workbook.SaveAs(fs);
                 Workbook.Close(true);
