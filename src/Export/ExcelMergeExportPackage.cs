@@ -60,9 +60,9 @@ namespace QuaneVo.Api.Export
         {
             if (Workbook != null)
             {
-                // OpenOrCreate does not truncate, so a shorter save onto an existing file leaves
-                // its old trailing bytes in place.
-                using (FileStream fs = File.Open(DownloadFn, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+                // Create truncates an existing file, so a shorter save leaves none of its old
+                // trailing bytes in place.
+                using (FileStream fs = File.Open(DownloadFn, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     Workbook.SaveAs(fs);
                     Workbook.Close(true);
