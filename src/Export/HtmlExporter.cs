@@ -462,12 +462,15 @@ namespace QuaneVo.Api.Export
                                 }
                                 else
                                 {
+                                    Bitmap original = image;
                                     image = new Bitmap(image, widget.Width, widget.Height);// fix for resize image in some extreme ranges
+                                    original.Dispose();
 
                                     string imageString = System.Convert.ToBase64String(
                                         (byte[])converter.ConvertTo(image, typeof(byte[])));
                                     dataCell.Text = imageString;
                                     dataCell.Type = CellType.EmbeddedImage;
+                                    image.Dispose();
                                 }
                             }
                         }
@@ -846,7 +849,7 @@ namespace QuaneVo.Api.Export
                 Cell dataCell = dataCells.GetCell(r, 0);
                 RowHeight rowHeight = new RowHeight();
 
-                int textHeight = (int)(dataCell.Style.Size * float.Parse(dataCell.Style.LineHeight) * 96f / 72f);
+                int textHeight = (int)(dataCell.Style.Size * float.Parse(dataCell.Style.LineHeight, System.Globalization.CultureInfo.InvariantCulture) * 96f / 72f);
                 if (dataCell.RowHeight != -1)
                 {
                     rowHeight.Actual = dataCell.RowHeight;
