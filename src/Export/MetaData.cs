@@ -148,7 +148,7 @@ namespace QuaneVo.Api.Export
 
                         decimal d1, d2;
                         if (decimal.TryParse(this.RawText, out d1) && decimal.TryParse(value.RawText, out d2) 
-                            && !octalNotation.IsMatch(value.RawText))
+                            && !octalNotation.IsMatch(this.RawText) && !octalNotation.IsMatch(value.RawText))
                         {
                             return d1.CompareTo(d2);
                         }
