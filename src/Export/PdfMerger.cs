@@ -367,7 +367,7 @@ namespace QuaneVo.Api.Export
                     cb.AddTemplate(template, 0, -1f, 1f, 0, 0, exportPackage.Document.PageSize.Height);
                     break;
                 case 180:
-                    cb.AddTemplate(template, 1f, 0, 0, -1f, 0, exportPackage.Document.PageSize.Height);
+                    cb.AddTemplate(template, -1f, 0, 0, -1f, exportPackage.Document.PageSize.Width, exportPackage.Document.PageSize.Height);
                     break;
                 case 270:
                     //The upper right of the page is the upper left of the PDF
