@@ -67,9 +67,9 @@ namespace QuaneVo.Api.Export
         {
             if (Document != null)
             {
-                // OpenOrCreate does not truncate an existing file. Templates are closed only after
+                // Create truncates an existing file. Templates are closed only after
                 // the document is saved, because saving may still need their content.
-                using (FileStream fs = File.Open(DownloadFn, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+                using (FileStream fs = File.Open(DownloadFn, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     Document.Save(fs, formatType);
 
