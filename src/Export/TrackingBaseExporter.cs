@@ -43,9 +43,9 @@ namespace QuaneVo.Api.Export {
             get {
                 // assert the current states of group header, current section, and previous section
                 bool inCurGH = HasCurrentSection && currentSection.Type == Section.SectionType.GroupHeader;
-                // inPrevGH tests the current section's type, not the previous one's, so it is true
-                // exactly when inCurGH is true.
-                bool inPrevGH = HasPreviousSection && currentSection.Type == Section.SectionType.GroupHeader;
+                // inPrevGH tests the previous section's type, so it is true
+                // when the previous section is a group header.
+                bool inPrevGH = HasPreviousSection && previousSection.Type == Section.SectionType.GroupHeader;
                 bool curOrPrevGH = inCurGH || inPrevGH;
                 if (!curOrPrevGH)
                     return BreakState.NotInGroupHeader;
