@@ -1010,16 +1010,14 @@ namespace QuaneVo.Api.ExpressView
 				colTotal += column.Width;
 			}
 			// If columns and groups use up the whole page, width can reach zero or go negative.
-			// The ratio is then zero or negative too, and every column width ends up that way.
-			// Columns all of zero width give a total of 0, which is never greater than width
-			// unless width is negative, in which case the division gives infinity.
+			// The widths are then left as they are rather than scaled to zero or below.
 			width -= (expressView.Columns.Count * 50);
 			width -= (expressView.GroupByFields.Count * 15);
 			// Widths shrink only when they don't fit, and they are never widened. All columns
 			// share one ratio, so their relative sizes are kept. Example: 5 columns of 150 give a
 			// total of 750 against 485, so the ratio is about 0.647 and each width becomes
 			// floor(97.0) = 97.
-			if (colTotal > width)
+			if (width > 0 && colTotal > width)
 			{
 				double ratio = width / colTotal;
 				foreach (var column in expressView.Columns)
