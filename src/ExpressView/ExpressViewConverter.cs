@@ -37,16 +37,15 @@ namespace QuaneVo.Api.ExpressView
                 throw new Common.WrEntityNotFoundException(entityId);
             }
 
-            // This changes the shared setup entity's Category before cloning, so the change stays
-            // on the setup data as well.
+            // A clone is added so that later changes to the report entity do not touch the setup
+            // data. The single category is set on the clone only.
+            Entity reportEntity = (Entity)setupEntity.Clone();
             if (singleCategoryId != null)
             {
-                setupEntity.Category = singleCategoryId;
+                reportEntity.Category = singleCategoryId;
             }
 
-            // A clone is added so that later changes to the report entity do not touch the setup
-            // data.
-            report.Entities.Add(setupEntity.Clone());
+            report.Entities.Add(reportEntity);
         }
 
         private static void AddReportEntitiesAndJoins(PageInfo pageInfo, ExpressView expressView, Report advancedReport, List<Reports.SerializableFilter> dashboardVizFilters, List<Reports.ReportDynamicFilter> dynamicFilters, List<string> newEntitiesNames)
