@@ -90,7 +90,11 @@ namespace QuaneVo.Api.ExpressView
             for (int sectionBreakIndex = 0; sectionBreakIndex < expressView.GroupByFields.Count; sectionBreakIndex++)
             {
                 var cell = advancedReport.Cells.GetCell(row.Index, sectionBreakIndex);
-                // GetCell is not null-checked here, unlike in group headers and footers.
+                // Positions with no cell are skipped, as in group headers and footers.
+                if (cell == null)
+                {
+                    continue;
+                }
                 cell.Style.BorderLeftWidth = 4;
                 cell.Style.BorderLeftColor = groupColors[(expressView.GroupByFields.Count - sectionBreakIndex) % groupColors.Count];
             }
