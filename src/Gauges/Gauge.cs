@@ -60,7 +60,7 @@ namespace QuaneVo.Api.Gauges
         public override object GetWidgetDataParcel(bool isSampleMode, Reports.Report report, bool isStaticExecution = false)
         {
             // force this boundary to be at the end of the boundary list
-            if (this.ColorBoundaries != null)
+            if (this.ColorBoundaries != null && this.ColorBoundaries.Count > 0)
             {
                 GaugeColorBoundary maxBoundary = this.ColorBoundaries[this.ColorBoundaries.Count - 1];
                 this.ColorBoundaries.Sort((a, b) => a.Boundary.CompareTo(b.Boundary));
