@@ -39,9 +39,12 @@ namespace QuaneVo.Api.Maps {
         private static int writeThreshold;
 
         static GeocodeCache() {
-            // cacheLock, filePath, cacheDict and cacheList start unset here; lock(null) throws
-            // ArgumentNullException, so they must be assigned before Lookup or Add runs.
-            cacheLock = null;
+            // cacheLock, filePath, cacheDict and cacheList are assigned here, before Lookup or Add
+            // runs.
+            cacheLock = new object();
+            filePath = Path.Combine(Path.GetTempPath(), "GeocodeCache.json");
+            cacheDict = new Dictionary<string, LatLng>();
+            cacheList = new List<string>();
             maxSize = 1000;
             // A threshold of 0 means addCount > writeThreshold after every new entry, so each Add
             // rewrites the file.
