@@ -308,8 +308,10 @@ namespace QuaneVo.Api.Maps {
         {
             if (dataValues == null)
                 InitializeDataValues();
-            // Throws if position is beyond the number of configured value cells; for example, with
-            // only slot 4 set, the list has length 1 and position 1 is out of range.
+            // The list holds only the configured value cells, so with slot 3 unset the second
+            // value moves to index 0.
+            if (position == 1 && DataValueIds[0] == -1)
+                position = 0;
             dataValues[position] = value;
             CheckSubmitData();
         }
@@ -493,12 +495,14 @@ namespace QuaneVo.Api.Maps {
         public override Bitmap GetImage(Cell reportCell, bool isStaticExecution = false, double zoomFactor = 1)
         {
 
-            // reportCell is dereferenced here before the null check below, so a null cell with an
-            // Error set throws.
+            // The error is recorded on the cell when there is one; either way nothing is rendered.
             if (Error != null)
             {
-                reportCell.IsExecuteError = true;
-                reportCell.WidgetExecutionDataErrorText = Error;
+                if (reportCell != null)
+                {
+                    reportCell.IsExecuteError = true;
+                    reportCell.WidgetExecutionDataErrorText = Error;
+                }
                 return null;
             }
 
