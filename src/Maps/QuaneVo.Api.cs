@@ -632,6 +632,7 @@ namespace mscoree
     [ComImport]
     public interface ICorRuntimeHost
     {
+        void _VtblGap1_11();
         [MethodImpl(MethodImplOptions.InternalCall)]
         void EnumDomains(out IntPtr hEnum);
         [MethodImpl(MethodImplOptions.InternalCall)]
