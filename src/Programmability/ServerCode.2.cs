@@ -386,19 +386,22 @@ namespace QuaneVo.Api.Programmability {
                     });
 
                 CompilerResults results;
-                // The cache key is the program code text alone. A later call with the same code
-                // but different references, namespaces, language or class mode reuses the first
-                // compile result, and a cached result that had errors keeps failing without being
-                // recompiled.
-                if (isTest || !compilerResultsCache.TryGetValue(programCode, out results)) {
+                // The cache key combines the language, class mode, references, namespaces and the
+                // program code text. Results that had errors are not cached, so they are
+                // recompiled on the next call.
+                var cacheKey = string.Join("\n", Language, isClassDefinition.ToString(),
+                    references == null ? "" : string.Join(";", references),
+                    namespaces == null ? "" : string.Join(";", namespaces),
+                    programCode);
+                if (isTest || !compilerResultsCache.TryGetValue(cacheKey, out results)) {
                     results = provider.CompileAssemblyFromSource(compilerParms,
                         string.Format(GetMethodSource(isClassDefinition),
                             GetNamespaces(namespaces, isClassDefinition),
                             programCode));
                     // Test compiles are neither read from nor written to the cache, so an edited
                     // snippet is always rebuilt when it is tested.
-                    if (!isTest)
-                        compilerResultsCache.TryAdd(programCode, results);
+                    if (!isTest && results.Errors.Count == 0)
+                        compilerResultsCache.TryAdd(cacheKey, results);
                 }
 
                 // Errors on lines inside the generated header are reported without a line number.
