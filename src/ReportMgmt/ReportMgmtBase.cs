@@ -207,6 +207,10 @@ namespace QuaneVo.Api.ReportMgmt
       }
 
       SaveReportItem(GetFullName(reportName, type), ds);
+      if (pageInfo.SetupData.General.EffectiveReportXmlCacheEnabled)
+      {
+        reportXmlCache.RemoveValue(GetCacheKey(reportName));
+      }
       Utilities.SystemAuditMgr(pageInfo, AuditTransactionType.SaveReport, null, -1);
     }
 
