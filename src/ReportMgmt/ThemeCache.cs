@@ -142,17 +142,20 @@ namespace QuaneVo.Api.ReportMgmt
 
             string key = themeType + "|" + themeName;
 
-            // Unlike the other members, this runs without taking the lock.
-            if (ThemeDetails.ContainsKey(key))
+            // Like the other members, this runs under the shared lock.
+            lock (lockObject)
             {
-                ThemeDetails.Remove(key);
-            }
+                if (ThemeDetails.ContainsKey(key))
+                {
+                    ThemeDetails.Remove(key);
+                }
 
-            if (ThemeLists.ContainsKey(themeType))
-            {
-                // Any change to a theme drops the whole list for its type, so added or renamed
-                // themes show up on the next list read.
-                ThemeLists.Remove(themeType);
+                if (ThemeLists.ContainsKey(themeType))
+                {
+                    // Any change to a theme drops the whole list for its type, so added or renamed
+                    // themes show up on the next list read.
+                    ThemeLists.Remove(themeType);
+                }
             }
         }
 
