@@ -1508,7 +1508,7 @@ namespace QuaneVo.Api.Reports
 			if (isDeepClone)
 			{
 				this.id = cell.Id;
-				this.Text = cell.Text;
+				this.Text = cell.RichText;
 				this.Value = cell.Value;
 				this.Row = cell.Row;
 				this.RowHeight = cell.RowHeight;
