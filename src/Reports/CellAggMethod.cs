@@ -95,8 +95,9 @@ namespace QuaneVo.Api.Reports
         /// </summary>
         protected IComparable EvaluateAsComparable(ICellVariableValueProvider cellVariableDataProvider)
         {
-            // A failed evaluation returns null and indexing it throws here.
-            string strResult = this.Evaluate(cellVariableDataProvider)[0];
+            // A failed evaluation returns null, which is treated as no value here.
+            string[] results = this.Evaluate(cellVariableDataProvider);
+            string strResult = results == null ? null : results[0];
             if (strResult == null)
                 return null;
 
@@ -252,7 +253,10 @@ namespace QuaneVo.Api.Reports
 		public override void Aggregate(ICellVariableValueProvider cellVariableDataProvider)
 		{
             // Nulls are kept as null rather than blank so IncludeNulls can tell them apart.
-            string evalStr = this.Evaluate(cellVariableDataProvider, false)[0];
+            string[] evalResults = this.Evaluate(cellVariableDataProvider, false);
+            if (evalResults == null)
+                return;
+            string evalStr = evalResults[0];
             if (!set.Contains(evalStr))
 			{
                 if(!IncludeNulls && evalStr == null)
@@ -496,9 +500,9 @@ namespace QuaneVo.Api.Reports
         {
             get
             {
-                decimal res;
-                // Parsing the variance text back fails for NaN, and then zero is returned.
-                if (decimal.TryParse(base.AggValue, out res))
+                double res;
+                // A variance text that does not parse, or is NaN, gives zero.
+                if (double.TryParse(base.AggValue, out res) && !double.IsNaN(res))
                 {
                     if (res == 0)
                         return "0";
@@ -609,7 +613,8 @@ namespace QuaneVo.Api.Reports
 		}
 		public override void Aggregate(ICellVariableValueProvider cellVariableDataProvider)
 		{
-            string result = this.Evaluate(cellVariableDataProvider)[0];
+            string[] results = this.Evaluate(cellVariableDataProvider);
+            string result = results == null ? null : results[0];
             if (result != null)
             {
                 int occurrences;
