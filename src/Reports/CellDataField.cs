@@ -36,7 +36,7 @@ namespace QuaneVo.Api.Reports
 		public override string GetValue(ICellVariableValueProvider cellVariableDataProvider, bool convertNullToBlank = true, bool allowHiddenColumns = false)
 		{
 			// If the column is invisible, return null
-			if (!this.entity.IsVisibleColumn(this.fieldName, true) && !allowHiddenColumns)
+			if (this.entity != null && !this.entity.IsVisibleColumn(this.fieldName, true) && !allowHiddenColumns)
 			{
 				return null;
 			}
