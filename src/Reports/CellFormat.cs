@@ -157,7 +157,7 @@ namespace QuaneVo.Api.Reports
         {
             get { return decimalSymbol; }
             set { decimalSymbol = string.IsNullOrWhiteSpace(value) ? 
-                    pageInfo == null ? DefaultDecimalSymbol : pageInfo.SetupData.General.DecimalSymbol : value; }
+                    pageInfo == null || string.IsNullOrWhiteSpace(pageInfo.SetupData.General.DecimalSymbol) ? DefaultDecimalSymbol : pageInfo.SetupData.General.DecimalSymbol : value; }
         }
 
         public bool BlankWhenZero
@@ -305,9 +305,12 @@ namespace QuaneVo.Api.Reports
         private string GetFloatingDecimalFormatString(decimal value, string formatStr)
         {
             // Is this a floating point value?
-            if (Math.Floor(value) != value)
+            if (Math.Floor(value) != value && decimalPlaces <= 0)
             {
-                formatStr += ".####################";           // Add as many places as the number may need (floating point could be to many places
+                if (usePercentSign)
+                    formatStr = formatStr.Insert(formatStr.Length - 1, ".####################");
+                else
+                    formatStr += ".####################";           // Add as many places as the number may need (floating point could be to many places
             }
             return formatStr;
         }
