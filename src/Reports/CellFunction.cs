@@ -699,12 +699,12 @@ namespace QuaneVo.Api.Reports
             {
                 UdfLoadVideoData data = new UdfLoadVideoData();
 
-                if (numberStack.Count() == 2)
+                if (argumentCount == 2)
                 {
                     data.Options = numberStack.Pop().ToString();
                 }
 
-                if (numberStack.Count() == 1)
+                if (argumentCount >= 1)
                 {
                     data.VideoTag = numberStack.Pop().ToString();
                 }
@@ -747,7 +747,7 @@ namespace QuaneVo.Api.Reports
             try
             {
                 UdfHyperlinkData data = new UdfHyperlinkData();
-                if (numberStack.Count() == 2)
+                if (argumentCount == 2)
                 {
                     UltraCalcValue val2 = numberStack.Pop();
                     if (val2.Value is UdfLoadImageData)
