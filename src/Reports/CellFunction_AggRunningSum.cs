@@ -18,6 +18,7 @@ namespace QuaneVo.Api.Reports
         {
             var method = new CellAggMethod_Sum(this.pageInfo, new[] { args[0] }, variableCollection);
 
+            fieldToReset = null;
             if (args.Length > 1)
             {
                 // With three args, args[1] is always the reset field; with two it is the reset
