@@ -73,7 +73,7 @@ namespace QuaneVo.Api.Reports {
                             new ReportValidationError(
                                     ReportValidationErrorType.LinkedDataFieldNotFound,
                                     lrf.FromField));
-                    invalidList.Add(lrf);
+                    if (removeStaleData) { invalidList.Add(lrf); }
                 }
             }
             // Removed in a second pass, because changing the list while iterating over it would
