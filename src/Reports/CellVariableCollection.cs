@@ -42,7 +42,7 @@ namespace QuaneVo.Api.Reports
 			{
 				// The linked report variable is added directly because its token need not appear
 				// in any of the scanned text.
-				if (variables.ContainsKey(linkedReportVar.Token))
+				if (variables.ContainsKey(linkedReportVar.Token) && !collection.variables.ContainsKey(linkedReportVar.Token))
 				{
 					collection.variables.Add(linkedReportVar.Token, variables[linkedReportVar.Token]);
 				}
