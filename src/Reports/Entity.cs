@@ -989,6 +989,7 @@ namespace QuaneVo.Api.Reports
                         if (!sort.IsFormula && sort.EntityNames[0] == Name)
                         {
                             max = pageInfo.Report.Sorts.IndexOf(sort);
+                            break;
                         }
                     }
 
