@@ -405,6 +405,7 @@ namespace QuaneVo.Api.Reports
                 case "boolean": return (int)QuaneVo.Api.DataType.Boolean;
                 // Bit aliases collapse to Boolean here, so DataType never returns Bit for them,
                 // while DataTypeEnum does.
+                case "bit": return (int)QuaneVo.Api.DataType.Boolean;
                 case "bitstring": return (int)QuaneVo.Api.DataType.Boolean;
                 case "bitarray": return (int)QuaneVo.Api.DataType.Boolean;
                 case "guid": return (int)QuaneVo.Api.DataType.Guid;
