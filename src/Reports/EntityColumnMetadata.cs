@@ -157,11 +157,11 @@ namespace QuaneVo.Api.Reports
             if (oldEntityId != newEntityId && !string.IsNullOrEmpty(ColumnValue))
             {
                 string oldValue = ColumnValue;
-                // The old id goes into the pattern unescaped, so any regex characters in it act as
-                // pattern syntax. For example, with old "E1" and new "E2", "E1.Amount" becomes
+                // The old id is escaped in the pattern, so any regex characters in it match literally.
+                // For example, with old "E1" and new "E2", "E1.Amount" becomes
                 // "E2.Amount"; the pattern is not anchored, so a match can start partway into the
-                // value.
-                ColumnValue = Regex.Replace(ColumnValue, oldEntityId + "\\.(.+)", newEntityId + ".$1");
+                // value, and every reference in the value is rewritten.
+                ColumnValue = Regex.Replace(ColumnValue, Regex.Escape(oldEntityId ?? string.Empty) + "\\.(?=.)", m => newEntityId + ".");
                 if (logger.IsDebugEnabled)
                 {
                     logger.Debug($"ColumnValue: {oldValue} ==> {ColumnValue}");
