@@ -71,6 +71,7 @@ namespace QuaneVo.Api.Reports
             UpdateCheck();
             // Throws ArgumentException on a duplicate column name.
             collection.Add(columnName, columnMetadata);
+            mnemonicMetadata = null;
         }
 
         public void Add(EntityColumnMetadata columnMetadata)
@@ -117,17 +118,19 @@ namespace QuaneVo.Api.Reports
         {
             UpdateCheck();
             collection.Clear();
+            mnemonicMetadata = null;
         }
 
         public void Remove(string columnName)
         {
             UpdateCheck();
             collection.Remove(columnName);
+            mnemonicMetadata = null;
         }
 
         public bool ContainsMnemonic(string mnemonicName)
         {
-            // Built on the first call from the entries present at that time. Entries with an empty
+            // Built on the first call after any change, from the entries present at that time. Entries with an empty
             // mnemonic are left out, and for a repeated mnemonic the first one enumerated wins.
             if (mnemonicMetadata == null)
             {
@@ -293,6 +296,7 @@ namespace QuaneVo.Api.Reports
             if (Contains(columnName))
             {
                 collection[columnName].MnemonicName = alias;
+                mnemonicMetadata = null;
             }
             else
             {
