@@ -142,8 +142,8 @@ namespace QuaneVo.Api.Reports
 
 	    public EntityTransform Clone()
 	    {
-	        // DataTypeName is not carried over to the clone.
-	        return new EntityTransform(EntityName, ColumnName, ValueName) {nonTransformColumnCollection = NonTransformColumns.Clone() };
+	        // DataTypeName is carried over to the clone.
+	        return new EntityTransform(EntityName, ColumnName, ValueName) {DataTypeName = DataTypeName, nonTransformColumnCollection = NonTransformColumns.Clone() };
 	    }
 
 		public string DelimitedString
@@ -179,11 +179,11 @@ namespace QuaneVo.Api.Reports
 					string[] others = Utilities.SplitString(value, "|~|");
 
 				    string[] data = Utilities.SplitString(others[0], "|^|");
-				    // Fields are written directly, so empty parts stay as "" rather than becoming
-				    // null as the setters would make them. Fewer than three parts throws.
+				    // Column and value fields are written directly, so empty parts stay as "" rather than becoming
+				    // null as the setters would make them; the data type goes through its setter. Fewer than three parts throws.
 				    this.columnName = data[0];
 				    this.valueName = data[1];
-				    this.dataTypeName = data[2];
+				    this.DataTypeName = data[2];
 
 				    for (int i = 1; i < others.Length; i++)
 				    {
