@@ -28,7 +28,7 @@ namespace QuaneVo.Api.Reports
         {
             // The new array is sized by the source's allocated rows and columns, so spare capacity
             // is kept. The cells are deep copies.
-            Cell[,] cellArrayTemp = new Cell[cellCollection.RowCnt, cellCollection.ColCnt];
+            Cell[,] cellArrayTemp = new Cell[cellCollection.ArrayRowCnt, cellCollection.ColCnt];
 
             for (int row = 0; row < cellCollection.RowCnt; row++)
             {
