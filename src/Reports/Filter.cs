@@ -886,9 +886,8 @@ namespace QuaneVo.Api.Reports
 			bool isDataSetFilter, bool useColumnDelimiters, bool isFilterDropdown)
 		{
 			Dictionary<string, String[]> functionStateDict = dbConnect.FormulaDictionary;
-			// Uses the formula field directly, so Formula or CreateFormula must have run before
-			// this call.
-			FormulaParser fp = formula.WrFormula.GetFormulaParser(functionStateDict);
+			// Uses the Formula property, which creates the formula on first use.
+			FormulaParser fp = Formula.WrFormula.GetFormulaParser(functionStateDict);
 			FormulaParserAst fastTree = fp.Ast;
 			int returnType = GetFormulaDataType();
 			string sqlFormula = fp.GetFormulaSql();
@@ -1033,9 +1032,9 @@ namespace QuaneVo.Api.Reports
 					if (useEntityNames)
 					{
 						EntityColumn entityColumn = pageInfo.SetupData.Entities.GetColumn(filterText, false);
-						// entityColumn is used before its null check on the next line, so this
-						// branch assumes the column exists.
-						Entity entity = entityColumn.GetEntity();
+						// When the column is not found, the entity is looked up by the entity part
+						// of the filter text.
+						Entity entity = entityColumn != null ? entityColumn.GetEntity() : pageInfo.SetupData.Entities.GetEntity(QuaneVo.Api.Common.Utilities.GetEntityName(filterText), false, true);
 						string name = entityColumn != null ? entityColumn.ActualName : this.ColumnName;
 						filterName = entity.GetEntityAndColumnAliasName(name, dbConnect.ColumnDelimiters, isFilterDropdown);
 						// Date columns may need a connection-specific wrapper in the WHERE clause.
