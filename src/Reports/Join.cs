@@ -165,11 +165,12 @@ namespace QuaneVo.Api.Reports
             {
                 if (this.entityToId != value)
                 {
-                    // Unlike the from side, no identity-change notification is raised here even
-                    // though the to id is part of ObjectIdentity.
+                    // As on the from side, the old identity is captured before the to id changes.
                     this.ParentUpdateCheck("EntityToId");
+                    string identity = this.ObjectIdentity;
                     this.entityToId = value;
                     this.toEntity = null;
+                    this.IdentityChangeDelegate?.Invoke(this, identity);
                 }
             }
         }
