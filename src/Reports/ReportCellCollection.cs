@@ -97,7 +97,10 @@ namespace QuaneVo.Api.Reports
                         {
                             cell.SaveTypeStr = "widget";
                         }
-                        cell.SaveTypeStr = row["cell_type"].ToString();
+                        else
+                        {
+                            cell.SaveTypeStr = row["cell_type"].ToString();
+                        }
                     }
                     else
                     {
@@ -417,7 +420,7 @@ namespace QuaneVo.Api.Reports
 
                 //Merge cells cannot span across multiple report sections. There shouldn't be any in the template. 
                 //However, if this does happen, it won't cause any major problems so we'll just keep showing an error on the console. 
-                if (cell.RowSpan > 1)
+                if (cell.RowSpan > 1 && pageInfo.Report.Rows.GetItem(cell.Row) != null)
                 {
                     var row = pageInfo.Report.Rows.GetItem(cell.Row);
                     if (row == null) {
