@@ -39,7 +39,12 @@ namespace QuaneVo.Api.Reports
                     sourceCell = crossTab.GetCellById(sourceCellId);
                 return sourceCell;
             }
-            set { sourceCell = value; }
+            set
+            {
+                sourceCell = value;
+                if (value != null)
+                    sourceCellId = value.Id;
+            }
         }
         public Cell LabelCell
         {
@@ -50,7 +55,12 @@ namespace QuaneVo.Api.Reports
                     labelCell = crossTab.GetCellById(labelCellId);
                 return labelCell;
             }
-            set { labelCell = value; }
+            set
+            {
+                labelCell = value;
+                if (value != null)
+                    labelCellId = value.Id;
+            }
         }
         public TabulationMethod Method
         {
