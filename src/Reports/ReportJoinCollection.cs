@@ -866,9 +866,9 @@ namespace QuaneVo.Api.Reports
                         to = graph.AddNode(join.EntityToName);
 
                     // Weights are inverted so heavier joins get cheaper edges, and each cost is at
-                    // least 1; e.g. weights 5 and -2 give max 6, min -2, so 5 costs 6-7 = -1 and
-                    // -2 costs 6-0 = 6.
-                    int weight = minWeight < 0 ? maxWeight - (join.Weight + Math.Abs(minWeight)) : maxWeight - join.Weight;
+                    // least 1; e.g. weights 5 and -2 give max 6, min -2, so 5 costs 8-7 = 1 and
+                    // -2 costs 8-0 = 8.
+                    int weight = minWeight < 0 ? (maxWeight + Math.Abs(minWeight)) - (join.Weight + Math.Abs(minWeight)) : maxWeight - join.Weight;
 
                     //Add edge
                     graph.AddEdge(from, to, join, weight);
