@@ -55,7 +55,7 @@ namespace QuaneVo.Api.Reports
             {
                 // Adds one child row per color, in list order, under the parent row dr.
                 DataRow newRow = dt.NewRow();
-                newRow[table + "_Column"] = shadeColor;
+                newRow[table + "_Text"] = shadeColor;
                 newRow.SetParentRow(dr);
                 dt.Rows.Add(newRow);
                 newRow.SetParentRow(dr);
