@@ -358,7 +358,7 @@ namespace QuaneVo.Api.Reports
         public bool ValidSubreportSection { get { return IsDetailSection; } }
         
         // Row section is an entity break
-        public bool IsEntityBreak { get { return sectionType.IndexOf('.') == -1; } }
+        public bool IsEntityBreak { get { return string.IsNullOrEmpty(groupField) || groupField.IndexOf('.') == -1; } }
 
         public bool IsSortBreak { get { return !this.IsEntityBreak; } }
         
