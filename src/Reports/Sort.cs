@@ -230,7 +230,7 @@ namespace QuaneVo.Api.Reports
 		{
 
 			Dictionary<string, string[]> formulaDictionary = dbConnect.FormulaDictionary;
-			FormulaParser parser = this.formula.WrFormula.GetFormulaParser(formulaDictionary);
+			FormulaParser parser = this.Formula.WrFormula.GetFormulaParser(formulaDictionary);
 
 			var ast = parser.Ast;
 			int dataType = this.GetFormulaDataType();
