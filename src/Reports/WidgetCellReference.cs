@@ -334,6 +334,10 @@ namespace QuaneVo.Api.Reports
                         {
                             //remove the previous value
                             this.currentValues.RemoveAt(this.currentValues.Count - 2);
+                            if (this.widgetCell.LinkedReportVariable != null)
+                            {
+                                this.currentLinkedValues.RemoveAt(this.currentLinkedValues.Count - 2);
+                            }
                             this.NumberOfTimesSaved--;
                             break;
                         }
