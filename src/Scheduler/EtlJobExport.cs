@@ -150,6 +150,10 @@ namespace QuaneVo.Api.Scheduler
                 log.ErrorFormat("ETL Job Process for ETL ID: {0} failed", etlObject.Name);
                 throw;
             }
+            finally
+            {
+                this.inputFile.Dispose();
+            }
             dbConnect.EndTransaction();
 
             if (log.IsInfoEnabled)
@@ -390,7 +394,7 @@ namespace QuaneVo.Api.Scheduler
                 // If adding this row would pass MaxSqlLength, the current batch is sent and a new
                 // batch starts with this row. The parameter dictionary is shared by all batches,
                 // so equal values reuse one parameter name.
-                if (builder.Length + rowInsert.Length > MaxSqlLength)
+                if (rows > 1 && builder.Length + rowInsert.Length > MaxSqlLength)
                 {
                     builder.AppendLine("SELECT * FROM DUAL");
 
@@ -414,7 +418,7 @@ namespace QuaneVo.Api.Scheduler
                     builder.Append(rowInsert);
                 }
             }
-            if (builder.Length > 0)
+            if (rows > 0)
             {
                 builder.AppendLine("SELECT * FROM DUAL");
                 this.dbConnect.ExecuteNoQuery(builder.ToString(), parameters);
@@ -473,7 +477,7 @@ namespace QuaneVo.Api.Scheduler
 
                 // Each row is added followed by a comma, so the last comma is removed before the
                 // statement is closed.
-                if (builder.Length + newRow.Length > MaxSqlLength)
+                if (rows > 1 && builder.Length + newRow.Length > MaxSqlLength)
                 {
                     // Strip last comma
                     builder.Remove(builder.Length - 1, 1);
@@ -502,7 +506,7 @@ namespace QuaneVo.Api.Scheduler
                     builder.Append(",");
                 }
             }
-            if (builder.Length > 0)
+            if (rows > 0)
             {
                 // Strip last comma
                 builder.Remove(builder.Length - 1, 1);
@@ -562,7 +566,7 @@ namespace QuaneVo.Api.Scheduler
 
                 // The batch is sent before this row is appended, so a batch goes over the limit
                 // only when a single row is already too long.
-                if (builder.Length + rowInsert.Length > MaxSqlLength)
+                if (builder.Length > 0 && builder.Length + rowInsert.Length > MaxSqlLength)
                 {
                     this.dbConnect.ExecuteNoQuery(builder.ToString(), parameters);
                     builder.Clear();
