@@ -164,10 +164,10 @@ namespace QuaneVo.Api.Execute
             thread.SetApartmentState(ApartmentState.MTA);
             // The setting is in minutes; e.g. 30 gives 30 * 60 * 1000 = 1,800,000 ms. AutoReset
             // false makes it fire only once.
-            threadTimeoutTimer = new System.Timers.Timer(this.pageInfo.SetupData.General.MaxJobExecutionMinutes * 60 * 1000);
+            threadTimeoutTimer = new System.Timers.Timer(Math.Max(1, this.pageInfo.SetupData.General.MaxJobExecutionMinutes) * 60 * 1000);
             threadTimeoutTimer.AutoReset = false;
             threadTimeoutTimer.Elapsed += new ElapsedEventHandler(ExecutionTimeoutCallback);
-            threadTimeoutTimer.Enabled = true;
+            threadTimeoutTimer.Enabled = this.pageInfo.SetupData.General.MaxJobExecutionMinutes > 0;
             thread.Start();
             return true;
         }

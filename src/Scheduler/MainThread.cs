@@ -112,10 +112,13 @@ namespace QuaneVo.Api.Scheduler
 		{
 			Job job = (Job) jobObject;
 
-			// A negative MaxJobExecutionMinutes is multiplied by -1, so -5 gives a 5 ms limit
-			// rather than no limit; 0 gives an interval of 0, which Timer rejects. 2 gives 120000
-			// ms.
-			System.Timers.Timer timer = new System.Timers.Timer(Config.MaxJobExecutionMinutes * (Config.MaxJobExecutionMinutes >= 0 ? 60 * 1000 : -1)) { AutoReset = false };
+			// A MaxJobExecutionMinutes of zero or less means no limit, so the timer is left
+			// disabled. 2 gives 120000 ms.
+			System.Timers.Timer timer = new System.Timers.Timer() { AutoReset = false };
+			if (Config.MaxJobExecutionMinutes > 0)
+			{
+				timer.Interval = Config.MaxJobExecutionMinutes * 60 * 1000;
+			}
 
 			if (log.IsDebugEnabled)
 			{
@@ -144,7 +147,7 @@ namespace QuaneVo.Api.Scheduler
 				timer.Dispose();
 				ExecutionTimeoutCallback(sender, e, thread);
 			});
-			timer.Enabled = true;
+			timer.Enabled = Config.MaxJobExecutionMinutes > 0;
 
 
 			if (log.IsInfoEnabled)
