@@ -528,9 +528,9 @@ namespace QuaneVo.Api.Scheduler
                         rangeEndAfterNOccurrences, 
                         rangeEndDate == null ? (LocalDate?) null : LocalDateTime.FromDateTime(rangeEndDate.Value).Date);
 
-            // everyNMonths is written to RelativeEveryNMonths even for the specific-day pattern.
-            // SpecificEveryNMonths is not set on this path.
+            // everyNMonths is written to both RelativeEveryNMonths and SpecificEveryNMonths.
             info.RelativeEveryNMonths = everyNMonths;
+            info.SpecificEveryNMonths = everyNMonths;
 
             // A numericDay of 0 or less selects the relative pattern, which uses the ordinal and
             // the weekday. When numericDay is positive, the ordinal and dayOfWeek are ignored. The
@@ -1081,9 +1081,10 @@ namespace QuaneVo.Api.Scheduler
                         jobInfo.LoadXml(jinfo.XMLData, false, false);
                         ReportScheduleInfo scheduleInfo = jobInfo.ScheduleInfo;
                         // A match is either the same job id or the same schedule name, and the
-                        // first hit across all hosts wins. Passing "" for one of them makes that
-                        // side match only jobs whose name or id is also empty.
-                        if (jinfo.JobId.ToString() == jobId || jinfo.Name == scheduleName)
+                        // first hit across all hosts wins. An empty schedule name is compared only
+                        // when no job id is given.
+                        if (jinfo.JobId.ToString() == jobId ||
+                            ((String.IsNullOrEmpty(jobId) || !String.IsNullOrEmpty(scheduleName)) && jinfo.Name == scheduleName))
                         {
                             return new ApiReportScheduleInfo(jinfo.JobId.ToString(), scheduleInfo);
                         }
@@ -1305,10 +1306,10 @@ namespace QuaneVo.Api.Scheduler
             var info = (ReportScheduleInfoOnce)RecreateReportScheduleInfo(scheduleInfo,
                                             ReportScheduleInfo.RecurrencePatternType.Once);
 
-            // The flag is written to the passed-in scheduleInfo, not to the returned info. The
-            // returned info keeps the IsImmediate value copied from the package.
-            scheduleInfo.IsImmediate = isImmediate;
-            if (scheduleInfo.IsImmediate)
+            // The flag is written to the returned info, replacing the value copied from the
+            // package.
+            info.IsImmediate = isImmediate;
+            if (info.IsImmediate)
             {
                 info.OncePattern = ReportScheduleInfo.OncePatternType.Immediately;
             }
@@ -1450,16 +1451,15 @@ namespace QuaneVo.Api.Scheduler
             reportSchedule.ScheduleInfo = package;
 
 
-            // The update is sent through a new scheduler on the default host list. It is not sent
-            // through this instance, which may have been built with a custom host list.
-            ReportScheduler updateScheduler = new ReportScheduler(pageInfo);
             // This throws if the job is not found on any host, before validation or any cache
             // clearing happens.
             int hostIdx = GetReportScheduleHostIdx(jobId);
 
             ValidateSchedule();
 
-            updateScheduler.UpdateSchedule(hostIdx, jobId, reportSchedule);
+            // The update is sent through this instance, so it uses the same host list that the
+            // host index is taken from.
+            UpdateSchedule(hostIdx, jobId, reportSchedule);
         }
 
 
