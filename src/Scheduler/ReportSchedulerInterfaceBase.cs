@@ -69,9 +69,9 @@ namespace QuaneVo.Api.Scheduler
             if (foundCompanyJob != null)
                 return foundCompanyJob;
 
-            // A job from another company is returned only at Company view level; at All view level
+            // A job from another company is returned only at All view level; at Company view level
             // with no company match the result is null.
-            if (pageInfo.SetupData.General.ScheduleManagerViewLevel != wrScheduleManagerViewLevel.Company)
+            if (pageInfo.SetupData.General.ScheduleManagerViewLevel == wrScheduleManagerViewLevel.Company)
                 return null;
 
             return foundJob;
