@@ -112,14 +112,14 @@ namespace QuaneVo.Api.Scheduler
             this.pageInfo = pageInfo;
         }
 
-        // This will use the reportType parameter. If  reportType is NULL use the PageInfo.Report.ReportType
+        // This will use the reportType parameter. If  reportType is NULL use the active report object's ReportType
         public void LoadSchedule(ReportSchedule schedule, wrReportType? reportType = null)
         {
             var reportObject = pageInfo.ReportObjectFactory.Active;
 
             xmlDoc = new XmlDoc("quanevo");
             xmlDoc.AddDocumentElement("config").InnerXml = pageInfo.SetupData.GetInnerXml(true);
-            if (reportType.HasValue && reportType.Value == wrReportType.Chained)
+            if ((reportType ?? reportObject.ReportType) == wrReportType.Chained)
             {
                 xmlDoc.AddDocumentElement("ChainedReport").InnerXml = ((ChainedReport)reportObject).GetInnerXml();
             }
