@@ -73,6 +73,7 @@ namespace QuaneVo.Api.Scheduler
 		// ---------------------------------------------------------------------
 		public bool HasValidData(string jobKey)
 		{
+			lock (jobCache)
 			if (jobCache.ContainsKey(jobKey))
 			{
 				SchedulerJob job = jobCache[jobKey];
@@ -92,6 +93,7 @@ namespace QuaneVo.Api.Scheduler
 		// ---------------------------------------------------------------------
 		public bool NoJobFound(string jobKey)
 		{
+			lock (jobCache)
 			if (jobCache.ContainsKey(jobKey))
 			{
 				SchedulerJob job = jobCache[jobKey];
