@@ -175,7 +175,7 @@ namespace QuaneVo.Api.Scheduler {
 
                     // SmtpTimeout is in seconds; a negative value turns into a positive
                     // millisecond value, e.g. -5 gives 5000 ms, and 0 stays 0.
-                    siSmtp.Timeout = Config.SmtpTimeout * (Config.SmtpTimeout >=0 ? 1000 : -1);
+                    siSmtp.Timeout = Config.SmtpTimeout * (Config.SmtpTimeout >=0 ? 1000 : -1000);
 
                     siSmtp.Send(mMsg);
                 }
