@@ -126,8 +126,8 @@ namespace QuaneVo.Api.Scheduler
                         break;
                     case ReportScheduleInfo.RecurrenceRangeType.EndByDate:
                         // Range end date is midnight across whole date (include whole day for reports user-times only)
-                        if (this.scheduleInfo.ConvertToUserDateTime(calculatedExecuteDate.NextExecuteDateTime) >
-                            this.scheduleInfo.RangeEndDate.AtMidnight())
+                        if (this.scheduleInfo.ConvertToUserDateTime(calculatedExecuteDate.NextExecuteDateTime) >=
+                            this.scheduleInfo.RangeEndDate.PlusDays(1).AtMidnight())
                         {
                             log.InfoFormat(
                                 "Exceeded maximum date for report '{0}'",

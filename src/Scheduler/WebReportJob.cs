@@ -109,8 +109,8 @@ namespace QuaneVo.Api.Scheduler {
                         }
                         break;
                     case ReportScheduleInfo.RecurrenceRangeType.EndByDate:
-                        // The end date counts until its midnight, in the user's time zone.
-                        if (scheduleInfo.ConvertToUserDateTime(calcDate.NextExecuteDateTime) > scheduleInfo.RangeEndDate.AtMidnight()) {
+                        // The whole end date counts, up to the following midnight, in the user's time zone.
+                        if (scheduleInfo.ConvertToUserDateTime(calcDate.NextExecuteDateTime) >= scheduleInfo.RangeEndDate.PlusDays(1).AtMidnight()) {
                             log.InfoFormat("Exceeded maximum date for report '{0}'", scheduleInfo.ScheduleName);
                             JobInfo.Status = JobStatus.Completed;
                         }
