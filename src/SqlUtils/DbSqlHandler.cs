@@ -66,20 +66,22 @@ namespace QuaneVo.Api.SqlUtils
             }
             catch
             {
-                // When opening fails, the connection is disposed but the field still references
-                // it, so later calls keep using that disposed object.
+                // When opening fails, the connection is disposed and the field is reset, so the
+                // next call creates a new connection.
                 if (sqlConn != null)
                     sqlConn.Dispose();
+                sqlConn = null;
                 throw;
             }
         }
         public void ExecuteNQCmd()
         {
+            IDbCommand sqlCmd = null;
             try
             {
                 InitConnection();
 
-                var sqlCmd = DbObjectFactory.GetCommand(db);
+                sqlCmd = DbObjectFactory.GetCommand(db);
                 sqlCmd.Connection = sqlConn;
                 sqlCmd.CommandText = Stmt;
                 foreach (var p in SqlParams)
@@ -95,18 +97,20 @@ namespace QuaneVo.Api.SqlUtils
             }
             finally
             {
+                if (sqlCmd != null) sqlCmd.Parameters.Clear();
                 if (sqlConn != null) sqlConn.Close();
             }
         }
         public Object ExecuteScalarCmd()
         {
             Object outObject = null;
+            IDbCommand sqlCmd = null;
 
             try
             {
                 InitConnection();
 
-                var sqlCmd = DbObjectFactory.GetCommand(db);
+                sqlCmd = DbObjectFactory.GetCommand(db);
                 sqlCmd.Connection = sqlConn;
                 sqlCmd.CommandText = Stmt;
                 foreach (var p in SqlParams)
@@ -122,6 +126,7 @@ namespace QuaneVo.Api.SqlUtils
             }
             finally
             {
+                if (sqlCmd != null) sqlCmd.Parameters.Clear();
                 if (sqlConn != null) sqlConn.Close();
             }
 
@@ -130,12 +135,13 @@ namespace QuaneVo.Api.SqlUtils
         public DataSet ExecuteReadCmd()
         {
             var dataSet = new DataSet();
+            IDbCommand sqlCmd = null;
 
             try
             {
                 InitConnection();
 
-                var sqlCmd = DbObjectFactory.GetCommand(db);
+                sqlCmd = DbObjectFactory.GetCommand(db);
                 sqlCmd.Connection = sqlConn;
                 sqlCmd.CommandText = Stmt;
                 foreach (var p in SqlParams)
@@ -153,6 +159,7 @@ namespace QuaneVo.Api.SqlUtils
             }
             finally
             {
+                if (sqlCmd != null) sqlCmd.Parameters.Clear();
                 if (sqlConn != null) sqlConn.Close();
             }
 
@@ -163,13 +170,14 @@ namespace QuaneVo.Api.SqlUtils
         {
             List<SqlTxnObject> sqlTxnResults = new List<SqlTxnObject>();
             IDbTransaction dbTxn = null;
+            IDbCommand sqlCmd = null;
 
             try
             {
                 InitConnection();
                 dbTxn = sqlConn.BeginTransaction();
 
-                var sqlCmd = DbObjectFactory.GetCommand(db);
+                sqlCmd = DbObjectFactory.GetCommand(db);
                 sqlCmd.Connection = sqlConn;
                 sqlCmd.Transaction = dbTxn;
                 // One command object is reused for the whole batch, so every statement in
@@ -218,6 +226,7 @@ namespace QuaneVo.Api.SqlUtils
             {
                 // The connection is closed after every call, and the next call reopens it through
                 // InitConnection.
+                if (sqlCmd != null) sqlCmd.Parameters.Clear();
                 if (sqlConn != null) sqlConn.Close();
             }
 
