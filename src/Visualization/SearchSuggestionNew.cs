@@ -346,7 +346,7 @@ namespace QuaneVo.Api.Visualization
                     Entity = e;
                     // A bare entity name with no "Entity." prefix means the entity itself, counted
                     // by its key and grouped.
-                    UseEntityKey = (Text.IndexOf(e.Name + ".", StringComparison.OrdinalIgnoreCase) < 0);
+                    UseEntityKey = (text.IndexOf(e.Name + ".", StringComparison.OrdinalIgnoreCase) < 0);
                     if (UseEntityKey)
                     {
                         GroupBy = true; // if this is an entity column, add a group by.
