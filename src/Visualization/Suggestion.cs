@@ -335,6 +335,15 @@ namespace QuaneVo.Api.Visualization
 				}
 			}
 
+			// Drop columns that got no cell so column and cell positions line up.
+			for (int i = columns.Count - 1; i >= 0; i--)
+			{
+				if (columns[i].IsEntityOnly && columns[i].AggregateType != CellAggFunction.AggMethod.Count)
+				{
+					columns.RemoveAt(i);
+				}
+			}
+
 			// Set the value with aggregate function cell and remove that column from consideration.
 			foreach (SuggestionColumn sc in columns)
 			{
@@ -357,6 +366,11 @@ namespace QuaneVo.Api.Visualization
 			if (chartIds.ValueCellId == -1)
 			{
 				throw new WrVisualizationNonCriticalException("VisualizationEditNeedNumeric");
+			}
+
+			if (columns.Count == 0)
+			{
+				throw new WrVisualizationNonCriticalException("VisualizationEditInvalidDataFieldCombination");
 			}
 
 			// Set the label by first group by cell
@@ -533,7 +547,7 @@ namespace QuaneVo.Api.Visualization
 
 				if (Utilities.IsNumberDataType(sc.DataType))
 				{
-					if (lastNumericNonGroupBySelectedColumn == null)
+					if (lastNumericNonGroupBySelectedColumn == null && !sc.GroupBy)
 					{
 						lastNumericNonGroupBySelectedColumn = sc;
 					}
