@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using QuaneVo.Api.Common;
 
@@ -141,7 +142,7 @@ namespace QuaneVo.Api.Widgets
                 {
                     QuaneVo.Api.Gauges.GaugeColorBoundary ri = new QuaneVo.Api.Gauges.GaugeColorBoundary();
                     ri.HexColor = cb.Split(',')[0];
-                    ri.Boundary = double.Parse(cb.Split(',')[1]);
+                    ri.Boundary = double.Parse(cb.Split(',')[1], CultureInfo.InvariantCulture);
                     return ri;
                 }).ToList();
                 // color_by is read only when boundaries exist, matching Save, which writes it
@@ -194,9 +195,9 @@ namespace QuaneVo.Api.Widgets
             }
             if (g.ColorBoundaries != null)
             {
-                // Boundary is joined with the current culture, which Load's double.Parse relies on
+                // Boundary is joined with the invariant culture, which Load's double.Parse relies on
                 // to read it back.
-                dr["color_boundaries"] = string.Join(";", g.ColorBoundaries.Select(cb => cb.HexColor + "," + cb.Boundary).ToList());
+                dr["color_boundaries"] = string.Join(";", g.ColorBoundaries.Select(cb => cb.HexColor + "," + cb.Boundary.ToString(CultureInfo.InvariantCulture)).ToList());
             }
             if (g.ColorBy != null)
             {
