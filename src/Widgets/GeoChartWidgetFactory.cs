@@ -181,9 +181,9 @@ namespace QuaneVo.Api.Widgets
             Common.Utilities.VerifyColumnName(dr.Table, "data_value_ids");
 
             dr["location_data_ids"] = string.Join(",", m.LocationDataIds);
-            // -1 marks an empty slot; dropping it lets Load pad the list again rather than store
-            // placeholders.
-            dr["data_value_ids"] = string.Join(",", m.DataValueIds.Where(x => x != -1));
+            // -1 marks an empty slot; trailing ones are dropped so Load pads the list again, while
+            // inner ones are kept to hold each value in its slot.
+            dr["data_value_ids"] = string.Join(",", m.DataValueIds.AsEnumerable().Reverse().SkipWhile(x => x == -1).Reverse());
             dr["initial_view"] = m.InitialView;
             dr["theme_name"] = m.ThemeName;
             dr["colors"] = string.Join(",", m.Colors);
