@@ -73,11 +73,12 @@ namespace QuaneVo.Api.Widgets
 
         /// <summary>
         /// -1 marks an unassigned slot and counts as valid; any other id must name a cell in the
-        /// current report.
+        /// current report. With no report loaded there is nothing to check against, so ids are
+        /// kept.
         /// </summary>
         private bool IsValidCellId(int dataIdx)
         {
-            return DataCellIds[dataIdx] == -1 || sessionInfo.Report.Cells.GetCellById(DataCellIds[dataIdx]) != null;
+            return DataCellIds[dataIdx] == -1 || sessionInfo.Report == null || sessionInfo.Report.Cells.GetCellById(DataCellIds[dataIdx]) != null;
         }
 
         public void LoadExecutionData(List<WidgetDataPoint> data, bool isStaticExecution = false)
