@@ -84,6 +84,14 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void CommonEntitiesAreThoseOfEveryChild()
+        {
+            var chained = LoadChained(out var pageInfo);
+            Assert.Equal(new[] { "Customers" }, chained.GetEntities(true).Select(e => e.Name));
+            Assert.Equal(new[] { "Customers", "Orders" }, chained.GetEntities(false).Select(e => e.Name).OrderBy(n => n));
+        }
+
+        [Fact]
         public void CollationInterleavesTheChildrenByTheCommonColumn()
         {
             var chained = LoadChained(out var pageInfo);

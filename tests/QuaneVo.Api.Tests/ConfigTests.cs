@@ -64,5 +64,31 @@ namespace QuaneVo.Api.Tests
             Assert.Equal(2, child.DataSources.Count);
             Assert.Equal(3, child.Entities.Count());
         }
+
+        [Fact]
+        public void ChildConfigurationHidesParentObjectsAndPassesTheRestOn()
+        {
+            string app = TestConfig.NewAppFolder();
+            File.WriteAllText(Path.Combine(app, "Config", "Child.xml"),
+                "<quanevo><config type=\"DYNAMIC\"><parent>QuaneVo</parent></config><hide><type>Entity</type><name>Orders</name></hide></quanevo>");
+            File.WriteAllText(Path.Combine(app, "Config", "Grandchild.xml"),
+                "<quanevo><config type=\"DYNAMIC\"><parent>Child</parent></config></quanevo>");
+
+            Assert.Equal(new[] { "Customers", "Order Lines" }, TestConfig.Load(app, "Child.xml").SetupData.Entities.Select(e => e.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Customers", "Order Lines" }, TestConfig.Load(app, "Grandchild.xml").SetupData.Entities.Select(e => e.Name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void ParameterDropdownWithoutDataSourceLoads()
+        {
+            string app = TestConfig.NewAppFolder();
+            File.WriteAllText(Path.Combine(app, "Config", "Dropdown.xml"),
+                "<quanevo><parameter><id>customer</id><value>1</value><parameter_dropdown><sql_stmt>SELECT id FROM customers</sql_stmt></parameter_dropdown></parameter></quanevo>");
+
+            Parameter customer = TestConfig.Load(app, "Dropdown.xml").SetupData.Parameters.GetItem("customer");
+            Assert.Equal("1", customer.Value);
+            Assert.Equal(-1, customer.DropdownDataSourceId);
+            Assert.Equal("SELECT id FROM customers", customer.DropdownSqlStmt);
+        }
     }
 }

@@ -120,6 +120,16 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void RowHeadersAloneListEachCustomersAmounts()
+        {
+            var report = Load(out var pageInfo);
+            report.CrossTabs[0].ColumnHeaders.Clear();
+            string[] lines = Csv(pageInfo, report);
+            Assert.Equal(new[] { "\"Alder Foods\"", "\"Birch Tools\"", "\"Cedar Books\"", "\"Dogwood Labs\"", "\"Total\"" }, lines.Select(l => l.Split(',')[0]));
+            Assert.Equal("\"Alder Foods\",\"$250.00\",\"$75.50\",\"$18.75\"", lines[0]);
+        }
+
+        [Fact]
         public void PreviewTotalsItsSampleCellsAndBuildLaysOutTheDesignGrid()
         {
             var report = Load(out var pageInfo);

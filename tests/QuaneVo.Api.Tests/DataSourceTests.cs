@@ -204,6 +204,16 @@ namespace QuaneVo.Api.Tests
             DataTable xml = ExcelImport.ImportExcelXML(Path.Combine(DataDir, "stock-2003.xml"), true, true, false).Tables["Stock"];
             Assert.Equal(typeof(decimal), xml.Columns["quantity"].DataType);
             Assert.Equal(30m, xml.Rows.Cast<DataRow>().Sum(r => (decimal)r["quantity"]));
+
+            // Booleans are written as 1 and 0; a first-row cell without data leaves its field empty.
+            const string flags = @"<Workbook xmlns=""urn:schemas-microsoft-com:office:spreadsheet"" xmlns:ss=""urn:schemas-microsoft-com:office:spreadsheet""><Worksheet ss:Name=""Stock""><Table>
+  <Row><Cell><Data ss:Type=""String"">product</Data></Cell><Cell><Data ss:Type=""String"">organic</Data></Cell><Cell><Data ss:Type=""String"">price</Data></Cell></Row>
+  <Row><Cell><Data ss:Type=""String"">Flour</Data></Cell><Cell><Data ss:Type=""Boolean"">1</Data></Cell><Cell ss:StyleID=""s21""/></Row>
+  <Row><Cell><Data ss:Type=""String"">Salt</Data></Cell><Cell><Data ss:Type=""Boolean"">0</Data></Cell><Cell><Data ss:Type=""Number"">0.5</Data></Cell></Row>
+</Table></Worksheet></Workbook>";
+            DataTable flagged = ExcelImport.ImportExcelXML(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(flags)), true, true, false).Tables["Stock"];
+            Assert.Equal(new object[] { true, false }, flagged.Rows.Cast<DataRow>().Select(r => r["organic"]));
+            Assert.Equal(new object[] { DBNull.Value, 0.5m }, flagged.Rows.Cast<DataRow>().Select(r => r["price"]));
         }
     }
 }

@@ -81,6 +81,36 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void SuppressedCustomerShowsOnItsFirstOrderOnlyWhateverTheSortsBetweenItsOwn()
+        {
+            var report = Load(out var pageInfo);
+            // Sorted by name, then the orders' date, then city; the customer's repeated values
+            // are left out, so its name shows on its first order only.
+            string name = report.Sorts[0].SortText;
+            report.Sorts.Add(new Sort(pageInfo, name.Substring(0, name.IndexOf('.') + 1) + "City"));
+            report.Entities.GetEntity(name, false, true).GroupByFlag = true;
+            var execution = Run(pageInfo, report, wrExportType.Csv);
+
+            Assert.Equal(new[]
+            {
+                "\"Customer\",\"Order\",\"Order Date\",\"Amount\",\"With Tax\"",
+                "\"Alder Foods\",\"\",\"\",\"\",\"\"",
+                "\"Alder Foods\",\"102\",\"2024-02-03\",\"$75.50\",\"$90.60\"",
+                "\"\",\"101\",\"2024-01-15\",\"$250.00\",\"$300.00\"",
+                "\"\",\"2\",\"\",\"$325.50\",\"$390.60\"",
+                "\"Birch Tools\",\"\",\"\",\"\",\"\"",
+                "\"Birch Tools\",\"104\",\"2024-03-08\",\"$310.25\",\"$372.30\"",
+                "\"\",\"103\",\"2024-01-22\",\"$1,200.00\",\"$1,440.00\"",
+                "\"\",\"2\",\"\",\"$1,510.25\",\"$1,812.30\"",
+                "\"Cedar Books\",\"\",\"\",\"\",\"\"",
+                "\"Cedar Books\",\"106\",\"2024-03-01\",\"$99.99\",\"$119.99\"",
+                "\"\",\"105\",\"2024-02-14\",\"$42.00\",\"$50.40\"",
+                "\"\",\"2\",\"\",\"$141.99\",\"$170.39\"",
+                "\"\",\"6\",\"\",\"$1,977.74\",\"$2,373.29\"",
+            }, File.ReadAllLines(execution.DownloadFn));
+        }
+
+        [Fact]
         public void HtmlIsPagedPerGroupWithItsMetaFile()
         {
             var report = Load(out var pageInfo);

@@ -110,6 +110,16 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void StandardDeviationOfSmallValuesIsNotZero()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            string[][] csv = ExecuteToCsv(pageInfo, new[] { "Orders.Order Id" }, null, new[] { "=AggStandardDeviation({Orders.Amount} / 100000)" });
+
+            // The variance (about 1.7E-05) is written in exponent notation before its square root is taken.
+            Assert.Equal(0.0041776075, double.Parse(csv.Last()[0]), 8);
+        }
+
+        [Fact]
         public void SyntaxErrorShowsInItsCell()
         {
             PageInfo pageInfo = TestConfig.Load();
@@ -169,6 +179,33 @@ namespace QuaneVo.Api.Tests
 
             Assert.Equal(new[] { "101", "104", "2" }, csv.SelectMany(line => line).ToArray());
             Assert.Contains("ROUND((public.\"orders\".\"amount\" / 100), 0)", string.Join("\n", report.GetExecuteSql()));
+        }
+
+        [Fact]
+        public void FilterFormulaMayUseAFormulaColumnTwice()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            Entity orders = pageInfo.SetupData.Entities.GetEntity("Orders", false, true);
+            orders.MakeUpdatable();
+            orders.ColumnMetadatas.Add(new EntityColumnMetadata("twice") { MnemonicName = "Twice", ColumnType = "decimal", ColumnSource = EntityColumnSource.LanvalinFormula, ColumnValue = "{Orders.Amount} * 2" });
+            string[][] csv = ExecuteToCsv(pageInfo, new[] { "Orders.Order Id" }, null, new[] { "=AggCount({Orders.Order Id})" },
+                r => r.Filters.Add(new Filter(pageInfo, "=Round(({Orders.Twice} + {Orders.Twice}) / 100, 0)") { Value = "10" }));
+
+            // Twice the amount, added to itself: only order 101 (250.00) rounds to 10 hundreds.
+            Assert.Equal(new[] { "101", "1" }, csv.SelectMany(line => line).ToArray());
+        }
+
+        [Fact]
+        public void DistinctCountOverGroupsCountsAValueOfSeveralGroupsOnce()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            pageInfo.SetupData.General.IsAggregateAndGroupInDatabase = true;
+            string[][] csv = ExecuteToCsv(pageInfo, new[] { "Orders.Order Id" }, new[] { "=AggDistinctCount({Orders.Customer Id})" }, new[] { "=AggDistinctCount({Orders.Customer Id})" },
+                r => { r.Rows[1].SuppressFlag = true; r.Rows[0].GroupBreakName = r.Rows[2].GroupBreakName = "Orders.Order Id"; });
+
+            // One group per order, each with its one customer; the seven orders have three customers.
+            Assert.Equal("1", csv[1][0]);
+            Assert.Equal(new[] { "3" }, csv.Last());
         }
     }
 }

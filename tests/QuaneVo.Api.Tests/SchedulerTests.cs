@@ -132,6 +132,8 @@ namespace QuaneVo.Api.Tests
             DateTime now = DateTime.Now;
             DateTime due = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(1);
             string jobId = scheduler.CreateEveryNDaySchedule("Daily disk", 1, due);
+            // One that ends tomorrow still runs tomorrow.
+            string endingId = scheduler.CreateEveryNDaySchedule("Daily to tomorrow", 1, due, due.Date.AddDays(1));
             Assert.Empty(Directory.Exists(service.ReportDir) ? Directory.GetFiles(service.ReportDir, "*" + jobId + "*") : new string[0]);
 
             string csv = File.ReadAllText(WaitForFile(service.ReportDir, "*" + jobId + "*", 90));
@@ -149,6 +151,17 @@ namespace QuaneVo.Api.Tests
             Assert.Equal(JobStatus.Ready, job.Status);
             Assert.Equal(due.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), job.NextExecuteDate.ToString("yyyy-MM-dd HH:mm:ss"));
             scheduler.KillJob(0, new Guid(jobId));
+
+            WaitForFile(service.ReportDir, "*" + endingId + "*");
+            JobInfo ending = FindJob(scheduler, endingId);
+            for (int i = 0; i < 20 && ending.NextExecuteDate < due.AddHours(1); i++)
+            {
+                Thread.Sleep(500);
+                ending = FindJob(scheduler, endingId);
+            }
+            Assert.Equal(JobStatus.Ready, ending.Status);
+            Assert.Equal(due.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), ending.NextExecuteDate.ToString("yyyy-MM-dd HH:mm:ss"));
+            scheduler.KillJob(0, new Guid(endingId));
         }
 
         [Fact]
@@ -502,6 +515,20 @@ namespace QuaneVo.Api.Tests
             List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 1, 1, 8, 0), 3);
 
             Assert.Equal(new[] { new LocalDateTime(2027, 1, 12, 9, 0), new LocalDateTime(2027, 2, 9, 9, 0), new LocalDateTime(2027, 3, 9, 9, 0) }, runs);
+        }
+
+        [Fact]
+        public void MonthlyOnTheFifteenthEveryThreeMonths()
+        {
+            PageInfo pageInfo = LoadWithReport(wrExportType.Csv);
+            var scheduler = new ReportScheduler(pageInfo);
+            string jobId = scheduler.CreateMonthlyScheduleByNumericDay("Quarterly", 3, 15, new DateTime(2030, 1, 2), new TimeSpan(9, 0, 0));
+            ReportScheduleInfo info = scheduler.GetReportScheduleInfoByJobId(jobId);
+            scheduler.KillJob(0, new Guid(jobId));
+
+            List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2030, 1, 2, 8, 0), 3);
+
+            Assert.Equal(new[] { new LocalDateTime(2030, 1, 15, 9, 0), new LocalDateTime(2030, 4, 15, 9, 0), new LocalDateTime(2030, 7, 15, 9, 0) }, runs);
         }
 
         [Fact]

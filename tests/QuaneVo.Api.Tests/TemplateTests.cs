@@ -91,6 +91,30 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void PdfMultilineFieldOneCharacterWideTakesTheValueOneCharacterPerLine()
+        {
+            var pageInfo = TestConfig.Load();
+            using (var stream = new FileStream(Path.Combine(pageInfo.SetupData.ReportPath, "narrow-form.pdf"), FileMode.Create))
+            {
+                var document = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(200, 200));
+                PdfWriter writer = PdfWriter.GetInstance(document, stream);
+                document.Open();
+                writer.AddAnnotation(new TextField(writer, new iTextSharp.text.Rectangle(50, 20, 58, 180), "OrderId") { Options = BaseField.MULTILINE, FontSize = 10 }.GetTextField());
+                document.Add(new iTextSharp.text.Paragraph(" "));
+                document.Close();
+            }
+            var report = OrdersReport(pageInfo, "narrow-form.pdf", ("OrderId", 0, false));
+            // The template is taken from the report folder rather than embedded.
+            report.EmbeddedPdfTemplate = "";
+            report.PdfTemplate = "narrow-form.pdf";
+
+            var reader = new PdfReader(Run(pageInfo, report, wrExportType.Pdf));
+
+            Assert.Equal(7, reader.NumberOfPages);
+            Assert.Equal(new[] { "(1)", "(0)", "(1)" }, Regex.Matches(PageText(reader, 1), @"\(\d\)").Cast<Match>().Select(m => m.Value));
+        }
+
+        [Fact]
         public void WordTemplateFillsBookmarksPerRecordAndKeepsOnlyTrueKeepIfContent()
         {
             var pageInfo = TestConfig.Load();

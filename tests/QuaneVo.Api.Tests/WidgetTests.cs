@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -127,6 +128,45 @@ namespace QuaneVo.Api.Tests
             Assert.Equal(new[] { 1977.74, 6, 2373.29 }, new[] { (double)cellRange["Value"], (double)cellRange["DataRangeMin"], Math.Round((double)cellRange["DataRangeMax"], 2) });
             // The boundaries come sorted, the last one (the top of the range) kept last.
             Assert.Equal(new[] { 1000.0, 2000, 5000 }, cellRange["ColorBoundaries"].Select(b => (double)b["Boundary"]));
+        }
+
+        [Fact]
+        public void GaugeBoundariesSavedUnderACommaDecimalCultureKeepTheirFractions()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            Report report;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                report = WithWidgets(pageInfo, Sample(pageInfo), NewWidget(pageInfo, 7001, "Gauge", new[] { TotalSumCell, -1, -1 }, new
+                {
+                    Type = "Angular", DataRangeType = "StaticValue", DataRangeMin = 0, DataRangeMax = 5000, ColorBy = "StaticValue",
+                    ColorBoundaries = new[] { new { HexColor = "#e85d61", Boundary = 1000.5 }, new { HexColor = "#00d995", Boundary = 5000.0 } },
+                }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            var range = HtmlParcels(pageInfo, Run(pageInfo, report, wrExportType.Html)).Single()["data"]["ExecutionData"];
+            Assert.Equal(new[] { 1000.5, 5000 }, range["ColorBoundaries"].Select(b => (double)b["Boundary"]));
+        }
+
+        [Fact]
+        public void MapWithOnlyItsSecondValueCellTakesThatValue()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            Report report = WithWidgets(pageInfo, Sample(pageInfo), NewWidget(pageInfo, 7001, "Map", new[] { -1, -1, DetailNameCell, -1, DetailAmountCell }, new
+            {
+                initialView = "world", themeName = "-2", showLegend = true, dataLabels = new[] { "", "Amount" }, aggTypes = new[] { "Sum", "Sum" },
+                decimalPlaces = new[] { 2, 2 }, displayFormats = new[] { "", "" }, lastTierFormat = "Markers", colors = new[] { "#ffffff", "#000000" },
+            }));
+
+            // Each order's amount is the single value of its point.
+            var points = HtmlParcels(pageInfo, Run(pageInfo, report, wrExportType.Html)).Single()["data"]["data"];
+            Assert.Equal(new[] { "75.50", "250.00", "310.25", "1200.00", "99.99", "42.00" }, points.Select(p => (string)p["dataValues"].Single()));
         }
 
         [Fact]
