@@ -33,10 +33,10 @@ namespace QuaneVo.Api.Data
         {
             Entity entity = pageInfo.SetupData.Entities.GetEntity(BaseDataObjectName, false, true);
             string tableName = GetTableName(BaseDataObjectName, false);
-            string base39 = pageInfo.SetupData.Entities.GetEntity(BaseDataObjectName, false, true).Id;
+            string entityId = pageInfo.SetupData.Entities.GetEntity(BaseDataObjectName, false, true).Id;
 
             logger.DebugFormat("Execute: Start: {0}", tableName);
-            DataSet ds = GetData(tableName, base39, DataObjectCallType.Data, GetColumnString(false), GetFilterString(false, false, false, false, false, false, false, false), GetFullFilterString(false), GetSortString(false, false, false, false, false, true, false), Category);
+            DataSet ds = GetData(tableName, entityId, DataObjectCallType.Data, GetColumnString(false), GetFilterString(false, false, false, false, false, false, false, false), GetFullFilterString(false), GetSortString(false, false, false, false, false, true, false), Category);
             ds = SortAndFilter(ds, entity.SuppressSortAndFilter);
             logger.Debug("Execute: End");
             return ds;

@@ -246,7 +246,7 @@ namespace QuaneVo.Api.Data
 
         #endregion
 
-        #region QuaneVotorage
+        #region QuaneVo Storage
 
         public override bool ExistKey(string key)
         {

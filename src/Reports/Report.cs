@@ -1925,7 +1925,7 @@ namespace QuaneVo.Api.Reports
         // Obsolete Functions
 
         // As decided by customer, the Delete method should be deprecated and ReportObjectFactory.Delete should be called instead.
-        #region Save
+        #region Delete
         [Obsolete("api.Report.ApiSaveData is deprecated, please use api.ReportObjectFactory.SaveToApi instead.")]
         public void Delete(string name)
         {
@@ -1936,7 +1936,7 @@ namespace QuaneVo.Api.Reports
         #endregion
 
         // As decided by customer, the Rename method should be deprecated and ReportObjectFactory.Rename should be called instead.
-        #region Save3
+        #region Rename
         [Obsolete("api.Report.Rename is deprecated, please use api.ReportObjectFactory.Rename instead.")]
         public void Rename(string newName, string origName = null)
         {
@@ -2124,8 +2124,7 @@ namespace QuaneVo.Api.Reports
             PageInfo.ReportObjectFactory.Active = this;
 
             //** Simply create the serialized data table, passing 'true' to forceLimitTo1stQualifyingColumn so edits can be performed **/
-            var eConn = new ExecuteDataCommon(PageInfo, this, null);
-            var eDataCommon = eConn;
+            var eDataCommon = new ExecuteDataCommon(PageInfo, this, null);
             var dataCollection = new ExecuteDataGenerate(eDataCommon, false, PageInfo);
             eDataCommon.DataCollectionFull = dataCollection.GenerateReportData(false, false);
             eDataCommon.DataCollectionCartesian = eDataCommon.DataCollectionFull;
@@ -2148,15 +2147,15 @@ namespace QuaneVo.Api.Reports
 
             while ((templateExtPos = templateExtPos + 1) < htmlText.Length)
             {
-                var sss1a = htmlText.Substring(templateExtPos, 1);
-                if (sss1a == "'" || sss1a == "\"")
+                var nextChar = htmlText.Substring(templateExtPos, 1);
+                if (nextChar == "'" || nextChar == "\"")
                     break;
             }
             templateExtPos = templateExtPos - 1;
-            var sssPosStart = htmlText.LastIndexOf("/", templateExtPos);
-            if (sssPosStart == -1) return null;
-            sssPosStart = sssPosStart + 1;
-            return htmlText.Substring(sssPosStart, templateExtPos - sssPosStart + 1);
+            var fileNameStart = htmlText.LastIndexOf("/", templateExtPos);
+            if (fileNameStart == -1) return null;
+            fileNameStart = fileNameStart + 1;
+            return htmlText.Substring(fileNameStart, templateExtPos - fileNameStart + 1);
         }
 
 
