@@ -57,7 +57,7 @@ namespace QuaneVo.Api.Data {
 
             // Exceptions thrown inside the target method arrive wrapped in
             // TargetInvocationException.
-            return (object)methodInfo.Invoke (methodInstance, param);
+            return methodInfo.Invoke (methodInstance, param);
         }
 
         public override object Invoke2 (string methodName, params object[] param) {

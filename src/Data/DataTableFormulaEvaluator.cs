@@ -131,7 +131,7 @@ namespace QuaneVo.Api.Data
         /// </summary>
         static bool EvaluateFormulaFilterRow(IComparable formulaReturnValue, List<string> valueArray, wrFilterOperator filterOperator)
         {
-            IComparable returnValueComparable = (IComparable)formulaReturnValue;
+            IComparable returnValueComparable = formulaReturnValue;
             // Throws if valueArray is empty. After the loop this holds the last converted value,
             // which the single-value operators use.
             IComparable filterValueComparable = (IComparable)valueArray[0];

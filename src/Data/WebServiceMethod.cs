@@ -277,7 +277,7 @@ namespace QuaneVo.Api.Data
 					xml.Save(stream);
 				}
 
-				using (var response = (WebResponse)request.GetResponse())
+				using (var response = request.GetResponse())
 				{
 					using (var responseStream = new StreamReader(response.GetResponseStream()))
 					{

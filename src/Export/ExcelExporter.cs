@@ -384,7 +384,7 @@ namespace QuaneVo.Api.Export
                             widgetCells.Add(new WidgetCell { ExecutionCell = dataCell, IRangeCell = curCell });
                         }
 
-                        widget = (Widget)pageInfo.Report.Widgets.GetById(dataCell.WidgetId);
+                        widget = pageInfo.Report.Widgets.GetById(dataCell.WidgetId);
 
                         if (dataCell.Type == CellType.Text ||
                             dataCell.Type == CellType.Hyperlink ||
@@ -456,7 +456,7 @@ namespace QuaneVo.Api.Export
                 Cell dataCell = widgetCell.ExecutionCell;
                 Cell firstCell = dataCells.GetCell(dataCell.Row, 0);
                 IRange cell = widgetCell.IRangeCell;
-                Widget widget = (Widget)pageInfo.Report.Widgets.GetById(dataCell.WidgetId);
+                Widget widget = pageInfo.Report.Widgets.GetById(dataCell.WidgetId);
 
                 if (dataCell.WidgetExecutionData == null)
                 {

@@ -286,7 +286,7 @@ namespace QuaneVo.Api.Export
                 }
                 else
                 {
-                    IElement obj = (IElement)cell.Elements[0];
+                    IElement obj = cell.Elements[0];
                     switch (obj.Type)
                     {
                         case Element.PHRASE:

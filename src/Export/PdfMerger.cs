@@ -327,7 +327,7 @@ namespace QuaneVo.Api.Export
 
             // Only the first merged widget is decoded, so properties come from the first widget of
             // the field.
-            acroFields.DecodeGenericDictionary((PdfDictionary)item.Merged[0], field);
+            acroFields.DecodeGenericDictionary(item.Merged[0], field);
             return field;
         }
         #endregion
@@ -401,7 +401,7 @@ namespace QuaneVo.Api.Export
                                 // "Name" on page 3 becomes "Name_3".
                                 TextField text = new TextField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber));
 
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], text);
+                                acroFields.DecodeGenericDictionary(field.Merged[0], text);
                                 text.Font = fieldData.baseFont;
                                 text.Text = fieldData.pdfMap.CellValue != null ? fieldData.pdfMap.CellValue : "";
                                 // A single-line field cannot hold the "!nl!" line-break marker, so
@@ -414,7 +414,7 @@ namespace QuaneVo.Api.Export
                                 break;
                             case PdfFieldType.ComboBox:
                                 TextField combo = new TextField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber));
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], combo);
+                                acroFields.DecodeGenericDictionary(field.Merged[0], combo);
                                 combo.Font = fieldData.baseFont;
                                 combo.Choices = fieldData.choices;
                                 combo.ChoiceSelection = fieldData.choiceSelection;
@@ -423,7 +423,7 @@ namespace QuaneVo.Api.Export
                                 break;
                             case PdfFieldType.List:
                                 TextField list = new TextField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber));
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], list);
+                                acroFields.DecodeGenericDictionary(field.Merged[0], list);
                                 list.Font = fieldData.baseFont;
                                 list.Choices = fieldData.choices;
                                 list.ChoiceSelection = fieldData.choiceSelection;
@@ -433,7 +433,7 @@ namespace QuaneVo.Api.Export
                             case PdfFieldType.Checkbox:
                             case PdfFieldType.RadioButton:
                                 RadioCheckField rb = new RadioCheckField(exportPackage.Writer, new Rectangle(fieldData.rectangles[0].Left, fieldData.rectangles[0].Top, fieldData.rectangles[0].Right, fieldData.rectangles[0].Bottom), string.Format("{0}_{1}", fieldData.pdfMap.FieldName, exportPackage.Writer.PageNumber), fieldData.pdfMap.FieldName);
-                                acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], rb);
+                                acroFields.DecodeGenericDictionary(field.Merged[0], rb);
                                 rb.CheckType = fieldData.fieldType == PdfFieldType.Checkbox ? RadioCheckField.TYPE_CHECK : RadioCheckField.TYPE_CIRCLE;
                                 // One widget gives a plain checkbox. Several widgets become a
                                 // radio group with one kid per rectangle, exported as "0", "1" and
@@ -448,7 +448,7 @@ namespace QuaneVo.Api.Export
                                     for (int i = 0; i < fieldData.rectangles.Length; i++)
                                     {
                                         RadioCheckField biCheck = new RadioCheckField(exportPackage.Writer, new Rectangle(fieldData.rectangles[i].Left, fieldData.rectangles[i].Top, fieldData.rectangles[i].Right, fieldData.rectangles[i].Bottom), string.Format("{0}.{1}_{2}", fieldData.pdfMap.FieldName, i, exportPackage.Writer.PageNumber), i.ToString());
-                                        acroFields.DecodeGenericDictionary((PdfDictionary)field.Merged[0], biCheck);
+                                        acroFields.DecodeGenericDictionary(field.Merged[0], biCheck);
                                         biCheck.CheckType = fieldData.fieldType == PdfFieldType.Checkbox ? RadioCheckField.TYPE_CHECK : RadioCheckField.TYPE_CIRCLE;
                                         checkboxGroup.AddKid(biCheck.RadioField);
                                     }
@@ -486,17 +486,17 @@ namespace QuaneVo.Api.Export
                             case PdfContentByte.ALIGN_LEFT:
                                 // Left and right alignment are inset by twice the border width.
                                 // Any other alignment is treated as left.
-                                horizontal = (float)fieldData.borderWidth * 2;
+                                horizontal = fieldData.borderWidth * 2;
                                 break;
                             case PdfContentByte.ALIGN_RIGHT:
-                                horizontal = fieldData.rectangles[0].Width - (float)fieldData.borderWidth * 2;
+                                horizontal = fieldData.rectangles[0].Width - fieldData.borderWidth * 2;
                                 break;
                             case PdfContentByte.ALIGN_CENTER:
                                 horizontal = fieldData.rectangles[0].Width / 2f;
                                 break;
                             default:
                                 fieldData.alignment = PdfContentByte.ALIGN_LEFT;
-                                horizontal = (float)fieldData.borderWidth * 2;
+                                horizontal = fieldData.borderWidth * 2;
                                 break;
                         }
 
@@ -546,7 +546,7 @@ namespace QuaneVo.Api.Export
                                     }
                                     else
                                     {
-                                        horizontal = (float)fieldData.borderWidth * 2;
+                                        horizontal = fieldData.borderWidth * 2;
                                         float x = (fieldData.rectangles[0].Right - fieldData.rectangles[0].Left) / fieldData.maxCharCount;
                                         int n = fieldCellValue.Length > fieldData.maxCharCount ? fieldData.maxCharCount : fieldCellValue.Length;
                                         for (int i = 0; i < n; i++)

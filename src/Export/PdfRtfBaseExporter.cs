@@ -98,7 +98,7 @@ namespace QuaneVo.Api.Export
 
         Chapter chap = new Chapter(1);
 
-        float documentScaleFactor = (float)1;
+        float documentScaleFactor = 1;
 
         static PdfRtfBaseExporter()
         {
@@ -317,7 +317,7 @@ namespace QuaneVo.Api.Export
 
             if (pageInfo.Report.FitToPageWidth || width > 100)
             {
-                float fractionalPart = (float)0;
+                float fractionalPart = 0;
                 for (int i = 0; i < colWidths.Length; i++)
                 {
                     float adjustedWidth = Utilities.PointsToPixels(this.PageBodyWidth) * colWidths[i] / 100;

@@ -54,9 +54,9 @@ namespace QuaneVo.Api.Export
         {
             // Marks the cell so a live RTF page number field is put in place of the designator
             // character.
-            if (dataCell.Text.IndexOf((char)PageNumberMarker) >= 0)
+            if (dataCell.Text.IndexOf(PageNumberMarker) >= 0)
             {
-                dataCell.pageNumberPrefix = dataCell.Text.Replace((char)PageNumberMarker, PageNumberMarker);
+                dataCell.pageNumberPrefix = dataCell.Text.Replace(PageNumberMarker, PageNumberMarker);
             }
             if (dataCell.Text.ToLower() == "pagenumber()" || dataCell.Text.ToLower() == "@pagenumber@")
             {                

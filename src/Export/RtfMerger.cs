@@ -539,7 +539,7 @@ namespace QuaneVo.Api.Export
 
             existingParagraph.AppendBookmarkStart(key);
             foreach (Entity bodyItem in textBodyPart.BodyItems)
-               existingParagraph.OwnerTextBody.ChildEntities.Insert(++insertPosition, (Entity)bodyItem.Clone());
+               existingParagraph.OwnerTextBody.ChildEntities.Insert(++insertPosition, bodyItem.Clone());
             existingParagraph.AppendBookmarkEnd(key);
         }
 

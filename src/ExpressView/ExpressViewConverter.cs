@@ -39,7 +39,7 @@ namespace QuaneVo.Api.ExpressView
 
             // A clone is added so that later changes to the report entity do not touch the setup
             // data. The single category is set on the clone only.
-            Entity reportEntity = (Entity)setupEntity.Clone();
+            Entity reportEntity = setupEntity.Clone();
             if (singleCategoryId != null)
             {
                 reportEntity.Category = singleCategoryId;
@@ -1485,7 +1485,7 @@ namespace QuaneVo.Api.ExpressView
             // The cast can yield null when the first widget is not a Chart, and the branches below
             // dereference it without a check.
             Chart chartToChange = acw as Chart; // may not be
-            switch ((ChartDataMethod)expressView.Chart.DataMethod)
+            switch (expressView.Chart.DataMethod)
             {
                 // Labels will be at a known index (should be set in conversion previously)
                 case ChartDataMethod.SeriesInColumns:
@@ -1565,7 +1565,7 @@ namespace QuaneVo.Api.ExpressView
             if (updatedRefs > 0)
             {
                 // Also update the data cell index list so that the visuals update
-                switch ((ChartDataMethod)expressView.Chart.DataMethod)
+                switch (expressView.Chart.DataMethod)
                 {
                     // Cells are in the DataCellIds list in order that each data series was
                     // passed to the chart object - each series passed to the chart object

@@ -1138,14 +1138,14 @@ namespace QuaneVo.Api.Maps
 							while (r.Read())
 							{
 								string name = r["name"].ToString();
-								string placeID = (string)r["placeID"].ToString();
+								string placeID = r["placeID"].ToString();
 								double lat = double.Parse(r["lat"].ToString());
 								double lng = double.Parse(r["lng"].ToString());
-								string city = (string)r["city"].ToString();
-								string zipCode = (string)r["zipCode"].ToString();
-								string county = (string)r["admin2"].ToString();
-								string state = (string)r["admin1"].ToString();
-								string country = (string)r["country"].ToString();
+								string city = r["city"].ToString();
+								string zipCode = r["zipCode"].ToString();
+								string county = r["admin2"].ToString();
+								string state = r["admin1"].ToString();
+								string country = r["country"].ToString();
 
 								var indexOfCachedData = searchStrings.IndexOf(name.ToLower());
 
@@ -1523,8 +1523,8 @@ namespace QuaneVo.Api.Maps
 								}
 								
 								//copy over the values
-								tempPoly.placeID = (string)r["placeID"].ToString();
-								tempPoly.name = (string)r["name"].ToString();
+								tempPoly.placeID = r["placeID"].ToString();
+								tempPoly.name = r["name"].ToString();
 								tempPoly.viewBounds = r["viewBounds"].ToString();
 								tempPoly.latLng = r["latLng"].ToString();
 								polygonNameList.Add(tempPoly.name);

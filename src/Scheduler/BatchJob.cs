@@ -228,7 +228,7 @@ namespace QuaneVo.Api.Scheduler
                     this.JobInfo.Status = JobStatus.Ready;
 
                     // if the onscheduledsuccess returns true, 
-                    if (schedulerJob.Report.ServerEvents.Execute(ServerEventType.OnScheduledReportExecuteSuccess, (bool)false) is bool scheduledSuccess
+                    if (schedulerJob.Report.ServerEvents.Execute(ServerEventType.OnScheduledReportExecuteSuccess, false) is bool scheduledSuccess
                         && scheduledSuccess == true)
                     {
                         schedulerJob.SetSuccess();
@@ -737,7 +737,7 @@ namespace QuaneVo.Api.Scheduler
                     // job.
                     var batchRecordCompleteResult = (bool)schedulerJob.Report.ServerEvents.Execute(
                         ServerEventType.OnScheduledReportComplete,
-                        (bool)true,
+                        true,
                         reportJob);
 
                     switch (jobResult)
@@ -808,7 +808,7 @@ namespace QuaneVo.Api.Scheduler
                             }
 
                             // if the onscheduledsuccess returns true, 
-                            if (reportJob.Report.ServerEvents.Execute(ServerEventType.OnScheduledReportExecuteSuccess, (bool)false) is bool scheduledSuccess
+                            if (reportJob.Report.ServerEvents.Execute(ServerEventType.OnScheduledReportExecuteSuccess, false) is bool scheduledSuccess
                                 && scheduledSuccess == true
                                 && !this.IsSynchronous)
                             {

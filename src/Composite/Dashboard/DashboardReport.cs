@@ -1563,20 +1563,20 @@ namespace QuaneVo.Api.Composite.Dashboard
             newVizTile.VizAdvanced.LimitValues = evTile.ExpressView.Chart.Appearance.ValueAxisMin.HasValue || evTile.ExpressView.Chart.Appearance.ValueAxisMax.HasValue;
             if (evTile.ExpressView.Chart.Appearance.ValueAxisMin.HasValue)
             {
-                newVizTile.VizAdvanced.ValueAxisMin = (double)evTile.ExpressView.Chart.Appearance.ValueAxisMin.Value;
+                newVizTile.VizAdvanced.ValueAxisMin = evTile.ExpressView.Chart.Appearance.ValueAxisMin.Value;
             }
             if (evTile.ExpressView.Chart.Appearance.ValueAxisMax.HasValue)
             {
-                newVizTile.VizAdvanced.ValueAxisMax = (double)evTile.ExpressView.Chart.Appearance.ValueAxisMax.Value;
+                newVizTile.VizAdvanced.ValueAxisMax = evTile.ExpressView.Chart.Appearance.ValueAxisMax.Value;
             }
             newVizTile.VizAdvanced.ExcludeValues = evTile.ExpressView.Chart.Appearance.ExcludeLessThan.HasValue || evTile.ExpressView.Chart.Appearance.ExcludeGreaterThan.HasValue;
             if (evTile.ExpressView.Chart.Appearance.ExcludeLessThan.HasValue)
             {
-                newVizTile.VizAdvanced.ExcludeLessThan = (double)evTile.ExpressView.Chart.Appearance.ExcludeLessThan.Value;
+                newVizTile.VizAdvanced.ExcludeLessThan = evTile.ExpressView.Chart.Appearance.ExcludeLessThan.Value;
             }
             if (evTile.ExpressView.Chart.Appearance.ExcludeGreaterThan.HasValue)
             {
-                newVizTile.VizAdvanced.ExcludeGreaterThan = (double)evTile.ExpressView.Chart.Appearance.ExcludeGreaterThan.Value;
+                newVizTile.VizAdvanced.ExcludeGreaterThan = evTile.ExpressView.Chart.Appearance.ExcludeGreaterThan.Value;
             }
             switch (evTile.ExpressView.Chart.Appearance.SortDataBy)
             {
