@@ -133,8 +133,7 @@ namespace QuaneVo.Api.Common
 					this.Add(ed);
 				}
 			}
-			var entity = GetEntity(ed);
-			return entity;
+			return GetEntity(ed);
 		}
 
 		/// <summary>

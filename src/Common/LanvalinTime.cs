@@ -89,9 +89,7 @@ namespace QuaneVo.Api.Common
     public static Instant LocalInstant { get => SystemClock.Instance.GetCurrentInstant(); }
     public static string LocalTimeToString(LocalTime localTime)
     {
-      var localTimePattern = LocalTimePattern.CreateWithInvariantCulture("t").Format(localTime);
-
-      return localTimePattern;
+      return LocalTimePattern.CreateWithInvariantCulture("t").Format(localTime);
     }
 
     public static LocalTime GetLocalTimeFromString(string localTime)

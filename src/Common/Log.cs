@@ -99,8 +99,7 @@ namespace QuaneVo.Api.Common
         /// <returns>ILogger with name</returns>
         public static Logger GetLogger(string logName = "Lanvalin Logger")
         {
-            Logger logInstance = Logger.Instance(logName);
-            return logInstance;
+            return Logger.Instance(logName);
         }
 
         /// <summary>

@@ -127,8 +127,7 @@ namespace QuaneVo.Api.Common
         /// <returns>Login</returns>
         public static string GetLogin()
         {
-            string username = (string)GetVar(LoginVarName);
-            return username;
+            return (string)GetVar(LoginVarName);
         }
 
         /// <summary>

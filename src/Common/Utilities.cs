@@ -941,9 +941,7 @@ namespace QuaneVo.Api.Common
             
             
             var isAbsoluteURL = imageFn.IndexOf("http") == 0;     // Use indexOf as imageFn can be http or https
-            var  url = string.Format("{0}{1}", (isAbsoluteURL) ? "" : baseAppUrl, GetImageSrc(pageInfo, imageFn));
-            
-            return url;
+            return string.Format("{0}{1}", (isAbsoluteURL) ? "" : baseAppUrl, GetImageSrc(pageInfo, imageFn));
         }
 
         /// <summary>
@@ -1976,8 +1974,7 @@ namespace QuaneVo.Api.Common
         {
             IEnumerable<string> escapedPatterns = pattern.Split('*').Select(p => Regex.Escape(p));
             var wildcardPattern = "^" + string.Join("(.*)", escapedPatterns) + "$";
-            var result = new Regex(wildcardPattern, RegexOptions.IgnoreCase, TimeSpan.FromSeconds(5)).IsMatch(input);
-            return result;
+            return new Regex(wildcardPattern, RegexOptions.IgnoreCase, TimeSpan.FromSeconds(5)).IsMatch(input);
         }
     }
 }

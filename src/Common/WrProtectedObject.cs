@@ -20,8 +20,7 @@ namespace QuaneVo.Api.Common
       var frame = new StackTrace().GetFrame(level);
       var method = frame.GetMethod();
 
-      var ret = method.Name;
-      return ret;
+      return method.Name;
     }
   }
 }

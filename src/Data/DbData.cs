@@ -55,8 +55,7 @@ namespace QuaneVo.Api.Data
         /// </summary>
         public override string GetNullWhereClause(string colName, int dataType, bool isNull)
         {
-            string whereClause = (isNull) ? colName + " IS NULL" : colName + " IS NOT NULL";
-            return whereClause;
+            return (isNull) ? colName + " IS NULL" : colName + " IS NOT NULL";
         }
     }
 }

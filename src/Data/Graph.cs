@@ -252,8 +252,7 @@ namespace QuaneVo.Api.Data
             Graph<T> mstWithSteinerNodes = ReplaceEdgesWithShortestPath(mst, graph, pathMatrix);
             Graph<T> steinerTreeNodes = GetMinimumSpanningTree(mstWithSteinerNodes);
             Graph<T> steinerTreeGraph = ConstructSteinerTree(steinerTreeNodes, nodeNames);
-            List<T> retVal = steinerTreeGraph.GetValues();
-            return retVal;
+            return steinerTreeGraph.GetValues();
         }
 
         /// <summary>

@@ -138,11 +138,10 @@ namespace QuaneVo.Api.Data
                 Entity entity = pageInfo.SetupData.Entities.GetEntity(BaseDataObjectName, false, true);
 
                 // ToTable(true, ...) keeps only the data columns and drops duplicate rows.
-                DataTable table = GetData(this.DropdownInfo.tableName, entity.Id, DataObjectCallType.Data, 
+                return GetData(this.DropdownInfo.tableName, entity.Id, DataObjectCallType.Data, 
                        GetColumnString(false), GetFilterString(false, false, false, false, false, false, false, false),
                        GetFullFilterString(false), null, null).Tables[0]
                        .DefaultView.ToTable(true, GetDataColumnsArray(false));
-                return table;
             }
             catch (Exception ex)
             {
@@ -159,8 +158,7 @@ namespace QuaneVo.Api.Data
                 // For filter lists the typed dropdown value goes in the filter slot and the tenant
                 // string in the full-filter slot.
                 DataSet ds = GetData(this.DropdownInfo.tableName, this.DropdownInfo.objectId, DataObjectCallType.FilterList, this.DropdownInfo.colName, dropdownValue, this.DropdownInfo.sqlTenantStr, null, this.Category);
-                DataTable table = FormatDataForFilterList(ds, dataType);
-                return table;
+                return FormatDataForFilterList(ds, dataType);
             }
             catch (Exception ex)
             {

@@ -637,8 +637,7 @@ namespace QuaneVo.Api.Execute
 			groupTreeExporter = new GroupTreeExporter(pageInfo);
 			var rowList = groupTreeExporter.Export(exData, DataFn, executeFilters, executeSorts, pageInfo.Report.TopNItems.Count > 0 ? pageInfo.Report.TopNItems[0] : null);
 			var exDt = GetExecuteDataTable(rowList, ExecuteDataTable.ExecuteDataMode.TopN);
-			var ret = GetExecutionData(exDt);
-			return ret;
+			return GetExecutionData(exDt);
 		}
 
 		private void HtmlExport(ReportExecutionData exData)

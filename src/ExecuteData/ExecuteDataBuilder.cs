@@ -307,8 +307,7 @@ namespace QuaneVo.Api.ExecuteData
 		{
 			ExecuteDataCommon executeDataCommon = new ExecuteDataCommon(pageInfo, report, null);
 			ExecuteDataGenerate executeDataGenerate = new ExecuteDataGenerate(executeDataCommon, false, pageInfo);
-			ExecuteDataBuilderDataCollection dataCollectionCartesian = executeDataGenerate.GenerateReportData(true, false);
-			return dataCollectionCartesian;
+			return executeDataGenerate.GenerateReportData(true, false);
 		}
 
 		private PageInfo pageInfo;

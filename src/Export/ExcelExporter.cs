@@ -630,9 +630,7 @@ namespace QuaneVo.Api.Export
         /// <returns>The width of the Excel cell.</returns>
         private int GetCellWidth(IRange cell)
         {
-            int totalWidth = cell.Columns.Sum(c => exportPackage.Worksheet.GetColumnWidthInPixels(c.Column));
-
-            return totalWidth;
+            return cell.Columns.Sum(c => exportPackage.Worksheet.GetColumnWidthInPixels(c.Column));
         }
 
         /// <summary>

@@ -66,8 +66,7 @@ namespace QuaneVo.Api.Export
                 CloudStorageBase.RetrieveTempFile(pageInfo, dlFn, CloudStoragePathType.None, false);
                 sr = File.OpenText(dlFn);
 
-                string htmlStr = sr.ReadToEnd();
-                return htmlStr;
+                return sr.ReadToEnd();
             }
             finally
             {

@@ -471,8 +471,7 @@ namespace QuaneVo.Api.Reports
             switch (effectiveType)
             {
                 case FormatType.GeneralType:
-                    var type = GetFormattedGeneralValue(pageInfo, cell, text, out outputText);
-                    return type;
+                    return GetFormattedGeneralValue(pageInfo, cell, text, out outputText);
 
                 case FormatType.NumberType:
                     decimal outValue;
@@ -493,8 +492,7 @@ namespace QuaneVo.Api.Reports
                         return FormatType.DateType;
                     }
 
-                    var retval = GetFormattedGeneralValue(pageInfo, cell, text, out outputText, true);
-                    return retval;
+                    return GetFormattedGeneralValue(pageInfo, cell, text, out outputText, true);
                     
                 case FormatType.TextType:
                     outputText = text;

@@ -573,8 +573,7 @@ namespace QuaneVo.Api.Reports
             // only the join rows are filled.
             DataSet ds = Report.GetReportSchema();
             this.SaveData(ds);
-            string xml = Json.Serialize(ds.GetXml(), false, Json.Encoding.None);
-            return xml;
+            return Json.Serialize(ds.GetXml(), false, Json.Encoding.None);
         }
 
         /// <summary>

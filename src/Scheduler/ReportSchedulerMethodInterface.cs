@@ -41,8 +41,7 @@ namespace QuaneVo.Api.Scheduler
 			job.SetIntitialSchedule();
 			lock (LockObject)
             {
-				string id = method.Invoke("SaveJob", new object[]{job.Xml}) as String;
-                return id;
+				return method.Invoke("SaveJob", new object[]{job.Xml}) as String;
 			}
 		}
 		

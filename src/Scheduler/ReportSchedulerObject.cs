@@ -799,8 +799,7 @@ namespace QuaneVo.Api.Scheduler
                     dataObject.BaseDataObjectName = entityName; //in this case the user is only requesting columns for a single entity
 
                     DataTable dt = dataObject.GetEntityColumns(entityName, includeEntityName, isDbName, getActualNames);
-                    string serializedXml = Serialize.SerializeDataTable(dt, false, true);
-                    return serializedXml;
+                    return Serialize.SerializeDataTable(dt, false, true);
                 }
             }
             catch (Exception e)
@@ -859,8 +858,7 @@ namespace QuaneVo.Api.Scheduler
 
                     pageInfo.LoadFromXml(CompressString.Decompress(configXml), Config.TempDirectory, Config.ExportDirectory);
                     DataObjectBase dataObject = DataObjectBase.GetDataObject(pageInfo, objectType, dbType, dataConnStr);
-                    bool retVal = dataObject.DbConnect.HasProcedureParams(procName, paramNames);
-                    return retVal;
+                    return dataObject.DbConnect.HasProcedureParams(procName, paramNames);
                 }
             }
             catch (Exception e)

@@ -1134,8 +1134,7 @@ namespace QuaneVo.Api.Scheduler
             {
                 // EmbeddedReport is stored HTML-encoded, so it is decoded here; the Report text is
                 // returned as it is.
-                var r = new ReportContent(reportId, reportNode["Report"]?.InnerXml, HttpUtility.HtmlDecode(reportNode["EmbeddedReport"]?.InnerXml));
-                return r;
+                return new ReportContent(reportId, reportNode["Report"]?.InnerXml, HttpUtility.HtmlDecode(reportNode["EmbeddedReport"]?.InnerXml));
             }
             return null;
         }
@@ -1147,8 +1146,7 @@ namespace QuaneVo.Api.Scheduler
         }
 
         public string ReportName { get {
-                var reportNameNode = xmlDoc.GetString($"schedule/report_name");
-                return reportNameNode;
+                return xmlDoc.GetString($"schedule/report_name");
             }
             set {
                 xmlDoc.SetValue($"schedule/report_name", value);

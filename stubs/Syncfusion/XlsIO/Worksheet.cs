@@ -286,8 +286,7 @@ namespace Syncfusion.XlsIO.Implementation
             PictureType type = image.ImageData.Length > 2 && image.ImageData[0] == 0xFF && image.ImageData[1] == 0xD8
                 ? PictureType.JPEG : PictureType.PNG;
             int pictureIndex = Workbook.Book.AddPicture(image.ImageData, type);
-            PictureShapeImpl shape = new PictureShapeImpl(this, drawing, pictureIndex, ColumnLeft(column), RowTop(row), image.Width, image.Height);
-            return shape;
+            return new PictureShapeImpl(this, drawing, pictureIndex, ColumnLeft(column), RowTop(row), image.Width, image.Height);
         }
 
         public IHyperLink Add(IRange range)
