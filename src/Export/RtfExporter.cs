@@ -202,14 +202,14 @@ namespace QuaneVo.Api.Export
             System.Drawing.Image img = dataCell.GetExecutionImage();
             // Images not at 96 DPI are redrawn as a 96 DPI 24-bit bitmap so their size in points
             // comes out the same as for 96 DPI images.
-            if (img.HorizontalResolution == 96.0 && img.VerticalResolution == 96.0)
+            if (img.HorizontalResolution == Resolution && img.VerticalResolution == Resolution)
             {
                 return Image.GetInstance(Base64Encoding.GetByteArrayFromImage(new System.Drawing.Bitmap(img)));
             }
             else
             {
                 System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(img.Width, img.Height, PixelFormat.Format24bppRgb);
-                bitmap.SetResolution(96, 96);
+                bitmap.SetResolution(Resolution, Resolution);
                 System.Drawing.Graphics graphic = System.Drawing.Graphics.FromImage(bitmap);
                 graphic.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 graphic.DrawImage(img, new System.Drawing.Rectangle(0, 0, img.Width, img.Height));
