@@ -1245,7 +1245,7 @@ namespace QuaneVo.Api.Common
 		}
 
 		/// <summary>
-		/// Optional - If true, additional processing is performed to limit extra rows which can only occur in certain join scenarios (also requires Q16375)
+		/// Optional - If true, additional processing is performed to limit extra rows which can only occur in certain join scenarios
 		/// </summary>
 		public bool IsEnableSpecialCartesianProcessing
 		{

@@ -1066,7 +1066,7 @@ namespace QuaneVo.Api.Data
                         switch (dataType)
                         {
                             case (int)wrDataObjectFilterDataType.Date:
-                            case (int)wrDataObjectFilterDataType.DateTimeOffset://#22609
+                            case (int)wrDataObjectFilterDataType.DateTimeOffset:
                                 tempDc.DataType = typeof(DateTime);
                                 break;
                             case (int)wrDataObjectFilterDataType.Integer:
@@ -1143,11 +1143,11 @@ namespace QuaneVo.Api.Data
                         // Dates use a fixed invariant format with milliseconds, for example
                         // 2020-01-02 03:04:05.006, so the value can be compared back exactly
                         // whatever the server culture.
-                        dv.Value = ((IFormattable)obj).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);//#22800
+                        dv.Value = ((IFormattable)obj).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        dv.Value = ((IFormattable)obj).ToString(null, System.Globalization.CultureInfo.InvariantCulture);//#22800
+                        dv.Value = ((IFormattable)obj).ToString(null, System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
                 else
@@ -1676,7 +1676,7 @@ namespace QuaneVo.Api.Data
 
             // The compare value is taken unencoded so the search methods receive the literal
             // value.
-            this.DropdownInfo.sqlFilterValue = filter.GetSqlCompareValue(false, true, null).Item1; //#22607 Do not encode parameters used for various dropdown search methods.
+            this.DropdownInfo.sqlFilterValue = filter.GetSqlCompareValue(false, true, null).Item1; //Do not encode parameters used for various dropdown search methods.
 
             // The dropdown column is always sorted, so that a window of values before or after the
             // search value is well defined.
@@ -1779,7 +1779,7 @@ namespace QuaneVo.Api.Data
         private DataTable SortSchema(DataTable schemaDt,Entity entity, bool sortByActual)
         {
             ReportObject reportObject = pageInfo.ReportObjectFactory.Active;
-            if (reportObject == null || pageInfo.FunctionMode != FunctionMode.ExecuteSql)//#24017 general setting, not needed for Execute SQL
+            if (reportObject == null || pageInfo.FunctionMode != FunctionMode.ExecuteSql)//general setting, not needed for Execute SQL
             {
 
                 if (this.dataFieldsHaveBeenSorted)

@@ -214,8 +214,6 @@ namespace QuaneVo.Api.ExecuteData {
         } else {
           formulaText += "{" + field + "}";
         }
-        // Bug#35789 Data Export Shows Wrong Data on Footers#3
-        // Bug#30950 - Odd Concatenation of Multiple Group Fields
         if (i < breakFields.Count - 1) {
           formulaText += " & \"|*{*}*|\" & ";
         }
@@ -225,7 +223,7 @@ namespace QuaneVo.Api.ExecuteData {
     }
 
     private string EvaluateFormula(ExecuteDataTable executeDt, CellFormula formula) {
-      // Need to error when break logic fails #29806
+      // Need to error when break logic fails
       try {
         return formula.Evaluate(executeDt, true).ToString();
       } catch (Exception ex) {

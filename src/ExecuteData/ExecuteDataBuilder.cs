@@ -476,7 +476,7 @@ namespace QuaneVo.Api.ExecuteData
 		private ExecuteDataCommon executeDataCommon;
 		private DataTable dt;
 		public List<Entity> entities = new List<Entity>();
-		// wr-56799, record the original entities. Started after joins, the
+		// record the original entities. Started after joins, the
 		// entities list will have the entire cartesian entity list
 		public List<Entity> origEntities = new List<Entity>();
 		public ExecuteDataBuilderData joinData;

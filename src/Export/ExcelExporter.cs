@@ -83,7 +83,7 @@ namespace QuaneVo.Api.Export
         private ExcelExportPackage exportPackage;
         private int worksheetRowLimit;
         private bool[] hiddenCellArray;
-        readonly int MaxRowHeight = Utilities.PointsToPixels(409.5f); //ZF-3293
+        readonly int MaxRowHeight = Utilities.PointsToPixels(409.5f);
 
         public ExcelExporter(PageInfo pageInfo)
         {
@@ -120,7 +120,7 @@ namespace QuaneVo.Api.Export
 
             AddWorksheet();
             hiddenCellArray = executionData.GetHiddenCellsArray();
-            FillCells(this.executionData.GetPageHeader(1, true)); // Excel export always exports only 1st page header - bug 2887
+            FillCells(this.executionData.GetPageHeader(1, true)); // Excel export always exports only 1st page header
 
             if (pageInfo.Report.IncludeSetupInfo == "Top")
             {
@@ -136,7 +136,7 @@ namespace QuaneVo.Api.Export
                 FillCells(this.executionData.GetSetupInfo());
             }
 
-            FillCells(this.executionData.GetPageFooter(1, true)); // Excel always exports only the 1st page footer - bug 2886
+            FillCells(this.executionData.GetPageFooter(1, true)); // Excel always exports only the 1st page footer
             this.executionData.SetNumPages(1);
 
             return true;
@@ -423,7 +423,7 @@ namespace QuaneVo.Api.Export
                 }
 
                 // Set the height for the last cell in range.
-                if (cellHeight != -1)    //Bug 118594
+                if (cellHeight != -1)
                 {
                     exportPackage.Worksheet.SetRowHeightInPixels(exportPackage.RowNum, Math.Min(cellHeight, MaxRowHeight));
                 }
@@ -479,9 +479,9 @@ namespace QuaneVo.Api.Export
                 }
 
                 // If the cell doesn't have a given height we give it a minimum height so that the widget does not
-                // appear too small when inside the Excel cell (5536: Gantt widget not showing up).
+                // appear too small when inside the Excel cell.
                 // Only do this if the widget's height is below the minimum.
-                if (widget.FitToCell && firstCell.RowHeight == -1 && widget.Height < Widget.MinAutoHeight) // ZF-8156
+                if (widget.FitToCell && firstCell.RowHeight == -1 && widget.Height < Widget.MinAutoHeight)
                 {
                     widget.Height = Widget.MinAutoHeight;
                     cell.RowHeight = Utilities.PixelsToPoints(Widget.MinAutoHeight);
@@ -641,7 +641,7 @@ namespace QuaneVo.Api.Export
         private int GetCellHeight(IRange cell)
         {
             int totalHeight = cell.Rows.Sum(r => exportPackage.Worksheet.GetRowHeightInPixels(r.Row));
-            totalHeight -= (cell.Rows.Length - 1) * 3;    //Bug 119455
+            totalHeight -= (cell.Rows.Length - 1) * 3;
 
             return totalHeight;
         }
@@ -659,12 +659,12 @@ namespace QuaneVo.Api.Export
 
             if (dataCell.Type == CellType.Hyperlink)
             {
-                //This case apart - treat them first since excel 2000 to 2003 treat 65530 length & actual limit is 65536...(bug: 118246)
+                //This case apart - treat them first since excel 2000 to 2003 treat 65530 length & actual limit is 65536...
                 SetTextValue(cell, dataCell, dataCells);
                 return numberFormat;
             }
 
-            if (dataCell.RichText.IndexOf("!nl!") != -1) //Bug 22639  'Monitor listbox only shows first selection
+            if (dataCell.RichText.IndexOf("!nl!") != -1)
             {
                 dataCell.Text = dataCell.RichText.Replace("!nl!", "\n");
                 SetTextValue(cell, dataCell, dataCells);
@@ -702,7 +702,7 @@ namespace QuaneVo.Api.Export
                             numberFormat = SetNumberValue(cell, dataCell, generalDecimalFormat);
                             break;
                         default:
-                            // Check for formatted numbers as per bug 4751
+                            // Check for formatted numbers
                             string newRichText;
                             if (CellFormat.GetFormattedGeneralNumber(pageInfo, dataCell.RichText, out newRichText))
                             {
@@ -856,7 +856,7 @@ namespace QuaneVo.Api.Export
             {
                 try
                 {
-                    cell.Formula = Utilities.RemoveExcelAttacks(cell.Text.Substring("''=".Length - 1)); //Friendly Message saying this section is already in Excel Format Bug 111588
+                    cell.Formula = Utilities.RemoveExcelAttacks(cell.Text.Substring("''=".Length - 1)); //Friendly Message saying this section is already in Excel Format
                 }
                 catch (Exception)
                 {
@@ -978,8 +978,8 @@ namespace QuaneVo.Api.Export
 
                             if (index + chunk.Value.Length > 32764)
                             {
-                                richTextString.SetFont(index, 32764, TextFont); //Bug fix: 33789 - in SMP 2016, renderedText is greater than 32k and Excel tries to set the template rows.
-                                break; // breaks out of the foreach loop after we truncate the weird text as per Bug 3289 comment 25
+                                richTextString.SetFont(index, 32764, TextFont); //in SMP 2016, renderedText is greater than 32k and Excel tries to set the template rows.
+                                break; // breaks out of the foreach loop after we truncate the weird text
                             }
 
                             richTextString.SetFont(index, index + chunk.Value.Length - 1, TextFont);

@@ -158,7 +158,7 @@ namespace QuaneVo.Api.Reports
         /// <summary>
         /// Class constructor
         /// </summary>
-        /// <remarks>CSDEV1402
+        /// <remarks>
         /// This class constructor used to have a first
         /// parameter of type PageInfo, but it is unnecessary. This
         /// constructor is an overload that forces a compiler error if

@@ -12,7 +12,7 @@ namespace QuaneVo.Api.Reports
         private PageInfo pageInfo => PageInfoCache.GetPageInfo(true);
 
         /// <summary> Creates a new instance of the QuaneVo.Api.Reports.JoinColumnCollection class.</summary>
-        /// <remarks>CSDEV1402
+        /// <remarks>
         /// This class has no constructor with a pageInfo arg, so this
         /// constructor is an overload that forces a compiler error if
         /// pageInfo is not omitted, effectively deprecating this constructor.

@@ -1444,7 +1444,7 @@ namespace QuaneVo.Api.Reports
             ReloadEntities();
 
             #region Apply Api Options for API request only... Not for DataSon consumption
-            // APP-2649: apply app setup API joins
+            // apply app setup API joins
             if (ApiReportOptions.Joins != null && ApiReportOptions.Joins.Count > 0)
             {
                 foreach (var joinItem in ApiReportOptions.Joins)
@@ -1573,7 +1573,7 @@ namespace QuaneVo.Api.Reports
         // ReSharper disable once InconsistentNaming
         public void CreateJoins()
         {
-            // Add APP-2649 API Options
+            // Add API Options
             if (Joins.Count == 0 && PageInfo.SetupData.ApiReportOptions.Joins != null && PageInfo.SetupData.ApiReportOptions.Joins.Count > 0)
             {
                 foreach (var joinItem in PageInfo.SetupData.ApiReportOptions.Joins)

@@ -44,7 +44,7 @@ namespace QuaneVo.Api.Reports {
 					Filter filter = new Filter(pageInfo);
 					filter.SaveName = dr["filter_name"].ToString();
 					filter.OperatorText = dr["operator"].ToString();
-					filter.Title = dr["filter_title"].ToString(); //REQ19807
+					filter.Title = dr["filter_title"].ToString();
 
 					if (dt.Columns.Contains("value")) {
 						// Stored value strings with "||" are rewritten to "|~|" in the row itself
@@ -179,7 +179,7 @@ namespace QuaneVo.Api.Reports {
 			if (dt.Columns.IndexOf("group_end_cnt") == -1)
 				dt.Columns.Add("group_end_cnt");
 
-			if (dt.Columns.IndexOf("filter_title") == -1) //REQ19807
+			if (dt.Columns.IndexOf("filter_title") == -1)
 				dt.Columns.Add("filter_title");
 		}
 		#endregion
@@ -314,7 +314,7 @@ namespace QuaneVo.Api.Reports {
 			foreach (Filter filter in this.ToList()) {
 				DataRow filterDataRow = filterDataTable.NewRow();
 				filterDataRow["filter_name"] = filter.SaveName;
-				filterDataRow["filter_title"] = filter.Title; //REQ19807
+				filterDataRow["filter_title"] = filter.Title;
 				filterDataRow["order_num"] = this.IndexOf(filter);
 				filterDataRow["operator"] = filter.OperatorText;
 				filterDataRow["prompt_flag"] = filter.Prompt;
@@ -458,7 +458,7 @@ namespace QuaneVo.Api.Reports {
 					filter.FormattedValueStr = pair[2];
 				else
 					filter.ValueStr = pair[2];
-				filter.Title = pair[3]; //REQ19807
+				filter.Title = pair[3];
 				filter.AndFlag = Boolean.Parse(pair[4]);
 				filter.GroupWithNext = Boolean.Parse(pair[5]);
 				filter.GroupStartCnt = Int32.Parse(pair[6]);
@@ -540,7 +540,7 @@ namespace QuaneVo.Api.Reports {
 					sb.Append(filter.FilterText);
 					sb.AppendFormat("{0}{1}", "|^|", filter.UIOperatorText);
 					sb.AppendFormat("{0}{1}", "|^|", filter.ValueStr);
-					sb.AppendFormat("{0}{1}", "|^|", filter.Title); //REQ19807
+					sb.AppendFormat("{0}{1}", "|^|", filter.Title);
 					sb.AppendFormat("{0}{1}", "|^|", filter.AndFlag);
 					sb.AppendFormat("{0}{1}", "|^|", filter.GroupWithNext);
 					sb.AppendFormat("{0}{1}", "|^|", filter.GroupStartCnt);
@@ -721,7 +721,7 @@ namespace QuaneVo.Api.Reports {
 			//So the dropdown datatype parameter isn't sent twice. Once as col_type and again as the Action[] params.
 			tempFilters.Remove(filter);
 
-			// REQ 18573 - If any filters have a guid value, we need to validate the value before running the filter dropdown.
+			// If any filters have a guid value, we need to validate the value before running the filter dropdown.
 			foreach (Filter f in tempFilters) {
 				if (f.DataType == Constants.DataType.Guid) {
 					foreach (DataValue dv in f.DataValues) {

@@ -317,7 +317,7 @@ namespace QuaneVo.Api.Scheduler
                 1.0 - GetSyncronousJobPercent(version) };
 
             // Unit - Megabytes
-            // These are default values based on issue 26298
+            // These are default values
             double maxMemory = 8192;
             double minMemory = 256;
             double maxCPU = 95;

@@ -611,7 +611,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 ExpressView.ExpressView.ConvertChartFieldObjects(expressViewItem.ExpressView);
                 expressViewItem.ExpressView.Validate(false);
 
-                // DEV-17476: Set NoData rendering to default of "3" (show report) since dashboards don't have a UI option to set this
+                // Set NoData rendering to default of "3" (show report) since dashboards don't have a UI option to set this
                 if (string.IsNullOrEmpty(expressViewItem.ReportName))
                 {
                     // Only embedded ExpressViews (those with no report name) are forced to show
@@ -679,7 +679,6 @@ namespace QuaneVo.Api.Composite.Dashboard
                     // light grey color and zero weight.
                     if (item.Format.Borders.UniformBorders)
                     {
-                        //[MSC-4233]
                         //if the old border is active and uniform copy it to the new attribute
                         item.Format.Borders.UniformBorderColor = item.Format.Borders.TopBorderColor;
                         item.Format.Borders.UniformBorderWeight = item.Format.Borders.TopBorderWeight;
@@ -697,13 +696,13 @@ namespace QuaneVo.Api.Composite.Dashboard
             }
 
 
-            //MSC-4224 Add TileFit to DashboardLayoutFit attributes since older reports will not have a value for TileFit data member
+            //Add TileFit to DashboardLayoutFit attributes since older reports will not have a value for TileFit data member
             foreach (var embeddedTextItem in dashboard.Layout.TextItems)
             {
                 // An unset tile fit on text tiles becomes None.
                 if (embeddedTextItem.Format.TileFit == DashboardLayoutFit.Unknown) { embeddedTextItem.Format.TileFit = DashboardLayoutFit.None; }
             }
-            //MSC-4390 Update embedded expressview charts and embedded expressview Tabulars to show the ChartShow flag to being enabled
+            //Update embedded expressview charts and embedded expressview Tabulars to show the ChartShow flag to being enabled
             foreach (var embeddedExpressViewItem in dashboard.Layout.ExpressViewItems)
             {
                 if (embeddedExpressViewItem.ExpressView.Chart != null)
@@ -713,7 +712,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 }
             }
 
-            // DEV-13950 validate old interactive filter operators
+            // validate old interactive filter operators
             foreach (var filterItem in dashboard.Layout.FilterItems)
             {
                 // validate the operator
@@ -735,7 +734,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                     }
                 }
 
-                //MSC-4724 FilterItems in Dashboards don't have a DataType member because when they are converted from old reports the DataType to was not being assigned
+                //FilterItems in Dashboards don't have a DataType member because when they are converted from old reports the DataType to was not being assigned
                 var fieldEntityCol = pageInfo.SetupData.Entities.GetColumn(Utilities.ConvertIdToAlias(pageInfo, filterItem.FieldName), false);
                 if (fieldEntityCol != null) { filterItem.DataType = fieldEntityCol.DataType; }
             }
@@ -801,7 +800,7 @@ namespace QuaneVo.Api.Composite.Dashboard
 
 
 
-            // DEV-16977 -  calculating the total size of all the widgets of the legacy dashboard, so that we can resize the canvas to fit all the tiles
+            // calculating the total size of all the widgets of the legacy dashboard, so that we can resize the canvas to fit all the tiles
             int rightmostLocation = 0, bottommostLocation = 0;
 
             // create embedded text items from the legacy ones
@@ -823,13 +822,12 @@ namespace QuaneVo.Api.Composite.Dashboard
                 else
                     newTextItem.TextSettings.FontFamily = pageInfo.SetupData.General.DefaultFont;
 
-                // DEV-16977 -- handled this null for origin zero dashboards, and this somehow isn't being handled by Xml Serializer, null is different from empty string so I can't rely on that
+                // handled this null for origin zero dashboards, and this somehow isn't being handled by Xml Serializer, null is different from empty string so I can't rely on that
                 if (legacyTxtItem.FontSize != null)
                     newTextItem.TextSettings.FontSize = Int32.Parse(legacyTxtItem.FontSize);
                 else
                     newTextItem.TextSettings.FontSize = 8;
 
-                // DEV-16977
                 if (!String.IsNullOrEmpty(legacyTxtItem.ForegroundColor))
                     newTextItem.TextSettings.FontColor = legacyTxtItem.ForegroundColor;
                 else
@@ -876,7 +874,6 @@ namespace QuaneVo.Api.Composite.Dashboard
                         break;
                 }
 
-                // DEV-16977
                 newTextItem.TextSettings.WrapText = true;
                 newTextItem.Bounds = new DashboardTileDimensions();
                 newTextItem.Bounds.height = legacyTxtItem.Height;
@@ -915,7 +912,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 newAdvReportItem.AllowSearching = advReportItem.AllowSearching;
                 newAdvReportItem.AllowScrolling = advReportItem.AllowScrolling;
 
-                //legacy reports didn't have these titles, new reports default to the report's name ([MSC-4465])
+                //legacy reports didn't have these titles, new reports default to the report's name
                 newAdvReportItem.Format.Title = "";
 
                 if (advReportItem.Style == null)
@@ -1118,19 +1115,17 @@ namespace QuaneVo.Api.Composite.Dashboard
                     legacyFilterItem.Style = new LegacyDashboardItemStyle();
                 LoadLegacyTileStyle(legacyFilterItem.Style, filter.Format, pageInfo);
 
-                //DEV-16977
                 if (!String.IsNullOrEmpty(legacyFilterItem.FontName))
                     filter.ContentFormatting.FontFamily = legacyFilterItem.FontName;
                 else
                     filter.ContentFormatting.FontFamily = pageInfo.SetupData.General.DefaultFont;
                 
-                // DEV-16977 -- handled this null for origin zero dashboards, and this somehow isn't being handled by Xml Serializer, null is different from empty string so I can't rely on that
+                // handled this null for origin zero dashboards, and this somehow isn't being handled by Xml Serializer, null is different from empty string so I can't rely on that
                 if (legacyFilterItem.FontSize != null)
                     filter.ContentFormatting.FontSize = Int32.Parse(legacyFilterItem.FontSize);
                 else
                     filter.ContentFormatting.FontSize = 8;
 
-                // DEV-16977
                 if (!String.IsNullOrEmpty(legacyFilterItem.ForegroundColor))
                     filter.ContentFormatting.FontColor = legacyFilterItem.ForegroundColor;
                 else
@@ -1196,7 +1191,6 @@ namespace QuaneVo.Api.Composite.Dashboard
             foreach (LegacyImageItem legacyImgItem in legacyReport.ImageItems)
             {
                 DashboardImageItem imgItem = new DashboardImageItem();
-                //MSC-3907
 
 
                 imgItem.Image = "data:image;base64," + Convert.ToBase64String(legacyImgItem.Image);
@@ -1250,7 +1244,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                     bottommostLocation = legacyUrlItem.Y + legacyUrlItem.Height;
             }
 
-            // DEV-16977 - calculating the total size of all the widgets of the new dashboard, setting the new dashboard's canvas size to the lower bound of 1350 x 550 with padding
+            // calculating the total size of all the widgets of the new dashboard, setting the new dashboard's canvas size to the lower bound of 1350 x 550 with padding
             report.CanvasFormat.CanvasWidth = Math.Max(1350, rightmostLocation + 30);
             report.CanvasFormat.CanvasHeight = Math.Max(550, bottommostLocation + 30);
 
@@ -1312,14 +1306,14 @@ namespace QuaneVo.Api.Composite.Dashboard
                 newStyle.Borders.UniformBorderColor = oldStyle.BorderTopColor;
             }
             newStyle.Borders.TopBorderWeight = oldStyle.BorderTopWidth;
-            //MSC-4233, legacy reports have only one border weight, set the new format's independent border weights to the legacy weight
+            //legacy reports have only one border weight, set the new format's independent border weights to the legacy weight
             newStyle.Borders.UniformBorderWeight = oldStyle.BorderTopWidth;
             
 
             //If old border isn't 0,map it to the new border attributes
             //those attributes will only be applied to the tile if uniform borders is true
             newStyle.Borders.ShowBorders = true;
-            //Compare the bottom border of legacy dashboards to the other three for MSC-4233
+            //Compare the bottom border of legacy dashboards to the other three
             bool uniform = !(String.IsNullOrEmpty(oldStyle.BorderTopColor))
                 && oldStyle.BorderTopColor == oldStyle.BorderRightColor
                 && oldStyle.BorderTopColor == oldStyle.BorderBottomColor
@@ -1447,7 +1441,7 @@ namespace QuaneVo.Api.Composite.Dashboard
 
                     foreach (SerializableFilter filter in item.DashboardVisualizationFilters)
                     {
-                        // MSC-4403 - copying Filter (aka Advanced Viz Filter) name to the FilterText field, because they're now supposed to contain field IDs (Deserialization is a bit funny)
+                        // copying Filter (aka Advanced Viz Filter) name to the FilterText field, because they're now supposed to contain field IDs (Deserialization is a bit funny)
                         if (String.IsNullOrEmpty(filter.FilterText) && !String.IsNullOrEmpty(filter.Name))
                         {
                             filter.FilterText = filter.Name;
@@ -1603,7 +1597,6 @@ namespace QuaneVo.Api.Composite.Dashboard
 
         }
 
-        // MSC-4403
         /// <summary>
         /// Gather data fields these elements: SeriesLabel, DataLabels, DataValues, JoinableEntities, AdvancedVisualizationFilters
         /// Unlike the method SerializableFilter.GetFieldsNotInReport(), this method handles aggregate functions properly
@@ -1748,7 +1741,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 }
             }
             
-            //MSC-4337 - PC1 viz items allow the user to add filters that are used in the report.
+            //PC1 viz items allow the user to add filters that are used in the report.
             // they only exist in JSON format like SerializableFilters (in the VisualizationItem.VisualizationFilters attribute)
             // because the advanced reports (dashboards and explore) might not have the fields that the visualization requires for some reason
             if (item.AdvancedVisualizationFilters != null)
@@ -2013,7 +2006,7 @@ namespace QuaneVo.Api.Composite.Dashboard
                 return advancedReport;
             }
 
-            // MSC-7037 - ExpressView charts need widgets, adding a chart ExpressView widget to the report
+            // ExpressView charts need widgets, adding a chart ExpressView widget to the report
             height = options.Height ?? 400;
 
             AddChart(options.PageInfo, advancedReport, item, groupColors, currentRowIndex, seriesCellId, dataLabelCellIds, dataValueCellIds, height, width, options.InvertData);
@@ -2308,7 +2301,7 @@ namespace QuaneVo.Api.Composite.Dashboard
             }
               
             bool chartTitleTop = vizItem.VizStyle.ChartTitlePosition == Charts.ChartTitlePosition.TopLeft || vizItem.VizStyle.ChartTitlePosition == Charts.ChartTitlePosition.TopCenter || vizItem.VizStyle.ChartTitlePosition == Charts.ChartTitlePosition.TopRight;
-            // MSC-4290, Fusion charts expects a string that evaluates to true or false for the boolean, but the overlays are horribly out of sync
+            // Fusion charts expects a string that evaluates to true or false for the boolean, but the overlays are horribly out of sync
             // Axis Label formatting was lifted from the XML-center composite report infrastructure to match behavior (flipping the X/Y Axes)
             Charts.FusionChartAttribute chartTitleAlignmentAttr = new Charts.FusionChartAttribute();
             chartTitleAlignmentAttr.fusionName = "captionAlignment";
@@ -2770,10 +2763,9 @@ namespace QuaneVo.Api.Composite.Dashboard
             return dataCellIds;
         }
 
-        //MSC-4887 HTML reports with DataLabels and DataValueRows do NOT support Group Order in the Detail Sections, there is no Group Order attribute in HTML reports so there's no cell styling to depend on, reverting to an empty vizValue
-        //MSC-4888 HTML reports with DataLabels and DataValueRows do NOT support Group Colors in the Detail Sections there is no group color attribute associated with HTML reports while running, so there's no cell styling to depend on
+        //HTML reports with DataLabels and DataValueRows do NOT support Group Order in the Detail Sections, there is no Group Order attribute in HTML reports so there's no cell styling to depend on, reverting to an empty vizValue
+        //HTML reports with DataLabels and DataValueRows do NOT support Group Colors in the Detail Sections there is no group color attribute associated with HTML reports while running, so there's no cell styling to depend on
         /// <summary>
-        /// MSC-3908
         /// New step in the Visualization Tile validation process, creating the viz's detail section 
         /// </summary>
         /// <param name="pageInfo"></param>
