@@ -141,27 +141,20 @@ namespace QuaneVo.Api.Tests
             Assert.Contains("\"Birch Tools\",\"103\",\"2024-01-22\",\"$1,200.00\"", csv);
             Assert.Contains("\"\",\"6\",\"\",\"$1,977.74\"", csv);
 
-            // Rescheduled for the same time tomorrow (once the run's thread has ended).
-            JobInfo job = FindJob(scheduler, jobId);
-            for (int i = 0; i < 20 && job.NextExecuteDate < due.AddHours(1); i++)
-            {
-                Thread.Sleep(500);
-                job = FindJob(scheduler, jobId);
-            }
-            Assert.Equal(JobStatus.Ready, job.Status);
-            Assert.Equal(due.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), job.NextExecuteDate.ToString("yyyy-MM-dd HH:mm:ss"));
-            scheduler.KillJob(0, new Guid(jobId));
-
+            // Both are rescheduled for the same time tomorrow (once the run's thread has ended).
             WaitForFile(service.ReportDir, "*" + endingId + "*");
-            JobInfo ending = FindJob(scheduler, endingId);
-            for (int i = 0; i < 20 && ending.NextExecuteDate < due.AddHours(1); i++)
+            foreach (string id in new[] { jobId, endingId })
             {
-                Thread.Sleep(500);
-                ending = FindJob(scheduler, endingId);
+                JobInfo job = FindJob(scheduler, id);
+                for (int i = 0; i < 20 && job.NextExecuteDate < due.AddHours(1); i++)
+                {
+                    Thread.Sleep(500);
+                    job = FindJob(scheduler, id);
+                }
+                Assert.Equal(JobStatus.Ready, job.Status);
+                Assert.Equal(due.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), job.NextExecuteDate.ToString("yyyy-MM-dd HH:mm:ss"));
+                scheduler.KillJob(0, new Guid(id));
             }
-            Assert.Equal(JobStatus.Ready, ending.Status);
-            Assert.Equal(due.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"), ending.NextExecuteDate.ToString("yyyy-MM-dd HH:mm:ss"));
-            scheduler.KillJob(0, new Guid(endingId));
         }
 
         [Fact]
