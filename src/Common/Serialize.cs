@@ -126,12 +126,12 @@ namespace QuaneVo.Api.Common
         /// <returns></returns>
         public DataSet FromMemory(DataSet sourceDs, string serializedDs, bool isEncrypted = false, bool isCompressed = false)
         {
-            // Decrypt first, then decompress: the reverse of ToMemory's order.
-            if (isEncrypted)
-                serializedDs = SymmetricCryptography.DecryptData(serializedDs);
-
+            // Decompress first, then decrypt: the reverse of ToMemory's order.
             if (isCompressed)
                 serializedDs = CompressString.Decompress(serializedDs);
+
+            if (isEncrypted)
+                serializedDs = SymmetricCryptography.DecryptData(serializedDs);
 
             StringReader xml = new StringReader(serializedDs);
             // ReadXml merges into sourceDs, so passing a DataSet that already holds tables adds to

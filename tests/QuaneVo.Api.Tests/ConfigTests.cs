@@ -50,6 +50,10 @@ namespace QuaneVo.Api.Tests
             File.Delete(Path.Combine(app, "Config", "Saved.xml"));
 
             Assert.Equal(setup.GetXml(), TestConfig.Load(app, "Saved.xml").SetupData.GetXml());
+
+            // Encrypted and compressed, the configuration reads back as well.
+            System.Data.DataSet plain = new Serialize().FromMemory(setup.GetXml());
+            Assert.Equal(plain.GetXml(), new Serialize().FromMemory(Serialize.SerializeDataSet(plain, true, true), true, true).GetXml());
         }
 
         [Fact]
