@@ -103,9 +103,9 @@ namespace QuaneVo.Api.Reports
                         pageInfo.Report.ValidationErrors.Add(new ReportValidationError(ReportValidationErrorType.SortDataFieldNotFound, new string[] { sort.SortText }));
                         sortsToRemove.Add(sort);
                     }
-
-                    sort.Title = Utilities.RemoveScriptAttacks(sort.Title);
                 }//else
+
+                sort.Title = Utilities.RemoveScriptAttacks(sort.Title);
             }//foreach(sort)
 
             // Removal runs after the loop, because changing the list during foreach would throw.

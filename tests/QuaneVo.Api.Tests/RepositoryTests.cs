@@ -105,11 +105,14 @@ namespace QuaneVo.Api.Tests
             var report = (Report)NewReport(pageInfo, wrReportType.Advanced, "Cells");
             report.Entities.Add(pageInfo.SetupData.Entities.First(e => e.Name == "Customers"));
             report.Cells.Add(new Cell(pageInfo, "Customers.Name", true) { Row = 1, Col = 0 });
+            report.Sorts.Add(new Sort(pageInfo, "={Customers.City}") { Title = "City<script>alert(1)</script>" });
             ReportMgmtBase.GetObject(pageInfo, null).SaveReportXml(wrReportType.Advanced, "Cells", report.SerializeData(false).Replace("customers.name", "customers.shoe"));
 
             var loaded = (Report)pageInfo.ReportObjectFactory.LoadFromRepository("Cells", true);
             Assert.Equal("The cell on the data field 'Customers.shoe' was changed to text because the field no longer exists.",
                          Assert.Single(loaded.ValidationErrors).GetErrorHtml(pageInfo));
+            // A formula sort's title loses its script as any other sort's does.
+            Assert.Equal("City", Assert.Single(loaded.Sorts).Title);
         }
 
         [Fact]
