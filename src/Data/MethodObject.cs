@@ -238,15 +238,15 @@ namespace QuaneVo.Api.Data
                 }
                 else if (string.Compare(methodData.Parameters[i].Name, pageInfo.SetupData.General.DbRowLimitParamName, true) == 0)
                 {
-                    param[i] = objectId;
+                    param[i] = IsFilterDropdown ? 100 : pageInfo.SetupData.General.EffectiveDbRowLimit;
                 }
                 else if (string.Compare(methodData.Parameters[i].Name, pageInfo.SetupData.General.DbRowRangeStartParamName, true) == 0)
                 {
-                    param[i] = objectId;
+                    param[i] = (pageInfo.ReportObjectFactory.Active as Report)?.RangeStart ?? -1;
                 }
                 else if (string.Compare(methodData.Parameters[i].Name, pageInfo.SetupData.General.DbRowRangeEndParamName, true) == 0)
                 {
-                    param[i] = objectId;
+                    param[i] = (pageInfo.ReportObjectFactory.Active as Report)?.RangeEnd ?? -1;
                 }
                 else if ((startRelativeParameterPosition = startRelativeParameterPosition + 1) < entity.Parameters.Count)
                 {
