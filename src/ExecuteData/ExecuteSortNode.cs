@@ -18,6 +18,7 @@ namespace QuaneVo.Api.ExecuteData
 		public abstract Int64 GetNext();
 		public abstract void Reset(Int64 filePos);
 		public abstract void Reset();
+		public abstract bool Holds(Int64 filePos);
 		protected abstract void Deserialize(BinaryReader reader, ExecuteSortLevel sort);
 
 		public ExecuteSortNode(ExecuteSortBranch parent, string value)
@@ -159,6 +160,11 @@ namespace QuaneVo.Api.ExecuteData
 			currIndex = (sort.LeftToRight ? 0 : order.Count - 1);
 		}
 
+		public override bool Holds(Int64 filePos)
+		{
+			return order.Exists(node => node.Holds(filePos));
+		}
+
 		public override void Reset(Int64 filePos)
 		{
 			// A position of 0 means start from the beginning of the walk: the lowest position
@@ -166,7 +172,9 @@ namespace QuaneVo.Api.ExecuteData
 			Int64 findFilePos = filePos != 0 ? filePos : sort.LeftToRight ? StartFilePos : EndFilePos;
 			for (int i = 0; i < order.Count; i++)
 			{
-				if (order[i].StartFilePos <= findFilePos && findFilePos <= order[i].EndFilePos)
+				// Spans of children overlap when their rows interleave in the file, so the child
+				// must also hold the row itself.
+				if (order[i].StartFilePos <= findFilePos && findFilePos <= order[i].EndFilePos && order[i].Holds(findFilePos))
 				{
 					order[i].Reset(filePos);
 					if (sort.LeftToRight)
@@ -291,6 +299,11 @@ namespace QuaneVo.Api.ExecuteData
 		public override void Reset()
 		{
 			currPos = -1;
+		}
+
+		public override bool Holds(Int64 filePos)
+		{
+			return rowDatas.Exists(data => data.FilePos == filePos);
 		}
 
 		public override void Reset(Int64 filePos)
