@@ -40,6 +40,11 @@ namespace QuaneVo.Api.ExecuteData
 			this.fn = fn;
 			this.hasChangedDynamicSort = sorts.HasChangedDynamicSort;
 
+			for (int i = 0; i < columnSorts.Count; i++)
+			{
+				columnSorts[i] = Entity.ReplaceLanvalinFormulaFields(pageInfo, columnSorts[i]);
+			}
+
 			ExecuteSortLevel sLevel = new ExecuteSortColumnLevel(pageInfo, columnSorts, columnSortIdx, columnSortAscending);
 			Add(sLevel);
 
@@ -74,11 +79,6 @@ namespace QuaneVo.Api.ExecuteData
 				{
 					rootNode = new ExecuteSortLeaf(this[0] as ExecuteSortColumnLevel, null, null);
 				}
-			}
-
-			for (int i = 0; i < columnSorts.Count; i++)
-			{
-				columnSorts[i] = Entity.ReplaceLanvalinFormulaFields(pageInfo, columnSorts[i]);
 			}
 		}
 
