@@ -511,9 +511,9 @@ namespace QuaneVo.Api.Export
                 {
                     groupHeaderPageBreakFired = true;
                     this.NewPage();
-                    // Cells already added before the break must not be added a second time.
-                    tableData.Clear();
                 }
+                // Cells already added, with or without a new page, must not be added a second time.
+                tableData.Clear();
             }
 
             RowData rowData = GetRowData(row, dataCells);
