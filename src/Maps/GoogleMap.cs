@@ -488,6 +488,10 @@ namespace QuaneVo.Api.Maps
 						}
 					}
 				}
+				else
+				{
+					this.Error = dataError;
+				}
 
 				// Set drop pin colors.
 				if (this.Error == null & shouldSetConditionalDropPinColors)
