@@ -22,10 +22,13 @@ namespace QuaneVo.Api.Maps
             clone.LocationName = LocationName;
 
             clone.Loc = new List<string>();
-            // Loc starts null, so it must be set before cloning.
-            foreach (string location in Loc)
+            // Loc starts null; an unset Loc gives the clone an empty list.
+            if (Loc != null)
             {
-                clone.Loc.Add(location);
+                foreach (string location in Loc)
+                {
+                    clone.Loc.Add(location);
+                }
             }
 
             clone.Values = new List<string>();
