@@ -3,6 +3,8 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using QuaneVo.Api.Common;
 
 namespace QuaneVo.Api.Reports {
@@ -82,14 +84,14 @@ namespace QuaneVo.Api.Reports {
         public string UIString => Json.Serialize(this, false, Json.Encoding.HtmlAttribute);
 
         /// <summary>
-        /// A blank payload gives an empty link. A deserialized object has a null pageInfo, since
-        /// the JSON never carries one.
+        /// A blank payload gives an empty link. The JSON never carries a pageInfo, so its values
+        /// fill an object built with the one passed in.
         /// </summary>
         public static CellLinkedReportData GetObject(PageInfo pageInfo, string jsonData) {
+            CellLinkedReportData data = new CellLinkedReportData(pageInfo);
             if (!String.IsNullOrWhiteSpace(jsonData))
-                return (CellLinkedReportData)Json.Deserialize(jsonData, typeof(CellLinkedReportData));
-            else
-                return new CellLinkedReportData(pageInfo);
+                JsonConvert.PopulateObject(Json.Deserialize(jsonData, typeof(JObject)).ToString(), data);
+            return data;
         }
     }
 }
