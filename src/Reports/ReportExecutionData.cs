@@ -323,18 +323,16 @@ namespace QuaneVo.Api.Reports
             // of its own.
             if (hasTopn)
             {
-                sb.Length = 0;
                 foreach (TopNItem topNItem in this.report.TopNItems)
                 {
-                    var columnNameText = this.pageInfo.Report.Cells.GetCellById(this.report.TopNItems[0].CellId).RichText;
-                    var actionText = this.report.TopNItems[0].Action == TopNAction.top ? this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNTop", false).Html : this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNBottom", false).Html;
-                    // Every pass reads TopNItems[0] and ForEachGroup[0], not the current loop
-                    // item.
-                    sb.Append(string.Format("{0} {1} {2}", actionText, this.report.TopNItems[0].Number, columnNameText));
+                    sb.Length = 0;
+                    var columnNameText = this.pageInfo.Report.Cells.GetCellById(topNItem.CellId).RichText;
+                    var actionText = topNItem.Action == TopNAction.top ? this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNTop", false).Html : this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNBottom", false).Html;
+                    sb.Append(string.Format("{0} {1} {2}", actionText, topNItem.Number, columnNameText));
 
-                    foreach (var group in this.report.TopNItems[0].ForEachGroup)
+                    foreach (var group in topNItem.ForEachGroup)
                     {
-                        sb.Append(string.Format(" {0} {1}", this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNForEach", false).Html, this.report.TopNItems[0].ForEachGroup[0]));
+                        sb.Append(string.Format(" {0} {1}", this.pageInfo.LanguageDict.GetInfo("ExportSetupInfoTopNForEach", false).Html, group));
                     }
 
                     this.SetSetupCell(setupCellCollection, ++rowNum, sb.ToString(), false, 10, false, false, CellStyle.UnderlineType.Single);

@@ -104,6 +104,13 @@ namespace QuaneVo.Api.Tests
 
             Assert.Equal(Psql("select c.name, o.order_id " + Join + " where c.name in (select c.name " + Join +
                 " group by c.name order by sum(o.amount) desc limit 2) order by 1, 2"), rows);
+
+            // The setup information gives each TopN item a row of its own.
+            report.TopNItems.Add(new TopNItem(pageInfo, TopNAction.bottom, total.Id, TopNDirection.asc, 3, new List<string>(), true));
+            report.IncludeSetupInfo = "Top";
+            string html = report.GetExecuteHtml();
+            Assert.Single(Regex.Matches(html, "Top 2 "));
+            Assert.Single(Regex.Matches(html, "Bottom 3 "));
         }
 
         [Fact]
