@@ -420,13 +420,6 @@ namespace QuaneVo.Api.Reports
             bool withinSubreport = false;
             foreach (Row checkRow in this)
             {
-                // The end flag is checked before the start flag, so a row that is both start and
-                // end counts as inside.
-                if (checkRow.SubreportEndFlag)
-                {
-                    withinSubreport = false;
-                }
-
                 if (checkRow.SubreportStartFlag)
                 {
                     withinSubreport = true;
@@ -437,6 +430,13 @@ namespace QuaneVo.Api.Reports
                 if (checkRow.Index == row.Index)
                 {
                     return withinSubreport;
+                }
+
+                // The end flag is cleared after the comparison, so the end row itself counts as
+                // inside.
+                if (checkRow.SubreportEndFlag)
+                {
+                    withinSubreport = false;
                 }
             }
             return false;
