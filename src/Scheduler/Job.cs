@@ -152,12 +152,13 @@ namespace QuaneVo.Api.Scheduler
         {
             try
             {
-                var schedulerJob = new SchedulerJob(this.GetPageInfo());
-                // After FreeXml the XML is reloaded from the job file before saving.
+                // After FreeXml the XML is reloaded from the job file before saving, and before
+                // the page info is built from it.
                 if (this.xmlData == null)
                 {
                     this.xmlData = GetXMLFromFile();
                 }
+                var schedulerJob = new SchedulerJob(this.GetPageInfo());
                 schedulerJob.LoadXml(this.XMLData, false, false);
                 schedulerJob.JobInfo = this.JobInfo;
                 WriteXml(schedulerJob);
