@@ -104,9 +104,7 @@ namespace QuaneVo.Api.Scheduler {
             }
             set
             {
-                // Any assignment, including false, sets the type to Cache. The value passed in is
-                // never read.
-                jobType = wrSchedulerJobType.Cache;
+                if (value) jobType = wrSchedulerJobType.Cache;
             }
         }
 
