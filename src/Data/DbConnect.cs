@@ -812,7 +812,7 @@ namespace QuaneVo.Api.Data
 
                     if (method == WrRowRangeSqlMethod.RowNumberWithTop)
                     {
-                        rowNumSql = string.Format(rowNumPhrase, "TOP {0} ", sortStr);
+                        rowNumSql = string.Format(rowNumPhrase, string.Format("TOP {0} ", rangeEnd - 1), sortStr);
                     }
                     else
                     {
@@ -1564,9 +1564,10 @@ namespace QuaneVo.Api.Data
         public void EndTransaction() //  FINALIZED; only here to allow quick database code formation
         {
             // This requires an earlier BeginTransaction, because dbTrans is read without a null
-            // check.
+            // check. The connection is taken first, since a finished transaction no longer holds it.
+            DbConnection conn = this.dbTrans.Connection;
             this.dbTrans.Commit();
-            this.CloseConnection(this.dbTrans.Connection);
+            this.CloseConnection(conn);
             this.dbTrans.Dispose();
             this.dbTrans = null;
         }
@@ -1575,8 +1576,9 @@ namespace QuaneVo.Api.Data
         {
             if (this.dbTrans != null)
             {
+                DbConnection conn = this.dbTrans.Connection;
                 this.dbTrans.Rollback();
-                this.CloseConnection(this.dbTrans.Connection);
+                this.CloseConnection(conn);
                 this.dbTrans.Dispose();
                 this.dbTrans = null;
             }
