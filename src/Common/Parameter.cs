@@ -422,9 +422,9 @@ namespace QuaneVo.Api.Common
 							// Decimal parameters come back as float, not decimal.
 							return float.Parse(this.Value);
 						case DataValue.BOOLEAN:
-							// bool.Parse accepts only "true" or "false" in any case. Other text
-							// such as "1" raises an exception, which is rethrown below.
-							return bool.Parse(this.value);
+							// A stored "1" or "0" is true or false, as DisplayValue reads it; other
+							// text goes to bool.Parse, which accepts only "true" or "false".
+							return this.value == "1" || (this.value != "0" && bool.Parse(this.value));
 						default:
 							return this.Value;
 					}
