@@ -33,8 +33,7 @@ namespace QuaneVo.Api.Common {
 
             rsa = new RSACryptoServiceProvider(cspParams);
 
-            // Both exports are taken before any FromXmlString call, so these properties keep the
-            // container's own keys even after the methods below load other keys into rsa.
+            // Both exports are taken here, so these properties give the container's own keys.
             publicKey = rsa.ToXmlString(false);
             privateKey = rsa.ToXmlString(true);
         }
@@ -46,14 +45,14 @@ namespace QuaneVo.Api.Common {
         /// </summary>
         public string EncryptData(string dataToEncrypt, string publicKey)
         {
-            // This replaces the key loaded into the shared rsa instance, so later calls on the
-            // same object use whatever key was passed last.
-            rsa.FromXmlString(publicKey);
+            // The key goes into a provider of its own, so the container's key is left as it is.
+            var keyRsa = new RSACryptoServiceProvider();
+            keyRsa.FromXmlString(publicKey);
 
             var encodedText = Encoding.UTF8.GetBytes(dataToEncrypt);
             // False selects PKCS#1 v1.5 padding; DecryptData must use the same padding. Input
             // length is limited by the key size, so long text throws here.
-            var encryptedText = rsa.Encrypt(encodedText, false);
+            var encryptedText = keyRsa.Encrypt(encodedText, false);
 
             return Convert.ToBase64String(encryptedText);
         }
@@ -66,9 +65,10 @@ namespace QuaneVo.Api.Common {
             var encryptedText = Convert.FromBase64String(dataToDecrypt);
 
             // Needs a key with private parameters; a public-only key XML makes Decrypt throw.
-            rsa.FromXmlString(privateKey);
+            var keyRsa = new RSACryptoServiceProvider();
+            keyRsa.FromXmlString(privateKey);
 
-            var finalText = rsa.Decrypt(encryptedText, false);
+            var finalText = keyRsa.Decrypt(encryptedText, false);
 
             return Encoding.UTF8.GetString(finalText);
         }
