@@ -93,15 +93,16 @@ namespace QuaneVo.Api.Data
                         // stays in the list after the loop ends.
                         schemaInfo.Restrictions[0] = row[1].ToString();
                         dtTemp = conn.GetSchema(schemaInfo.Collection, schemaInfo.Restrictions.ToArray());
+
+                        //Rename the columns so we can sort the data table. This will be used by report data.
+                        dtTemp.Columns[schemaInfo.NameColumn].ColumnName = "name";
+
                         if (dt == null)
                         {
                             // Clone copies only the column structure of the first result, so the
                             // merged table starts empty.
                             dt = dtTemp.Clone();
                         }
-
-                        //Rename the columns so we can sort the data table. This will be used by report data.
-                        dtTemp.Columns[schemaInfo.NameColumn].ColumnName = "name";
 
                         // Rows are sorted by name within each schema only. The merged table keeps
                         // the schema order and is not sorted as a whole.
