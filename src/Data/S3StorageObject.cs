@@ -330,7 +330,7 @@ namespace QuaneVo.Api.Data
             var skipLength = prefix.Length;
             var request = new ListObjectsRequest {
                 BucketName = bucketName,
-                Prefix = prefix,
+                Prefix = rootName,
             };
             ListObjectsResponse response;
             do {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using QuaneVo.Api.CloudStorage;
 using QuaneVo.Api.Common;
+using QuaneVo.Api.Data;
 using QuaneVo.Api.ReportMgmt;
 using Xunit;
 
@@ -48,12 +49,14 @@ namespace QuaneVo.Api.Tests
         [Fact]
         public void S3ReportStore()
         {
-            string reportPath = string.Format(S3, Unique);
+            string bucket = Unique, reportPath = string.Format(S3, bucket);
             RoundTrip(reportPath);
 
-            // A template loads by the name the list gives.
+            // A template loads by the name the list gives; a store whose name begins with the
+            // templates' name lists none of its keys there.
             ReportMgmtBase repo = ReportMgmtBase.GetObject(TestConfig.Load(), reportPath);
             repo.SaveTemplate("letter.docx", new byte[] { 1, 2, 3 });
+            new S3StorageObject(TestConfig.Load(), "us-east-1", "quanevo-" + bucket, "Templates2", "test", "test", "http://127.0.0.1:5000").SetValue("old.docx", new byte[] { 4 });
             Assert.Equal(new byte[] { 1, 2, 3 }, repo.GetTemplate(Assert.Single(repo.GetTemplateList())));
         }
 
