@@ -109,9 +109,11 @@ namespace QuaneVo.Api.Data
                 // Only lines that start with "--" after trimming are removed.
                 if (!lines[i].StartsWith("--")) // Leave out comments in the SQL
                 {
-                    // Joins the kept lines with single spaces into one line.
+                    // Joins the kept lines with single spaces into one line. A comment at the end
+                    // of a line, outside quoted text, is cut off so it does not take in the lines
+                    // joined after it.
                     if (sb.Length > 0) sb.Append(" ");
-                    sb.Append(lines[i]);
+                    sb.Append(Regex.Replace(lines[i], @"^((?:'[^']*'|[^'-]|-(?!-))*)--.*$", "$1"));
                 }
             }
 

@@ -72,6 +72,11 @@ namespace QuaneVo.Api.Tests
         public void SqlStatementRowsInAReport()
         {
             Assert.Equal(new[] { "\"101\",\"250\"", "\"103\",\"1200\"", "\"104\",\"310\"" }, ReportCsv(Load(), "Big Orders", "Order Id", "Amount"));
+
+            // A comment at the end of a line keeps the lines after it.
+            PageInfo pageInfo = Load();
+            pageInfo.SetupData.Entities.First(e => e.Name == "Big Orders").SqlStmt = "SELECT order_id, customer_id, amount -- the order\nFROM orders WHERE amount >= 1000";
+            Assert.Equal(new[] { "\"103\",\"1200\"" }, ReportCsv(pageInfo, "Big Orders", "Order Id", "Amount"));
         }
 
         /// <summary>Sources that join nothing in SQL run in a query of their own, on a clone of their data source.</summary>
@@ -106,6 +111,9 @@ namespace QuaneVo.Api.Tests
             pageInfo.SetupData.Parameters.GetItem("minAmount").Value = "300";
             DataTable totals = Rows(pageInfo, "Customer Totals", "Customer Id", "Total");
             Assert.Equal(new[] { "1|344.25", "2|1510.25" }, totals.Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1]).OrderBy(s => s));
+
+            // A boolean parameter stored as "1" goes to a procedure as true.
+            Assert.Equal(true, new Parameter(pageInfo, "flag", "1", false, false) { DataType = DataValue.BOOLEAN }.CastValue);
         }
 
         [Fact]
