@@ -52,6 +52,7 @@ namespace QuaneVo.Api.Execute
 
         public wrExecuteReturnValue ExecuteSync(bool isLowPriority = false)
         {
+            ThreadPriority priority = Thread.CurrentThread.Priority;
             try
             {
                 if (isLowPriority)
@@ -73,6 +74,7 @@ namespace QuaneVo.Api.Execute
             catch { throw; }
             finally
             {
+                Thread.CurrentThread.Priority = priority;
                 // dispose local data
 
                 Dispose();

@@ -211,6 +211,8 @@ namespace QuaneVo.Api.Tests
         {
             var report = Load(out var pageInfo);
             Assert.Contains("<span>$2,373.29</span>", report.GetExecuteHtml());
+            // The shortcut runs at low priority and gives the caller's thread its priority back.
+            Assert.Equal(System.Threading.ThreadPriority.Normal, System.Threading.Thread.CurrentThread.Priority);
             Assert.EndsWith("\"\",\"6\",\"\",\"$1,977.74\",\"$2,373.29\"", report.GetExecuteCsv().TrimEnd());
             var json = JToken.Parse(report.GetExecuteJson());
             Assert.Contains("Cedar Books", json.ToString());
