@@ -112,7 +112,7 @@ namespace QuaneVo.Api.Tests
             DataTable totals = Rows(pageInfo, "Customer Totals", "Customer Id", "Total");
             Assert.Equal(new[] { "1|344.25", "2|1510.25" }, totals.Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1]).OrderBy(s => s));
 
-            // A boolean parameter stored as "1" goes to a procedure as true.
+            // A boolean parameter stored as "1" casts to true, the value a procedure receives.
             Assert.Equal(true, new Parameter(pageInfo, "flag", "1", false, false) { DataType = DataValue.BOOLEAN }.CastValue);
         }
 
