@@ -1825,6 +1825,7 @@ namespace QuaneVo.Api.Maps
 					}
 					string search_status = null;
 					var errorCount = 0;
+					var limitCount = 0;
 					while (search_status == null || search_status != "OK")
 					{
 						var geocodeReturn = GoogleGeocodeRequest(pageInfo, overrideSearchString, GoogleMapKey);
@@ -1863,7 +1864,7 @@ namespace QuaneVo.Api.Maps
 								}
 							}
 						}
-						else if (search_status == "OVER_QUERY_LIMIT" && keepTrying)
+						else if (search_status == "OVER_QUERY_LIMIT" && keepTrying && limitCount++ <= 10)
 						{
 							Thread.Sleep(1500);
 							continue;
