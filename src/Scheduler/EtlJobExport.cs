@@ -183,9 +183,10 @@ namespace QuaneVo.Api.Scheduler
             // Array of fields to alternate with delimiters
             string [] headerValues = GetNextLineValues();
 
-            // Sized from the header count. Slots for hidden columns stay null, and column.Index
-            // must point at the matching header field.
+            // Sized from the header count. The export leaves hidden columns out, so the n-th
+            // visible column takes the n-th header field.
             this.columnInfo = new ColumnInfo[headerValues.Length];
+            int fieldIdx = 0;
 
             foreach (Column column in this.report.Columns)
             {
@@ -194,7 +195,7 @@ namespace QuaneVo.Api.Scheduler
                     EtlDataType dataType = this.dbConnect.EtlDataTypes[column.EtlMetadata.DataTypeId];
                     // Every column starts as DbType.String. UpdateColumnInfoWithDbType later
                     // replaces this with the database's type.
-                    this.columnInfo[column.Index] = new ColumnInfo(headerValues[column.Index], dataType.Value, DbType.String, this.dbConnect);
+                    this.columnInfo[fieldIdx] = new ColumnInfo(headerValues[fieldIdx++], dataType.Value, DbType.String, this.dbConnect);
                 }
             }
 

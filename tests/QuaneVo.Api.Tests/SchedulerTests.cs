@@ -266,6 +266,8 @@ namespace QuaneVo.Api.Tests
             {
                 column.EtlMetadata = new ColumnEtlMetadata("string");
             }
+            // A hidden column (the order date): the export leaves it out, and the table has the other four.
+            ((Report)pageInfo.ReportObjectFactory.Active).Columns[2].IsHidden = true;
             var schedule = new ReportSchedule(pageInfo);
             ReportScheduleInfo info = schedule.CreateScheduleInfo(ReportScheduleInfo.RecurrencePatternType.Once, false);
             info.ScheduleName = "Etl";
@@ -304,8 +306,8 @@ namespace QuaneVo.Api.Tests
                     }
                     // The report's lines: a header, two orders and a footer per customer, then the grand total.
                     Assert.Equal(13, rows.Count);
-                    Assert.Contains("Birch Tools|103|2024-01-22|1200.00|1440", rows);
-                    Assert.Contains("|6||1977.74|2373.288", rows);
+                    Assert.Contains("Birch Tools|103|1200.00|1440", rows);
+                    Assert.Contains("|6|1977.74|2373.288", rows);
                 }
                 using (var cmd = new Npgsql.NpgsqlCommand("DROP TABLE public.\"" + table + "\"", conn))
                 {
