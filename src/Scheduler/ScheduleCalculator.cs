@@ -223,9 +223,10 @@ namespace QuaneVo.Api.Scheduler
 						var info = (ReportScheduleInfoYearly)scheduleInfo;
 						if (info.YearlyPattern == YearlyPatternType.SpecificDayOfYear)
 						{
-							// No clamping is done here. LocalDate throws if the month and day do
-							// not exist in the next year, such as 29 February.
-							newDate = new LocalDate(newDate.Year + 1, info.SpecificMonthOfYear, info.SpecificDayOfMonth);
+							// A day past the month's length is clamped to the last day, as in the
+							// monthly pattern. For example, 29 February gives the 28th in a
+							// non-leap year.
+							newDate = new LocalDate(newDate.Year + 1, info.SpecificMonthOfYear, Math.Min(info.SpecificDayOfMonth, CalendarSystem.Iso.GetDaysInMonth(newDate.Year + 1, info.SpecificMonthOfYear)));
 						}
 						else
 						{
@@ -459,12 +460,14 @@ namespace QuaneVo.Api.Scheduler
 						if (info.YearlyPattern == YearlyPatternType.SpecificDayOfYear)
 						{
 							// Compute Absolute Date.
-							firstDay = new LocalDate(compareDate.Year, info.SpecificMonthOfYear, info.SpecificDayOfMonth);
+							// A day past the month's length is clamped to the last day, as in
+							// NextScheduleDateTime.
+							firstDay = new LocalDate(compareDate.Year, info.SpecificMonthOfYear, Math.Min(info.SpecificDayOfMonth, CalendarSystem.Iso.GetDaysInMonth(compareDate.Year, info.SpecificMonthOfYear)));
 							// The date this year has passed, so the same month and day next year
 							// is used.
 							if (firstDay < compareDate)
 							{
-								firstDay = firstDay.PlusYears(1);
+								firstDay = new LocalDate(compareDate.Year + 1, info.SpecificMonthOfYear, Math.Min(info.SpecificDayOfMonth, CalendarSystem.Iso.GetDaysInMonth(compareDate.Year + 1, info.SpecificMonthOfYear)));
 							}
 						}
 						else

@@ -541,5 +541,20 @@ namespace QuaneVo.Api.Tests
 
             Assert.Equal(new[] { new LocalDateTime(2028, 3, 14, 9, 0), new LocalDateTime(2029, 3, 13, 9, 0) }, runs);
         }
+
+        [Fact]
+        public void YearlyOnThe29thOfFebruaryRunsOnThe28thInOtherYears()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            var info = (ReportScheduleInfoYearly)NewSchedule(pageInfo, ReportScheduleInfo.RecurrencePatternType.Yearly);
+            info.YearlyPattern = ReportScheduleInfo.YearlyPatternType.SpecificDayOfYear;
+            info.SpecificMonthOfYear = 2;
+            info.SpecificDayOfMonth = 29;
+
+            Assert.Equal(new[] { new LocalDateTime(2027, 2, 28, 9, 0), new LocalDateTime(2028, 2, 29, 9, 0), new LocalDateTime(2029, 2, 28, 9, 0) },
+                Runs(info, pageInfo, new LocalDateTime(2027, 1, 1, 8, 0), 3));
+            // From March 2027, after this year's date: the first run is on the leap day of 2028.
+            Assert.Equal(new[] { new LocalDateTime(2028, 2, 29, 9, 0) }, Runs(info, pageInfo, new LocalDateTime(2027, 3, 1, 8, 0), 1));
+        }
     }
 }
