@@ -319,8 +319,7 @@ namespace QuaneVo.Api.Scheduler
 					// 10:30, then 12:00.
 					while (repeatDate <= nowLocal)
 					{
-						scheduleDate = repeatDate.PlusHours(scheduleInfo.RepeatEveryHours);
-						repeatDate = scheduleDate.PlusMinutes(scheduleInfo.RepeatEveryMinutes);
+						repeatDate = repeatDate.PlusHours(scheduleInfo.RepeatEveryHours).PlusMinutes(scheduleInfo.RepeatEveryMinutes);
 						if (!AreWeInRepeatBlock(repeatDate, newBlockStart))
 						{
 							repeatDate = MIN_LOCAL_DATE_TIME;

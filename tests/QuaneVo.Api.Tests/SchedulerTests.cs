@@ -484,6 +484,24 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void DailyRepeatWindowPastMidnightRunsEveryDay()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            var info = (ReportScheduleInfoDaily)NewSchedule(pageInfo, ReportScheduleInfo.RecurrencePatternType.Daily);
+            info.DailyPattern = ReportScheduleInfo.DailyPatternType.EveryNDays;
+            info.EveryNDays = 1;
+            // Every 12 hours from 09:00 until 08:00 the next morning.
+            info.RepeatEvery = true;
+            info.RepeatEveryHours = 12;
+            info.RepeatEveryMinutes = 0;
+            info.RepeatEveryEndTime = new LocalTime(8, 0);
+
+            List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 1, 6, 8, 0), 4);
+
+            Assert.Equal(new[] { new LocalDateTime(2027, 1, 6, 9, 0), new LocalDateTime(2027, 1, 6, 21, 0), new LocalDateTime(2027, 1, 7, 9, 0), new LocalDateTime(2027, 1, 7, 21, 0) }, runs);
+        }
+
+        [Fact]
         public void WeeklyOnSundayAndMonday()
         {
             PageInfo pageInfo = TestConfig.Load();
