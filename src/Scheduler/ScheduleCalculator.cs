@@ -114,9 +114,9 @@ namespace QuaneVo.Api.Scheduler
 							var dayOfMonth = info.SpecificDayOfMonth;
 							// A day past the month's length is clamped to the last day. For
 							// example, day 31 in a 30-day month matches the 30th.
-							if (dayOfMonth > blockStart.PlusMonths(1).PlusDays(-1).Day)
+							if (dayOfMonth > blockStart.PlusDays(1 - blockStart.Day).PlusMonths(1).PlusDays(-1).Day)
 							{
-								dayOfMonth = blockStart.PlusMonths(1).PlusDays(-1).Day;
+								dayOfMonth = blockStart.PlusDays(1 - blockStart.Day).PlusMonths(1).PlusDays(-1).Day;
 							}
 							else
 							{

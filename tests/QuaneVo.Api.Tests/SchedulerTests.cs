@@ -545,6 +545,24 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void MonthlyOnThe31stRepeatsWithinThatDay()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            var info = (ReportScheduleInfoMonthly)NewSchedule(pageInfo, ReportScheduleInfo.RecurrencePatternType.Monthly);
+            info.MonthlyPattern = ReportScheduleInfo.MonthlyPatternType.SpecificDayOfMonth;
+            info.SpecificDayOfMonth = 31;
+            info.SpecificEveryNMonths = 1;
+            info.RepeatEvery = true;
+            info.RepeatEveryHours = 1;
+            info.RepeatEveryMinutes = 0;
+            info.RepeatEveryEndTime = new LocalTime(11, 0);
+
+            List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 1, 31, 8, 0), 4);
+
+            Assert.Equal(new[] { 9, 10, 11 }.Select(h => new LocalDateTime(2027, 1, 31, h, 0)).Append(new LocalDateTime(2027, 2, 28, 9, 0)), runs);
+        }
+
+        [Fact]
         public void YearlyOnTheSecondTuesdayOfMarch()
         {
             PageInfo pageInfo = TestConfig.Load();
