@@ -2104,6 +2104,7 @@ namespace QuaneVo.Api.Reports
             conn.IsShowSQL = isShowSQL;
 
             conn.GetExecuteData();
+            PageInfo.ReportObjectFactory.Active = savedReport;
 
             if (conn.Exception is WrAllSqlStatementsGeneratedException)
             {
@@ -2113,7 +2114,6 @@ namespace QuaneVo.Api.Reports
             if (isShowSQL)
                 return new[] { conn.Exception.Message };
 
-            PageInfo.ReportObjectFactory.Active = savedReport;
             throw conn.Exception;
         }
 

@@ -178,7 +178,10 @@ namespace QuaneVo.Api.Tests
                 r => { report = r; r.Filters.Add(new Filter(pageInfo, "=Round({Orders.Amount} / 100, 0)") { Value = "3" }); });
 
             Assert.Equal(new[] { "101", "104", "2" }, csv.SelectMany(line => line).ToArray());
+            // Another report is active meanwhile, and it is active again afterwards.
+            object active = pageInfo.ReportObjectFactory.LoadFromRepository("Orders by Customer", null);
             Assert.Contains("ROUND((public.\"orders\".\"amount\" / 100), 0)", string.Join("\n", report.GetExecuteSql()));
+            Assert.Same(active, pageInfo.ReportObjectFactory.Active);
         }
 
         [Fact]
