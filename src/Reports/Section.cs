@@ -133,7 +133,7 @@ namespace QuaneVo.Api.Reports
 		{
 			get { return groupBreakName; }
 			// Setting this reruns the same resolution as the constructor. On the formula path the
-			// groupBreakName field is left unchanged, so the getter still returns the old text.
+			// groupBreakName field takes the text as it is.
 			set
 			{
 				if (IsGroup && !IsFormula && (value.IndexOf('.') == -1)) //if groupBreak is formula or entity.column, don't get entity.
@@ -144,6 +144,7 @@ namespace QuaneVo.Api.Reports
 				}
 				else
 				{
+					groupBreakName = value;
 					this.executeBreakField = new ExecuteBreakField(pageInfo, value, false);
 					this.groupBreakEntityName = executeBreakField.GroupBreakEntityName;
 				}

@@ -56,6 +56,21 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void FormulaGroupBreaksOnTheColumnsSortAndGroupFormula()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            pageInfo.SetupData.Entities.GetEntity("Customers", false, true).MakeUpdatable();
+            pageInfo.SetupData.Entities.GetColumnMetaData("Customers.City", false).SortAndGroupByFormula = "Left({Customers.City}, 1)";
+            Report report = NewReport(pageInfo, "Customers.City", "Orders.Order Id");
+            // A formula group on the column: the column's formula takes its place in the break.
+            new ExpressReportBuilder(pageInfo).AddGroup("=Upper({Customers.City})", true, false, "Customers.City", false);
+            report.Sorts.Add(new Sort(pageInfo, "Customers.City"));
+
+            // Leeds and Lyon share the initial L, so they make one group under one header.
+            Assert.Equal(new[] { "G", "L" }, CsvRows(report.GetExecuteCsv()).Where(r => r.EndsWith("|")).Select(r => r.Substring(0, 1)));
+        }
+
+        [Fact]
         public void EachOperatorGivesThePsqlRows()
         {
             PageInfo pageInfo = TestConfig.Load();
