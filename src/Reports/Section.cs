@@ -120,6 +120,8 @@ namespace QuaneVo.Api.Reports
 			clonedSection.sectionVariableValueProvider = section.SectionVariableValueProvider;
 			clonedSection.shadingColors = new CircularList<Color>(section.shadingColors);
 			clonedSection.isStatic = section.IsStatic;
+			clonedSection.crossTabId = section.CrossTabId;
+			clonedSection.HasWidget = section.HasWidget;
 			clonedSection.sectionIdx = section.SectionIdx;
 			clonedSection.sectionPrepend = section.SectionPrepend;
 
