@@ -1134,8 +1134,6 @@ namespace QuaneVo.Api.Export
                 if (cell.WidgetExecutionData != null)
                 {
                     var widget = pageInfo.Report.Widgets.GetById(cell.WidgetId);
-                    widget.Height = widgetCell.Height;
-                    widget.Width = widgetCell.Width;
 
                     if (numRunning < maxRunning)
                     {
@@ -1151,6 +1149,8 @@ namespace QuaneVo.Api.Export
                                 // the same widget must not interleave these steps.
                                 lock (widget)
                                 {
+                                    widget.Height = widgetCell.Height;
+                                    widget.Width = widgetCell.Width;
                                     widget.LoadExecutionData(cell.WidgetExecutionData);
                                     var bmp = widget.GetImage(cell, true, PdfRtfBaseExporter.ZoomFactor);
 
