@@ -127,7 +127,7 @@ namespace QuaneVo.Api.Reports
                 for (int consIdx = 0; consIdx < arrayColCnt; consIdx++)
                 {
                     Cell cell = cellArray[rowIdx, consIdx];
-                    if (cell != null && cell.RowSpan > 1 && cell.Row <= row && cell.Row + cell.RowSpan >= row)
+                    if (cell != null && cell.RowSpan > 1 && cell.Row <= row && cell.Row + cell.RowSpan > row)
                     {
                         cell.RowSpan--;
                     }
@@ -152,8 +152,7 @@ namespace QuaneVo.Api.Reports
                 for (int col = 0; col < arrayColCnt; col++)
                 {
                     Cell cell = cellArray[rowIdx, col];
-                    // Unlike RemoveRowAt, rows strictly above are scanned and the span must extend
-                    // past the row (>).
+                    // Unlike RemoveRowAt, only rows strictly above are scanned.
                     if (cell != null && cell.RowSpan > 1 && cell.Row <= row && cell.Row + cell.RowSpan > row)
                     {
                         cell.RowSpan--;

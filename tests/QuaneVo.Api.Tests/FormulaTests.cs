@@ -72,6 +72,30 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void SuppressedRowLeavesTheRowSpanThatEndsAboveIt()
+        {
+            PageInfo pageInfo = TestConfig.Load();
+            var report = (Report)pageInfo.ReportObjectFactory.Create(wrReportType.Advanced, true);
+            report.Entities.Add(pageInfo.SetupData.Entities.First(e => e.Name == "Orders"));
+            for (int r = 0; r < 3; r++)
+            {
+                report.Rows.Add(new Row(pageInfo) { SectionType = "Detail" });
+                report.Columns.Add(new Column(pageInfo) { Width = 100 });
+            }
+            // The order id spans the detail's first two rows; a conditional suppresses the third.
+            foreach (var cell in new[] { new Cell(pageInfo, "Orders.Order Id") { RowSpan = 2 }, new Cell(pageInfo, "Orders.Amount") { Row = 1, Col = 1 }, new Cell(pageInfo, "Orders.Order Date") { Row = 2 } })
+            {
+                cell.SetType();
+                report.Cells.Add(cell);
+            }
+            report.Cells.GetCell(2, 0).Conditionals.Add(new CellConditional(pageInfo) { Formula = "=1 = 1", Action = CellConditional.ActionTypes.SuppressRow });
+            var execution = new Execute.ExecuteReport(pageInfo, report, wrExportType.Html);
+            Assert.Equal(wrExecuteReturnValue.Success, Execute.ExecutionManager.ExecuteSync(pageInfo, execution, false));
+
+            Assert.Contains("rowspan=\"2\"", Export.HtmlExporter.GetHtml(pageInfo, execution, null, 1));
+        }
+
+        [Fact]
         public void CSharpFunctionCompilesWhenTheCurrentFolderIsAnother()
         {
             PageInfo pageInfo = TestConfig.Load();
