@@ -100,9 +100,8 @@ namespace QuaneVo.Api.Widgets
 					p.Kill();
 				}
 
-				// A killed process may not have exited yet, and then it counts as exit code 0 and
-				// goes on.
-				var exitCode = 0;
+				// A killed process may not have exited yet, and then it counts as a failure.
+				var exitCode = -1;
 				if (p.HasExited)
 				{
 					exitCode = p.ExitCode;
