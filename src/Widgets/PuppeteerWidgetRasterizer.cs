@@ -217,7 +217,7 @@ namespace QuaneVo.Api.Widgets
 				{
 					dateFormats = ClientCellFormat.Load(pageInfo),
 					uiActionEvents = pageInfo.SetupData.ActionEvents.GetInitialUIData()
-				}, false, Json.Encoding.None);
+				}, false, Json.Encoding.HtmlAttribute);
 			}
 		}
 

@@ -363,7 +363,8 @@ namespace QuaneVo.Api.Widgets
 		}
 
 		/// <summary>
-		/// Read by the page's Utilities from the hidden wrSettings input.
+		/// Read by the page's Utilities from the hidden wrSettings input, so it is encoded for
+		/// that attribute.
 		/// </summary>
 		private string SandboxUtilitySettingsJson
 		{
@@ -373,7 +374,7 @@ namespace QuaneVo.Api.Widgets
 				{
 					dateFormats = ClientCellFormat.Load(pageInfo),
 					uiActionEvents = pageInfo.SetupData.ActionEvents.GetInitialUIData()
-				}, false, Json.Encoding.None);
+				}, false, Json.Encoding.HtmlAttribute);
 			}
 	}
 			
