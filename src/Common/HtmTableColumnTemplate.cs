@@ -217,10 +217,10 @@ namespace QuaneVo.Api.Common {
         public string Key = "";
 
         public string Render(HtmTableCell cell) {
-            // An ImageName with a dot keeps the part before it, one without gets ".gif" appended,
-            // e.g. "save.png" gives "grsave" and "save" gives "grsave.gif"; a null ImageName
-            // throws. Disabled buttons get no tooltip.
-            string htmlValue = String.Format("<button runat=\"server\" class=\"wrImageOnlyButton gr{0} grBtn{1}\" type=\"button\" title=\"{2}\" onclick=\"Utilities.GetGridObject(this).Row.BtnClickBySender(this,'{3}');\"{4} />", (ImageName.Contains(".") ? ImageName.Substring(0, ImageName.IndexOf(".")) : ImageName + ".gif"), cell.IsDisabled ? " grBtnDsbd" : "", String.IsNullOrWhiteSpace(Id) || cell.IsDisabled ? "" : cell.Column.Columns.Table.languageDict.GetInfo(Id, false).Tooltip, this.Key, cell.IsDisabled ? " data-disabled=\"1\"" : "");
+            // An ImageName with a dot keeps the part before it, one without is used as it is,
+            // e.g. "save.png" and "save" both give "grsave"; a null ImageName throws. Disabled
+            // buttons get no tooltip.
+            string htmlValue = String.Format("<button runat=\"server\" class=\"wrImageOnlyButton gr{0} grBtn{1}\" type=\"button\" title=\"{2}\" onclick=\"Utilities.GetGridObject(this).Row.BtnClickBySender(this,'{3}');\"{4} />", (ImageName.Contains(".") ? ImageName.Substring(0, ImageName.IndexOf(".")) : ImageName), cell.IsDisabled ? " grBtnDsbd" : "", String.IsNullOrWhiteSpace(Id) || cell.IsDisabled ? "" : cell.Column.Columns.Table.languageDict.GetInfo(Id, false).Tooltip, this.Key, cell.IsDisabled ? " data-disabled=\"1\"" : "");
             // Clears the cell tooltip so the cell does not show a second title over the button's.
             cell.Tooltip = null;
             return htmlValue;
