@@ -1669,9 +1669,9 @@ namespace QuaneVo.Api.Data
                                     case System.Data.DbType.StringFixedLength:
                                     case System.Data.DbType.AnsiStringFixedLength:
                                     {
-                                        // Needed a UTF-8 fix to make this work. Most examples I found used the 
-                                        //   ANSI modification but postgress takes IUTF-8 and will break on the insert like that!
-                                        parameter.Value = Encoding.UTF8.GetString(Encoding.Default.GetBytes(paramPair.Value.Value));
+                                        // The string goes as it is; the provider sends it to
+                                        // Postgres as UTF-8.
+                                        parameter.Value = paramPair.Value.Value;
                                         break;
                                     }
                                     default:
