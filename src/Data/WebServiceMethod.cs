@@ -285,14 +285,14 @@ namespace QuaneVo.Api.Data
 						responseXml.XmlResolver = null;
 						responseXml.LoadXml(responseStream.ReadToEnd());
 
-						// Takes the first element named "return" in any namespace. Only its first
-						// child's value is read.
+						// Takes the first element named "return" in any namespace and reads its
+						// text; an empty element gives "".
 						XmlNode returnNode = responseXml.SelectSingleNode("//*[local-name(.)='return']");
 						if (returnNode == null)
 						{
 							throw new Exception(string.Format("Unable to find return node in web request: {0}", methodName));
 						}
-						string responseValue = returnNode.FirstChild.Value;
+						string responseValue = returnNode.InnerText;
 						// The switch uses the lowercased Type.Name. A blank response maps to false
 						// or DateTime.MinValue, and parsing follows the current culture. An
 						// unmatched name leaves retVal null.
