@@ -245,7 +245,7 @@ namespace QuaneVo.Api.Data
 
 				StringBuilder xmlBuilder = new StringBuilder(
 				@"
-					<soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:loc=""" + webServiceDescription.TargetNamespace + @""">
+					<soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:loc=""" + webServiceDescription.TargetNamespace + @""">
 						<soapenv:Header/>
 						<soapenv:Body>"
 					);
@@ -256,7 +256,7 @@ namespace QuaneVo.Api.Data
 				for (int i = 0; i < methodData.Parameters.Count && i < param.Length; i++)
 				{
 					if (param[i] == null)
-						xmlBuilder.AppendFormat("<{0} loc:nil=\"true\"/>", methodData.Parameters[i].Name);
+						xmlBuilder.AppendFormat("<{0} xsi:nil=\"true\"/>", methodData.Parameters[i].Name);
 					else
 						xmlBuilder.AppendFormat("<{0}>{1}</{0}>", methodData.Parameters[i].Name, System.Security.SecurityElement.Escape(Convert.ToString(param[i])));
 				}
