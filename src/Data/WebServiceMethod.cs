@@ -230,6 +230,10 @@ namespace QuaneVo.Api.Data
 					{
 						((System.Web.Services.Protocols.WebClientProtocol)(webServiceClass)).Timeout = pageInfo.SetupData.General.DbTimeout == 0 ? -1 : pageInfo.SetupData.General.DbTimeout * 1000;
 					}
+					if (DataSource.Authentication == Authenication.Basic)
+					{
+						((System.Web.Services.Protocols.WebClientProtocol)(webServiceClass)).Credentials = new NetworkCredential(DataSource.UserId, DataSource.Password);
+					}
 				}
 
 				retVal = methodInfo.Invoke(webServiceClass, param);
@@ -242,6 +246,10 @@ namespace QuaneVo.Api.Data
 				WebRequest request = System.Net.WebRequest.Create(DataSource.Url);
 				request.ContentType = "text/xml;charset=UTF-8;action=\"SOAP:Action\"";
 				request.Method = "POST";
+				if (DataSource.Authentication == Authenication.Basic)
+				{
+					request.Credentials = new NetworkCredential(DataSource.UserId, DataSource.Password);
+				}
 
 				StringBuilder xmlBuilder = new StringBuilder(
 				@"
