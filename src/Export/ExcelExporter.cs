@@ -178,7 +178,9 @@ namespace QuaneVo.Api.Export
 
             if (workSheetNameCounts.ContainsKey(lwcsn)) // Denali - use "contains key" vs. "ContainsValue()" for correct case insensitive
             {
-                retval = string.Format("{0} ({1})", desiredSheetName, ++workSheetNameCounts[lwcsn]);
+                // The name is shortened so that it fits the 31 characters with its suffix.
+                string suffix = string.Format(" ({0})", ++workSheetNameCounts[lwcsn]);
+                retval = desiredSheetName.Substring(0, Math.Min(desiredSheetName.Length, 31 - suffix.Length)) + suffix;
                 workSheetNameCounts.Add(retval.ToLower(), 1); // this could probably stand to be optimized
             }
             else

@@ -193,6 +193,25 @@ namespace QuaneVo.Api.Tests
         }
 
         [Fact]
+        public void ExcelGroupsOnSeparateWorksheetsKeepTheirNamesWithin31Characters()
+        {
+            var report = Load(out var pageInfo);
+            report.GroupsOnSeparateWorksheets = true;
+            // Every group's name begins with the same 34 characters, so each is cut to the same 31.
+            foreach (Row row in report.Rows.Cast<Row>().Where(r => r.GroupBreakName != null))
+            {
+                row.GroupBreakName = "=Concat(\"All orders placed by the customer \", {Customers.Name})";
+            }
+            IWorkbook workbook;
+            using (var stream = File.OpenRead(Run(pageInfo, report, wrExportType.Excel).DownloadFn))
+            {
+                workbook = WorkbookFactory.Create(stream);
+            }
+            Assert.Equal(new[] { "Orders by Customer", "All orders placed by the custom", "All orders placed by the cu (2)", "All orders placed by the cu (3)" },
+                Enumerable.Range(0, workbook.NumberOfSheets).Select(workbook.GetSheetName));
+        }
+
+        [Fact]
         public void EtlTextAndMetadataOnlyExport()
         {
             var report = Load(out var pageInfo);
