@@ -664,8 +664,8 @@ namespace QuaneVo.Api.Reports
 
         /// <summary>
         /// Builds the widget's data points in interleaved order. For each value index j there is
-        /// one point per data cell id other than -1. For example, ids {5,-1,7} with 3 values each
-        /// give 6 points in the order 5,7,5,7,5,7.
+        /// one point per data cell id that is not -1 and has values. For example, ids {5,-1,7}
+        /// with 3 values each give 6 points in the order 5,7,5,7,5,7.
         /// </summary>
         private static List<WidgetDataPoint> GetWidgetExecutionData(PageInfo pageInfo, Widget widget, Cell reportCell, Cell executeCell, SectionVariableValueProvider sectionVariableValueProvider)
         {
@@ -701,10 +701,15 @@ namespace QuaneVo.Api.Reports
                     }
                 }
 
-                // A reference with no values adds no entry, so later entries no longer line up
-                // with DataCellIds.
+                // A reference with no values adds a null entry like a placeholder, so later
+                // entries still line up with DataCellIds.
                 if (reference.NumValues == 0)
                 {
+                    widgetData.Add(null);
+                    if (reportCell.LinkedReportVariable != null)
+                    {
+                        widgetLinkedData.Add(null);
+                    }
                     continue;
                 }
 
@@ -746,7 +751,7 @@ namespace QuaneVo.Api.Reports
                 {
                     for (int i = 0; i < widget.DataCellIds.Count; ++i)
                     {
-                        if (widget.DataCellIds[i] == -1)
+                        if (widgetData[i] == null)
                         {
                             continue;
                         }
