@@ -222,9 +222,9 @@ namespace QuaneVo.Api.Common {
                 : new LanguageInfo("Language Data not found");
         }
         public static LanguageInfo GetLanguageInfo(string id, bool textFallback = false) {
-            // Without a Language setting and with textFallback, the id itself is returned and no
-            // dictionary is built.
-            if (textFallback == false || Settings.GetValue("Language") != null) {
+            // Without a Language setting (always so outside a web app) the id itself is returned
+            // and no dictionary is built.
+            if (Settings.GetValue("Language") != null) {
                 var dictionary = new LanguageDictionary();
                 return dictionary.GetInfo(id, textFallback);
             } else {

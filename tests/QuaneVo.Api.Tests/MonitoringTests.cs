@@ -173,6 +173,8 @@ namespace QuaneVo.Api.Tests
             Assert.Equal("Delete this row", info.Tooltip);
             Assert.Equal("Language Data not found", dictionary.GetInfo("NoSuchId").Html);
             Assert.Equal("NoSuchId", dictionary.GetInfo("NoSuchId", true).Html);
+            // Outside a web app there is no Language setting: the static lookup gives the id.
+            Assert.Equal("False", LanguageDictionary.GetLanguageInfo("False").Html);
 
             Assert.Equal("An object with the name or id 'Sales' already exists.",
                 new WrUserMessage("AdminObjectUniqueId", WrUserMessageType.Id, pageInfo, "Sales").Message);
