@@ -469,6 +469,15 @@ namespace QuaneVo.Api.Tests
             return new ReportSchedule(pageInfo).CreateScheduleInfo(pattern, false);
         }
 
+        /// <summary>Repeats every given number of hours from the schedule time until the end time.</summary>
+        private static void RepeatEvery(ReportScheduleInfo info, int hours, LocalTime end)
+        {
+            info.RepeatEvery = true;
+            info.RepeatEveryHours = hours;
+            info.RepeatEveryMinutes = 0;
+            info.RepeatEveryEndTime = end;
+        }
+
         [Fact]
         public void DailyRunsCrossMonthEndAndDaylightSavingAt0900()
         {
@@ -491,10 +500,7 @@ namespace QuaneVo.Api.Tests
             info.DailyPattern = ReportScheduleInfo.DailyPatternType.EveryNDays;
             info.EveryNDays = 1;
             // Every 12 hours from 09:00 until 08:00 the next morning.
-            info.RepeatEvery = true;
-            info.RepeatEveryHours = 12;
-            info.RepeatEveryMinutes = 0;
-            info.RepeatEveryEndTime = new LocalTime(8, 0);
+            RepeatEvery(info, 12, new LocalTime(8, 0));
 
             List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 1, 6, 8, 0), 4);
 
@@ -552,10 +558,7 @@ namespace QuaneVo.Api.Tests
             info.MonthlyPattern = ReportScheduleInfo.MonthlyPatternType.SpecificDayOfMonth;
             info.SpecificDayOfMonth = 31;
             info.SpecificEveryNMonths = 1;
-            info.RepeatEvery = true;
-            info.RepeatEveryHours = 1;
-            info.RepeatEveryMinutes = 0;
-            info.RepeatEveryEndTime = new LocalTime(11, 0);
+            RepeatEvery(info, 1, new LocalTime(11, 0));
 
             List<LocalDateTime> runs = Runs(info, pageInfo, new LocalDateTime(2027, 1, 31, 8, 0), 4);
 
