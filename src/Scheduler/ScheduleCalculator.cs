@@ -114,9 +114,9 @@ namespace QuaneVo.Api.Scheduler
 							var dayOfMonth = info.SpecificDayOfMonth;
 							// A day past the month's length is clamped to the last day. For
 							// example, day 31 in a 30-day month matches the 30th.
-							if (dayOfMonth > blockStart.PlusDays(1 - blockStart.Day).PlusMonths(1).PlusDays(-1).Day)
+							if (dayOfMonth > CalendarSystem.Iso.GetDaysInMonth(blockStart.Year, blockStart.Month))
 							{
-								dayOfMonth = blockStart.PlusDays(1 - blockStart.Day).PlusMonths(1).PlusDays(-1).Day;
+								dayOfMonth = CalendarSystem.Iso.GetDaysInMonth(blockStart.Year, blockStart.Month);
 							}
 							else
 							{
@@ -223,10 +223,7 @@ namespace QuaneVo.Api.Scheduler
 						var info = (ReportScheduleInfoYearly)scheduleInfo;
 						if (info.YearlyPattern == YearlyPatternType.SpecificDayOfYear)
 						{
-							// A day past the month's length is clamped to the last day, as in the
-							// monthly pattern. For example, 29 February gives the 28th in a
-							// non-leap year.
-							newDate = new LocalDate(newDate.Year + 1, info.SpecificMonthOfYear, Math.Min(info.SpecificDayOfMonth, CalendarSystem.Iso.GetDaysInMonth(newDate.Year + 1, info.SpecificMonthOfYear)));
+							newDate = ComputeSpecificDate(newDate.Year + 1, info.SpecificMonthOfYear, info.SpecificDayOfMonth);
 						}
 						else
 						{
@@ -459,14 +456,12 @@ namespace QuaneVo.Api.Scheduler
 						if (info.YearlyPattern == YearlyPatternType.SpecificDayOfYear)
 						{
 							// Compute Absolute Date.
-							// A day past the month's length is clamped to the last day, as in
-							// NextScheduleDateTime.
-							firstDay = new LocalDate(compareDate.Year, info.SpecificMonthOfYear, Math.Min(info.SpecificDayOfMonth, CalendarSystem.Iso.GetDaysInMonth(compareDate.Year, info.SpecificMonthOfYear)));
+							firstDay = ComputeSpecificDate(compareDate.Year, info.SpecificMonthOfYear, info.SpecificDayOfMonth);
 							// The date this year has passed, so the same month and day next year
 							// is used.
 							if (firstDay < compareDate)
 							{
-								firstDay = new LocalDate(compareDate.Year + 1, info.SpecificMonthOfYear, Math.Min(info.SpecificDayOfMonth, CalendarSystem.Iso.GetDaysInMonth(compareDate.Year + 1, info.SpecificMonthOfYear)));
+								firstDay = ComputeSpecificDate(compareDate.Year + 1, info.SpecificMonthOfYear, info.SpecificDayOfMonth);
 							}
 						}
 						else
@@ -570,6 +565,15 @@ namespace QuaneVo.Api.Scheduler
 				date = date.PlusDays(1);
 			}
 			return date;
+		}
+
+		/// <summary>
+		/// The day of the given month, clamped to the month's last day as in the monthly pattern.
+		/// For example, 29 February gives the 28th in a non-leap year.
+		/// </summary>
+		private static LocalDate ComputeSpecificDate(int year, int month, int dayOfMonth)
+		{
+			return new LocalDate(year, month, Math.Min(dayOfMonth, CalendarSystem.Iso.GetDaysInMonth(year, month)));
 		}
 
 		/// <summary>
