@@ -688,7 +688,8 @@ namespace QuaneVo.Api.Common
 		}
 
 		/// <summary>
-		/// Writes only local objects, and never hidden ones, so a hide entry is lost when saved.
+		/// Writes only local objects, and never hidden ones: a hide entry comes from the hide
+		/// table, which SetupData saves through HideCollection, and is applied again on load.
 		/// The tables are assumed to exist in ds. Null values in columns are left for the DataSet
 		/// schema to handle.
 		/// </summary>
