@@ -315,8 +315,9 @@ namespace QuaneVo.Api.Maps
 
 		/// <summary>
 		/// Routes one cell value into the location, metric or piecewise slot using the DataCellIds
-		/// layout. With 2 location cells, 3 metrics and 1 piecewise cell (6 ids), index 4 goes to
-		/// metric slot 2 and index 5 goes to piecewise slot 0.
+		/// layout. With 2 location cells, 3 bound metrics and 1 piecewise cell (6 ids), index 4 goes
+		/// to metric slot 2 and index 5 goes to piecewise slot 0. Metric slots count only the bound
+		/// metric ids, as InitializeDataValues does.
 		/// </summary>
 		public override void AddData(int dataCellIndex, string value, string linkedValue)
 		{
@@ -332,7 +333,7 @@ namespace QuaneVo.Api.Maps
 			}
 			else if (dataCellIndex < DataCellIds.Count - PiecewiseCellIdCount)
 			{
-				this.AddDataValue(value, (dataCellIndex - LocationCellCount));
+				this.AddDataValue(value, DataValueIds.Take(dataCellIndex - LocationCellCount).Count(id => id != -1));
 			}
 			else
 			{

@@ -167,6 +167,17 @@ namespace QuaneVo.Api.Tests
             // Each order's amount is the single value of its point.
             var points = HtmlParcels(pageInfo, Run(pageInfo, report, wrExportType.Html)).Single()["data"]["data"];
             Assert.Equal(new[] { "75.50", "250.00", "310.25", "1200.00", "99.99", "42.00" }, points.Select(p => (string)p["dataValues"].Single()));
+
+            // So does a GoogleMap whose first metric cell is unset.
+            report = WithWidgets(pageInfo, Sample(pageInfo), NewWidget(pageInfo, 7002, "GoogleMap", new[] { DetailNameCell, -1, DetailAmountCell }, new
+            {
+                locationCellCount = 1, regionTypes = new[] { "city" }, dataLabels = new[] { "", "Amount" }, aggTypes = new[] { "Sum", "Sum" },
+                appearanceCtrl = "theme", drillDownLevels = new[] { "Marker" }, themeColors = new[] { "#ffffff", "#000000" },
+                piecewiseColors = new string[0], piecewiseBoundaries = new int[0], decPlaces = new[] { 2, 2 }, decSymbol = new[] { ".", "." }, useSep = new[] { false, false },
+                sepSymbol = new[] { ",", "," }, useCurrency = new[] { false, false }, currencySymbol = new[] { "$", "$" }, usePercent = new[] { false, false },
+            }));
+            points = HtmlParcels(pageInfo, Run(pageInfo, report, wrExportType.Html)).Single()["data"]["data"];
+            Assert.Equal(new[] { "75.50", "250.00", "310.25", "1200.00", "99.99", "42.00" }, points.Select(p => (string)p["Values"].Single()));
         }
 
         [Fact]
