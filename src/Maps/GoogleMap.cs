@@ -1272,11 +1272,11 @@ namespace QuaneVo.Api.Maps
 						}
 					}
 
-					// Retries with the text after the first ", ", dropping the most specific part.
-					// Names that still return ZERO_RESULTS are only logged.
+					// Retries with the text after the first ", ", dropping the most specific part; a
+					// single-part name is retried whole. Names that still return ZERO_RESULTS are only logged.
 					if (fileNotFound)
 					{
-						var newSubstring = searchGeocodeAPILocations[i].LocationName.Substring(searchGeocodeAPILocations[i].LocationName.IndexOf(',') + 2);
+						var newSubstring = searchGeocodeAPILocations[i].LocationName.Substring(searchGeocodeAPILocations[i].LocationName.IndexOf(',') + 1).TrimStart();
 						geocodeReturn = null;
 						//get it from geocode
 						search_status = null;
