@@ -121,8 +121,12 @@ namespace QuaneVo.Api.Data
 			ServiceDescription webServiceDescription = (ServiceDescription)GetService();
 
 			WebRequest webRequestSchemaImports = WebRequest.Create(((System.Xml.Schema.XmlSchemaImport)webServiceDescription.Types.Schemas[0].Includes[0]).SchemaLocation);
-			StreamReader sr = new StreamReader(webRequestSchemaImports.GetResponse().GetResponseStream());
-			string schemaImports = sr.ReadToEnd();
+			string schemaImports;
+			using (WebResponse response = webRequestSchemaImports.GetResponse())
+			using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+			{
+				schemaImports = sr.ReadToEnd();
+			}
 			XmlDocument schemaImportsXmlDoc = new XmlDocument();
 			// No resolver, so external references in the fetched schema are not followed.
 			schemaImportsXmlDoc.XmlResolver = null;
@@ -372,7 +376,11 @@ namespace QuaneVo.Api.Data
 
 				try
 				{
-					ServiceDescription webServiceDescription = ServiceDescription.Read(webRequest.GetResponse().GetResponseStream());
+					ServiceDescription webServiceDescription;
+					using (WebResponse response = webRequest.GetResponse())
+					{
+						webServiceDescription = ServiceDescription.Read(response.GetResponseStream());
+					}
 					object retVal;
 					if (IsAsmxWebService)
 					{
